@@ -1,0 +1,7 @@
+namespace QuavaVex.Controls
+{
+    public interface IBrowserEventListener
+    {
+        void CyvinixEvent(string eventMessage);
+    }
+}

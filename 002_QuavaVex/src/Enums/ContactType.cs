@@ -1,0 +1,8 @@
+namespace QuavaVex.Enums
+{
+    public enum ContactType
+    {
+        Contact,
+        DistributionList
+    }
+}

@@ -1,0 +1,17 @@
+using System.ComponentModel;
+using QuavaVex.Converters;
+
+namespace QuavaVex.Enums
+{
+    [TypeConverter(typeof (EnumDescriptionTypeConverter))]
+    public enum EmailSearchFilter
+    {
+        EmailAddressAndSubject = 11,
+
+        EmailAddressOnly = 10,
+
+        SubjectOnly = 0,
+
+        EmailAll = 2,
+    }
+}

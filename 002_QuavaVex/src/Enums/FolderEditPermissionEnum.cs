@@ -1,0 +1,12 @@
+namespace QuavaVex.Enums
+{
+    public enum FolderEditPermissionEnum
+    {
+        None,
+        RefreshOnly,
+        Create,
+        DeleteAndRename,
+        CreateAndSave,
+        Full
+    };
+}

@@ -1,0 +1,7 @@
+namespace QuavaVex.Enums {
+    public enum JwsPayloadTypes {
+        unset = -1,
+        embedded,
+        multipart
+    }
+}

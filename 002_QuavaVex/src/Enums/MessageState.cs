@@ -1,0 +1,10 @@
+namespace QuavaVex.Enums
+{
+    public enum MessageState
+    {
+        New = 0,
+        Unread = 1,
+        Read = 2,
+        Deleted = 3
+    }
+}

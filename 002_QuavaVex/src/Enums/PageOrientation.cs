@@ -1,0 +1,16 @@
+using System.ComponentModel;
+using QuavaVex.Attributes;
+using QuavaVex.Converters;
+
+namespace QuavaVex.Enums
+{
+    /// <summary>
+    /// Page orientation to be used for printing.
+    /// </summary>
+    [TypeConverter(typeof (EnumDescriptionTypeConverter))]
+    public enum PageOrientation
+    {
+        Portrait = 0,
+        Landscape
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuavaVex.Enums
+{
+    public enum Quantity
+    {
+        None,
+        Single,
+        Multiple
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuavaVex.Enums
+{
+    public enum SendOption
+    {
+        To,
+        Cc,
+        Bcc
+    }
+}

@@ -1,0 +1,9 @@
+using QuavaVex.Models;
+using Microsoft.Practices.Prism.PubSubEvents;
+
+namespace QuavaVex.Events
+{
+    public class MessageSavedEvent : PubSubEvent<MessageSavedEventArgs>
+    { }
+
+}

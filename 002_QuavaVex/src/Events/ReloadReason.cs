@@ -1,0 +1,10 @@
+namespace QuavaVex.Events
+{
+    internal static class ReloadReason
+    {
+        public enum EventKind
+        {
+            MailboxMigratedToOath
+        }
+    }
+}

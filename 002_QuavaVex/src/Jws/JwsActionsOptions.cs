@@ -1,0 +1,11 @@
+using QuavaVex.Constants;
+using QuavaVex.Jws;
+
+namespace QuavaVex.Jws
+{
+    public enum JwsActionsOptions
+    {
+        none,
+        mail
+    }
+}

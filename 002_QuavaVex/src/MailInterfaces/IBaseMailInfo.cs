@@ -1,0 +1,9 @@
+namespace QuavaVex.MailInterfaces
+{
+    public interface IBaseMailInfo
+    {
+        string uid { get; }
+        string FolderId { get; }
+        string Folder { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuavaVex.Models.AddressBook.alvavik
+{
+    public class ContactAttribute
+    {
+       public string key;
+       public string value;
+       public string source;
+    }
+}

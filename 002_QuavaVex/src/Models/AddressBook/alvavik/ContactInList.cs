@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace QuavaVex.Models.AddressBook.alvavik
+{
+    public class ContactInList
+    {
+        public string id;
+        public string name;
+        public IEnumerable<EndpointWithType> endpoints;
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuavaVex.Models.AddressBook.alvavik
+{
+    public class ContactRole
+    {
+        public string position;
+        public string company;
+        public string source;
+    }
+}

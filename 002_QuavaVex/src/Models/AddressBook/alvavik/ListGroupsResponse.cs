@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace QuavaVex.Models.AddressBook.alvavik
+{
+    public class ListGroupsResponse
+    {
+        public IEnumerable<GroupInfo> all_groups { get; set; }
+    }
+}

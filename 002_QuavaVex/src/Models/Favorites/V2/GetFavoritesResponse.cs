@@ -1,0 +1,18 @@
+using System.Net;
+
+namespace QuavaVex.Models.Favorites.V2
+{
+	public class GetFavoritesResponse : FavoriteResponseBase
+	{
+		public System.Collections.Generic.IEnumerable<IFavoriteItem> Data { get; set; }
+
+		public override System.Collections.Generic.IEnumerable<HttpStatusCode> SuccessStatuses
+		{
+			get
+			{
+				yield return HttpStatusCode.OK;
+				yield return HttpStatusCode.NotModified;
+			}
+		}
+	}
+}

@@ -1,0 +1,19 @@
+using System.Net;
+
+namespace QuavaVex.Models.Favorites.V2
+{
+	public class MoveFavoriteResponse : FavoriteResponseBase
+	{
+		public string Name { get; set; }
+
+		public string Id { get; set; }
+
+		public override System.Collections.Generic.IEnumerable<HttpStatusCode> SuccessStatuses
+		{
+			get
+			{
+				yield return HttpStatusCode.OK;
+			}
+		}
+	}
+}

@@ -1,0 +1,8 @@
+namespace QuavaVex.Models
+{
+    public interface IBookmarkItem
+    {
+        string Title { get; set; }
+        bool IsFolder { get; set; }
+    }
+}

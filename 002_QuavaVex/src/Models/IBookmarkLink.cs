@@ -1,0 +1,7 @@
+namespace QuavaVex.Models
+{
+    public interface IBookmarkLink : IBookmarkItem
+    {
+        string Url { get; set; }
+    }
+}

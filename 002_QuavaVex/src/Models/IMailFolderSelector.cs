@@ -1,0 +1,8 @@
+using QuavaVex.Enums;
+namespace QuavaVex.Models
+{
+  public interface IMailFolderSelector
+  {
+    void Select(MailFolderType folderType);
+  }
+}

@@ -1,0 +1,7 @@
+namespace QuavaVex.Models
+{
+  public interface IMessageCreator
+  {
+    void SetFields(IMailData data);
+  }
+}

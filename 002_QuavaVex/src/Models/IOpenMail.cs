@@ -1,0 +1,7 @@
+namespace QuavaVex.Models
+{
+  public interface IOpenMail
+  {
+    void LoadMail(OpenMailParameters openMailArgs);
+  }
+}

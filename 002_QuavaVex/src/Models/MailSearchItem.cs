@@ -1,0 +1,20 @@
+/*
+ * Pairs a mail search text with the EmailSearchFilter it applies under, both given at
+ * construction.
+ */
+using QuavaVex.Enums;
+
+namespace QuavaVex.Models
+{
+    public class MailSearchItem
+    {
+        public MailSearchItem(string text, EmailSearchFilter type)
+        {
+            SearchText = text;
+            SearchType = type;
+        }
+
+        public string SearchText { get; set; }
+        public EmailSearchFilter SearchType { get; set; }
+    }
+}

@@ -1,0 +1,5 @@
+using QuavaVex.Util;
+namespace QuavaVex.Models
+{
+  public delegate void NotifyOnReset( ResetablePref pref );
+}

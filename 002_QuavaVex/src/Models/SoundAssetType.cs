@@ -1,0 +1,11 @@
+namespace QuavaVex.Models
+{
+  public enum SoundAssetType
+  {
+    Invalid,
+    Welcome,
+    Goodbye,
+    YouveGotMail,
+    MoreMail
+  }
+}

@@ -1,0 +1,8 @@
+namespace QuavaVex.Util
+{
+    public class ActionResult
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace QuavaVex.Util.Auth
+{
+  public delegate IClient2Web CreateClient2Web(UrlDisplay displayCallback = null);
+}

@@ -1,0 +1,7 @@
+namespace QuavaVex.Util.Auth
+{
+  public interface IClient2Web
+  {
+     bool Run();
+  }
+}

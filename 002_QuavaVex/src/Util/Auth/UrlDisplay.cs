@@ -1,0 +1,4 @@
+namespace QuavaVex.Util.Auth
+{
+  public delegate void UrlDisplay(string url, string query = null);
+}

@@ -1,0 +1,4 @@
+namespace QuavaVex.Util
+{
+  public delegate bool AuthHandler(string requestBody, WebRequestState request);
+}

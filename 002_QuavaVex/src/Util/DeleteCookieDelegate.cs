@@ -1,0 +1,4 @@
+namespace QuavaVex.Util
+{
+  public delegate bool DeleteCookieDelegate(string domain, string name);
+}

@@ -1,0 +1,8 @@
+namespace QuavaVex.Util
+{
+  public interface IAdjustOnMoveOrSize
+  {
+    void Adjust(Win32API.RECT rect);
+    void Adjust();
+  }
+}

@@ -1,0 +1,9 @@
+namespace QuavaVex.Util
+{
+  public interface ICanPrint
+  {
+    void PrintWindow();
+    void PrintPreview();
+    bool CanPreviewPrint { get; }
+  }
+}

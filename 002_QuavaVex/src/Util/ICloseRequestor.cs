@@ -1,0 +1,9 @@
+using System;
+
+namespace QuavaVex.Util
+{
+  public interface ICloseRequestor
+  {
+    event Action OnMustClose;
+  }
+}

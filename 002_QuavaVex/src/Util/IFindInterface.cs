@@ -1,0 +1,10 @@
+namespace QuavaVex.Util
+{
+  public interface IFindInterface
+  {
+    void StartFind();
+    void FindNext();
+    void FindPrevious();
+    void CancelFind();
+  }
+}

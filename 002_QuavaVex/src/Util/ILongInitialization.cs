@@ -1,0 +1,10 @@
+using System;
+
+namespace QuavaVex.Util
+{
+  public interface ILongInitialization
+  {
+      bool IsInitializationComplete();
+      void AddInitializationCompleteCallback(Action toDo);
+  }
+}

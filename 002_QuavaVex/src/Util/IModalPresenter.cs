@@ -1,0 +1,7 @@
+namespace QuavaVex.Util
+{
+  public interface IModalPresenter
+  {
+    bool IsModal { get; set; }
+  }
+}

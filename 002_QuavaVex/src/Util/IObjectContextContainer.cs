@@ -1,0 +1,8 @@
+namespace QuavaVex.Util
+{
+  public interface IObjectContextContainer
+  {
+    void SetContext( object context);
+  }
+
+}

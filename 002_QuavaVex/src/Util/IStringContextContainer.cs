@@ -1,0 +1,7 @@
+namespace QuavaVex.Util
+{
+  public interface IStringContextContainer
+  {
+    void SetContext( string context );
+  }
+}

@@ -1,0 +1,8 @@
+namespace QuavaVex.Util
+{
+  public interface IUniqueIdAndShallowCopyable
+  {
+    string GetUniqueId();
+    void ShallowCopy(object other);
+  }
+}

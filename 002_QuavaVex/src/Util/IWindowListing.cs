@@ -1,0 +1,7 @@
+namespace QuavaVex.Util
+{
+  public interface IWindowListing
+  {
+    string DisplayName {get;}
+  }
+}

@@ -1,0 +1,4 @@
+namespace QuavaVex.Util
+{
+  delegate void OnSetCallback();
+}

@@ -1,0 +1,9 @@
+namespace QuavaVex.Util
+{
+  public interface ResetablePref
+  {
+    void Reset();
+    string GetKey();
+    string GetSubKey();
+  }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+using QuavaVex.Models.SelectIcon;
+
+namespace QuavaVex.Util.SelectIcon
+{
+    public class IconAssetsCatalog
+    {
+        public IEnumerable<IconAsset> Icons { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace QuavaVex.Util
+{
+  public delegate bool WebRequestDataReader(StreamOrString message, WebRequestState request);
+}

@@ -1,0 +1,7 @@
+using QuavaVex.Models;
+using System.Collections.Generic;
+
+namespace QuavaVex.Util
+{
+  public delegate WebRequestState WebRequestSetup(WebRequestDataReader reader, List<LocalAttachment> fileNames, string p0, string p1 = "");
+}

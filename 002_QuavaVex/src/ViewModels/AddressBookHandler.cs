@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using QuavaVex.Models.AddressBook;
+using QuavaVex.Util;
+
+namespace QuavaVex.ViewModels
+{
+    public class AddressBookHandler
+    {
+        public IEnumerable<IContact> GetAllContacts()
+        {
+            List<IContact> contacts = new List<IContact>();
+            return contacts;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace QuavaVex.ViewModels
+{
+  internal interface IAdViewEventHandler
+  {
+    void OnAdViewFocusChange(bool isFocused);
+    void OnAdViewClosed();
+  }
+}

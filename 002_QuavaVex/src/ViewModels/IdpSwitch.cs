@@ -1,0 +1,8 @@
+namespace QuavaVex.ViewModels
+{
+    public class IdpSwitch
+    {
+        public string Username { get; set; }
+
+    }
+}

@@ -1,0 +1,12 @@
+namespace QuavaVex.ViewModels
+{
+    public class UserViewModel
+    {
+        public UserViewModel(string username)
+        {
+            Username = username;
+        }
+
+        public string Username { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using QuavaVex.MailInterfaces;
+
+namespace QuavaVex.Views
+{
+  public interface IModelForDetailMailBox
+  {
+    MailFolderBase SelectedFolder { get; set; }
+    bool FolderListVisible {get;set;}
+  }
+}

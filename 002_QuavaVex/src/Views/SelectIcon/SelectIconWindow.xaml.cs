@@ -1,0 +1,33 @@
+/*
+ * Opens the icon selection window with its own view model and puts keyboard focus in the search
+ * box as soon as the window is built.
+ */
+using QuavaVex.ViewModels;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using QuavaVex.Util;
+using QuavaVex.ExtensionMethods;
+
+namespace QuavaVex.Views.SelectIcon
+{
+    /// <summary>
+    /// Interaction logic for SelectIconWindow.xaml
+    /// </summary>
+    public partial class SelectIconWindow : WindowWithPosition
+    {
+        public SelectIconWindow()
+        {
+            InitializeComponent();
+            DataContext = new SelectIconViewModel();
+            // Focus is requested right after InitializeComponent, once the named search control
+            // exists.
+            SearchForIcon.TxtSearch.Focus();
+        }
+
+
+        private void FavIconDownloadFailed(object sender, ExceptionEventArgs e)
+        {
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace RenroTix {
+    public delegate void DataChangeHandler (string data);
+} // END namespace RenroTix
