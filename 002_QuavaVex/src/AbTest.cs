@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
-using QuavaVex.Email.Download;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Jws;
 using QuavaVex.Models;
-using QuavaVex.Rpc.Calls;
-using QuavaVex.Rpc.Handling;
-using QuavaVex.Rpc.Methods;
-using QuavaVex.Rpc.Methods.Product;
-using QuavaVex.Rpc.Methods.Services;
-using QuavaVex.Rpc.Transport;
 using QuavaVex.Util;
 using Newtonsoft.Json.Linq;
 using NLog;

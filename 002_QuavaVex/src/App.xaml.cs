@@ -290,7 +290,11 @@ namespace QuavaVex {
       Loading,
       
       /// <summary>The loaded state signifies that the main window is currently shown.</summary>
-      Loaded
+      Loaded,
+
+      ColdStart = Preloading,
+
+      Startup = Preloaded
     }
 
     #endregion Constructors

@@ -85,7 +85,7 @@ namespace QuavaVex
         private void PrefsCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             string prefName = (sender as ComboBox).SelectedItem as string;
-            object val = PrefCache.Instance.GetPrefUntyped(prefName, null, this.Global.IsChecked.Value);
+            object val = PrefCache.Instance.GetPrefUntyped(prefName, (object)null, this.Global.IsChecked.Value);
             if (null != val)
             {
                 this.PrefValue.Text = val.ToString();

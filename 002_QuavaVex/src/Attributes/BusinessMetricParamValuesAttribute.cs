@@ -13,7 +13,7 @@ namespace QuavaVex.Attributes
         public BusinessMetricParamValuesAttribute(
             string pageName,
             string viewContext,
-            string mailKey)
+            string mailKey = "")
         {
             _pageName = pageName;
             _viewContext = viewContext;

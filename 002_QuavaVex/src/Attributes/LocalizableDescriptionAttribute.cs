@@ -2,7 +2,6 @@ using System.ComponentModel;
 using QuavaVex.Models;
 using QuavaVex.Util;
 using QuavaVex.ExtensionMethods;
-using EntryProtect.Util;
 
 namespace QuavaVex.Attributes
 {

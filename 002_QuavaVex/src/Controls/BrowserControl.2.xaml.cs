@@ -137,6 +137,54 @@ namespace QuavaVex.Controls
 
         #region Constructors
 
+        public BrowserControl()
+        {
+            _uniqueId = NextId();
+            _findScheme = new System.Text.RegularExpressions.Regex(@"^([a-zA-Z][a-zA-Z0-9+.\-]*):");
+            _apiNeeded = true;
+            _allowTabNavigationToExit = true;
+            _CurrentSupportedProtocols = string.Empty;
+            apiWindow = new CefWindow(_uniqueId);
+            authAPI = new AuthenticationAPI();
+            cyvinixObject = new CyvinixObjectClass();
+            downloadHandler = new QuavaVex.Util.DownloadHandler();
+
+            InitializeComponent();
+
+            _browser = new ChromiumWebBrowser(string.Empty)
+            {
+                KeyboardHandler = this,
+                LifeSpanHandler = this,
+                MenuHandler = this,
+                RequestHandler = this,
+                DisplayHandler = this,
+                DragHandler = this,
+                JsDialogHandler = this,
+                LoadHandler = this,
+                DownloadHandler = downloadHandler,
+                RenderProcessMessageHandler = new BrowserControlSupport.RenderProcessMessageHandler()
+            };
+            _browser.FocusHandler = new BrowserControlSupport.FocusHandler(this);
+            RegisterJsObject("LanravexAPIWindow", apiWindow);
+            RegisterJsObject("Desktop_AuthenticationAPI", authAPI);
+            RegisterJsObject("cyvinix", cyvinixObject);
+            _browser.TitleChanged += Browser_TitleChanged;
+            _browser.StatusMessage += OnWebBrowserStatusMessage;
+            _browser.IsBrowserInitializedChanged += Browser_IsBrowserInitializedChanged;
+            _browser.HandleCreated += OnBrowserHandleCreated;
+            _browser.MouseWheel += Browser_MouseWheel;
+            _browser.Disposed += Browser_Disposed;
+            winFormsHost.Child = _browser;
+            winFormsHost.ContextMenuOpening += browser_ContextMenuOpening;
+            winFormsHost.ContextMenuClosing += browser_ContextMenuClosing;
+            winFormsHost.Unloaded += browser_Unloaded;
+            notificationBar.HandledBrowserNotificationAction += NotificationBar_HandledBrowserNotificationAction;
+            UserAccount.ActiveUserChanged += BrowserControl_ActiveUserChanged;
+            Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
+            _allowPopupsChangedToken = GlobalEventHandler.Instance.GetEvent<AllowPopupsChangedEvent>().Subscribe(OnPopupAllowStateChanged, true);
+            _popupBlockedToken = GlobalEventHandler.Instance.GetEvent<PopUpEvent>().Subscribe(OnPopupBlocked, true);
+        }
+
         /// <summary>
         /// Next id generator.
         /// </summary>

@@ -361,7 +361,5 @@ namespace QuavaVex.Controls
                 browser?.Dispatcher?.BeginInvoke(new Action(() => { InternalQuavaVexOpen(inUrl, name, specs, browser, null); }));
             }
         }
-
-        public delegate bool AddressChanging(string url);
     }
 }

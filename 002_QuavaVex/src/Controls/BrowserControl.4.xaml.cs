@@ -15,19 +15,13 @@ using System.Collections.Generic;
 using CefSharp.Enums;
 using CefSharp.Event;
 using System.Runtime.CompilerServices;
-using QuavaVex.Services;
-using RenroTix.Dialogs;
-using QuavaVex.Controls.StubDialogs;
 using static QuavaVex.Util.Constants;
 using System.Linq;
 using QuavaVex.Events;
 using CefSharp.Handler;
 using System.Windows.Threading;
-using QuavaVex.Controls.ExtendedWpfWindow;
 using RenroTix;
 using QuavaVex.Properties;
-using QuavaVex.Heat;
-using QuavaVex.Util.Helpers;
 using System.Windows.Controls.Primitives;
 
 namespace QuavaVex.Controls
@@ -36,16 +30,6 @@ namespace QuavaVex.Controls
         ILifeSpanHandler, IContextMenuHandler, IRequestHandler, IDisplayHandler, IDragHandler,
         IJsDialogHandler, ILoadHandler, IResourceRequestHandler, IDisposable, IMediaAccessHandler
     {
-        public Action<string> EventCallback { get; set; }
-        public string CurrentDomain { get; }
-        public bool UseZoomSetting { get; set; }
-
-        public bool UseMailZoomSetting { get; set; }
-
-        public bool ShowZoom { get; set; }
-
-        public bool AllowSetFocus { get; set; }
-
         private void SetZoomLevel(ChromiumWebBrowser aBrowser,
             [CallerMemberName] string callerMethodName = "")
         {
@@ -492,9 +476,9 @@ namespace QuavaVex.Controls
             allowPopupFromDomain.Header = string.Format(Properties.Resources.PopupAllowDomain, parent);
             blockPopupFromDomain.Header = string.Format(Properties.Resources.PopupBlockDomain, parent);
 
-            allowPopupFromDomain.Visibility = !IsDomainPopupAllowed(parent) && LANRAVEXBrowserSettings.Instance.AllowPopups == BlockPopups.Custom
+            allowPopupFromDomain.Visibility = !IsDomainPopupAllowed(parent) && LANRAVEXBrowserSettings.Instance.AllowPopups == (long)LANRAVEXBrowserSettings.BrowserAllowPopups.onlyListed
                 ? Visibility.Visible : Visibility.Collapsed;
-            blockPopupFromDomain.Visibility = IsDomainPopupAllowed(parent) && LANRAVEXBrowserSettings.Instance.AllowPopups == BlockPopups.Custom
+            blockPopupFromDomain.Visibility = IsDomainPopupAllowed(parent) && LANRAVEXBrowserSettings.Instance.AllowPopups == (long)LANRAVEXBrowserSettings.BrowserAllowPopups.onlyListed
                 ? Visibility.Visible : Visibility.Collapsed;
 
             allowPopupFromDomain.Command = AllowPopupFromDomainCommand;

@@ -1,5 +1,3 @@
-using QuavaVex.Controls.Browser;
-using QuavaVex.Controls.BrowserNotification;
 using QuavaVex.Events;
 using QuavaVex.Models;
 using QuavaVex.ViewModels;
@@ -26,8 +24,6 @@ using IContextMenuHandler = CefSharp.IContextMenuHandler;
 using IRequest = CefSharp.IRequest;
 using ConsoleMessageEventArgs = CefSharp.ConsoleMessageEventArgs;
 using ILifeSpanHandler = CefSharp.ILifeSpanHandler;
-using NativeMessageBox;
-using RenroTix.State;
 using QuavaVex.Util;
 using NLog;
 using System.Net.Http.Headers;

@@ -21,7 +21,7 @@ namespace QuavaVex.Controls
     /// <summary>
     /// Interaction logic for BrowserControl.xaml
     /// </summary>
-	[QuavaVex.Util.ComVisible(true)]
+	[System.Runtime.InteropServices.ComVisible(true)]
 	public partial class BrowserControl : System.Windows.Controls.UserControl, CefSharp.IKeyboardHandler, INotifyPropertyChanged, CefSharp.ILifeSpanHandler, CefSharp.IContextMenuHandler, CefSharp.IRequestHandler, CefSharp.IDisplayHandler, CefSharp.IDragHandler, CefSharp.IJsDialogHandler, CefSharp.ILoadHandler, CefSharp.IResourceRequestHandler, IDisposable, CefSharp.IMediaAccessHandler
     {
         private const int WM_SYSKEYDOWN = 0x104;

@@ -14,6 +14,7 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Input;
 using QuavaVex.ExtensionMethods;
+using QuavaVex.Enums;
 using QuavaVex.Jws;
 using QuavaVex.Models;
 using QuavaVex.Util;

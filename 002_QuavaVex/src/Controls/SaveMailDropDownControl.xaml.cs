@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using QuavaVex.MailInterfaces;
-using QuavaVex.Models.Mail;
 using QuavaVex.Util;
 
 namespace QuavaVex.Controls

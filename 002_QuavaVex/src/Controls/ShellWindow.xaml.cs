@@ -1,12 +1,8 @@
 namespace QuavaVex.Controls
 {
-    using RenroTix.Helpers;
     using QuavaVex.Controls.BrowserControlSupport;
-    using QuavaVex.Controls.SearchPageSupport;
     using QuavaVex.ExtensionMethods;
     using QuavaVex.Models;
-    using QuavaVex.Models.BrowserAPI;
-    using QuavaVex.Models.Messages;
     using QuavaVex.Properties;
     using QuavaVex.Util;
     using Newtonsoft.Json.Linq;
@@ -31,8 +27,6 @@ namespace QuavaVex.Controls
     using CefTitleArgs = CefSharp.TitleChangedEventArgs;
     using FormHost = System.Windows.Forms.Integration.WindowsFormsHost;
     using System.ComponentModel.Design;
-    using Performance;
-    using QuavaVex.Models.Messages.ComponentMessageWindow;
     using HtmlAgilityPack;
 
     public partial class BrowserControl : System.Windows.Controls.UserControl, CefSharp.IKeyboardHandler,

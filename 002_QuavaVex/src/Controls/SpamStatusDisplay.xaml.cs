@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Jws;
 using QuavaVex.MailInterfaces;
-using QuavaVex.TrayServices.LanravexModule.ImapServices;
 using QuavaVex.Properties;
 
 #endregion

@@ -9,6 +9,7 @@ namespace QuavaVex.Enums
         Whitespace = 1,
         TrailingPeriods = 2,
         ParenthesesInUserName = 4,
-        ParenthesesInDomain = 8
+        ParenthesesInDomain = 8,
+        NoAction = None
     }
 }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using RenroTix.Localization;
 using QuavaVex.Converters;
 
 namespace QuavaVex.Enums
@@ -13,5 +14,7 @@ namespace QuavaVex.Enums
         SubjectOnly = 0,
 
         EmailAll = 2,
+
+        None = -1,
     }
 }

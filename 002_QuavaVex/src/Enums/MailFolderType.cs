@@ -1,5 +1,4 @@
 using QuavaVex.Attributes;
-using QuavaVex.Constants;
 
 namespace QuavaVex.Enums
 {
@@ -195,6 +194,16 @@ namespace QuavaVex.Enums
 
         InvalidType = 15,
 
-        Other = 16
+        Other = 16,
+
+        Local = 17,
+
+        Location = 18,
+
+        Personal = 19,
+
+        Standard = 20,
+
+        Unknown = 21
     }
 }

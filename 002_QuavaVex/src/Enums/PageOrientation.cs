@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using QuavaVex.Attributes;
+using RenroTix.Localization;
 using QuavaVex.Converters;
 
 namespace QuavaVex.Enums

@@ -14,6 +14,9 @@ namespace QuavaVex.Enums
         Fax = 2,
         Home = 3,
         Pager = 4,
-        Work = 5
+        Work = 5,
+        Main = 6,
+        Mobile = Cellular,
+        Company = Work
     }
 }

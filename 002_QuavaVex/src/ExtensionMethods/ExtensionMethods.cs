@@ -31,6 +31,8 @@ using System.Collections.Generic;
 using HtmlAgilityPack;
 using Microsoft.Win32;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using QuavaVex.Jws.JsonPathDataReaders;
 using NLog;
 using System.IO.Compression;
 
@@ -335,7 +337,7 @@ namespace QuavaVex.ExtensionMethods
         }
 
 
-        public static string NormalizeLanravexScreenName(string emailAddress)
+        public static string NormalizeLanravexScreenName(this string emailAddress)
         {
             if (!IsValidInternetEmailAddress(emailAddress) && IsLanravexScreenName(emailAddress))
             {
@@ -345,7 +347,7 @@ namespace QuavaVex.ExtensionMethods
             return emailAddress;
         }
 
-        public static bool IsValidEmailAddress(string strIn)
+        public static bool IsValidEmailAddress(this string strIn)
         {
             return IsValidInternetEmailAddress(strIn) || IsLanravexScreenName(strIn);
         }
@@ -1188,7 +1190,7 @@ namespace QuavaVex.ExtensionMethods
         /// </summary>
         /// <param name="filePath"></param>
         /// <returns></returns>
-        public static bool IsFileLocked(string filePath)
+        public static bool IsFileLocked(this string filePath)
         {
             try
             {
@@ -1256,7 +1258,7 @@ namespace QuavaVex.ExtensionMethods
         /// <typeparam name="T"></typeparam>
         /// <param name="depObj"></param>
         /// <returns></returns>
-        public static IEnumerable<T> FindVisualChildren<T>(DependencyObject depObj) where T : DependencyObject
+        public static IEnumerable<T> FindVisualChildren<T>(this DependencyObject depObj) where T : DependencyObject
         {
             if (depObj != null)
             {
@@ -1684,7 +1686,7 @@ namespace QuavaVex.ExtensionMethods
             }
         }
 
-        public static string ConvertLocalImageResourcesToWaolEmbed(string html)
+        public static string ConvertLocalImageResourcesToWaolEmbed(this string html)
         {
             // Convert the "local resource identifier" to something we are allowed to interpret as "Content-ID" for html body images
             String modifiedHtmlBody = TextFilter.Instance.TraverseHtmlNodes(html,
@@ -1717,6 +1719,63 @@ namespace QuavaVex.ExtensionMethods
                 },
                 "img", "body");
             return modifiedHtmlBody;
+        }
+
+        public static string SafeEscapeDataString(this string input) => Ext.StringUtil.SafeEscapeDataString(input);
+
+        public static string SafeUnescapeDataString(this string input) => Ext.StringUtil.SafeUnescapeDataString(input);
+
+        public static long ToJavaTime(this DateTime date) => DateUtil.ToJavaTime(date);
+
+        public static DateTime ToDateTime(this long javaTime) => DateUtil.ToDateTime(javaTime);
+
+        public static T Apply<T>(this T target, Action<T> action)
+        {
+            action?.Invoke(target);
+            return target;
+        }
+
+        /// <summary>
+        /// Submits the context; on change conflicts the local changes are kept and submitted again.
+        /// Other failures reach the caller.
+        /// </summary>
+        public static void RobustSubmitChanges(this DataContext context, string tableName)
+        {
+            try
+            {
+                context.SubmitChanges(ConflictMode.ContinueOnConflict);
+            }
+            catch (ChangeConflictException)
+            {
+                _logger.Warn("RobustSubmitChanges - {0} conflict(s) on {1}, keeping local changes", context.ChangeConflicts.Count, tableName);
+                context.ChangeConflicts.ResolveAll(RefreshMode.KeepChanges);
+                context.SubmitChanges(ConflictMode.FailOnFirstConflict);
+            }
+        }
+
+        public static string JwsGetError(this JObject jsonData, string actionName) => JwsReadData.JwsGetError(jsonData, actionName);
+
+        public static IEnumerable<JToken> JwsGetFolders(this JObject jsonData, params string[] ignoreAttributes) => JwsReadData.JwsGetFolders(jsonData, ignoreAttributes);
+
+        public static JToken JwsGetFolderByType(this IEnumerable<JToken> folders, string type) => JwsReadData.JwsGetFolderByType(folders, type);
+
+        public static JToken JwsGetMessages(this JObject jsonData) => JwsReadData.JwsGetMessages(jsonData);
+
+        public static JToken JwsGetSavedMessage(this JObject jsonData) => JwsReadData.JwsGetSavedMessage(jsonData);
+
+        public static int JwsMailFolderCountFromMessageData(this JObject jsonData) => JwsReadData.JwsMailFolderCountFromMessageData(jsonData);
+
+        /// <summary>
+        /// Follows a dot separated path of property names, e.g. "parameters.[messageId]"; null when a step is missing.
+        /// </summary>
+        public static JToken JwsParm(this JObject jsonData, string path)
+        {
+            JToken token = jsonData;
+            foreach (string name in path.Split('.'))
+            {
+                token = (token as JObject)?[name];
+            }
+            return token;
         }
 
         public static string ReplaceInsensitive(this string str, string from, string to)

@@ -1,4 +1,3 @@
-using QuavaVex.Constants;
 using QuavaVex.Jws;
 
 namespace QuavaVex.Jws

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuavaVex.Enums;
 using QuavaVex.ExtensionMethods;
-using QuavaVex.Jws.SqlStore;
 using QuavaVex.MailInterfaces;
 using QuavaVex.Models;
 using QuavaVex.Models.Email;

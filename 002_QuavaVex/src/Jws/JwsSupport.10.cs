@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Collections.Concurrent;
 
-using QuavaVex.CommonTypes;
 using QuavaVex.Enums;
 using QuavaVex.MailInterfaces;
 using QuavaVex.Models;
@@ -13,7 +12,6 @@ using QuavaVex.Views;
 using System.Windows.Documents;
 using System.Security;
 using QuavaVex.ExtensionMethods;
-using QuavaVex.Service.Classes;
 
 namespace QuavaVex.Jws
 {

@@ -1,7 +1,6 @@
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Jws.JsonPathDataReaders;
 using QuavaVex.MailInterfaces;
-using QuavaVex.Managers;
 using QuavaVex.Models;
 using QuavaVex.Models.Email;
 using QuavaVex.Properties;
@@ -294,7 +293,7 @@ namespace QuavaVex.Jws
 				}
 				if (!parameters.ContainsKey("[update]"))
 				{
-					var update = new h<q<JwsMinimalFolder, JwsFlags, List<JwsMessageDeco>>>(new q<JwsMinimalFolder, JwsFlags, List<JwsMessageDeco>>(changeFolder ? messageData.folder : null, changeFlags ? messageData.flags : null, changeDecos ? messageData.decos : null));
+					var update = new { message = new { folder = changeFolder ? messageData.folder : null, flags = changeFlags ? messageData.flags : null, decos = changeDecos ? messageData.decos : null } };
 					parameters["[update]"] = update.JsonNetSerialize();
 				}
 				IJwsRequest request = jwsRequest ?? _updateMessage;
@@ -333,7 +332,7 @@ namespace QuavaVex.Jws
 				}
 				if (!dictionary.ContainsKey("[update]"))
 				{
-					var update = new h<q<JwsMinimalFolder, JwsFlags, List<JwsMessageDeco>>>(new q<JwsMinimalFolder, JwsFlags, List<JwsMessageDeco>>(changedFolder, changedFlags, changedDecos));
+					var update = new { message = new { folder = changedFolder, flags = changedFlags, decos = changedDecos } };
 					dictionary["[update]"] = update.JsonNetSerialize();
 				}
 				IJwsRequest request = jwsRequest ?? _updateMessages;

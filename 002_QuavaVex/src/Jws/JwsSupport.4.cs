@@ -1,32 +1,15 @@
-using QuavaVex.Attachments.Models;
-using QuavaVex.Contacts.Common;
 using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
-using QuavaVex.Jws.Connections.Triton.WebSocket;
-using QuavaVex.Jws.JsonMemberDataReaders;
 using QuavaVex.Jws.JsonPathDataReaders;
-using QuavaVex.Jws.ParameterForXsl;
-using QuavaVex.Jws.SettingsInterceptor;
 using QuavaVex.MailInterfaces;
-using QuavaVex.Metrics;
 using QuavaVex.Models;
 using QuavaVex.Models.AddressBook.alvavik;
-using QuavaVex.Models.Attachments;
-using QuavaVex.Models.OcrSupport;
-using QuavaVex.Models.ResourceReceivedEvent;
 using QuavaVex.Properties;
 using QuavaVex.Util;
-using QuavaVex.Util.CefHandler;
-using QuavaVex.Util.PagesRanking;
-using QuavaVex.Util.SuggestionMaker;
+using static QuavaVex.Util.CefHandler;
 using QuavaVex.ViewModels;
-using QuavaVex.ViewModels.DialogViewModel;
-using QuavaVex.ViewModels.Mail;
 using QuavaVex.Views;
 using QuavaVex.Views.Settings;
-using LanravexMedia.Logging;
-using LanravexModuleShared.Favorites;
-using LanravexModuleShared.Web;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Practices.Prism.Mvvm;
 using Microsoft.Practices.Prism.PubSubEvents;
@@ -526,26 +509,44 @@ namespace QuavaVex.Jws
                                                string extension = null, string mailboxId = null, string server = null,
                                                bool requestIsOptomized = false, List<LocalAttachment> mailAttachments = null,
                                                CancellationTokenSource cancellationTokenSource = null, bool doNotQueue = false,
-                                               bool skipErrorInterceptor = false, int delayOnRateLimit = 0)
+                                               bool skipErrorInterceptor = false, int delayOnRateLimit = 0,
+                                               string host = null, string alvavikHost = null, string inMailboxId = null,
+                                               List<LocalAttachment> attachmentsToUpload = null, bool isCallbackExclusive = false,
+                                               bool enableLastknownStateChecker = true, int retryHierarchy = 0, int retryCount = 0,
+                                               bool isFromAccountLoad = false, bool mustNotRedirect = false, bool encryptMessageContent = false,
+                                               bool isMailRequest = false, bool isCallAfterAuthenticationCallback = false)
         {
             if (cancellationTokenSource == null)
             {
                 cancellationTokenSource = JwsTask.GetCurrentCancelationTokenSource();
             }
 
-            string webHost = server;
+            string webHost = server ?? host ?? alvavikHost;
             if (String.IsNullOrEmpty(webHost))
             {
                 webHost = WebRequestor.Instance.JwsMailHost;
             }
 
+            var context = new MailRequestContext
+            {
+                cancellationTokenSource = cancellationTokenSource,
+                responseHandler = responseHandler,
+                owner = this,
+                jwsRequest = jwsRequest,
+                requestParams = requestParams,
+                skipErrorMessage = skipErrorMessage,
+                startAsyncRequest = startAsyncRequest,
+                extension = extension,
+                mailboxId = mailboxId ?? inMailboxId,
+                server = webHost,
+                requestIsOptomized = requestIsOptomized,
+                mailAttachments = mailAttachments ?? attachmentsToUpload
+            };
+
             WebRequestState retState = JwsRequestor.Instance.MailRequest(jwsRequest,
-                new WebRequestJsonReader((rootObj, state) =>
-                {
-                    return WebRequestState.RequestEnumerator(state);
-                }),
-                skipErrorMessage, startAsyncRequest, requestParams, extension, GetMailboxId(mailboxId), webHost,
-                requestIsOptomized, mailAttachments, doNotQueue, skipErrorInterceptor, delayOnRateLimit);
+                new WebRequestJsonReader(context.HandleResponse),
+                skipErrorMessage, startAsyncRequest, requestParams, extension, GetMailboxId(context.mailboxId), webHost,
+                requestIsOptomized, context.mailAttachments, doNotQueue, skipErrorInterceptor, delayOnRateLimit);
             retState.NeadsMainThread = false;
             return retState;
         }

@@ -12,19 +12,14 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using QuavaVex.Http;
 using QuavaVex.Jas.Parameters.AddressBook;
 using QuavaVex.Jws.JsonPathDataReaders;
 using QuavaVex.Models;
 using QuavaVex.Models.AddressBook;
 using QuavaVex.Models.AddressBook.Jas;
 using QuavaVex.Models.AddressBook.alvavik;
-using QuavaVex.Models.EmailList;
 using static QuavaVex.Models.UserAccount;
-using QuavaVex.Net;
 using QuavaVex.Util;
-using QuavaVex.Util.Tracing;
-using QuavaVex.Util.Tracing.Profiling;
 using BugSplatDotNet;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.DataContracts;
@@ -431,153 +426,6 @@ namespace QuavaVex.Jws {
 				_logger.Info(message);
 				_logger.Warn(message);
 			}
-		}
-
-		private async Task DownloadServerMessagesToLocal(Action<List<JwsMessageData>> messagesCallback = null, Dictionary<string, string> optionalParameters = null, IJwsRequest jwsRequest = null, CancellationTokenSource cancellationTokenSource = null, int delayMultiplier = 1) {
-			void NoFurtherWork() {
-				lock (messagesToDownload) {
-					messagesToDownload.Clear();
-				}
-			}
-
-			Task<List<JwsMessageData>> sizeUpTheDownload = Task.Run(GetServerMailboxSize);
-
-			#region set up and follow downloads
-			var req = (jwsRequest ?? _getMessageSimpleBodyInBatch) as JwsSimpleRequest ?? new JwsSimpleRequest(JwsApplicationId);
-			List<JwsMessageData> messageList = new List<JwsMessageData>();
-
-			var inParameters = new Dictionary<string, string>();
-
-			while (true) {
-				int maximumFetches = (int)Math.Min(DownloadMaximumMessages, Math.Pow(2, (int)((++this.messageLoopCounter + 3) / 2)) * delayMultiplier);
-
-				JwsMessageData overridenDownloadTemplate;
-				lock (messagesToDownload) {
-					if (0 >= messagesToDownload.Count) {
-						NoFurtherWork();
-						return;
-					}
-
-					overridenDownloadTemplate = new JwsMessageData {
-						Move = messagesToDownload.First().Move,
-						SourceFolderId = messagesToDownload.First().SourceFolderId,
-						LocalFolderId = messagesToDownload.First().LocalFolderId,
-						Subject = "downloaded through JWS",
-						Attributes = { Loaded = 0 }
-					};
-
-					messageList = new List<JwsMessageData>();
-
-					for (int i = 0; i < maximumFetches; i++) {
-						var message = messagesToDownload.FirstOrDefault();
-
-						if (message?.isSameSource(new MessageToDownload { SourceFolderId = overridenDownloadTemplate.SourceFolderId, LocalFolderId = overridenDownloadTemplate.LocalFolderId }) == true) {
-							message = messagesToDownload.First();
-							messageList.Add(new JwsMessageData(overridenDownloadTemplate) { MessageId = message.MessageId, Attributes = { Loaded = 0 } });
-							messagesToDownload.Remove(message);
-						} else {
-							break;
-						}
-					}
-
-					if (0 >= messageList.Count) {
-						NoFurtherWork();
-						return;
-					}
-
-					overridenDownloadTemplate.JwsTransactionId = new Guid().ToString();
-				}
-
-				var stateLocal = new WebRequestState(WebRequestor.BaseUrl + req.Uri, inParameters);
-
-				stateLocal.RetryUrl = GetPathToMessageFolder(messageList[0].SourceFolderId);
-
-				if (cancellationTokenSource?.Token.IsCancellationRequested == true) {
-					_logger.Warn("JWS Download: Exiting loop, because the cancellation source indicates cancelled.");
-					break;
-				}
-
-				int expectedTotalMessagesThisChunk = messageList.Count;
-
-				int rateWarningsThisChunk = 0;
-				cancellationTokenSource = new CancellationTokenSource();
-				var handlerResult = JwsMailRequestWrapper(req, inParameters, (json, state, cancelationSource) => {
-					if (cancelationSource.IsCancellationRequested) {
-						_logger.Warn("JWS Download expect body: Cancelled task aborting attempt to reexecute download");
-						return JasRequestHandlerResult.Lethal;
-					}
-
-					if (state.StatusCode != HttpStatusCode.OK) {
-						int howManyFailures;
-
-						lock (messagesToDownload) {
-							howManyFailures = SetupFailureRetries(json.DescendantsAndSelf().Children().Where(c => c["id"] != null), overridenDownloadTemplate);
-
-							if (0 >= howManyFailures) {
-								return JasRequestHandlerResult.Bad;
-							}
-						}
-
-						bool restart = 0.5 < (float)howManyFailures / expectedTotalMessagesThisChunk;
-
-						// halfway through the message downloads are rate limited 
-						if (restart) {
-							cancellationTokenSource.Cancel();
-							_logger.Warn($"JWS Download Cancel due to rate throttling for {state.ToString()}");
-						}
-
-						this.messageLoopCounter -= restart ? 6 : 0;
-						rateWarningsThisChunk = howManyFailures;
-					} else {
-						IEnumerable<JToken> parsedJson = json.DescendantsAndSelf().Children().Where(c => c["id"] != null);
-
-						JwsMessageStorage storage = new JwsMessageStorage(MessageBodyCache, MessageCache, json);
-
-						var serverMessageIdMap = new Dictionary<string, JwsMessageData>();
-						foreach (var msg in messageList) {
-							serverMessageIdMap[msg.MessageId] = msg;
-						}
-
-						var newMessages = storage.GetNewMessageList(json).ToList();
-						foreach (var msg in newMessages) {
-							msg.Attributes.Loaded = 2;
-							JwsMessageData originalMessage;
-							if (serverMessageIdMap.TryGetValue(msg.ServerId, out originalMessage)) {
-								msg.TryGetImportance();
-								originalMessage.Attributes = msg.Attributes;
-								originalMessage.Body = msg.Body;
-								originalMessage.BodyType = msg.BodyType;
-								this.StartOnUiThread(() => {
-									foreach (var folder in AllMailFolders) {
-										folder.RefreshMailSource();
-									}
-								});
-							} else {
-								JwsIncomingMail.InsertSavedMessage(msg, msg.TargetFolderId);
-							}
-						}
-
-						lock (messagesToDownload) {
-							messagesToDownload.RemoveAll(dl => serverMessageIdMap.ContainsKey(dl.MessageId) && serverMessageIdMap[dl.MessageId].Attributes.Loaded == 2);
-						}
-						LogDownloadProgress(expectedTotalMessagesThisChunk, messageList.Count, rateWarningsThisChunk, parsedJson, state);
-					}
-
-					if (cancellationTokenSource.IsCancellationRequested) {
-						return JasRequestHandlerResult.Lethal;
-					}
-					return JasRequestHandlerResult.Success;
-				}, true, true, null,
-						BugSplatHttpPost.MailJwsV1Host, retryWaitTime: 300, cancellationTokenSource: cancellationTokenSource, throttle: 5);
-				handlerResult.NeadsMainThread = false;
-			}
-
-			lock (messagesToDownload) {
-				if (messagesToDownload.Count <= 1 && sizeUpTheDownload.IsCompleted == true) {
-					MessageCache.Flush(true);
-				}
-			}
-			#endregion loop until we get the right amount of mail 
 		}
 		#endregion private methods
 

@@ -15,21 +15,21 @@ using System.Collections;
 using QuavaVex.Jws.JsonPathDataReaders;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
-using QuavaVex.Models.V2;
-using JsonPathComparisons = QuavaVex.Jws.JsonPathDataReaders.JwsReadData.JsonPathComparisons;
-using QuavaVex.MailInterfaces.V2;
 using System.Windows;
 using System.Security.Authentication.ExtendedProtection;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using QuavaVex.Authentication;
 
 namespace QuavaVex.Jws
 {
     public partial class JwsSupport
     {
-        private sealed partial class aia
+        private sealed class CreateFolderRequestContext
         {
+            public JwsSupport fia;
+            public string adjFolderName;
+            public Action<bool, string> callback;
+
             internal void InsertLocalStoreFolder(System.Data.Linq.DataContext userContext)
             {
                 Database.Instance.Execute("INSERT OR IGNORE INTO localStoreFolders (folder) VALUES (@p0);", userContext, "p", adjFolderName);

@@ -16,8 +16,6 @@ using System.Management;
 
 using QuavaVex.Util;
 using QuavaVex.Models;
-using QuavaVex.Services.Logging;
-using QuavaVex.CustomControls;
 using QuavaVex.Enums;
 
 using Newtonsoft.Json;

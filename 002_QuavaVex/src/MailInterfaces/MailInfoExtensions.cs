@@ -43,7 +43,7 @@ namespace QuavaVex.MailInterfaces
 		public static QuavaVex.Enums.EmailChromeCategory ChromeType(this IMailInfo mailInfo)
 		{
 			var chromeType = mailInfo.EmailCategory;
-			if (EmailChromeCategory.UnknownMail == chromeType && mailInfo.IsKnown())
+			if (EmailChromeCategory.UnknownMail == chromeType && MailInfoShared.IsKnown(mailInfo))
 			{
 				chromeType = EmailChromeCategory.None;
 			}

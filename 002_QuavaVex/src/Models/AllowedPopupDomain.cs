@@ -1,4 +1,4 @@
-using Database;
+using static QuavaVex.Models.Database;
 using NLog;
 using System.Data.Linq;
 using System.Data.Linq.Mapping;

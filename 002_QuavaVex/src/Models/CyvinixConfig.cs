@@ -1,4 +1,3 @@
-using RenroTix.Implementations;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Util;
 using Microsoft.ApplicationInsights;

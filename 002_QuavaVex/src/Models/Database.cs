@@ -671,9 +671,10 @@ namespace QuavaVex.Models
             return (0 != test);
         }
 
-        public Database Submit(DataContext dc, bool ignoreNullReferenceFromDelete = false, bool ignoreException = false)
+        public Database Submit(DataContext dc, bool ignoreNullReferenceFromDelete = false, bool ignoreException = false,
+            bool submitChanges = true, bool alsoSubmitChangeSet = true, bool flagSync = true, bool isShuttingDown = false, bool wait = true)
         {
-            if (null != dc)
+            if (null != dc && submitChanges && alsoSubmitChangeSet)
             {
                 SingleTranscationLock.AcquireLock(dc);
                 try
@@ -2462,14 +2463,14 @@ namespace QuavaVex.Models
             }
         }
 
-        public void WithContext(Action<DataContext> callback, DataContext inContext, bool isGlobal = false)
+        public void WithContext(Action<DataContext> block, DataContext inContext = null, bool isGlobal = false, bool defaultToolbar = false, bool contextOnError = false)
         {
-            DataContext context = inContext ?? ((isGlobal ? Instance.OpenGlobalContext() : Instance.OpenUserContext()));
+            DataContext context = inContext ?? ((isGlobal || defaultToolbar || contextOnError ? Instance.OpenGlobalContext() : Instance.OpenUserContext()));
             if (null != context)
             {
                 try
                 {
-                    callback(context);
+                    block(context);
                 }
                 catch (Exception ex)
                 {

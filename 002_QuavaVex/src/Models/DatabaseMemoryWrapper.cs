@@ -1,4 +1,4 @@
-using Database;
+using static QuavaVex.Models.Database;
 using System;
 using System.Data.Linq;
 
@@ -13,13 +13,13 @@ namespace QuavaVex.Models
 
         public DatabaseMemoryWrapper(string userName, bool unitTestSignOn = true, Action<DataContext> dbsetup = null, string replacementCommonName = null)
         {
-            _oldCommonFileName = Database.Database.Instance.CommonFileName;
-            Database.Database.Instance.CloseDatabase();
-            Database.Database.Instance.ForceCloseAllConnections();
-            Database.Database.SetTestMemoryDatabase();
+            _oldCommonFileName = Database.Instance.CommonFileName;
+            Database.Instance.CloseDatabase();
+            Database.Instance.ForceCloseAllConnections();
+            Database.SetTestMemoryDatabase();
             if (!String.IsNullOrWhiteSpace(replacementCommonName))
             {
-                Database.Database.Instance.CommonFileName = replacementCommonName;
+                Database.Instance.CommonFileName = replacementCommonName;
             }
 
             string normalizedUserName = userName.ToLower();
@@ -32,10 +32,10 @@ namespace QuavaVex.Models
                 UserAccount.Active.TokenExpiration = DateTime.MaxValue;
                 EmailModel.Instance.ResetSignOutCancellation();
             }
-            UserContext = Database.Database.Instance.OpenUserContext(UserAccount.ActiveScreenname, true);
+            UserContext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname, true);
 
             if (null != dbsetup)
-                Database.Database.Instance.WithUserContext((dc) => dbsetup(dc), UserContext);
+                Database.Instance.WithUserContext((dc) => dbsetup(dc), UserContext);
         }
 
         private void Dispose(bool disposing)
@@ -45,9 +45,9 @@ namespace QuavaVex.Models
                 UserAccount.ActiveScreenname = null;
                 UserAccount.Active.EncodedToken = null;
                 UserContext?.Dispose();
-                Database.Database.Instance.CloseDatabase();
-                Database.Database.ClearTestMemoryDatabase();
-                Database.Database.Instance.CommonFileName = _oldCommonFileName;
+                Database.Instance.CloseDatabase();
+                Database.ClearTestMemoryDatabase();
+                Database.Instance.CommonFileName = _oldCommonFileName;
 
             }
         }

@@ -20,18 +20,13 @@ namespace QuavaVex.Models
     using QuavaVex.Enums;
     using QuavaVex.ExtensionMethods;
     using QuavaVex.Jas.Enums;
-    using QuavaVex.Jas.Exceptions;
     using QuavaVex.Jas.Parameters;
     using QuavaVex.Jws;
     using QuavaVex.MailInterfaces;
-    using QuavaVex.MishApi;
-    using QuavaVex.OEM;
     using QuavaVex.Properties;
-    using QuavaVex.Security.Encryption;
     using QuavaVex.Util;
     using QuavaVex.ViewModels;
     using QuavaVex.Views;
-    using QuavaVex.LanravexDataAccess;
 
     using CommandData = QuavaVex.Util.CommandData;
 
@@ -1004,7 +999,7 @@ namespace QuavaVex.Models
                 Database.Instance.WithUserContext(userContext =>
                 {
                     // ReSharper disable once AccessToDisposedClosure
-                    var table = userContext.GetTable<LanravexDataAccess.EmailRow>();
+                    var table = userContext.GetTable<QuavaVex.Models.EmailRow>();
 
                     var folderId = this.EmailFolderPathToId(folderToUpdate);
 

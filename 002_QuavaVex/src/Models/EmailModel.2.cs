@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using QuavaVex.Database;
 using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Jas;

@@ -18,30 +18,20 @@ using QuavaVex.Controls;
 using QuavaVex.Enums;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Events;
-using QuavaVex.Interop;
 using QuavaVex.Jas.Parameters;
 using QuavaVex.Jws;
-using QuavaVex.Jws.Enums;
-using QuavaVex.Logging;
-using QuavaVex.Mail.Jws.Models;
 using QuavaVex.MailInterfaces;
 using QuavaVex.Models.Email;
 using QuavaVex.Properties;
 using QuavaVex.Views;
-using QuavaVex.Views.Compose;
-using LanravexExtendedControls;
 using HtmlAgilityPack;
 using Microsoft.Practices.Prism.Mvvm;
 using Newtonsoft.Json;
 using NLog;
-using StringResources;
-using Attachment = QuavaVex.Models.Email.Attachment;
-using WindowStartupLocation = QuavaVex.Interop.WindowStartupLocation;
 using QuavaVex.Util;
 using MahApps.Metro.Controls;
 using GongSolutions.Wpf.DragDrop.Utilities;
 using QuavaVex.Util.Commands;
-using RenroTix.AttachmentsTooLargeView;
 
 namespace QuavaVex.Models
 {

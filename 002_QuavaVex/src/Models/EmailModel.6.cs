@@ -19,7 +19,6 @@ using System.Net.NetworkInformation;
 using System.Collections;
 using System.Windows.Threading;
 using QuavaVex.Models.Email;
-using QuavaVex.Common.Logging;
 using QuavaVex.MailInterfaces;
 using QuavaVex.Enums;
 using static QuavaVex.Jws.JsonPathDataReaders.JwsReadData;
@@ -29,13 +28,11 @@ using QuavaVex.ExtensionMethods;
 using System.Linq.Expressions;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
-using QuavaVex.Common.Web;
 using System.Net.Http;
 using Newtonsoft.Json.Serialization;
 using QuavaVex.Jas;
 using QuavaVex.Jws;
 using QuavaVex.Jas.Parameters;
-using QuavaVex.Jas.Responses;
 using System.Runtime.InteropServices;
 
 namespace QuavaVex.Models

@@ -7,12 +7,9 @@ using System.Net;
 using System.Windows;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using QuavaVex.Extensions;
-using QuavaVex.Jas.Connection;
 using QuavaVex.Jas.Parameters;
 using QuavaVex.Jas.Parameters.AddressBook;
 using QuavaVex.Jws;
-using QuavaVex.Jws.Parameters;
 using QuavaVex.Models.AddressBook;
 using QuavaVex.Models.AddressBook.alvavik;
 using QuavaVex.ExtensionMethods;
@@ -92,7 +89,7 @@ namespace QuavaVex.Models
                     var errorString = string.Empty;
                     Database.Instance.WithUserContext(dc =>
                     {
-                        var mailFolder = new MailFolder(Mail.MailFolderType.Standard, IsLocal, folderName);
+                        var mailFolder = new MailFolder(QuavaVex.Enums.MailFolderType.Standard, IsLocal, folderName);
                         mailFolder.IsSelectable = mailFolder.IsDeletable = mailFolder.IsRenamable = mailFolder.IsSelectable = mailFolder.IsMoveable = true;
                         mailFolder.CreatedLocal = true;
                         var existingMailFolders = dc.GetTable<DBMailFolder>();

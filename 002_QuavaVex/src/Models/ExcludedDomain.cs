@@ -1,5 +1,5 @@
 using QuavaVex.Util;
-using Database;
+using static QuavaVex.Models.Database;
 using NLog;
 using System;
 using System.Data.Linq;
@@ -64,11 +64,11 @@ namespace QuavaVex.Models
 
         public void InsertOrUpdate(DataContext context = null, bool doSubmit = true)
         {
-            if (context == null) context = Database.Database.Instance.OpenUserContext(loadSyncRow: true);
+            if (context == null) context = Database.Instance.OpenUserContext(loadSyncRow: true);
             if (context != null)
             {
-                Database.Database.Instance.InsertOrReplace(this, context);
-                if (doSubmit) Database.Database.Instance.Submit(context);
+                Database.Instance.InsertOrReplace(this, context);
+                if (doSubmit) Database.Instance.Submit(context);
                 NotifyChanges(new ExcludedDomainChangedEventArgs(false, this));
             }
             else
@@ -79,10 +79,10 @@ namespace QuavaVex.Models
 
         public static bool IsExcluded(string domain, DataContext context = null)
         {
-            if (context == null) context = Database.Database.Instance.OpenUserContext(loadSyncRow: true);
+            if (context == null) context = Database.Instance.OpenUserContext(loadSyncRow: true);
             if (context != null)
             {
-                var domains = Database.Database.Instance.GetTable<ExcludedDomain>(context);
+                var domains = Database.Instance.GetTable<ExcludedDomain>(context);
                 var match = domains.Where(row => row.Domain == domain).SingleOrDefault();
                 return match != null;
             }
@@ -95,9 +95,9 @@ namespace QuavaVex.Models
 
         public void Delete(DataContext inContext = null)
         {
-            Database.Database.Instance.WithContext((context) =>
+            Database.Instance.WithContext((context) =>
             {
-                var table = Database.Database.Instance.GetTable<ExcludedDomain>(context);
+                var table = Database.Instance.GetTable<ExcludedDomain>(context);
                 if (table != null)
                 {
                     var row = table.Where(e => e.Domain == Domain)
@@ -105,7 +105,7 @@ namespace QuavaVex.Models
                     if (row != null)
                     {
                         table.DeleteOnSubmit(row);
-                        Database.Database.Instance.Submit(context);
+                        Database.Instance.Submit(context);
                     }
                     NotifyChanges(new ExcludedDomainChangedEventArgs(true, this));
                 }

@@ -120,7 +120,8 @@ namespace QuavaVex.Models
         {
             promptMe,
             forMail,
-            full
+            full,
+            Unset
 
         }
 

@@ -127,7 +127,7 @@ namespace QuavaVex.Models
             FireBeacon(_eventPath, eventParams, customParameters);
         }
 
-        public void TrackView(string viewID, Dictionary<string, string> customParameters)
+        public void TrackView(string viewID, Dictionary<string, string> customParameters = null)
         {
             var viewParams = new Dictionary<string, string>()
             {
@@ -137,7 +137,7 @@ namespace QuavaVex.Models
             FireBeacon(_actionPath, viewParams, customParameters);
         }
 
-        public void TrackAction(string viewID, string elementID, Dictionary<string, string> customParameters)
+        public void TrackAction(string viewID, string elementID, Dictionary<string, string> customParameters = null)
         {
             var actionParams = new Dictionary<string, string>()
             {
@@ -148,7 +148,7 @@ namespace QuavaVex.Models
             FireBeacon(_viewPath, actionParams, customParameters);
         }
 
-        public void TrackTypedAction(string actionType, string viewID, string elementID, Dictionary<string, string> customParameters)
+        public void TrackTypedAction(string actionType, string viewID, string elementID, Dictionary<string, string> customParameters = null)
         {
             var actionParams = new Dictionary<string, string>()
             {

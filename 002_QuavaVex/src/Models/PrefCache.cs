@@ -392,7 +392,7 @@ namespace QuavaVex.Models
             return defVal;
         }
 
-        public string GetPref(string key, string defVal, bool isGlobal = false)
+        public string GetPref(string key, string defVal = null, bool isGlobal = false)
         {
             string user = isGlobal ? Database.COMMON_USER_NAME : UserAccount.ActiveScreenname;
             if (!String.IsNullOrWhiteSpace(user))
@@ -519,6 +519,30 @@ namespace QuavaVex.Models
 
             _logger.Info("DateTime GetPref - no user logged in.  Default value returned.");
             return defVal;
+        }
+
+        public T GetPref<T>(string key, T defVal, bool isGlobal = false, bool stickGlobal = false)
+        {
+            isGlobal |= stickGlobal;
+            switch ((object)defVal)
+            {
+                case bool b: return (T)(object)GetPref(key, b, isGlobal);
+                case int i: return (T)(object)(int)GetPref(key, (long)i, isGlobal);
+                case long l: return (T)(object)GetPref(key, l, isGlobal);
+                case double d: return (T)(object)GetPref(key, d, isGlobal);
+                case DateTime dt: return (T)(object)GetPref(key, dt, isGlobal);
+                default: return (T)(object)GetPref(key, (string)(object)defVal, isGlobal);
+            }
+        }
+
+        public PrefCache SetPref<T>(string key, T value, bool isGlobal = false)
+        {
+            switch ((object)value)
+            {
+                case bool b: return SetPref(key, b, isGlobal);
+                case int i: return SetPref(key, (long)i, isGlobal);
+                default: return GenericSetPref(key, value, isGlobal);
+            }
         }
 
         public IEnumerable<string> GetAllPrefNames(string user)

@@ -12,6 +12,13 @@ namespace QuavaVex.Models
     ScreenNames = 0x01,
     ToolbarItems = 0x02,
     Email = 0x04,
-    WebPasswords = 0x08
+    WebPasswords = 0x08,
+    Contacts = 0x10,
+    Favorites = 0x20,
+    Mail = Email,
+    OnlyScreenNames = ScreenNames,
+    OnlyCarousels = ToolbarItems,
+    OnlyMail = Email,
+    OnlyWebPasswords = WebPasswords
   }
 }

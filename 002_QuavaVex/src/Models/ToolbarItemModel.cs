@@ -22,7 +22,9 @@ namespace QuavaVex.Models
             AB_Testing = 3,
             LegacyImport = 4,
             Published = 5,
-            FromPublished = 6
+            FromPublished = 6,
+            Imported = 7,
+            Custom = 8
         }
         #endregion
 
@@ -147,9 +149,9 @@ namespace QuavaVex.Models
             int result = 0;
             try
             {
-                using (var globalDBContent = defaultToolbar ? QuavaVex.Database.Instance.OpenGlobalContext() : QuavaVex.Database.Instance.OpenUserContext(null, true))
+                using (var globalDBContent = defaultToolbar ? QuavaVex.Models.Database.Instance.OpenGlobalContext() : QuavaVex.Models.Database.Instance.OpenUserContext(null, true))
                 {
-                    var tbitems = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(globalDBContent);
+                    var tbitems = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(globalDBContent);
                     result = tbitems == null ? 0 : tbitems.Count();
                 }
             }
@@ -161,12 +163,12 @@ namespace QuavaVex.Models
         }
 
 
-        public static ToolbarItemData GetItem(string label, string targetUrl, QuavaVex.Database.UserDbContext dbContext = null, bool defaultToolbar = false)
+        public static ToolbarItemData GetItem(string label, string targetUrl, QuavaVex.Models.Database.UserDbContext dbContext = null, bool defaultToolbar = false)
         {
             ToolbarItemData retVal = null;
             Database.Instance.WithContext(tartgetDBContext =>
             {
-                var tbTable = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(tartgetDBContext);
+                var tbTable = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(tartgetDBContext);
                 try
                 {
                     var tbItems = from t in tbTable
@@ -188,9 +190,9 @@ namespace QuavaVex.Models
         public static ToolbarItemData GetItem(int id, bool defaultToolbar = false)
         {
             ToolbarItemData toolbarItem = null;
-            using (var globalDBContent = defaultToolbar ? QuavaVex.Database.Instance.OpenGlobalContext() : QuavaVex.Database.Instance.OpenUserContext(null, true))
+            using (var globalDBContent = defaultToolbar ? QuavaVex.Models.Database.Instance.OpenGlobalContext() : QuavaVex.Models.Database.Instance.OpenUserContext(null, true))
             {
-                var tbTable = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(globalDBContent);
+                var tbTable = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(globalDBContent);
                 if (tbTable != null)
                 {
                     try
@@ -215,9 +217,9 @@ namespace QuavaVex.Models
         public static ToolbarItemData GetItemByPublishedId(string id, bool defaultToolbar = false)
         {
             ToolbarItemData toolbarItem = null;
-            using (var globalDBContent = defaultToolbar ? QuavaVex.Database.Instance.OpenGlobalContext() : QuavaVex.Database.Instance.OpenUserContext(null, true))
+            using (var globalDBContent = defaultToolbar ? QuavaVex.Models.Database.Instance.OpenGlobalContext() : QuavaVex.Models.Database.Instance.OpenUserContext(null, true))
             {
-                var tbTable = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(globalDBContent);
+                var tbTable = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(globalDBContent);
                 if (tbTable != null)
                 {
                     try
@@ -244,12 +246,12 @@ namespace QuavaVex.Models
         /// <summary>
         /// Stores a menu item record
         /// </summary>
-        public static void StoreItem(ToolbarItemData newCarouselItem, bool submit = true, QuavaVex.Database.UserDbContext dbContext = null, bool defaultToolbar = false)
+        public static void StoreItem(ToolbarItemData newCarouselItem, bool submit = true, QuavaVex.Models.Database.UserDbContext dbContext = null, bool defaultToolbar = false)
         {
             Database.Instance.WithContext(targetDataContext =>
             {
                 System.Data.Linq.Table<ToolbarItemData> tbitems = null;
-                tbitems = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(targetDataContext);
+                tbitems = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(targetDataContext);
 
                 try
                 {
@@ -283,7 +285,7 @@ namespace QuavaVex.Models
 
                     if (submit)
                     {
-                        QuavaVex.Database.Instance.Submit(targetDataContext, false, false);
+                        QuavaVex.Models.Database.Instance.Submit(targetDataContext, false, false);
                     }
                 }
                 catch (Exception ex)
@@ -298,7 +300,7 @@ namespace QuavaVex.Models
         {
             Database.Instance.WithContext(context =>
             {
-                var tbTable = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(context);
+                var tbTable = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(context);
 
                 if (id >= ToolbarHandler.INITIAL_USER_ID || allowSysItemDelete)
                 {
@@ -312,7 +314,7 @@ namespace QuavaVex.Models
                         {
                             tbTable.DeleteOnSubmit(item);
                         }
-                        QuavaVex.Database.Instance.Submit(context, false, false);
+                        QuavaVex.Models.Database.Instance.Submit(context, false, false);
                     }
                     catch (Exception ex)
                     {
@@ -326,12 +328,12 @@ namespace QuavaVex.Models
         {
             Database.Instance.WithContext(context =>
             {
-                var tbTable = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(context);
+                var tbTable = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(context);
                 try
                 {
                     var results = from p in tbTable select p;
                     tbTable.DeleteAllOnSubmit(results.ToList());
-                    QuavaVex.Database.Instance.Submit(context, false, false);
+                    QuavaVex.Models.Database.Instance.Submit(context, false, false);
                 }
                 catch (Exception ex)
                 {
@@ -357,7 +359,7 @@ namespace QuavaVex.Models
 
             Database.Instance.WithContext(tartgetDBContext =>
             {
-                var tbTable = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(tartgetDBContext);
+                var tbTable = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(tartgetDBContext);
                 try
                 {
                     var tbItems = from t in tbTable
@@ -382,12 +384,12 @@ namespace QuavaVex.Models
         {
             Database.Instance.WithContext(context =>
             {
-                var tbTable = QuavaVex.Database.Instance.GetTable<ToolbarItemData>(context);
+                var tbTable = QuavaVex.Models.Database.Instance.GetTable<ToolbarItemData>(context);
                 try
                 {
                     var results = from p in tbTable select p;
                     tbTable.DeleteAllOnSubmit(results.ToList());
-                    QuavaVex.Database.Instance.Submit(context, false, false);
+                    QuavaVex.Models.Database.Instance.Submit(context, false, false);
                 }
                 catch (Exception ex)
                 {

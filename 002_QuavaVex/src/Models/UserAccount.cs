@@ -81,7 +81,10 @@ namespace QuavaVex.Models
             SwitchUser = 1,
             AppExit = 2,
             OsEvent = 3,
-            ForceOff = 4
+            ForceOff = 4,
+            None = 5,
+            Unknown = 6,
+            UserInitiated = SignOut
         }
 
         public enum UserChange

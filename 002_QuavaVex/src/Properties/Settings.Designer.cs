@@ -12,5 +12,35 @@ namespace QuavaVex.Properties {
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int MessagesInHttpBatch {
+            get {
+                return ((int)(this["MessagesInHttpBatch"]));
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int DbSizeAcquistionThreshold {
+            get {
+                return ((int)(this["DbSizeAcquistionThreshold"]));
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        public global::QuavaVex.AbTest UseJwsAbTest {
+            get {
+                return ((global::QuavaVex.AbTest)(this["UseJwsAbTest"]));
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        public global::QuavaVex.AbTest UseAlvavikAbTest {
+            get {
+                return ((global::QuavaVex.AbTest)(this["UseAlvavikAbTest"]));
+            }
+        }
     }
 }

@@ -12,6 +12,7 @@ namespace QuavaVex.Util
     using System;
     using System.IO;
     using System.Windows;
+    using QueryContinueDragAction = System.Windows.DragAction;
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Media;

@@ -27,6 +27,7 @@ namespace QuavaVex.Util
 			Video = 2,
 			/// <summary>Search dictionary instead of web pages</summary>
 			Dictionary = 4,
+			AutoComplete = Autocomplete,
 		}
 
         /// <summary>

@@ -1,4 +1,3 @@
-using QuavaVex.ApiHarness;
 using QuavaVex.Models;
 using System;
 using System.Collections.Generic;
@@ -10,11 +9,9 @@ using System.Web;
 using System.Windows;
 using Microsoft.ApplicationInsights;
 using NLog;
-using QuavaVex.ApiHarness.Models;
 using Microsoft.ApplicationInsights.DataContracts;
 using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
-using QuavaVex.Util.Web;
 using QuavaVex.Jws;
 using System.Text;
 using Microsoft.Practices.Prism.PubSubEvents;

@@ -17,6 +17,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
+using QuavaVex.Models.Favorites;
 using QuavaVex.Models.DropData;
 using QuavaVex.Models.Favorites.V2;
 using QuavaVex.Properties;

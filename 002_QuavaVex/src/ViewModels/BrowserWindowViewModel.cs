@@ -18,7 +18,6 @@ using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
 using Microsoft.ApplicationInsights;
 using QuavaVex.Util;
-using QuavaVex.Models.Database;
 using System.ComponentModel;
 using Newtonsoft.Json;
 

@@ -10,7 +10,6 @@ using QuavaVex.Properties;
 using Microsoft.Practices.Prism.Mvvm;
 
 using QuavaVex.Models;
-using QuavaVex.Macros;
 using QuavaVex.Util;
 
 using Image = System.Drawing.Image;

@@ -4,7 +4,6 @@ using QuavaVex.Models;
 using QuavaVex.Properties;
 using QuavaVex.Util;
 using QuavaVex.Util.Commands;
-using QuavaVex.Views.Mail;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Mvvm;
 using Microsoft.Practices.Prism.PubSubEvents;
@@ -58,8 +57,8 @@ namespace QuavaVex.ViewModels
 
             if (!string.IsNullOrWhiteSpace(QuavaVex.Properties.Resources.AD_DownloadConfirmation_Params_Alt))
             {
-                refreshRate = int.Parse(QuavaVex.Models.AbTest.Get20SecondAdAbTest().GetValue());
-                if (DateTime.UtcNow <= QuavaVex.Models.AbTest.Get20SecondAdAbTest().Expiration && refreshRate.ToString() != QuavaVex.Models.AbTest.Get20SecondAdAbTest().DefaultPrimaryValue)
+                refreshRate = int.Parse(QuavaVex.AbTest.Get20SecondAdAbTest().GetValue());
+                if (DateTime.UtcNow <= QuavaVex.AbTest.Get20SecondAdAbTest().Expiration && refreshRate.ToString() != QuavaVex.AbTest.Get20SecondAdAbTest().DefaultPrimaryValue)
                 {
                     url = new QuavaVex.Util.AdUrlBuilder(QuavaVex.Properties.Resources.AD_DownloadConfirmation_Params_Alt).ToString();
                 }

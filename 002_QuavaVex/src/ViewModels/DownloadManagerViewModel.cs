@@ -6,7 +6,6 @@ using QuavaVex.Models.FileDownloads;
 using QuavaVex.Properties;
 using QuavaVex.Util;
 using QuavaVex.Views;
-using QuavaVex.Views.Mail;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Mvvm;
 using NLog;
@@ -55,8 +54,8 @@ namespace QuavaVex.ViewModels
 
                 if (!string.IsNullOrWhiteSpace(QuavaVex.Properties.Resources.Ad_DownloadManagerTower_Params_Alt))
                 {
-                    refreshRate = int.Parse(QuavaVex.Models.AbTest.Get20SecondAdAbTest().GetValue());
-                    if (DateTime.UtcNow <= QuavaVex.Models.AbTest.Get20SecondAdAbTest().Expiration && refreshRate.ToString() != QuavaVex.Models.AbTest.Get20SecondAdAbTest().DefaultPrimaryValue)
+                    refreshRate = int.Parse(QuavaVex.AbTest.Get20SecondAdAbTest().GetValue());
+                    if (DateTime.UtcNow <= QuavaVex.AbTest.Get20SecondAdAbTest().Expiration && refreshRate.ToString() != QuavaVex.AbTest.Get20SecondAdAbTest().DefaultPrimaryValue)
                     {
                         url = new QuavaVex.Util.AdUrlBuilder(QuavaVex.Properties.Resources.Ad_DownloadManagerTower_Params_Alt).ToString();
                     }

@@ -1,5 +1,4 @@
 using QuavaVex.Events;
-using QuavaVex.Forms;
 using QuavaVex.Models;
 using static QuavaVex.Models.Database;
 using QuavaVex.Properties;

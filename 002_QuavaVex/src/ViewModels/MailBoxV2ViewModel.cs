@@ -16,7 +16,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using QuavaVex.Util.Models;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Practices.Prism.Mvvm;

@@ -30,8 +30,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.ComponentModel;
 using QuavaVex.Attributes;
-using QuavaVex.Models.Blocks;
-using QuavaVex.Util.Diagnostics;
 using QuavaVex.Jws;
 using System.Security.Claims;
 

@@ -48,7 +48,7 @@ namespace QuavaVex.ViewModels
         private string quickFindCriteria = string.Empty;
 
         private List<string> openedMails = new List<string>();
-        public bool HeaderAdEnabled { get; } = QuavaVex.Models.UserAccount.Active.IsAdSupported && bool.Parse(QuavaVex.Util.AbTest.GetShowMailListHeaderAdTest().GetValue()) && !string.IsNullOrEmpty(QuavaVex.Properties.Resources.Ad_MailList_Header);
+        public bool HeaderAdEnabled { get; } = QuavaVex.Models.UserAccount.Active.IsAdSupported && bool.Parse(QuavaVex.AbTest.GetShowMailListHeaderAdTest().GetValue()) && !string.IsNullOrEmpty(QuavaVex.Properties.Resources.Ad_MailList_Header);
         private QuavaVex.MailInterfaces.MailFolderBase currentFolder;
 
         private QuavaVex.Enums.MailboxActionType mode;

@@ -1,7 +1,6 @@
 using QuavaVex.Enums;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
-using QuavaVex.MVVM;
 using QuavaVex.Util;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Mvvm;

@@ -387,7 +387,7 @@ namespace QuavaVex.ViewModels
                                 new Run(Resources.MailOnlyFromContactsWarningMessage)
                             },
                             "");
-                        if (result != LanravexMessageBox.MessageBoxResult.OK)
+                        if (result != Views.MessageBoxEx.SelectedButton.OK)
                         {
                             return;
                         }

@@ -12,7 +12,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 
-using RenroTix.Canvas;
 using RenroTix;
 using QuavaVex.Enums;
 using QuavaVex.Events;
@@ -21,7 +20,6 @@ using QuavaVex.Models;
 using QuavaVex.Models.AddressBook;
 using QuavaVex.Models.AddressBook.alvavik;
 using QuavaVex.Models.LanravexPopups;
-using QuavaVex.Models.Contextual;
 using QuavaVex.Models.Email;
 using QuavaVex.Util;
 using QuavaVex.Util.Preferences;
@@ -40,13 +38,9 @@ using QuavaVex.ExtensionMethods;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
 using System.Text;
-using QuavaVex.Util.Printing;
 using System.Threading;
 using QuavaVex.Controls;
 using System.Runtime;
-using QuavaVex.Util.AlIcq;
-using QuavaVex.Models.SystemDialog;
-using EntryProtect;
 
 namespace QuavaVex.ViewModels
 {
@@ -1793,7 +1787,7 @@ namespace QuavaVex.ViewModels
 
 		void OnUserDataReceived(object sender, UserDataReceivedEventArgs eventArgs)
 		{
-			UserData userData = eventArgs.UserData;
+			MetricsUserData.UserData userData = eventArgs.UserData;
 
 			if (userData != null)
 			{

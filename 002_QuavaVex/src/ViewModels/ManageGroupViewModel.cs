@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using QuavaVex.ExtensionMethods;
-using QuavaVex.IM.ViewModels;
-using QuavaVex.Communications;
 using Microsoft.Practices.Prism.Mvvm;
 using Microsoft.Practices.Prism.Commands;
 using QuavaVex.Models;
@@ -12,12 +10,10 @@ using QuavaVex.Properties;
 using QuavaVex.ViewModels;
 using System.Windows.Data;
 using QuavaVex.Models.AddressBook;
-using QuavaVex.Models.AddressBook.Bos;
 using System.Windows.Input;
 using QuavaVex.Events;
 using QuavaVex.Util;
 using System.Windows;
-using QuavaVex.Util.Logging;
 
 namespace QuavaVex.ViewModels
 {

@@ -3,7 +3,6 @@ using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
 using QuavaVex.Properties;
 using QuavaVex.Util;
-using QuavaVex.Util.Logging;
 using QuavaVex.Views;
 using Microsoft.Practices.Prism.Commands;
 using System;

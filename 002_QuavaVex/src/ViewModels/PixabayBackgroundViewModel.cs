@@ -1,4 +1,3 @@
-using QuavaVex.DAL.Provider;
 using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;

@@ -4,7 +4,6 @@ using QuavaVex.Models;
 using QuavaVex.Models.Email;
 using QuavaVex.Properties;
 using QuavaVex.Util;
-using QuavaVex.Views.MailEditor.SettingsWindowNamespace;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Mvvm;
 using System;

@@ -2,7 +2,6 @@ using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
 using QuavaVex.Models.Sounds;
-using QuavaVex.UIControl;
 using QuavaVex.Util;
 using QuavaVex.Util.ActionSounds;
 using Microsoft.Practices.Prism.Commands;

@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using QuavaVex.Controls;
 using QuavaVex.Events;
 using QuavaVex.Models;
-using QuavaVex.Services;
 using QuavaVex.Util;
 using QuavaVex.ViewModels;
 using System.Linq;

@@ -46,7 +46,7 @@ namespace QuavaVex.Views
         private void Save()
         {
             itemData.Label = LabelText.Text;
-            itemData.Source = ToolbarItemSource.Custom;
+            itemData.Source = (int)ToolbarItemData.ItemSources.Custom;
             ToolbarItemModel.StoreItem(itemData, true, null, false);
             this.Close();
         }

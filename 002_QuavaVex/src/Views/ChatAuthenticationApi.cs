@@ -4,7 +4,7 @@
  * while that flag is set and an active user exists. Because the flag starts false, a caller must
  * first be enabled through SetAllowApiCall before any token comes back.
  */
-using QuavaVex.Controls.BrowserControl;
+using static QuavaVex.Controls.BrowserControl;
 using QuavaVex.Models;
 
 namespace QuavaVex.Views

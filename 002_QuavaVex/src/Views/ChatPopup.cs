@@ -7,15 +7,11 @@
  */
 using System;
 using QuavaVex.Models;
-using QuavaVex.Core;
-using QuavaVex.Core.Logging;
 using System.Windows;
 using QuavaVex.Properties;
 using QuavaVex.Util;
 using NLog;
-using QuavaVex.Core.Messaging;
 using System.Threading;
-using QuavaVex.Util.Detour;
 
 namespace QuavaVex.Views
 {
@@ -90,7 +86,7 @@ namespace QuavaVex.Views
         /// </summary>
         public string DisplayName
         {
-            get { return string.Format(Resources.ChatWindowNameFormat, this.Title); }
+            get { return string.Format(Properties.Resources.ChatWindowNameFormat, this.Title); }
         }
 
 

@@ -20,13 +20,10 @@ using System.Windows.Data;
 using System.Windows.Input;
 using RenroTix;
 using LanravexExtendedControls;
-using QuavaVex.BLL;
-using QuavaVex.BLL.Native;
 using QuavaVex.Enums;
 using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Controls;
-using QuavaVex.IoC;
 using QuavaVex.Models;
 using QuavaVex.Util;
 using QuavaVex.ViewModels;
@@ -37,7 +34,6 @@ using Microsoft.Practices.Prism.PubSubEvents;
 using QuavaVex.Controls.BrowserControlSupport;
 using System.Threading.Tasks;
 using System.ComponentModel;
-using QuavaVex.Controls.PasswordVerification;
 
 namespace QuavaVex.Views
 {

@@ -13,7 +13,6 @@ using System.Windows.Input;
 using QuavaVex.Controls;
 using QuavaVex.Events;
 using QuavaVex.Models;
-using QuavaVex.Services;
 using QuavaVex.Util;
 using QuavaVex.ViewModels;
 using QuavaVex.Views;

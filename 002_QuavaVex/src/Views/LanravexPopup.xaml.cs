@@ -80,7 +80,7 @@ namespace QuavaVex.Views
         {
             // Any other context type is ignored. The view model receives the browser control
             // before SetUrl is called.
-            if (context is LanravexPopups.LanravexPopupConfig lanravexPopupConfig)
+            if (context is QuavaVex.Models.LanravexPopups.LanravexPopupConfig lanravexPopupConfig)
             {
                 (DataContext as LanravexPopupViewModel).PopupBrowserControl = browserControl;
                 (DataContext as LanravexPopupViewModel).SetUrl(lanravexPopupConfig.Url, lanravexPopupConfig.Headers);

@@ -35,26 +35,18 @@ using System.Text;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using EM = QuavaVex.Models.EmailModel;
-using EN = QuavaVex.Models.EmailMessageNode;
-using EC = QuavaVex.Models.EmailContent;
-using EA = QuavaVex.Models.EmailAttachmentContent;
 using QuavaVex.Views;
-using QuavaVex.Managers;
 using QuavaVex.Util;
 using RenroTix;
 using System.Text.RegularExpressions;
 using System.Windows.Controls.Primitives;
 using QuavaVex.Models;
-using QuavaVex.Models.Account;
-using QuavaVex.WCFProxies;
 using QuavaVex.Events;
 using System.Security;
 using QuavaVex.Models.AddressBook;
 using QuavaVex.ViewModels;
-using QuavaVex.Chat;
 using System.Management;
 using NLog;
-using QuavaVex.Models.QAP.Mail;
 using System.Windows.Automation;
 
 // App logging

@@ -109,7 +109,7 @@ namespace QuavaVex.Views
                     if (Double.IsNaN(value))
                         value = 0;
                     MetroProgressBar.Value = value;
-                    ProgressDisplayText.Text = String.Format(Resources.SaveMessageProgressFormat, saved, total, (int)value);
+                    ProgressDisplayText.Text = String.Format(Properties.Resources.SaveMessageProgressFormat, saved, total, (int)value);
                 }
             }));
         }
@@ -146,14 +146,14 @@ namespace QuavaVex.Views
                 var textHasChanged = false;
                 if (mse.Preparing)
                 {
-                    _statusTextToAppend.AppendLine(Resources.Preparing);
+                    _statusTextToAppend.AppendLine(Properties.Resources.Preparing);
                     textHasChanged = true;
                 }
                 if (mse.MessagesInfo != null && mse.MessagesInfo.Any())
                 {
                     foreach (var mi in mse.MessagesInfo)
                     {
-                        _statusTextToAppend.AppendLine(String.Format(Resources.RetrievingMessageStatusFormat, mi.Subject, mi.Timestamp));
+                        _statusTextToAppend.AppendLine(String.Format(Properties.Resources.RetrievingMessageStatusFormat, mi.Subject, mi.Timestamp));
                     }
                     textHasChanged = true;
                 }

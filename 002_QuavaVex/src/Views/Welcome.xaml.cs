@@ -13,11 +13,8 @@ using MahApps.Metro.Controls;
 using QuavaVex.Util;
 using QuavaVex.Util.Commands;
 using QuavaVex.Controls;
-using LanravexWebServices;
-using RenroTixInterop;
 using QuavaVex.Controls.BrowserControlSupport;
 using QuavaVex.ExtensionMethods;
-using QuavaVex.Util.Security;
 using QuavaVex.Models;
 using WinInterop = System.Windows.Interop;
 

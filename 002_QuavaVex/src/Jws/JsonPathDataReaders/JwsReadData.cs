@@ -1,6 +1,4 @@
 using QuavaVex.Models;
-using QuavaVex.RecentEmails;
-using QuavaVex.Settings;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using QuavaVex.Jws;
 using QuavaVex.MailInterfaces;
 using QuavaVex.Properties;
 using QuavaVex.Util;
-using Database;
+using static QuavaVex.Models.Database;
 using Microsoft.Practices.Prism.Mvvm;
 using NLog;
 using System;

@@ -1,5 +1,4 @@
 using QuavaVex.ExtensionMethods;
-using QuavaVex.Models.Common;
 using QuavaVex.Util;
 using System;
 using System.Data.Linq;

@@ -6,6 +6,7 @@ namespace QuavaVex.Util.Auth
     [MessageId( "AuthPasswordTimeout" )]
     PasswordTimeout = 1,
     [MessageId( "AuthCSRF" )]
-    OAuthCSRF = 2
+    OAuthCSRF = 2,
+    Success = OK
   }
 }

@@ -6,7 +6,6 @@ using System.Windows;
 using QuavaVex.Jas.Parameters;
 using QuavaVex.Models;
 using QuavaVex.Properties;
-using QuavaVex.Commands;
 
 namespace QuavaVex.Util.Commands
 {

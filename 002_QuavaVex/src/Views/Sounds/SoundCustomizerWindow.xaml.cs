@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.IO.Compression;
 using QuavaVex.Models;
-using QuavaVex.Models.Settings;
 using System.Web;
 using QuavaVex.ExtensionMethods;
 

@@ -3,7 +3,6 @@ namespace QuavaVex.Jas.Parameters.AddressBook
     using System.Collections.Generic;
     using QuavaVex.ExtensionMethods;
     using QuavaVex.Models.AddressBook;
-    using QuavaVex.DataObjects;
 
     public class DistributionListActionResponse : AddressActionResponse, IMailList
     {

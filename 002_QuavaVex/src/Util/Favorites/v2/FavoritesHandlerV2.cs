@@ -2,7 +2,6 @@ using QuavaVex.Enums;
 using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
-using QuavaVex.Models.Delegates;
 using QuavaVex.Models.Favorites;
 using QuavaVex.Models.Favorites.V2;
 using QuavaVex.Properties;

@@ -4,7 +4,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using QuavaVex.Util.Background;
 using QuavaVex.ViewModels;
 using QuavaVex.ExtensionMethods;
 

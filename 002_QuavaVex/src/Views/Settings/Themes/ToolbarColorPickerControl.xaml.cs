@@ -4,7 +4,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using QuavaVex.Util.Theme;
 using QuavaVex.ViewModels.Themes;
 
 namespace QuavaVex.Views.Settings.Themes

@@ -1,0 +1,12 @@
+// Stand-in for FlickrNet: the photo record that 002's Flickr background search hands around.
+namespace FlickrNet
+{
+    public class Photo
+    {
+        public string PhotoId { get; set; }
+        public string OwnerName { get; set; }
+        public string WebUrl { get; set; }
+        public string OriginalUrl { get; set; }
+        public string Medium640Url { get; set; }
+    }
+}
