@@ -23,7 +23,7 @@ namespace QuavaVex
 
             Task.Run(() =>
             {
-                JwsSupport.Instance.LoadMailboxAndFolders();
+                JwsSupport.Instance.LoadMailboxAndFolders(null);
             });
 
 

@@ -46,6 +46,21 @@ namespace QuavaVex
             }
         }
 
+        public void Write(Exception exception, string message, LogLevel logLevel)
+        {
+            Write(message + " " + exception, logLevel);
+        }
+
+        public void Write(string message, Type type, LogLevel logLevel)
+        {
+            Write(message, logLevel);
+        }
+
+        public void Write(Exception exception, string message, Type type, LogLevel logLevel)
+        {
+            Write(exception, message, logLevel);
+        }
+
         public void Dispose()
         {
             NLog.LogManager.Flush();

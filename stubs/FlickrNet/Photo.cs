@@ -8,5 +8,8 @@ namespace FlickrNet
         public string WebUrl { get; set; }
         public string OriginalUrl { get; set; }
         public string Medium640Url { get; set; }
+        public int CountFaves { get; set; }
+        public int OriginalWidth { get; set; }
+        public int OriginalHeight { get; set; }
     }
 }

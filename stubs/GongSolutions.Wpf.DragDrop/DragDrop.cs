@@ -48,6 +48,32 @@ namespace GongSolutions.Wpf.DragDrop
         bool TryCatchOccurredException(Exception exception);
     }
 
+    public enum EventType
+    {
+        None
+    }
+
+    /// <summary>
+    /// A drop on a WPF drag event: Data is what a drag started here carries (else the drag info's
+    /// data, else the event's data object) and TargetItem the data item of the container under the pointer.
+    /// </summary>
+    public class DropInfo : IDropInfo
+    {
+        public DropInfo(object sender, DragEventArgs e, IDragInfo dragInfo, EventType eventType)
+        {
+            DragInfo = dragInfo;
+            Effects = e.Effects;
+            Data = e.Data.GetDataPresent(DragDrop.DataFormat.Name) ? e.Data.GetData(DragDrop.DataFormat.Name) : dragInfo?.Data ?? e.Data;
+            if (e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(null, source) is FrameworkElement container)
+                TargetItem = container.DataContext;
+        }
+
+        public object Data { get; }
+        public object TargetItem { get; }
+        public IDragInfo DragInfo { get; }
+        public DragDropEffects Effects { get; set; }
+    }
+
     public static class DragDrop
     {
         /// <summary>The format under which a drag started here carries its data.</summary>

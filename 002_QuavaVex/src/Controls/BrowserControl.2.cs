@@ -16,7 +16,6 @@ using System.Windows.Media;
 using CefSharp;
 using QuavaVex.Models;
 using QuavaVex.Util;
-using LanravexExtendedControls;
 using Newtonsoft.Json;
 using NLog;
 

@@ -324,7 +324,7 @@ namespace QuavaVex.Controls
         /// <summary>
         /// What kind of address changes will be allowed in this web browser
         /// </summary>
-        public AddressChanging LimitAddressChange { get; set; }
+        public AddressChanging AddressChangeLimit { get; set; }
 
         /// <summary>
         /// Send DELETE key to web browser
@@ -661,7 +661,7 @@ namespace QuavaVex.Controls
                     {
                         AddMenuItem(Properties.Resources.CopyLink, new DelegateCommand(() =>
                         {
-                            localParameters.LinkUrl.SafeClipboardText();
+                            StringUtil.SafeClipboardText(localParameters.LinkUrl);
                         }));
                     }
 

@@ -16,6 +16,7 @@ using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
 using QuavaVex.Properties;
 using QuavaVex.Util;
+using QuavaVex.Controls.BrowserControlSupport;
 using CefSharp;
 using CefSharp.ChromeDevTools;
 using CefSharp.Enums;

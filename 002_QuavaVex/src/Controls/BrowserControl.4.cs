@@ -361,5 +361,10 @@ namespace QuavaVex.Controls
                 browser?.Dispatcher?.BeginInvoke(new Action(() => { InternalQuavaVexOpen(inUrl, name, specs, browser, null); }));
             }
         }
+
+        public delegate bool AddressChangingHandler(string url);
+
+        /// <summary>Handlers return true to keep an address change out of the URL bar and the data context.</summary>
+        public event AddressChangingHandler LimitAddressChange;
     }
 }

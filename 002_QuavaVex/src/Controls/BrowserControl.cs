@@ -593,6 +593,25 @@ namespace QuavaVex.Controls
             }
         }
 
+        /// <summary>
+        /// Takes a main-frame load's url as the current address before the page renders;
+        /// OnResourceResponse puts the previous address back when a 204 keeps the old page.
+        /// </summary>
+        private void OnBeforeBrowseResourceRecord(string url)
+        {
+            CurrentAddress = url;
+        }
+
+        /// <summary>
+        /// Registers a ChatAuthenticationApi, allowed to hand out the signed-in user's token.
+        /// </summary>
+        public void EnableChatAuthAPI()
+        {
+            var chatAuthAPI = new ChatAuthenticationApi();
+            chatAuthAPI.SetAllowApiCall(true, ApiSecurity.Instance.GetToken());
+            RegisterJsObject("Desktop_ChatAuthenticationAPI", chatAuthAPI);
+        }
+
         public bool OnResourceResponse(IWebBrowser browserControl, IBrowser browser, IFrame frame, IRequest request, IResponse response)
         {
             if (ExtensionMethods.ExtensionMethods.Contains(request.Url, "ads.adserver.example", StringComparison.InvariantCultureIgnoreCase) ||

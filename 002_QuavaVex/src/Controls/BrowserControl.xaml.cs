@@ -14,6 +14,7 @@ using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
 using QuavaVex.Util;
+using QuavaVex.Controls.BrowserControlSupport;
 using QuavaVex.Views;
 
 namespace QuavaVex.Controls

@@ -1,4 +1,3 @@
-using QuavaVex.Settings;
 using Microsoft.Practices.Prism.PubSubEvents;
 
 namespace QuavaVex.Events

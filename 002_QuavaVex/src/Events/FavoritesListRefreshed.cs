@@ -1,5 +1,4 @@
 using Microsoft.Practices.Prism.PubSubEvents;
-using QuavaVex.Models.BuddyList;
 using QuavaVex.Models;
 using QuavaVex.Models.Favorites;
 

@@ -1,8 +1,6 @@
 using Microsoft.Practices.Prism.PubSubEvents;
-using QuavaVex.Settings;
 using QuavaVex.Models.AddressBook.alvavik;
 using System.Runtime.Caching;
-using QuavaVex.RecentEmails;
 
 namespace QuavaVex.Events
 {

@@ -1,6 +1,3 @@
-using QuavaVex.Interfaces;
-using QuavaVex.ModuleExtensions;
-using QuavaVex.Services.Events;
 using CefSharp;
 
 namespace QuavaVex.Events

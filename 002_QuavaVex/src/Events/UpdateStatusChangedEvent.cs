@@ -1,4 +1,4 @@
-using QuavaVex.Util.UpdateHandler;
+using static QuavaVex.Util.UpdateHandler;
 using Microsoft.Practices.Prism.PubSubEvents;
 
 namespace QuavaVex.Events

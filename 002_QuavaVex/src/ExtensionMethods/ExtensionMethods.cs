@@ -1125,7 +1125,7 @@ namespace QuavaVex.ExtensionMethods
             StartOnUiThread(toRun, blocking);
         }
 
-        public static void StartOnUiThread(System.Action toRun, bool blocking = false)
+        public static void StartOnUiThread(this System.Action toRun, bool blocking = false)
         {
             try
             {
@@ -1232,19 +1232,19 @@ namespace QuavaVex.ExtensionMethods
             return result;
         }
 
-        public static IEnumerable<DropData.Favorite> GetFavoriteDropData(this IDataObject data)
+        public static IEnumerable<QuavaVex.Models.DropData.Favorite> GetFavoriteDropData(this IDataObject data)
         {
-            IEnumerable<DropData.Favorite> favorites = null;
+            IEnumerable<QuavaVex.Models.DropData.Favorite> favorites = null;
             if (data != null)
             {
-                favorites = (data.GetData("Favorite") as IEnumerable<DropData.Favorite>);
+                favorites = (data.GetData("Favorite") as IEnumerable<QuavaVex.Models.DropData.Favorite>);
                 if (favorites == null)
                 {
                     var composite = data.GetData(GongSolutions.Wpf.DragDrop.DragDrop.DataFormat.Name) as DataObject;
 
                     if (composite != null)
                     {
-                        favorites = (composite.GetData("Favorite") as IEnumerable<DropData.Favorite>);
+                        favorites = (composite.GetData("Favorite") as IEnumerable<QuavaVex.Models.DropData.Favorite>);
                     }
                 }
             }
@@ -2401,7 +2401,7 @@ namespace QuavaVex.ExtensionMethods
                 {
                     using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
                     {
-                        key.DeleteSubKey(prefKey);
+                        key.DeleteValue(prefKey, false);
                     }
                 }
                 catch (Exception ex)

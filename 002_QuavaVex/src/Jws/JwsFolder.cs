@@ -56,7 +56,7 @@ namespace QuavaVex.Jws
                 Path = other.Path;
                 newMail = true;
             }
-            if (Type == JwsFolderTypes.INBOX)
+            if (Type == QuavaVex.Enums.MailFolderType.Inbox)
             {
                 EmailModel.Instance.AdjustNewMailCount(this);
             }
@@ -84,7 +84,7 @@ namespace QuavaVex.Jws
                 this.OnPropertyChanged(() => DisplayName);
                 newMail = true;
             }
-            if (Type == JwsFolderTypes.INBOX)
+            if (Type == QuavaVex.Enums.MailFolderType.Inbox)
             {
                 EmailModel.Instance.AdjustNewMailCount(this);
             }

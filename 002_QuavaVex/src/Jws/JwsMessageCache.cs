@@ -385,7 +385,7 @@ namespace QuavaVex.Jws
         }
 
         // Public access to the folder list for the given folderId - with create set, this initiates the original load when nothing is in memory yet.
-        public ConcurrentDictionary<string, IMailInfo> GetFolder(string folderId, bool create = false, bool withNewTask = true)
+        public ConcurrentDictionary<string, IMailInfo> GetFolder(string folderId, bool initialSync = false, bool withNewTask = true, bool setCurrent = false)
         {
             ConcurrentDictionary<string, IMailInfo> ret = null;
 
@@ -396,9 +396,14 @@ namespace QuavaVex.Jws
                 folderId = "1";
             }
 
+            if (setCurrent)
+            {
+                ActiveFolderId = folderId;
+            }
+
             try
             {
-                if ((null != _mailByFolderId) && !_mailByFolderId.TryGetValue(folderId, out ret) && create)
+                if ((null != _mailByFolderId) && !_mailByFolderId.TryGetValue(folderId, out ret) && initialSync)
                 {
                     ret = new ConcurrentDictionary<string, IMailInfo>();
                     _mailByFolderId[folderId] = ret;
@@ -507,7 +512,7 @@ namespace QuavaVex.Jws
                                     {
                                         if (null != mail)
                                         {
-                                            intoFolder[mail.GetUniqueId()] = mail;
+                                            intoFolder[((IUniqueIdAndShallowCopyable)mail).GetUniqueId()] = mail;
                                         }
                                     }
                                 }
@@ -699,7 +704,7 @@ namespace QuavaVex.Jws
             }
             else
             {
-                var mail = GetFolder(this._activeFolderId)?.Values;
+                IEnumerable<IMailInfo> mail = GetFolder(this._activeFolderId)?.Values;
                 if (MailFolderType.New == type)
                 {
                     mail = mail?.Where((item) => (true != item?.IsRead));

@@ -512,9 +512,9 @@ namespace QuavaVex.Jws
         /// <summary>
         /// Make us work like a message reader model
         /// </summary>
-        public void GetBodyAdjustedForDisplayCallback(bool forceAllowImagesAndLinks, Action<string> adjustedBodyDataCallback, bool autoCacheToDb = true, bool isOnHost = false)
+        public void GetBodyAdjustedForDisplayCallback(bool forceAllowImagesAndLinks, Action<string> adjustedBodyDataCallback, bool autoCacheToDb = true, bool isOnHost = false, bool interpretHtml = true, bool forceRefresh = false)
         {
-            if (bodyData == null)
+            if (bodyData == null || forceRefresh)
             {
                 string markAsRead = null;
                 JwsSupport.Instance.GetMessageBody(id, markAsRead, null, (jwsMessageBody) =>
@@ -523,7 +523,7 @@ namespace QuavaVex.Jws
                     bodyData = jwsMessageBody;
                     var ret = AdjustBodyForDisplay(forceAllowImagesAndLinks);
                     adjustedBodyDataCallback?.Invoke(ret);
-                }, null, false, autoCacheToDb, isOnHost);
+                }, null, false, autoCacheToDb, isOnHost || forceRefresh);
             }
             else
             {

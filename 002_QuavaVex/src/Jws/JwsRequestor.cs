@@ -895,7 +895,7 @@ namespace QuavaVex.Jws
             WebRequestJsonReader responseHandler,
             bool skipErrorMessage = false,
             bool startAsyncRequest = true,
-            Dictionary<string, string> requestParams = null,
+            Dictionary<string, string> extraOpthings = null,
             string extension = null,
             string mailboxId = null,
             string server = null,
@@ -905,7 +905,7 @@ namespace QuavaVex.Jws
             bool skipErrorInterceptor = false,
             int delayOnRateLimit = 0)
         {
-            return MailRequestUntypedResponse(request, responseHandler, skipErrorMessage, startAsyncRequest, requestParams,
+            return MailRequestUntypedResponse(request, responseHandler, skipErrorMessage, startAsyncRequest, extraOpthings,
                 extension, mailboxId, server, requestIsOptomized, mailAttachments, skipErrorInterceptor, doNotQueue, delayOnRateLimit);
         }
 
@@ -913,7 +913,7 @@ namespace QuavaVex.Jws
             WebRequestDataReader responseHandler,
             bool skipErrorMessage = false,
             bool startAsyncRequest = true,
-            Dictionary<string, string> requestParams = null,
+            Dictionary<string, string> extraOpthings = null,
             string extension = null,
             string mailboxId = null,
             string server = null,
@@ -922,7 +922,7 @@ namespace QuavaVex.Jws
             bool doNotQueue = false,
             int delayOnRateLimit = 0)
         {
-            return MailRequestUntypedResponse(request, responseHandler, skipErrorMessage, startAsyncRequest, requestParams,
+            return MailRequestUntypedResponse(request, responseHandler, skipErrorMessage, startAsyncRequest, extraOpthings,
                 extension, mailboxId, server, requestIsOptomized, mailAttachments, true, doNotQueue, delayOnRateLimit);
         }
 

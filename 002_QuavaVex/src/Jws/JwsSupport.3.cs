@@ -1013,7 +1013,7 @@ namespace QuavaVex.Jws
             }
         }
 
-        bool SaveMboxInfo(JObject jsonObj, bool init = false)
+        bool SaveMboxInfo(JObject jsonObj, bool doLogin = false)
         {
             if (IsMailboxIdUnset())
             {
@@ -1025,7 +1025,7 @@ namespace QuavaVex.Jws
                 SaveAccountId(jsonObj);
             }
 
-            if (init)
+            if (doLogin)
             {
                 if (_jwsReceivedValues.ContainsKey(CURRENT_MAILBOX_ID)
                     && !string.IsNullOrWhiteSpace(_jwsReceivedValues[CURRENT_MAILBOX_ID]))

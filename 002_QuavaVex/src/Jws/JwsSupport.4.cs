@@ -53,7 +53,7 @@ namespace QuavaVex.Jws
 
         public static bool ModSeqChangedThisSession { get; set; } = false;
 
-        public void SetMessageModSeq(JObject messageJsonData, string mailboxId = null, [CallerMemberName] string memberName = "")
+        public void SetMessageModSeq(JObject messageJsonData, string mailboxId = null, [CallerMemberName] string logName = "")
         {
             lock (LockMessageModSeq)
             {
@@ -68,11 +68,11 @@ namespace QuavaVex.Jws
                         ModSeqChangedThisSession = true;
                         Instance.TestStringDisplay?.Invoke(((long)modSeqNumber).ToString(), "Setting ModSeq: ");
                     }
-                    _logger.Warn("JwsSupport.SetMessageModSeq: ModSeqNumber updated to: {0}  for mailbox: {1}  Called from: {2}", modSeqNumber, mailId, memberName);
+                    _logger.Warn("JwsSupport.SetMessageModSeq: ModSeqNumber updated to: {0}  for mailbox: {1}  Called from: {2}", modSeqNumber, mailId, logName);
                 }
                 else
                 {
-                    _logger.Warn("JwsSupport.SetMessageModSeq: ModSeqNumber can not be updated:  {0}  Called from: {1}", messageJsonData, memberName);
+                    _logger.Warn("JwsSupport.SetMessageModSeq: ModSeqNumber can not be updated:  {0}  Called from: {1}", messageJsonData, logName);
                 }
             }
         } //SetMessageModSeq
@@ -149,7 +149,7 @@ namespace QuavaVex.Jws
             }
         }
 
-        public void LoadIndexedFoldersJson(JObject jsonData,bool userChange = false)
+        public void LoadIndexedFoldersJson(JObject jsonData,bool userChange = false, bool jwsPassTruth = false)
         {
             IEnumerable<JToken> folders = jsonData.JwsGetFolders("INVISIBLE", "CHATS");
 
@@ -173,7 +173,7 @@ namespace QuavaVex.Jws
                 LoadSpecialFolder(folders, TRASH_FOLDER_DESCRIPTOR, TRASH_FOLDER_DESCRIPTOR);
                 LoadSpecialFolder(folders, "BULK", SPAM_FOLDER_DESCRIPTOR);
 
-                if (!EmailModel.Instance.AllMailFolders.Any())
+                if (jwsPassTruth || !EmailModel.Instance.AllMailFolders.Any())
                 {
                     JwsToFolderColllection.UpdateAllFolders(userChange);
                 }
@@ -468,7 +468,7 @@ namespace QuavaVex.Jws
         public QuavaVex.Models.AddressBook.alvavik.XobnifiedState CurrentXobnifiedState { get; set; }
 
         private static JObject MakeBaseAttributeUpdateRequest(string attributeName = "[attributeName]") =>
-            (JObject)"{\r\n    \"id\": \"" + attributeName + "\",\r\n    \"link\": {\r\n        \"type\": \"RELATIVE\",\r\n        \"href\": \"/ws/v3/mailboxes/@.id==[mailboxId]/attributes/@.id==" + attributeName + "\"\r\n    },\r\n    \"value\": {\r\n        \"testAndSet\": \"$(attrituteTestAndSet)\",\r\n    }\r\n}".JsonNetDeserialize();
+            (JObject)("{\r\n    \"id\": \"" + attributeName + "\",\r\n    \"link\": {\r\n        \"type\": \"RELATIVE\",\r\n        \"href\": \"/ws/v3/mailboxes/@.id==[mailboxId]/attributes/@.id==" + attributeName + "\"\r\n    },\r\n    \"value\": {\r\n        \"testAndSet\": \"$(attrituteTestAndSet)\",\r\n    }\r\n}").JsonNetDeserialize();
 
         public static JObject MakeAttributeUpdateRequest(string attributeName, JValue attributeValue)
         {

@@ -103,7 +103,7 @@ namespace QuavaVex.Jws {
                 ? _deleteAMessage
                 : _deleteMessages);
 
-            var requestState = JwsMailRequestWrapper(request, parameters, HandleDeleteMessagesResult,
+            var requestState = JwsMailRequestWrapper(request, parameters, new HardDeleteRequestContext { singleMessageId = singleMessageId, owner = this, sourceFolder = sourceFolder, parameters = parameters }.HandleResponse,
                 mailboxId: GetMailboxId(inMailboxId), host: WebRequestor.Instance.JwsMailHost);
 
             requestState.ContinuationList = remainingMessages?.Any() == true ? remainingMessages.ToList() : null;
@@ -322,8 +322,8 @@ namespace QuavaVex.Jws {
             JwsSupport.WebRequestReaderWithCancelation resultCallback = null;
             resultCallback = new JwsSupport.WebRequestReaderWithCancelation((jsonObj, state, cancellationTokenSource) => 
             {            	
-            	return HandleSaveOrSendMessageResults(jsonObj, state, 
-            		cancellationTokenSource, saveBeforeSend, params1);
+            	return new SaveOrSendRequestContext { saveBeforeSend = saveBeforeSend, parameters = params1, owner = this, inMailboxId = inMailboxId, jsonCallback = jsonCallback, jwsRequest = jwsRequest }
+            		.HandleResponse(jsonObj, state, cancellationTokenSource);
             });
             
             var requestState = JwsMailRequestWrapper(request, params1, resultCallback,

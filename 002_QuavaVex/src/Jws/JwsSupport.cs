@@ -13,6 +13,7 @@ using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+using QuavaVex.ExtensionMethods;
 using QuavaVex.Jws.JsonPathDataReaders;
 using QuavaVex.MailInterfaces;
 using QuavaVex.Models;
@@ -457,6 +458,18 @@ namespace QuavaVex.Jws
             isRenameFolderRequestCalledOnMainThread.NeadsMainThread = false;
         }
 
+        // Creates the folder through JWS, or through a JAS FolderAction request read by jasReader when JWS is off.
+        public void CreateFolder(MailFolderBase parentFolder, string folderName, Action<bool, string> callback, Enums.MailFolderType folderType, WebRequestDataReader jasReader)
+        {
+            if (UseJwsApi())
+            {
+                CreateFolder(out _, parentFolder, folderName, callback: callback);
+                return;
+            }
+            var request = new Jas.Parameters.FolderActionRequest { NewName = folderName, Folder = folderType.GetJasType(true), FolderAction = Jas.Parameters.FolderActionRequest.FolderActionType.Create };
+            EmailModel.Instance.JasRequest(request.ToJson(), string.Empty, jasReader);
+        }
+
         public void CreateFolder(out string error, MailFolderBase parentFolder, string folderName, string inMailboxId = null, string inAccountId = null, Dictionary<string, string> optionalParameters = null, Action<bool, string> callback = null, IJwsRequest jwsRequest = null)
         {
             error = "";
@@ -593,6 +606,13 @@ namespace QuavaVex.Jws
             JwsMailRequestWrapper(req, parameters, reader, false, true, null, GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, null, true, false, 0);
         }
 
+        // Fills the body fetched with the message from the simpleBody part of the same response.
+        private static void UpdateBodyContent(JwsMessageBody body, JObject jsonObj)
+        {
+            body.emailBody = JwsReadData.JwsGetMessageSimpleBody(jsonObj);
+            body.htmlAnnotations = JwsReadData.JwsGetMessageSimpleBodyAnnotations(jsonObj);
+        }
+
         public void GetMessageBody(string messageId, string inMailboxId = null, Dictionary<string, string> optionalParameters = null, Action<JwsMessageBody> bodyCallback = null, IJwsRequest jwsRequest = null, bool inline = false, bool autoCacheToDb = true, bool isFromServer = false)
         {
             var parameters = optionalParameters ?? new Dictionary<string, string>();
@@ -658,7 +678,7 @@ namespace QuavaVex.Jws
 
                                                                       if (data != null)
                                                                       {
-                                                                          UpdateBodyContent(data);
+                                                                          UpdateBodyContent(data, jsonObj);
                                                                           table.InsertOnSubmit(data);
                                                                       }
 
@@ -667,7 +687,7 @@ namespace QuavaVex.Jws
                                                                   catch (ForeignKeyReferenceAlreadyHasValueException e)
                                                                   {
                                                                       _logger.Error("message bodyData already has a value - Exception: {0} - trying again", e);
-                                                                      table.DeleteAllOnSubmit(userContext.GetChangeSet().Deletes);
+                                                                      table.DeleteAllOnSubmit(userContext.GetChangeSet().Deletes.OfType<JwsMessageBody>());
                                                                       try
                                                                       {
                                                                           if (thisItem != null)
@@ -677,7 +697,7 @@ namespace QuavaVex.Jws
 
                                                                           if (data != null)
                                                                           {
-                                                                              UpdateBodyContent(data);
+                                                                              UpdateBodyContent(data, jsonObj);
                                                                               table.InsertOnSubmit(data);
                                                                           }
 
@@ -732,7 +752,7 @@ namespace QuavaVex.Jws
 
                                                                                                   if (data != null)
                                                                                                   {
-                                                                                                      UpdateBodyContent(data);
+                                                                                                      UpdateBodyContent(data, jsonObj);
                                                                                                       table.InsertOnSubmit(data);
                                                                                                   }
 
@@ -741,7 +761,7 @@ namespace QuavaVex.Jws
                                                                                               catch (ForeignKeyReferenceAlreadyHasValueException e)
                                                                                               {
                                                                                                   _logger.Error("message bodyData already has a value - Exception: {0} - trying again", e);
-                                                                                                  table.DeleteAllOnSubmit(userContext.GetChangeSet().Deletes);
+                                                                                                  table.DeleteAllOnSubmit(userContext.GetChangeSet().Deletes.OfType<JwsMessageBody>());
                                                                                                   try
                                                                                                   {
                                                                                                       if (thisItem != null)
@@ -751,7 +771,7 @@ namespace QuavaVex.Jws
 
                                                                                                       if (data != null)
                                                                                                       {
-                                                                                                          UpdateBodyContent(data);
+                                                                                                          UpdateBodyContent(data, jsonObj);
                                                                                                           table.InsertOnSubmit(data);
                                                                                                       }
 
@@ -805,7 +825,7 @@ namespace QuavaVex.Jws
             JwsRequestor.Instance.MailRequest(req, reader, false, true, parameters, null, GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, true, 0);
         }
 
-        public void GetMessageAndBody(string messageId, string inMailboxId = null, Dictionary<string, string> optionalParameters = null, Action<JwsMessageData> dataCallback = null, IJwsRequest jwsRequest = null, bool inline = false, bool autoCacheToDb = true, bool mustFetchFromServer = false, bool skipErrorInterceptor = false)
+        public void GetMessageAndBody(string messageId, string inMailboxId = null, Dictionary<string, string> optionalParameters = null, Action<JwsMessageData> downloaded = null, IJwsRequest jwsRequest = null, bool inline = false, bool autoCacheToDb = true, bool mustFetchFromServer = false, bool skipErrorInterceptor = false, bool convertInlineImages = false)
         {
             var parameters = optionalParameters ?? new Dictionary<string, string>();
 
@@ -816,7 +836,7 @@ namespace QuavaVex.Jws
 
             JwsMessageData item = null;
 
-            if (!mustFetchFromServer)
+            if (!mustFetchFromServer && !convertInlineImages)
             {
                 using (var context = Database.Instance.OpenUserContext())
                 {
@@ -826,7 +846,7 @@ namespace QuavaVex.Jws
                     if (item != null)
                     {
                         item.bodyData = database.GetTable<JwsMessageBody>(context)?.SingleOrDefault(d => d.id == parameters["[messageId]"]);
-                        dataCallback?.Invoke(item);
+                        downloaded?.Invoke(item);
                         if (Instance.TestDisplayCallback != null)
                         {
                             var data = JObject.FromObject(item);
@@ -846,7 +866,7 @@ namespace QuavaVex.Jws
                                   .JwsGetSavedMessage()?
                                   .ToObject<JwsMessageData>();
 
-                    dataCallback?.Invoke(msgData);
+                    downloaded?.Invoke(msgData);
                     return JasRequestHandlerResult.Success;
                 });
 
@@ -875,7 +895,7 @@ namespace QuavaVex.Jws
             }
         }
 
-        public void SearchForMessages(string mailAddress = null, string subjectWords = null, string bodyWords = null, string contentWords = null, DateTime? startDate = null, DateTime? endDate = null, string inMailboxId = null, int offset = 0, Dictionary<string, string> optionalParameters = null, Action<IEnumerable<JwsMessageData>> messagesCallback = null, IJwsRequest jwsRequest = null, bool? getAllMessages = null)
+        public void SearchForMessages(string mailAddress = null, string subjectWords = null, string bodyWords = null, string contentWords = null, DateTime? startDate = null, DateTime? endDate = null, string inMailboxId = null, int offset = 0, Dictionary<string, string> optionalParameters = null, Action<IEnumerable<JwsMessageData>> messagesCallback = null, IJwsRequest jwsRequest = null, bool? getAllMessages = null, bool searchContacts = false)
         {
             var parameters = optionalParameters ?? new Dictionary<string, string>();
             var query = new StringBuilder();

@@ -16,6 +16,7 @@ namespace QuavaVex.Jws
         public string sendingName { get; set; }
         public string primaryEmail { get; set; }
         public HashSet<string> emailAliases { get; set; }
+        public string MessageFiltersSsid => $"USER_MESSAGE_FILTERS_CACHE_[accountId]_{JwsSupport.Instance.GetJwsDataItem(JwsSupport.ACCOUNT_ID)}";
 
         public void Load(JObject jsonObj)
         {

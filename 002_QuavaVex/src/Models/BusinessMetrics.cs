@@ -89,7 +89,7 @@ namespace QuavaVex.Models
         /// <param name="pageType"></param>
         /// <param name="previewPane"></param>
         public void TrackView(BusinessMetricType type, string pageNameFormat, string viewContext,
-                    string mailKey, String query, PageType pageType, PreviewPane previewPane)
+                    string mailKey, String query = "", PageType pageType = PageType.Utility, PreviewPane previewPane = PreviewPane.None)
         {
             try
             {

@@ -2364,7 +2364,7 @@ namespace QuavaVex.Models
             return result;
         }
 
-        public UserDbContext OpenUserContext(string inUserName = null, bool backupBadFiles = true)
+        public UserDbContext OpenUserContext(string inUserName = null, bool backupBadFiles = true, bool readOnly = false, bool updateOnlyIfConnectionIsNull = false, bool loadSyncRow = false)
         {
             LastUserEncryptionStatus = "";
             if (!GlobalDbClientEncryption)
@@ -3614,6 +3614,8 @@ namespace QuavaVex.Models
             return row;
         }
 
+        public IDataRow InsertOrReplace<T>(T row, DataContext context) where T : IDataRow => InsertOrReplace((IDataRow)row, context);
+
         public IDataRow GetRowToModify(IDataRow row, DataContext context, bool mayBeNew = true)
         {
             ITable table;
@@ -3629,6 +3631,14 @@ namespace QuavaVex.Models
                 return row;
             }
             return null;
+        }
+
+        public List<JwsMessageData> GetAllEmailDataCopy()
+        {
+            using (var context = OpenUserContext())
+            {
+                return GetTable<JwsMessageData>(context)?.ToList() ?? new List<JwsMessageData>();
+            }
         }
 
         public Table<TEntity> GetTable<TEntity>(DataContext context) where TEntity : class
@@ -3756,7 +3766,7 @@ namespace QuavaVex.Models
             }
         }
 
-        public object QuerySingleValue(SqlTransactionWrapper sqlWrapper, string paramateriedStatement, string nameBase, params object[] values)
+        public object QuerySingleValue(SqlTransactionWrapper sqlWrapper, string paramateriedStatement, string nameBase = null, params object[] values)
         {
             return QuerySingleValue(sqlWrapper.Command, paramateriedStatement, nameBase, values);
         }

@@ -581,6 +581,14 @@ namespace QuavaVex.Models
 
         #endregion  SqlRow
 
+        public static EmailData GetMailDataById(string uid, string folder = null, DataContext context = null)
+            {
+            EmailData record = Database.Instance.GetTable<EmailData>(context ?? Database.Instance.UserContext)?.SingleOrDefault(x => x.uid == uid);
+            if (null != record && null != folder)
+                record.Folder = folder;
+            return record;
+            }
+
         public static void InsertOrReplace(EmailData changed, DataContext context)
             {
             using ( Database.IDataRow row = Database.Instance.InsertOrReplace(changed, context) )

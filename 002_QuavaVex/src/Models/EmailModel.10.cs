@@ -225,7 +225,7 @@ namespace QuavaVex.Models
         /// The post deserialization handler.
         /// </param>
         public void ProcessJasResponse<T>(string requestJson, bool isAutomatic, Action<bool, string, T> postDeserializationHandler = null,
-            AddresBookCallbackHandler callback = null, bool useMainThread = true, bool needsSyncMessages = false) where T : IJasResponse
+            AddresBookCallbackHandler callback = null, bool useMainThread = true, bool needsSyncMessages = false, bool immediatelyDumpPasLog = false) where T : IJasResponse
         {
             T payload;
 
@@ -309,6 +309,10 @@ namespace QuavaVex.Models
                 {
                     _logger.Error("JAS operation failed due to ERROR {0}.", errCode);
                     this.TryToTrackWebRequestError("WebRequestJASErrorResponse", webRequest != null && !string.IsNullOrEmpty(webRequest.RetryUrl) ? webRequest.RetryUrl.StripUrlParameters() : "", errCode);
+                }
+                if (immediatelyDumpPasLog)
+                {
+                    NLog.LogManager.Flush();
                 }
 
                 if (postDeserializationHandler != null)

@@ -250,7 +250,7 @@ namespace QuavaVex.Models
             return (getMsgList || syncMsgs || badStatus);
         }
 
-        public WebRequestState JasRequest(string jsonWithBrackets, string morePostParameters, WebRequestState state, List<LocalAttachment> attachments = null, bool needsSyncMessages = false, bool skipErrorHandler = false, bool startRequest = true)
+        public WebRequestState JasRequest(string jsonWithBrackets, string morePostParameters, WebRequestState state, List<LocalAttachment> attachments = null, bool needsSyncMessages = false, bool skipErrorHandler = false, bool startRequest = true, bool forceTls11 = false)
         {
             if (JwsSupport.UseJwsApi() &&
                 !jsonWithBrackets.Contains("\"action\":\"Address") && // don't log the AddressBook calls
@@ -341,6 +341,8 @@ namespace QuavaVex.Models
                     state.AddResponseHandler(JasRefresh);
             }
 
+            if (forceTls11)
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11;
             WebRequestState request = WebRequestor.Instance.RequestAsynchronous(url, jsonToPost, state, attachments, false);
 
             if (startRequest)

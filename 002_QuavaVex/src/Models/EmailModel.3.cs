@@ -32,6 +32,7 @@ using QuavaVex.MailInterfaces;
 using QuavaVex.Properties;
 using QuavaVex.Util;
 using QuavaVex.Views;
+using Microsoft.Practices.Prism.Mvvm;
 using NLog;
 
 #endregion
@@ -497,6 +498,46 @@ namespace QuavaVex.Models
         #endregion Singleton
 
         #region Data and instance members
+
+        public const string SHARED_ATAG = "SHARED.atag";
+        public const string AtagPrefix = "EMAIL.atag.";
+        public const string AtagNextValidationTimePrefix = "EMAIL.nextValidationTime.";
+        public const string FolderIsLoaded = "EMAIL.Loaded.";
+        public const string FolderCacheId = "EMAIL.CacheId.";
+        public const string FolderContctx = "EMAIL.Contctx.";
+        public const string FolderCountFails = "EMAIL.CountFails.";
+        public const string FolderInProgresAtag = "EMAIL.InProgressAtag.";
+        public const string AutomaticFlag = "automatic=true";
+        public const string MessageActionAwaitingSync = "AwaitingSync";
+        public const string MessageActionNonAction = "NonAction";
+        private const int MAILBOX_CLOSED_EVENTS_PER_UPDATE = 2;
+        private const int DEACTIVATED_EVENTS_PER_UPDATE = 4;
+        private const int IDLE_EVENTS_PER_UPDATE = 8;
+        private const int SLOWEST_IDLE_EVENTS_PER_UPDATE = 16;
+        private const long TICKS_PER_SECOND = TimeSpan.TicksPerSecond;
+
+        private static EmailModel _instance;
+        private JavaScriptSerializer _serializer;
+        private System.Timers.Timer _refreshTimer;
+        private System.Timers.Timer _alvavikGroupUpdateTimer;
+        private System.Timers.Timer _xobnificationTimer;
+        private bool _accountMigratedToOath;
+        private HashSet<WebRequestState> _activeRequests;
+        private bool _aimPhoneBeaconFired;
+        private int _autoSaveOnHostInterval;
+        private bool _canAddToCurrentAttachmentsQueue;
+        private bool _cyvinixIdle;
+        private GetMessagesRequest _getMessagesInFolder;
+        private bool _inboxRefreshStarted;
+        private HashSet<string> _searchResultsIds;
+        private bool _skipEmailCountUntilNextSync;
+        private bool _CurrentFolderIsLocal;
+        private string currentFolder;
+        private long messageCount;
+        private int messageProcessed;
+        private int totalMessagesToProcess;
+        private int spamCount;
+        private ConcurrentDictionary<string, CancellationTokenSource> LocalFolderCancellations = new ConcurrentDictionary<string, CancellationTokenSource>();
 
         private IMailFolderConverter folderConvert = new JasMailFolderConverter();
         private readonly Logger logger = LogManager.GetLogger("EmailModel");

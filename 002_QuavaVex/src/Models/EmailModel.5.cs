@@ -610,31 +610,28 @@ namespace QuavaVex.Models
                 var database = Database.Instance;
                 var localEmails = (IEnumerable<JwsMessageData>)database.GetAllEmailDataCopy().ToList();
 
-                IEnumerable<JwsMessageObject> match = null;
+                IEnumerable<JwsMessageData> match = null;
+                var lowerKeyword = keyword?.ToLower() ?? string.Empty;
+                var inRange = localEmails.Where(d => d.emailTimestampMs > startDateAsJavaTime && d.emailTimestampMs < endDateAsJavaTime);
 
-                if (JwsSupport.Instance.MessageCache.MailboxFolder?.Values != null)
+                switch (filter)
                 {
-                    switch (filter)
-                    {
-                        case Enums.EmailSearchFilter.SubjectOnly:
-                            match = JwsSupport.Instance.MessageCache.MailboxFolder.Values.Where(d => d.subject_search.Contains(keyword)
-                                        && d.timeReceived > startDateAsJavaTime && d.timeReceived < endDateAsJavaTime);
-                            break;
+                    case Enums.EmailSearchFilter.SubjectOnly:
+                        match = inRange.Where(d => d.subject?.ToLower().Contains(lowerKeyword) == true);
+                        break;
 
-                        case Enums.EmailSearchFilter.EmailAddressOnly:
-                        case Enums.EmailSearchFilter.EmailAddressAndSubject:
-                        case Enums.EmailSearchFilter.EmailAll:
-                            match = JwsSupport.Instance.MessageCache.SearchFolder.Values.Where(d => d.subject_search.Contains(keyword)
-                                        && d.timeReceived > startDateAsJavaTime && d.timeReceived < endDateAsJavaTime);
-                            break;
-                    }
+                    case Enums.EmailSearchFilter.EmailAddressOnly:
+                    case Enums.EmailSearchFilter.EmailAddressAndSubject:
+                    case Enums.EmailSearchFilter.EmailAll:
+                        match = inRange.Where(d => JwsEmailContactsMatch(filter, d, lowerKeyword));
+                        break;
                 }
 
                 if (match != null)
                 {
                     try
                     {
-                        JwsSupport.Instance.MessageCache.ConvertCachedMessage(match, false);
+                        JwsSupport.Instance.MessageCache.SearchFolder.AppendUniqueOnly(match.ToList());
                     }
                     catch (Exception ex)
                     {

@@ -120,7 +120,7 @@ namespace QuavaVex.Models
         }
 
         public void GetMessageAsync(string uid, string folder, bool blockContentsFromUnknonwnSender = true, Action<bool, EmailData> callback = null, 
-                                    bool needsMainThread = true, bool isAutomatic = false, bool skipErrorHandler = false)
+                                    bool needsMainThread = true, bool isAutomatic = false, bool skipErrorHandler = false, bool keepInCache = false)
         {
             _logger.Warn("Calling GetMessage");
 
@@ -141,6 +141,15 @@ namespace QuavaVex.Models
 
                     if (callback != null)
                         callback(success, emailData);
+                    if (success && keepInCache)
+                        Database.Instance.WithUserContext(context =>
+                        {
+                            if (EmailData.GetMailDataById(uid, null, context) == null)
+                            {
+                                emailData.InsertOnSubmit(context);
+                                Database.Instance.Submit(context, false);
+                            }
+                        });
                     return success;
                 },
                 null, false, skipErrorHandler);
@@ -565,7 +574,7 @@ namespace QuavaVex.Models
                 {
                     if (!hasAskedForConfirmation)
                     {
-                        if ((int)DialogResult.Yes != DialogHandler.ShowLanravexMessage(QuavaVex.Properties.Resources.AddToAddressBookCaption,
+                        if (QuavaVex.Views.MessageBoxEx.SelectedButton.OK != DialogHandler.ShowLanravexMessage(QuavaVex.Properties.Resources.AddToAddressBookCaption,
                                 QuavaVex.Properties.Resources.AddToAddressBookMessage, QuavaVex.Properties.Resources.AddToAddressBookCancelLabel,
                                 false, isButtonOrangeRight: true, okLabel: QuavaVex.Properties.Resources.AddToAddressBookOkLabel))
                         {

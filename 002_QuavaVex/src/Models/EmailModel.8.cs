@@ -459,7 +459,7 @@ namespace QuavaVex.Models
                             }
                             catch (Exception ex)
                             {
-                                logger.Error(ex, "Unable to read mail data for {0} / {1}", item.folder, item.uid);
+                                logger.Error(ex, "Unable to read mail data for {0} / {1}", item.Folder, item.uid);
                                 continue;
                             }
 

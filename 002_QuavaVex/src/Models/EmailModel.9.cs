@@ -41,7 +41,7 @@ namespace QuavaVex.Models
                     !string.IsNullOrWhiteSpace(folder.Path) && string.Compare(folder.DisplayName.Trim(), newName.Trim(), true) != 0)//no need to do anything if same name
                 {
                     string error;
-                    IMailFolder parentFolder = GetParentFolder(folder);
+                    MailFolderBase parentFolder = GetParentFolder(folder);
                     if (IsNewFolderNameValid(parentFolder, newName, out error))
                     {
                         string errorString = null;
@@ -89,7 +89,7 @@ namespace QuavaVex.Models
                     var errorString = string.Empty;
                     Database.Instance.WithUserContext(dc =>
                     {
-                        var mailFolder = new MailFolder(QuavaVex.Enums.MailFolderType.Standard, IsLocal, folderName);
+                        var mailFolder = new MailFolder(QuavaVex.Enums.MailFolderType.Standard, parentFolder.IsLocal, folderName);
                         mailFolder.IsSelectable = mailFolder.IsDeletable = mailFolder.IsRenamable = mailFolder.IsSelectable = mailFolder.IsMoveable = true;
                         mailFolder.CreatedLocal = true;
                         var existingMailFolders = dc.GetTable<DBMailFolder>();
@@ -131,12 +131,14 @@ namespace QuavaVex.Models
                 if (JwsSupport.UseJwsApi() == false)
                 {
                     var request = jasRequest.ToJson();
-                    JasRequest(request, isAutomatic ? AutomaticFlag : string.Empty, new WebRequestDataReader((errorReason, responseData) =>
+                    JasRequest(request, isAutomatic ? AutomaticFlag : string.Empty, new WebRequestDataReader((responseData, state) =>
                      {
+                         bool success = ReadFolderActionResponse(responseData, out _, out FolderActionResponse response);
                          if (asynCallback != null)
                          {
-                             asynCallback(errorReason == WebExceptionStatus.Success, responseData);
+                             asynCallback(success, response?.Error);
                          }
+                         return success;
                      }));
                 }
 
@@ -554,9 +556,10 @@ namespace QuavaVex.Models
         /// the callback handler.</param>
         /// <param name="appendAddresses">whether the addresses will be appended to the group</param>
         /// <param name="removeAddresses">whether the addresses will be removed the group</param>
-        public void UpdateDistributionListAsync(string name, IMailList groupData, IEnumerable<string> contactUids, IEnumerable<string> emailAddresses, AddresBookCallbackHandler<IMailList> callback = null, bool appendAddresses = true, bool removeAddresses = true, bool syncGroups = true)
+        public void UpdateDistributionListAsync(string name, IMailList groupData, IEnumerable<string> contactUids, IEnumerable<string> emailAddresses, AddresBookCallbackHandler<IMailList> callback = null, bool appendAddresses = true, bool removeAddresses = true, bool syncGroups = true, bool saveToServer = true, bool isPrimaryUpdate = false)
         {
             var errorString = string.Empty;
+            syncGroups |= isPrimaryUpdate;
             if(AddressBookGroups!=null)
             {
                 foreach (var existingGroup in AddressBookGroups.all_groups)
@@ -566,6 +569,11 @@ namespace QuavaVex.Models
                         existingGroup.name = name;
                     }
                 }
+            }
+            if (!saveToServer)
+            {
+                callback?.Invoke(true, errorString, groupData);
+                return;
             }
             if (emailAddresses?.Any() ?? false)
             {

@@ -154,7 +154,7 @@ namespace QuavaVex.Models
 											StripLinksFromUnknownSenders = true
 										}).ToJson();
 
-										WebRequestState state = JasRequest(requestJson, AutomaticFlag);
+										WebRequestState state = JasRequest(requestJson, AutomaticFlag, new WebRequestState(), startRequest: false);
 										state.Request.ReadWriteTimeout = (int)TimeSpan.FromSeconds(61).TotalMilliseconds;
 										state.StreamRequestSynchronous();
 										EmailData eData = null;
@@ -166,7 +166,7 @@ namespace QuavaVex.Models
 											state.StatusCode = response is HttpWebResponse httpResponse ? httpResponse.StatusCode : HttpStatusCode.OK;
 											StreamOrString ra = new StreamOrString(response.GetResponseStream());
 											sawHardFailure = state.IsErrored();
-											eData = EmailModel.LoadEmailItemData(ra, requestJson);
+											eData = LoadEmailItemData(ra, requestJson);
 										}
 										catch (Exception ex)
 										{

@@ -639,7 +639,7 @@ namespace QuavaVex.Models
             }
          }
 
-         download = DownloadManager.Instance.StartAttachmentImport(info.UserContext, data.uid,
+         download = FileDownloads.DownloadManager.Instance.StartAttachmentImport(info.UserContext, data.uid,
                         String.IsNullOrEmpty(attachmentName) ? attachmentId : attachmentName,
                         fileData.Length, contentHeaders, false);
 

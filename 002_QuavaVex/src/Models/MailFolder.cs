@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using QuavaVex.ExtensionMethods;
 using QuavaVex.Enums;
 using QuavaVex.MailInterfaces;
 using QuavaVex.Models.Email;
@@ -82,6 +83,25 @@ namespace QuavaVex.Models
             localFolderInfo = inLocalFolder;
             this.displayName = localFolderInfo.FolderLeafName;
             this.Type = MailFolderType.LocalPersonal;
+        }
+
+        public MailFolder(MailFolderType type, bool isLocal, string name)
+        {
+            this.Type = type;
+            this.isLocal = isLocal;
+            this.displayName = name;
+        }
+
+        public MailFolderType FolderType => Type;
+        public bool CreatedLocal { get; set; }
+        public bool IsDeletable { get; set; }
+        public bool IsMoveable { get; set; }
+        public bool IsRenamable { get; set; }
+        public bool IsSelectable { get; set; }
+
+        public MailFolderBase FindByComparator(System.Func<MailFolderBase, bool> comparator)
+        {
+            return comparator(this) ? this : SubFolders.SelectManyNested(f => f.SubFolders).FirstOrDefault(comparator);
         }
 
         protected override int TotalMessageCountOverride(int rawTotalMessageCount)

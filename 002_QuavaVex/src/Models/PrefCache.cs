@@ -521,9 +521,8 @@ namespace QuavaVex.Models
             return defVal;
         }
 
-        public T GetPref<T>(string key, T defVal, bool isGlobal = false, bool stickGlobal = false)
+        public T GetPref<T>(string key, T defVal, bool isGlobal = false)
         {
-            isGlobal |= stickGlobal;
             switch ((object)defVal)
             {
                 case bool b: return (T)(object)GetPref(key, b, isGlobal);

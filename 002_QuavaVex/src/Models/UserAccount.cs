@@ -477,13 +477,13 @@ namespace QuavaVex.Models
         /// <param name="needsFullSignin">Needs full signin does what it implies, say true when
         /// you need to make sure the cookies are sent to the domains server.</param>
         /// <returns>returns whether signin should proceed. If false is returned weblogin will also be false.</returns>
-        public bool ResignonAccount(bool needsFullSignin, WebRequestState retry = null, ResignOnReason reason = ResignOnReason.SignOn)
+        public bool ResignonAccount(bool needsFullSignin = false, WebRequestState startMailRequestState = null, ResignOnReason resignOnReason = ResignOnReason.SignOn)
         {
             bool retValue = !string.IsNullOrEmpty(Screenname) &&
-                (!string.IsNullOrEmpty(RefreshToken) || reason == ResignOnReason.Token_Renewal && !string.IsNullOrWhiteSpace(OnLineRefreshToken));
+                (!string.IsNullOrEmpty(RefreshToken) || resignOnReason == ResignOnReason.Token_Renewal && !string.IsNullOrWhiteSpace(OnLineRefreshToken));
             if (retValue)
             {
-                if (reason == ResignOnReason.Switch_Users)
+                if (resignOnReason == ResignOnReason.Switch_Users)
                 {
                     if (Active.IsSignedIn)
                     {
@@ -499,7 +499,7 @@ namespace QuavaVex.Models
                 }
 
                 var provider = IdentityProviderFactory.GetIdentityProvider();
-                provider.RefreshToken(OnLineRefreshToken, needsFullSignin, retry);
+                provider.RefreshToken(OnLineRefreshToken, needsFullSignin, startMailRequestState);
             }
 
             return retValue;

@@ -624,5 +624,29 @@ namespace QuavaVex.Properties {
                 return ResourceManager.GetString("ZZZScratchString", resourceCulture);
             }
         }
+        
+        public static string ChatSettingsGetSettingsUrl {
+            get {
+                return ResourceManager.GetString("ChatSettingsGetSettingsUrl", resourceCulture);
+            }
+        }
+        
+        public static string ChatSettingsSaveSettingsUrl {
+            get {
+                return ResourceManager.GetString("ChatSettingsSaveSettingsUrl", resourceCulture);
+            }
+        }
+        
+        public static string MailFolderDisplayNameWithCountFormat {
+            get {
+                return ResourceManager.GetString("MailFolderDisplayNameWithCountFormat", resourceCulture);
+            }
+        }
+        
+        public static string ChatWindowNameFormat {
+            get {
+                return ResourceManager.GetString("ChatWindowNameFormat", resourceCulture);
+            }
+        }
     }
 }

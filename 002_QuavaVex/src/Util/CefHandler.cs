@@ -22,6 +22,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Web;
+using HttpUtility = System.Web.HttpUtility;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;

@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
+using HttpUtility = System.Web.HttpUtility;
 using System.Web.Script.Serialization;
 using System.Windows;
 using RenroTix;
@@ -59,7 +60,7 @@ namespace QuavaVex.Util
         private readonly string PrintPreviewViewType = typeof(PrintPreview).ToString();
         private readonly string TextEditorViewType = typeof (TextEditor).ToString();
         private readonly string FullMailHeaderViewType = typeof(FullMailHeadersViewer).ToString();
-        private readonly string DownloadManagerViewType = typeof(DownloadManager).ToString();
+        private readonly string DownloadManagerViewType = typeof(QuavaVex.Views.DownloadManager).ToString();
         private readonly string SelectIconViewType = typeof(SelectIconWindow).ToString();
         private readonly string SoundChooserWindowViewType = typeof(SoundCustomizerWindow).ToString();
         private readonly string AddressBookPrintViewType = typeof(AddressBookPrint).ToString();
@@ -283,7 +284,7 @@ namespace QuavaVex.Util
             // To
             mailData.Tos = new List<MailInterfaces.IEmailAddress>();
             string tagetAddress = PrefCache.Instance.GetPref("TestConfig.EmailLogRecipient",
-                "error-logs@northwind.example", stickGlobal: true);
+                "error-logs@northwind.example", isGlobal: true);
             mailData.Tos.Add(
                 new EmailAddress
                 {
@@ -560,7 +561,7 @@ namespace QuavaVex.Util
                         var foundFiles = dirinfo.GetFiles("*.dmp");
                         if (foundFiles.Length > 0)
                         {
-                            var maxDumpAge = Models.PrefCache.Instance.GetPref("Config.MaxDumpAge", 24L, stickGlobal: true);
+                            var maxDumpAge = Models.PrefCache.Instance.GetPref("Config.MaxDumpAge", 24L, isGlobal: true);
                             var oldestFileDate = DateTime.Now - TimeSpan.FromHours(maxDumpAge);
 
                             var newestDump = (dirinfo.GetFiles("*.dmp").OrderByDescending(f => f.LastWriteTime).Where(f => f.LastWriteTime > oldestFileDate)).FirstOrDefault();
@@ -989,7 +990,7 @@ namespace QuavaVex.Util
 
                     case "welcome":
                         commandData.form = typeof(Views.Welcome).ToString();
-                        commandData.url = PrefCache.Instance.GetPref("TestConfig.WelcomeOverride", Properties.Resources.UrlWelcome, stickGlobal: true);
+                        commandData.url = PrefCache.Instance.GetPref("TestConfig.WelcomeOverride", Properties.Resources.UrlWelcome, isGlobal: true);
 
                         createdOrDisplayed = WindowManager.Instance.FormByName(commandData);
                         break;
@@ -1842,7 +1843,7 @@ namespace QuavaVex.Util
                         break;
 
                     case "startTestServer":
-                        if (PrefCache.Instance.GetPref("TestConfig.ShowDebugMenu", false, stickGlobal:true))
+                        if (PrefCache.Instance.GetPref("TestConfig.ShowDebugMenu", false, isGlobal: true))
                         {
                             string serverResponse = commandData.GetContextData();
                             bool asHtml = serverResponse?.StartsWith("<html>") ?? false;
@@ -1925,7 +1926,7 @@ namespace QuavaVex.Util
                         }
 
                     case "showDevTools":
-                        if (PrefCache.Instance.GetPref("TestConfig.ShowDebugMenu", false, stickGlobal: true))
+                        if (PrefCache.Instance.GetPref("TestConfig.ShowDebugMenu", false, isGlobal: true))
                         {
                             var win = WindowManager.Instance.MdiManager.GetActiveMdiChild();
                             if (win == null)
@@ -2273,7 +2274,7 @@ namespace QuavaVex.Util
                         break;
 
                     case "setUAS":
-                        CefHandler.OverrideUserAgentString = commandData.target;
+                        BrowserControl.OverrideUserAgentString = commandData.target;
                         break;
 
                     case "clearRecentFavs":
@@ -2582,7 +2583,7 @@ namespace QuavaVex.Util
             string cmd;
             if (nonDisabled)
             {
-                if (Models.PrefCache.Instance.GetPref("testconfig.getInteractiveTasks", false, stickGlobal:true))
+                if (Models.PrefCache.Instance.GetPref("testconfig.getInteractiveTasks", false, isGlobal: true))
                 {
                     cmd = " \r\n                Get-ScheduledTask | foreach { If (([xml](Export-ScheduledTask -TaskName $_.TaskName -TaskPath $_.TaskPath)).GetElementsByTagName(\"LogonType\").'#text' -eq \"InteractiveToken\" -and $_.State -ne \"Disabled\") { $_.TaskName } }";
                 }
@@ -2593,7 +2594,7 @@ namespace QuavaVex.Util
             }
             else
             {
-                if (Models.PrefCache.Instance.GetPref("testconfig.getInteractiveTasks", false, stickGlobal: true))
+                if (Models.PrefCache.Instance.GetPref("testconfig.getInteractiveTasks", false, isGlobal: true))
                 {
                     cmd = " \r\n                Get-ScheduledTask | foreach { If (([xml](Export-ScheduledTask -TaskName $_.TaskName -TaskPath $_.TaskPath)).GetElementsByTagName(\"LogonType\").'#text' -eq \"InteractiveToken\") { $_.TaskName } }";
                 }

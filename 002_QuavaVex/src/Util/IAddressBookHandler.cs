@@ -23,7 +23,7 @@ namespace QuavaVex.Util
     void AddDistributionListAsync(string name, IEnumerable<string> contactUids, IEnumerable<string> emailAddresses, AddresBookCallbackHandler<IMailList> callback = null);
     void UpdateDistributionListAsync(string name, IMailList groupData,
       IEnumerable<string> contactUids, IEnumerable<string> emailAddresses, AddresBookCallbackHandler<IMailList> callback = null,
-      bool appendAddresses = true, bool removeAddresses = true, bool updateGroups = true);
+      bool appendAddresses = true, bool removeAddresses = true, bool updateGroups = true, bool saveToServer = true, bool isPrimaryUpdate = false);
     bool CanAddCategory(string categoryName, out string error);
     IMailList CreateEmptyDistributionList();
     void GetDistributionListAsync(string uid, AddresBookCallbackHandler<IMailList> callback);

@@ -12,7 +12,7 @@ namespace QuavaVex.Util
     void Initialize();
     Task<IEnumerable<IFavoriteItem>> Get();
     Task<ActionResult> Add(string parentId, FavoriteAssetType type, string name, string url, DuplicateNameHandler nameConflictHandler, string newFolderName = null);
-    Task<ActionResult> Add(string parentId, FavoriteAssetType type, string name, string url);
+    Task<ActionResult> Add(string parentId, FavoriteAssetType type, string name, string url, string parentIntialFolderName = null);
     Task<bool> BulkAdd(IEnumerable<IFavoriteItem> dataSet, bool replace);
     Task<ActionResult> Move(string destinationId, DuplicateNameHandler nameConflictHandler, IEnumerable<IFavoriteItem> items);
     Task<ActionResult> Update(string id, string name=null, string url=null);

@@ -160,7 +160,7 @@ namespace QuavaVex.Util
         public string UserName { get; private set; } = "";
 
         private Action<string> _loggerCallback;
-        public SqlTransactionWrapper(string inUserName = null, bool startTransaction = true, Action<string> loggerCallback = null)
+        public SqlTransactionWrapper(string inUserName = null, bool commit = true, Action<string> loggerCallback = null)
         {
             Database.SingleTranscationLock.AcquireLock(this);
 
@@ -184,7 +184,7 @@ namespace QuavaVex.Util
             {
                 SqlTransactionWrapperHasLock = true;
                 UserName = inUserName;
-                if (startTransaction)
+                if (commit)
                 {
                     if (!Context.Connection.State.HasFlag(System.Data.ConnectionState.Open))
                     {

@@ -30,6 +30,7 @@ namespace QuavaVex.Util
         private static readonly string[] _urlAttributes = { "href", "src", "dynsrc", "lowsrc", "background", "action" };
         private static readonly Regex _whitespace = new Regex(@"\s+", RegexOptions.Compiled);
         private static readonly Regex _findLinks = new Regex(@"\b(?:https?://|www\.)[^\s<>""]+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex _numericEntity = new Regex(@"&#(?:[xX]([0-9a-fA-F]{1,6})|([0-9]{1,7}));?", RegexOptions.Compiled);
         private static readonly Regex _dataUri = new Regex(@"^\s*data:([^;,]+)(?:;[^,;]*)*;base64,(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
 
         private static HtmlDocument Load(string html)
@@ -238,7 +239,10 @@ namespace QuavaVex.Util
 
         private static bool IsScriptUrl(string value)
         {
-            string url = new string(HtmlEntity.DeEntitize(value ?? "").Where(c => !char.IsWhiteSpace(c) && !char.IsControl(c)).ToArray());
+            string decoded = _numericEntity.Replace(value ?? "", m => m.Groups[1].Success
+                ? char.ConvertFromUtf32(Convert.ToInt32(m.Groups[1].Value, 16) & 0xFFFF)
+                : char.ConvertFromUtf32(int.Parse(m.Groups[2].Value) & 0xFFFF));
+            string url = new string(WebUtility.HtmlDecode(decoded).Where(c => !char.IsWhiteSpace(c) && !char.IsControl(c)).ToArray());
             return url.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase) || url.StartsWith("vbscript:", StringComparison.OrdinalIgnoreCase);
         }
 

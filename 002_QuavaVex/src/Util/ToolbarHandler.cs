@@ -538,7 +538,7 @@ namespace QuavaVex.Util
 
         // Add a new item to the toolbar
         // Return value is the unique ID to name this entry, or -1 if failed
-        public int AddItemToCarousel(string targetURL, string iconURL, string label, bool storeItem = true, ToolbarItemData.ItemSources source = ToolbarItemData.ItemSources.Unknown, Database.UserDbContext dbContext = null, string favIconUrl = "", bool showErrorMessages = false, bool trackUrl = false, string inputOptions = "", int priority = 10, string publishedID = "")
+        public int AddItemToCarousel(string targetURL, string iconURL, string label, bool storeItem = true, ToolbarItemData.ItemSources source = ToolbarItemData.ItemSources.Unknown, Database.UserDbContext dbContext = null, string favIcon = "", bool showErrorMessages = false, bool trackUrl = false, string inputOptions = "", int priority = 10, string publishedID = "")
         {
             int result = -1;
 
@@ -548,7 +548,7 @@ namespace QuavaVex.Util
                 result = desiredID;
 
                 // Commit and increment only if we got through the checks to actually add it
-                if (AddItemToCarousel(desiredID, targetURL, iconURL, label, storeItem, source, dbContext, favIconUrl, "", showErrorMessages, trackUrl, inputOptions, priority, publishedID))
+                if (AddItemToCarousel(desiredID, targetURL, iconURL, label, storeItem, source, dbContext, favIcon, "", showErrorMessages, trackUrl, inputOptions, priority, publishedID))
                 {
                     _nextItemID++;
                 }

@@ -159,7 +159,7 @@ namespace QuavaVex.Util
 				isFirstCall = false;
 				isDebugMenuLevelIsOn = PrefCache.Instance.GetPref("TestConfig.ShowDebugMenu", false, true);
 				toggleFeatrueToken = GlobalEventHandler.Instance.GetEvent<ToggleFeatureEvent>().Subscribe((feature) => {
-					if (feature == QuavaVex.Events.ToggaleableFeatrues.Id.Debug){
+					if (feature == QuavaVex.Events.ToggaleableFeatrues.Id.DebugMenu){
                         UpdateLoggingLevel();
                     }
 				}, true);

@@ -770,7 +770,7 @@ namespace QuavaVex.ViewModels
 
                 if (allContacts)
                 {
-                    fetchDLists = Task.Run(() =>
+                    fetchDLists = Task.Run<IEnumerable<IMailList>>(() =>
                     {
                         List<IMailList> retVal = new List<IMailList>();
                         mailLists = this.ExtractGroups();
@@ -1576,7 +1576,7 @@ namespace QuavaVex.ViewModels
         private IEnumerable<IMailList> ExtractGroups()
         {
             IEnumerable<IMailList> lists = new List<IMailList>();
-            var ret = EmailModel.Instance?.AddressBookGroups?.ConvertToAddressBookData();
+            IEnumerable<IMailList> ret = EmailModel.Instance?.AddressBookGroups?.ConvertToAddressBookData();
             lock (EmailModel.Instance.missingGroupLocker)
             {
                 if (ret != null && EmailModel.Instance._missingCreatedGroups.Any())

@@ -568,7 +568,7 @@ namespace QuavaVex.ViewModels
                     {
                         CommandHandler.Instance.HandleCommand(new CommandData("showFavoriteEditor")
                         {
-                            ContextObject = new FavoriteEditorCommandParameters(isNew: false, folder: GetContainerFolder(item), favoriteItem: item, isFolder: false)
+                            ContextObject = new FavoriteEditorCommandParameters(createNew: false, currentFolder: GetContainerFolder(item), selectedItem: item)
                         });
                     }
                     else
@@ -587,7 +587,7 @@ namespace QuavaVex.ViewModels
                 {
                     CommandHandler.Instance.HandleCommand(new CommandData("showFavoriteEditor")
                     {
-                        ContextObject = new FavoriteEditorCommandParameters(isNew: false, folder: GetContainerFolder(item), favoriteItem: item, isFolder: false)
+                        ContextObject = new FavoriteEditorCommandParameters(createNew: false, currentFolder: GetContainerFolder(item), selectedItem: item)
                     });
                 }
             }
@@ -615,7 +615,7 @@ namespace QuavaVex.ViewModels
             {
                 CommandHandler.Instance.HandleCommand(new CommandData("showFavoriteEditor")
                 {
-                    ContextObject = new FavoriteEditorCommandParameters(isNew: true, folder: containerFolder, favoriteItem: null, isFolder: false)
+                    ContextObject = new FavoriteEditorCommandParameters(createNew: true, currentFolder: containerFolder, selectedItem: null)
                 });
             }
             else

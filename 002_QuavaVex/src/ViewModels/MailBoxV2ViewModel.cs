@@ -1729,6 +1729,58 @@ namespace QuavaVex.ViewModels
             : this(null)
         { }
 
+        public MailBoxV2ViewModel(ILanravexPopups popups)
+        {
+            viewModelId = Guid.NewGuid().ToString();
+            _registeredMessageIds = new Dictionary<string, int>();
+            _folderTypesWithTabs = new List<MailFolderType> { MailFolderType.Inbox, MailFolderType.New, MailFolderType.Old, MailFolderType.Sent, MailFolderType.Other };
+            MAX_MAIL_SEARCH_COUNT = 10;
+            openedMails = new List<string>();
+            randomGenerator = new Random();
+            _launchMetricSentTask = new TaskCompletionSource<string>();
+
+            SearchWebCommand = new DelegateCommand<string>(SearchWeb);
+            SearchMailCommand = new DelegateCommand<string>(SearchMail);
+            OpenAddressBookCommand = new DelegateCommand(OpenAddressBook);
+            OpenDownloadManagerCommand = new DelegateCommand(OpenDownloadManager);
+            MailOptionsCommand = new DelegateCommand<string>(OpenMailOption);
+            MailOptionsTextSizeCommand = new DelegateCommand<FontSize?>(SetTextSize);
+            CheckOtherEmailCommand = new DelegateCommand(CheckOtherEmail);
+            HelpCommand = new DelegateCommand(ShowHelp);
+            WindowClosedCommand = new DelegateCommand<object>(OnWindowClosed);
+            ReloadFolderCommand = new DelegateCommand<object>(ReloadFolder);
+            OpenFolderCommand = new DelegateCommand<object>(OpenFolder);
+
+            ScreenName = UserAccount.ActiveScreenname;
+            MailboxMinWidth = DEFAULT_MIN_WIDTH;
+            MailboxMinHeight = SystemParameters.PrimaryScreenHeight > MIN_RESOLUTION_HEIGHT_FOR_FULL_DISPLAY ? DEFAULT_MIN_HEIGHT : LOW_RES_MIN_HEIGHT;
+
+            TowerAdVisible = UserAccount.Active.IsAdSupported;
+            if (TowerAdVisible)
+            {
+                _towerAdUrlBase = BusinessMetrics.Instance.FormatAdUrlWithBusinessMetric(new AdUrlBuilder(Properties.Resources.Ad_MailList_Tower_Params).ToString(), BusinessMetricType.Mail);
+                TowerAdUrl = _towerAdUrlBase.ApplyCacheBuster();
+            }
+
+            contactsTypeaheadChangedToken = GlobalEventHandler.Instance.GetEvent<ContactsTypeaheadChangedEvent>().Subscribe(UpdateEmailSuggestions);
+            userSelectedEventToken = GlobalEventHandler.Instance.GetEvent<UserSelected>().Subscribe(OnUserSelected, true);
+            switchFolderRequestToken = GlobalEventHandler.Instance.GetEvent<SwitchFolderRequest>().Subscribe(param => this.StartOnUiThread(() => OnSwitchFolderRequested(param)), true);
+            EmailModel.Instance.PropertyChanged += EmailPropertyChangedHandler;
+            EmailModel.Instance.SearchResults.CollectionChanged += SearchResults_CollectionChanged;
+
+            MailListViewModelInit();
+            DetailMailboxInit();
+
+            _popups = popups ?? LanravexPopupsImpl.Instance;
+            if (_popups != null)
+            {
+                _popups.ETabRequested += _popups_ETabRequested;
+                _popups.TriggerETab();
+            }
+
+            FireLaunchMetric();
+        }
+
         private void OpenFolder(object param)
         {
             if (param is MailFolderType)

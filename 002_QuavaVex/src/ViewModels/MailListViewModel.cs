@@ -1571,6 +1571,11 @@ namespace QuavaVex.ViewModels
             }
         }
 
+        public bool ConfirmDeleteMail(int deleteMailCount)
+        {
+            return (!QuavaVex.Models.MailSettings.Instance.ConfirmDelete && deleteMailCount <= 50) || DialogHandler.ShowDeleteSelectedMailsConfirmation(deleteMailCount);
+        }
+
         private bool ConfirmDeleteAllMail()
         {
             bool result;

@@ -1040,7 +1040,7 @@ namespace QuavaVex.ViewModels
 
 			GlobalEventHandler.Instance.GetEvent<ToggleFeatureEvent>().Subscribe((Id) =>
 			{
-				if (Id == ToggaleableFeatrues.Id.ToggleDebugMenu)
+				if (Id == ToggaleableFeatrues.Id.DebugMenu)
 				{
 					this.ToggleDebugMenu();
 				}
@@ -1787,7 +1787,7 @@ namespace QuavaVex.ViewModels
 
 		void OnUserDataReceived(object sender, UserDataReceivedEventArgs eventArgs)
 		{
-			MetricsUserData.UserData userData = eventArgs.UserData;
+			UserInformation userData = eventArgs.UserData;
 
 			if (userData != null)
 			{

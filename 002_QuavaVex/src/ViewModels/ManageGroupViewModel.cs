@@ -5,6 +5,7 @@ using System.Linq;
 using QuavaVex.ExtensionMethods;
 using Microsoft.Practices.Prism.Mvvm;
 using Microsoft.Practices.Prism.Commands;
+using QuavaVex.Enums;
 using QuavaVex.Models;
 using QuavaVex.Properties;
 using QuavaVex.ViewModels;
@@ -31,7 +32,7 @@ namespace QuavaVex.ViewModels
             // Bind collections to views 
             AvailableContacts = new ObservableCollectionWithAppend<ContactHeaderViewModel>();
             BindingOperations.EnableCollectionSynchronization(AvailableContacts, AvailableContactsLock);                       
-            AvailableContacts.Append(EmailModel.Instance.AddressBook.Where(entry => entry.Type == AddressBookEntryType.Contact && !string.IsNullOrEmpty(entry.PrimaryEmail)).Select(entry => new ContactHeaderViewModel(entry)));
+            AvailableContacts.Append(EmailModel.Instance.AddressBook.Where(entry => entry.Type == ContactType.Contact && !string.IsNullOrEmpty(entry.PrimaryEmail)).Select(entry => new ContactHeaderViewModel(entry)));
            
             AvailableContactsView = CollectionViewSource.GetDefaultView(AvailableContacts);
             AvailableContactsView.SortDescriptions.Add(new SortDescription(DefaultSortColumn, ListSortDirection.Ascending));

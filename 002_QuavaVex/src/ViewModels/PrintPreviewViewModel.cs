@@ -176,7 +176,7 @@ namespace QuavaVex.ViewModels
                                     HeaderFooterEnabled = ShowHeadersAndFooters,
                                     HeaderFooterTitle = PrintPreviewTitle,
                                     HeaderFooterUrl = PrintPreviewFooter,
-                                    MarginType = MarginSize
+                                    MarginType = (CefPdfPrintMarginType)MarginSize
                                 };
                             if (PaperSize != null)
                             {

@@ -39,7 +39,7 @@ namespace QuavaVex.Views
         private static void DesiredTabChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (((d as AddressbookSettingsControl).SelectedPageControlName == d.GetType().Name))
-                ((d as AddressbookSettingsControl).tabHandler.DesiredTabChanged(e.NewValue as string));
+                (d as AddressbookSettingsControl).tabHandler.DesiredTabChanged(e.NewValue as string);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using QuavaVex.Models;
 using QuavaVex.Util;
 using QuavaVex.ViewModels;
-using LanravexExtendedControls;
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;

@@ -504,8 +504,8 @@ namespace QuavaVex.Views
             }
 
             // Clears the flag set in DragOver for the container under the drop point.
-            if (TreeViewUtility.FindTreeViewItem(e.OriginalSource as DependencyObject) is TreeViewItem item)
-                TreeViewUtility.SetIsDragging(item, false);
+            if (TreeViewUtility.FindTreeViewItem(e.OriginalSource as DependencyObject) is TreeViewItem dropItem)
+                TreeViewUtility.SetIsDragging(dropItem, false);
         }
 
         /// <summary>

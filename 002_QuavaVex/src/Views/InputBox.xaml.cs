@@ -10,7 +10,6 @@ using System.Windows.Input;
 using QuavaVex.Controls;
 using QuavaVex.Models;
 using QuavaVex.ViewModels;
-using LanravexExtendedControls;
 using MahApps.Metro;
 using MahApps.Metro.Controls;
 using Microsoft.Practices.Prism.Commands;

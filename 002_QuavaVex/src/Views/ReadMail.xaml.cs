@@ -190,7 +190,7 @@ namespace QuavaVex.Views
                 mailAttachment = false;
             }
 
-            return DownloadManager.Instance.SaveDownloadHistory(id
+            return Models.FileDownloads.DownloadManager.Instance.SaveDownloadHistory(id
                                                                 , sourceUrl
                                                                 , originalFileName
                                                                 , targetPath

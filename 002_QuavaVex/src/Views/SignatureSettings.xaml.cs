@@ -32,6 +32,8 @@ namespace QuavaVex.Views
             // The handler keeps whatever view model DataContext holds at this moment; later
             // DataContext changes don't reach it.
             signatureEditor.Browser.JavascriptObjectRepository.Register("clrCallbacks", handler);
+            Model.SetEditor(signatureEditor);
+            BuildEditorContextMenu();
         }
 
         #region Private Members
@@ -58,7 +60,7 @@ namespace QuavaVex.Views
         {
             signatureEditor.ContextMenuExtension = new BrowserContextMenuList
             {
-                {"-"},
+                {"-", null},
                 {Properties.Resources.InsertImage, Model.InsertImagesCommand}
             };
         }

@@ -192,6 +192,17 @@ namespace QuavaVex.Models.Email
             }
         }
 
+        public static void CreateFolder(string parentPath, string folderName, DataContext context)
+        {
+            var path = folderName.StartsWith(parentPath + FolderSeparator) ? folderName : parentPath + FolderSeparator + folderName;
+            var folders = Database.Instance.GetTable<LocalStoreFolder>(context);
+            if (folders != null && !folders.Any(f => f.Folder == path))
+            {
+                folders.InsertOnSubmit(new LocalStoreFolder(path));
+                Database.Instance.Submit(context, false, false);
+            }
+        }
+
         public static void PurgeFolder(MailFolderBase folder, DataContext context)
         {
             Table<EmailLocalFolders> table = Database.Instance.GetTable<EmailLocalFolders>(context);
@@ -500,7 +511,7 @@ namespace QuavaVex.Models.Email
             return !string.IsNullOrWhiteSpace(folder) && folder.StartsWith(Resources.LocalEmailRoot);
         }
 
-        public static void CopyEmailToAutoLocalFolder(MailFolderBase source, bool outgoing, string inUid, IReadMailInfo emailItem, bool success = true, bool emailIsNew = false, DataContext context = null)
+        public static void CopyEmailToAutoLocalFolder(MailFolderBase source, bool outgoing, string inUid, IReadMailInfo emailItem, bool success = true, bool emailIsNew = false, DataContext context = null, bool forceUpdate = false)
         {
             string folder = outgoing ? Resources.LocalEmailSent : Resources.LocalEmailRead;
             CopyEmailToLocalFolder(source, outgoing, inUid, emailItem, folder, success, emailIsNew, context);

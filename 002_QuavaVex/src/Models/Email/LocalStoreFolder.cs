@@ -221,6 +221,8 @@ namespace QuavaVex.Models.Email
             }
         }
 
+        public static MailFolderBase GetLocalRootFolder() => EmailModel.Instance.LocalSavedRoot;
+
         public static bool CreateFolder(MailFolderBase parent, string newName, DataContext context)
         {
             bool successfulAdd = false;

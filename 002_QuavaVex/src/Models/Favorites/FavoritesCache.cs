@@ -282,29 +282,29 @@ namespace QuavaVex.Models.Favorites
 		public bool UpdateTableIfNewer(
 				System.Data.Linq.Table<FavoriteCacheRow> tableToUpdate = null,
 				System.Data.Linq.Table<FavoriteFolder> foldersToUpdate = null,
-				System.Data.Linq.DataContext userConext = null,
-				bool submitOnFavoriteChange = true)
+				System.Data.Linq.DataContext userContext = null,
+				bool saveChanges = true)
 		{
 			bool favoriteUpdated = false;
 			bool folderUpdated = false;
-			var createdContext = userConext == null;
+			var createdContext = userContext == null;
 			try
 			{
 				if (tableToUpdate == null)
 				{
-					if (userConext == null)
+					if (userContext == null)
 					{
-						userConext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname);
+						userContext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname);
 					}
-					tableToUpdate = Database.Instance.GetTable<FavoriteCacheRow>(userConext);
+					tableToUpdate = Database.Instance.GetTable<FavoriteCacheRow>(userContext);
 				}
 				if (foldersToUpdate == null)
 				{
-					if (userConext == null)
+					if (userContext == null)
 					{
-						userConext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname);
+						userContext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname);
 					}
-					foldersToUpdate = Database.Instance.GetTable<FavoriteFolder>(userConext);
+					foldersToUpdate = Database.Instance.GetTable<FavoriteFolder>(userContext);
 				}
 
 				FavoriteFolder existingFolder = foldersToUpdate.Where(existing => existing.Name == this.Folder).SingleOrDefault();
@@ -340,13 +340,13 @@ namespace QuavaVex.Models.Favorites
 					favoriteUpdated = true;
 				}
 
-				if (folderUpdated || (favoriteUpdated && submitOnFavoriteChange))
+				if (folderUpdated || (favoriteUpdated && saveChanges))
 				{
-					if (userConext == null)
+					if (userContext == null)
 					{
-						userConext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname);
+						userContext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname);
 					}
-					Database.Instance.Submit(userConext);
+					Database.Instance.Submit(userContext);
 				}
 			}
 			catch (Exception ex)
@@ -355,9 +355,9 @@ namespace QuavaVex.Models.Favorites
 			}
 			finally
 			{
-				if (createdContext && userConext != null)
+				if (createdContext && userContext != null)
 				{
-					userConext.Dispose();
+					userContext.Dispose();
 				}
 			}
 

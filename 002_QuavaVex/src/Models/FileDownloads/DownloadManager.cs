@@ -81,8 +81,8 @@ namespace QuavaVex.Models.FileDownloads
                         model = downloadTable.SingleOrDefault(d => d.Id == id && d.SourceUrl == sourceUrl && d.NameOrPath == oldTargetPath && d.DownloadTime == downloadTimestamp && d.TotalSize == totalSize);
                         if (model != null) {
                             downloadTable.DeleteOnSubmit(model);
-                            CombinedDownload displayedItem = FindDisplayedItem(model, oldTargetPath);
-                            DownloadModel.Instance.SelectedDownloads.Remove(displayedItem);
+                            CombinedDownload removedItem = FindDisplayedItem(model, oldTargetPath);
+                            DownloadModel.Instance.SelectedDownloads.Remove(removedItem);
                         }
                     }
                     else

@@ -226,7 +226,7 @@ namespace QuavaVex.Models.LanravexPopups
 
 		public static LanravexPopupsImpl Instance => _instance;
 
-		public static LanravexPopupsImpl Create(IBrowseProvider browseProvider)
+		public static LanravexPopupsImpl Create(IBrowseProvider browseProvider = null)
 		{
 			if (_instance == null)
 			{

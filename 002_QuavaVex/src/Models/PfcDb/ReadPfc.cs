@@ -19,6 +19,8 @@ namespace QuavaVex.Models.PfcDb
 
     public class ReadPfc
     {
+        public enum MailTypes : byte { official = 1, certified = 2, voicemail = 3 }
+
         private static NLog.Logger _logger = NLog.LogManager.GetLogger("ReadPfc");
 
         private const int OBJ_TEXT_BUFFER_SIZE   = 80;

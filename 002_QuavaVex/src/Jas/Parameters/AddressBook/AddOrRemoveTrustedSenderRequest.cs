@@ -6,7 +6,7 @@ namespace QuavaVex.Jas.Parameters.AddressBook
     [DataContract]
     public class AddOrRemoveTrustedSenderRequest
     {
-        public AddOrRemoveTrustedSenderRequest(string emailAddress, bool deleteAddress)
+        public AddOrRemoveTrustedSenderRequest(string emailAddress, bool deleteAddress = false)
         {
             if (String.IsNullOrWhiteSpace(emailAddress))
             {

@@ -454,9 +454,9 @@ namespace QuavaVex.Util.Favorites.v2
             return retVal.Task;
         }
 
-        public Task<ActionResult> Add(string parentId, FavoriteAssetType type, string name, string url)
+        public Task<ActionResult> Add(string parentId, FavoriteAssetType type, string name, string url, string parentIntialFolderName = null)
         {
-            return Add(parentId, type, name, url, OnNameConflicted, null);
+            return Add(parentId, type, name, url, OnNameConflicted, parentIntialFolderName);
         }
 
         public async Task<ActionResult> Add(string parentId, FavoriteAssetType type, string name, string url, DuplicateNameHandler nameConflictHandler, string newFolderName = null)

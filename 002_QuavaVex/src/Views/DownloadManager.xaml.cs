@@ -1,0 +1,41 @@
+// The download manager window over DownloadManagerViewModel (not the Models.FileDownloads.DownloadManager service).
+using System;
+using System.Windows.Controls;
+using QuavaVex.Models.FileDownloads;
+using QuavaVex.ViewModels;
+
+namespace QuavaVex.Views
+{
+    public partial class DownloadManager : WindowWithPosition
+    {
+        public DownloadManager()
+        {
+            InitializeComponent();
+            DataContext = new DownloadManagerViewModel();
+        }
+
+        private DownloadManagerViewModel Model => DataContext as DownloadManagerViewModel;
+
+        private void DownloadList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            foreach (CombinedDownload item in e.RemovedItems)
+            {
+                Model.SelectedItems.Remove(item);
+            }
+            foreach (CombinedDownload item in e.AddedItems)
+            {
+                Model.SelectedItems.Add(item);
+            }
+        }
+
+        private void Window_Activated(object sender, EventArgs e) => Model?.OnActivatedChanged(true);
+
+        private void Window_Deactivated(object sender, EventArgs e) => Model?.OnActivatedChanged(false);
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            Model?.CloseCommand.Execute(null);
+            Model?.Dispose();
+        }
+    }
+}

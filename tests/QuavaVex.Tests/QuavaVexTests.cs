@@ -1,0 +1,143 @@
+using System;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Microsoft.Win32;
+using QuavaVex.Models;
+using QuavaVex.Properties;
+using QuavaVex.Util;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuavaVex.Tests
+{
+    // Only 002 code whose paths touch no WPF type runs here: Database and PrefCache read Application.Current in their
+    // static initialisers, so everything that goes through them (prefs, favorites, JWS, CommandHandler) cannot load under Mono.
+    public class QuavaVexTests
+    {
+        static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+
+        public QuavaVexTests()
+        {
+            Assert.EndsWith("quavavex-tests-home", Home);
+            Directory.CreateDirectory(Home);
+        }
+
+        [Fact]
+        public void TextFilter_HtmlToText_KeepsBlocksAndDropsScripts()
+        {
+            var text = TextFilter.Instance.HtmlToText("<html><head><title>T</title><style>p{}</style></head><body><p>Hello&nbsp;<b>you</b></p>" +
+                                                      "<script>alert(1)</script><div>a &amp; b<br>c</div></body></html>");
+            Assert.Equal("Hello you\r\na & b\r\nc", text);
+        }
+
+        [Fact]
+        public void TextFilter_ToDisplayHtml_EncodesPlainTextAndMakesLinks()
+        {
+            var html = TextFilter.Instance.ToDisplayHtml("1 < 2\nsee www.example.org");
+            Assert.Equal("<div id=\"" + TextFilter.MsgWrapperDivId + "\">1 &lt; 2<br>see <a href=\"http://www.example.org\">www.example.org</a></div>", html);
+            // HTML keeps its body and head styles, and loses base and meta refresh.
+            html = TextFilter.Instance.ToDisplayHtml("<html><head><style>b{}</style><meta http-equiv=\"Refresh\" content=\"0;url=x\"><base href=\"http://e/\"></head>" +
+                                                    "<body><b>hi</b></body></html>", isPlain: false);
+            Assert.Equal("<div id=\"" + TextFilter.MsgWrapperDivId + "\"><style>b{}</style><b>hi</b></div>", html);
+        }
+
+        [Fact]
+        public void TextFilter_PrepareForDisplay_RemovesActiveContent()
+        {
+            var html = "<div onclick=\"x()\" class=\"c\"><script>bad()</script><a href=\" jav&#x61;script:bad()\">a</a>" +
+                       "<img src=\"http://e/i.png\" onerror=\"bad()\"><a href=\"http://e/\">b</a></div>";
+            TextFilter.Instance.PrepareForDisplay(ref html);
+            Assert.Equal("<div class=\"c\"><a>a</a><img src=\"http://e/i.png\"><a href=\"http://e/\">b</a></div>", html);
+
+            var plain = "no markup onclick=x";
+            TextFilter.Instance.PrepareForDisplay(ref plain);
+            Assert.Equal("no markup onclick=x", plain);
+        }
+
+        [Fact]
+        public void TextFilter_EncodeUriComponent_MatchesJavaScript()
+        {
+            Assert.Equal("a%20b%26c%2F%3D%3F-_.!~*'()%C3%A9%E2%82%AC", TextFilter.Instance.EncodeUriComponent("a b&c/=?-_.!~*'()é€"));
+            Assert.Equal("", TextFilter.Instance.EncodeUriComponent(null));
+        }
+
+        [Fact]
+        public void HashData_SameContentAndTypeShareAHash()
+        {
+            var data = Encoding.UTF8.GetBytes("0123456789");
+            var whole = HashData.HashBuffer(data, "image", data.Length);
+            Assert.Equal(whole, HashData.HashStream(new MemoryStream(data), "image"));
+            Assert.NotEqual(whole, HashData.HashBuffer(data, "file", data.Length));
+            // A window of the buffer hashes as that content alone.
+            Assert.Equal(HashData.HashBuffer(Encoding.UTF8.GetBytes("2345"), "image", 0), HashData.HashBuffer(data, "image", 4, 2));
+        }
+
+        [Fact]
+        public void Resources_LoadThroughCustomResourceManager_AndFallBackWithoutCobrandAssembly()
+        {
+            Assert.IsType<CustomResourceManager>(Resources.ResourceManager);
+            var text = Resources.FavsImportedFrom;
+            Assert.Contains("{0}", text);
+            CustomResourceManager.SetCobrand(CustomResourceManager.Cobrand.Yahoo);
+            try
+            {
+                Assert.Equal(text, Resources.ResourceManager.GetString("FavsImportedFrom"));
+            }
+            finally
+            {
+                CustomResourceManager.SetCobrand(CustomResourceManager.Cobrand.None);
+            }
+        }
+
+        [Fact]
+        public void AbTest_RegistryAssignmentIsKeptUntilTheTestExpires()
+        {
+            const string name = "HTestAb";
+            using (var key = Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
+            {
+                key.DeleteValue("ABTest." + name, false);
+            }
+            var pending = new AbTest(name) { UseRegistryPref = true, DefaultPrimaryValue = "default", StartDate = DateTime.UtcNow.AddDays(1) };
+            pending.AddTestCase(100, "case");
+            Assert.Equal("default", pending.GetValue());
+            var assigned = (int)Registry.CurrentUser.OpenSubKey(@"Software\DesktopGold").GetValue("ABTest." + name, -1);
+            Assert.InRange(assigned, 0, 99);
+
+            var expired = new AbTest(name) { UseRegistryPref = true, DefaultPrimaryValue = "default", Expiration = DateTime.UtcNow.AddDays(-1) };
+            expired.AddTestCase(100, "case");
+            Assert.Equal("default", expired.GetValue());
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\DesktopGold").GetValue("ABTest." + name));
+        }
+
+        [Fact]
+        public void LegacyDatabase_ReadsListsTablesAndValuesInOrder()
+        {
+            var path = Path.Combine(Home, "main.idx");
+            File.Delete(path);
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
+            {
+                connection.Open();
+                using (var command = new SQLiteCommand("CREATE TABLE entries(kind INTEGER, seq INTEGER, key TEXT, value BLOB);" +
+                    "INSERT INTO entries VALUES (1, 2, NULL, 'second'), (1, 1, NULL, 'first'), (2, 1, 'nick', 'Screen Name'), (3, 1, NULL, x'0102');", connection))
+                {
+                    command.ExecuteNonQuery();
+                }
+            }
+            using (var db = new LegacyDatabase(path))
+            {
+                db.Open();
+                Assert.Equal(new[] { "first", "second" }, db.GetList(1));
+                Assert.Equal(new[] { "nick", "Screen Name" }, db.GetTable(2));
+                Assert.Equal(new byte[] { 1, 2 }, db.GetValue(3));
+                Assert.Null(db.GetList(4));
+            }
+            using (var missing = new LegacyDatabase(Path.Combine(Home, "none.idx")))
+            {
+                Assert.ThrowsAny<SQLiteException>(() => missing.Open());
+            }
+        }
+    }
+}
