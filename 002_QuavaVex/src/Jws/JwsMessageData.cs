@@ -980,20 +980,21 @@ namespace QuavaVex.Jws
                         // From the format: "date":"2019-Dec-09 14:57:36-0600"
                         try
                         {
-                            string[] words = rfc3501Date.Split(new[] { '-', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] words = rfc3501Date.Split(new[] { '-', '+', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             DateTime check = new DateTime(Convert.ToInt32(words[0]),
                                                             Convert.ToInt32(_monthLookup[words[1]]),
+                                                            Convert.ToInt32(words[2]),
                                                             Convert.ToInt32(words[3]),
                                                             Convert.ToInt32(words[4]),
-                                                            Convert.ToInt32(words[5]),
-                                                            Convert.ToInt32(words[6]));
-                            if (8 <= words.Length)
+                                                            Convert.ToInt32(words[5]));
+                            if (7 <= words.Length)
                             {
-                                int minutesOffset = Convert.ToInt32(words[7]);
+                                int minutesOffset = Convert.ToInt32(words[6]);
                                 int fifty = minutesOffset % 100;
                                 minutesOffset /= 100;
                                 minutesOffset *= 60;
                                 minutesOffset += fifty;
+                                if ('-' == rfc3501Date[rfc3501Date.Length - 5]) minutesOffset = -minutesOffset;
                                 check = check.Subtract(new TimeSpan(0, minutesOffset, 0));
                             }
                             _cachedJavaDate = check.ToJavaTime();

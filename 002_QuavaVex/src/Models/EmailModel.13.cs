@@ -416,6 +416,10 @@ namespace QuavaVex.Models
             SpamCountChanged();
             AdjustNewMailCount(hostFolders.FirstOrDefault(f => f.Type == MailFolderType.Inbox));
             GlobalEventHandler.Instance.GetEvent<FolderListChangedEvent>().Publish(AllMailFolders);
+            int drafts = hostFolders.FirstOrDefault(f => f.Type == MailFolderType.Drafts)?.TotalMessageCount ?? 0;
+            if (CheckDraftsCount && drafts > 0)
+                GlobalEventHandler.Instance.GetEvent<DraftsFound>().Publish(drafts);
+            CheckDraftsCount = false;
         }
 
         /// <summary>

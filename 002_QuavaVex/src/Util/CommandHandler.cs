@@ -2112,6 +2112,10 @@ namespace QuavaVex.Util
                         CefHandler.FlashChecked = true;
                         break;
 
+                    case "InstallFlash":
+                        HandleCommand(Properties.Resources.InstallFlashMenuURL);
+                        break;
+
                     case "TestMailIdMigration":
                         Models.PrefCache.Instance.SetPref("EmailUidsMigratedToOath", false, false);
                         EmailModel.Instance.StartMailIdMigration();

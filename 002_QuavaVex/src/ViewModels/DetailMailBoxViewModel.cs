@@ -21,6 +21,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using enumMail = QuavaVex.Enums.MailFolderType;
+using QuavaVex.Util.Commands;
 
 namespace QuavaVex.ViewModels
 {

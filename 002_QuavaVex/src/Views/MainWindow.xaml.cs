@@ -2172,6 +2172,9 @@ namespace QuavaVex.Views
         private void Window_Rendered(object sender, EventArgs e)
         {
             PerformanceTracker.Instance.TrackEvent("MainWindowRendered");
+            // The window is first rendered once it is shown, so messages held while Loading can now run.
+            if (((App)Application.Current).AppState == App.ApplicationState.Loading)
+                ((App)Application.Current).AppState = App.ApplicationState.Loaded;
         }
 
 
