@@ -240,8 +240,8 @@ namespace QuavaVex.Util
         private static bool IsScriptUrl(string value)
         {
             string decoded = _numericEntity.Replace(value ?? "", m => m.Groups[1].Success
-                ? char.ConvertFromUtf32(Convert.ToInt32(m.Groups[1].Value, 16) & 0xFFFF)
-                : char.ConvertFromUtf32(int.Parse(m.Groups[2].Value) & 0xFFFF));
+                ? ((char)(Convert.ToInt32(m.Groups[1].Value, 16) & 0xFFFF)).ToString()
+                : ((char)(int.Parse(m.Groups[2].Value) & 0xFFFF)).ToString());
             string url = new string(WebUtility.HtmlDecode(decoded).Where(c => !char.IsWhiteSpace(c) && !char.IsControl(c)).ToArray());
             return url.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase) || url.StartsWith("vbscript:", StringComparison.OrdinalIgnoreCase);
         }
