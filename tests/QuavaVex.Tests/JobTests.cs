@@ -116,7 +116,8 @@ namespace QuavaVex.Tests
         public void F2_AddFavoriteRequest_SerializesServiceFields()
         {
             var request = new AddFavoriteRequest<string, string, string, string>(FavoriteItem.ConvertTypeEnumToString(FavoriteAssetType.Folder), "News", null, "p1");
-            var sent = JObject.Parse((string)FavoritesSerializer().GetType().GetMethod("Serialize", new[] { typeof(object) }).Invoke(FavoritesSerializer(), new object[] { request }));
+            var serializer = FavoritesSerializer();
+            var sent = JObject.Parse((string)serializer.GetType().GetMethod("Serialize", new[] { typeof(object) }).Invoke(serializer, new object[] { request }));
             Assert.Equal(("folder", "News", "p1"), ((string)sent["type"], (string)sent["name"], (string)sent["parent_id"]));
             Assert.Equal(JTokenType.Null, sent["url"].Type);
         }

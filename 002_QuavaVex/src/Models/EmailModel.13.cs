@@ -262,7 +262,7 @@ namespace QuavaVex.Models
                 if (folder.IsLocal)
                 {
                     var index = folder.Path?.LastIndexOf('\n') ?? -1;
-                    return 0 < index ? all.FirstOrDefault(f => f.IsLocal && f.Path == folder.Path.Substring(0, index)) : null;
+                    return 0 < index ? GetLocalFolder(folder.Path.Substring(0, index)) : null;
                 }
 
                 if (JwsSupport.Instance.SpecialFolderIds.Contains(folder.Id))

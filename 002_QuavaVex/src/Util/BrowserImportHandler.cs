@@ -142,8 +142,7 @@ namespace QuavaVex.Util
                 {
                     var rows = new List<FirefoxBookmarkRow>();
                     using (var connection = OpenReadOnly(places))
-                    using (var command = new SQLiteCommand("SELECT b.id, b.parent, b.type, b.position, b.title, p.url, b.lastModified, b.dateAdded, p.last_visit_date, p.visit_count, p.hidden " +
-                                                           "FROM moz_bookmarks b LEFT JOIN moz_places p ON b.fk = p.id", connection))
+                    using (var command = new SQLiteCommand("SELECT b.id, b.parent, b.type, b.position, b.title, p.url FROM moz_bookmarks b LEFT JOIN moz_places p ON b.fk = p.id", connection))
                     using (var reader = command.ExecuteReader())
                     {
                         while (reader.Read())
@@ -155,12 +154,7 @@ namespace QuavaVex.Util
                                 Type = reader.GetInt64(2),
                                 Position = reader.IsDBNull(3) ? (long?)null : reader.GetInt64(3),
                                 Title = reader.IsDBNull(4) ? null : reader.GetString(4),
-                                Url = reader.IsDBNull(5) ? null : reader.GetString(5),
-                                LastModified = reader.IsDBNull(6) ? (long?)null : reader.GetInt64(6),
-                                DateAdded = reader.IsDBNull(7) ? (long?)null : reader.GetInt64(7),
-                                LastVisit = reader.IsDBNull(8) ? (long?)null : reader.GetInt64(8),
-                                VisitCount = reader.IsDBNull(9) ? (long?)null : reader.GetInt64(9),
-                                Hidden = !reader.IsDBNull(10) && reader.GetInt64(10) != 0
+                                Url = reader.IsDBNull(5) ? null : reader.GetString(5)
                             });
                         }
                     }

@@ -108,7 +108,7 @@ namespace QuavaVex.Util
 
         public static MessageBoxEx.SelectedButton ShowLanravexMessage(string caption, string message, string cancelLabel = "", bool showNo = false, bool showIcon = true, string okLabel = "", string linkText = "", string linkUrl = "", string noLabel = "", bool defaultToNo = false, Action preDisplay = null, Action postDisplay = null, bool defaultToCancel = false, string detailText = "", bool showHelp = false, string helpUrl = "", IEnumerable<Inline> messageInlineElements = null, string adContext = "", bool hasIconButton = false, bool overrideTitleAlignment = false, bool isButtonOrangeRight = false, string leftButtonText = "", bool primaryButtonLocationRight = false, string okContent = "", string cancelContent = "", bool hideCancel = false, string metricId = "")
         {
-            okLabel = string.IsNullOrEmpty(okLabel) ? okContent : okLabel;
+            okLabel = string.IsNullOrEmpty(okLabel) ? (string.IsNullOrEmpty(okContent) ? leftButtonText : okContent) : okLabel;
             cancelLabel = hideCancel ? null : (string.IsNullOrEmpty(cancelLabel) ? cancelContent : cancelLabel);
             adContext = string.IsNullOrEmpty(adContext) ? metricId : adContext;
             if (Application.Current != null)
@@ -124,7 +124,7 @@ namespace QuavaVex.Util
                 return Application.Current.Dispatcher.Invoke(() =>
                 {
                     preDisplay?.Invoke();
-                    var msgbox = new MessageBoxEx(caption, message, cancelLabel, showNo, showIcon, string.IsNullOrEmpty(okLabel) ? leftButtonText : okLabel, noLabel, defaultToNo, defaultToCancel, detailText, showHelp, helpUrl, messageInlineElements);
+                    var msgbox = new MessageBoxEx(caption, message, cancelLabel, showNo, showIcon, okLabel, noLabel, defaultToNo, defaultToCancel, detailText, showHelp, helpUrl, messageInlineElements);
                     // fill in linkText/Url if needed
                     if ((!string.IsNullOrEmpty(linkText) && !string.IsNullOrEmpty(linkUrl)) || !String.IsNullOrWhiteSpace(adContext))
                     {

@@ -28,7 +28,6 @@ namespace QuavaVex.Util
             "p", "div", "li", "tr", "table", "ul", "ol", "blockquote", "pre", "hr", "h1", "h2", "h3", "h4", "h5", "h6"
         };
         private static readonly string[] _urlAttributes = { "href", "src", "dynsrc", "lowsrc", "background", "action" };
-        private static readonly Regex _whitespace = new Regex(@"\s+", RegexOptions.Compiled);
         private static readonly Regex _findLinks = new Regex(@"\b(?:https?://|www\.)[^\s<>""]+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex _numericEntity = new Regex(@"&#(?:[xX]([0-9a-fA-F]{1,6})|([0-9]{1,7}));?", RegexOptions.Compiled);
         private static readonly Regex _dataUri = new Regex(@"^\s*data:([^;,]+)(?:;[^,;]*)*;base64,(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
@@ -96,7 +95,7 @@ namespace QuavaVex.Util
             if (node.NodeType == HtmlNodeType.Text)
             {
                 string text = HtmlEntity.DeEntitize(((HtmlTextNode)node).Text);
-                sb.Append(inPre ? text.Replace("\r\n", "\n").Replace("\n", "\r\n") : _whitespace.Replace(text, " "));
+                sb.Append(inPre ? text.Replace("\r\n", "\n").Replace("\n", "\r\n") : text.CondenseWhiteSpace());
                 return;
             }
             if (node.Name == "br")
@@ -437,7 +436,7 @@ namespace QuavaVex.Util
                 return value;
             }
             string trimmed = value.Trim();
-            string cleaned = _whitespace.Replace(trimmed, string.Empty);
+            string cleaned = trimmed.RemoveWhitespace();
             if (cleaned != trimmed)
             {
                 corrections |= EmailAddressAutoCorrectAction.Whitespace;

@@ -32,9 +32,8 @@ namespace QuavaVex.Util
         public const int WM_MDICASCADE = 0x0227;
         public const int WM_MDIICONARRANGE = 0x0228;
         public const int WM_MOVING = 0x0216;
-        public const int WM_USER = 0x0400;
         /// <summary>Private message the MDI client posts to itself to resize its scroll area (wParam width, lParam height).</summary>
-        public const int WM_RESETSCROLLBARS = WM_USER + 0x101;
+        public const int WM_RESETSCROLLBARS = WinConst.WM_USER + 0x101;
 
         public const int HWND_BROADCAST = 0xFFFF;
         public static readonly IntPtr HWND_TOP = new IntPtr(0);
@@ -125,10 +124,10 @@ namespace QuavaVex.Util
         /// <summary>Commands the menu sends to MdiCanvas (same values as its own SW_ constants).</summary>
         public enum CMDSHOW
         {
-            SW_CLOSEOTHERS = -2,
-            SW_CLOSE = -1,
-            SW_MINIMIZE = 6,
-            SW_RESTORE = 9,
+            SW_CLOSEOTHERS = WinConst.CLOSE_OTHERS,
+            SW_CLOSE = WinConst.CLOSE,
+            SW_MINIMIZE = WinConst.MINIMIZE,
+            SW_RESTORE = WinConst.RESTORE,
         }
 
         #endregion
@@ -396,7 +395,7 @@ namespace QuavaVex.Util
             {
                 // no shell: use the fallback below
             }
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            return FileTransferHandler.DefaultDownloadFolder;
         }
 
         /// <summary>The signed client coordinates packed in a mouse message's lParam.</summary>
@@ -409,13 +408,9 @@ namespace QuavaVex.Util
         /// <summary>Writes an Internet shortcut (.url) to the desktop named after the page title.</summary>
         public static void urlShortcutToDesktop(string linkName, string linkUrl)
         {
-            string name = string.IsNullOrWhiteSpace(linkName) ? linkUrl : linkName;
-            foreach (char c in Path.GetInvalidFileNameChars())
-            {
-                name = name.Replace(c, '_');
-            }
+            string name = TextFilter.Instance.CorrectFileName(string.IsNullOrWhiteSpace(linkName) ? linkUrl : linkName);
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            File.WriteAllText(Path.Combine(desktop, name.Trim() + ".url"), "[InternetShortcut]\r\nURL=" + linkUrl + "\r\n");
+            File.WriteAllText(Path.Combine(desktop, name + ".url"), "[InternetShortcut]\r\nURL=" + linkUrl + "\r\n");
         }
 
         #endregion

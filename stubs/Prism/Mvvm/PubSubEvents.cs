@@ -88,14 +88,14 @@ namespace Microsoft.Practices.Prism.PubSubEvents
             var deliveries = new List<Action>();
             lock (Subscriptions)
             {
-                Subscriptions.RemoveAll(s => !s.IsAlive);
-                foreach (Subscription s in Subscriptions)
+                foreach (Subscription s in Subscriptions.ToArray())
                 {
                     var action = (Action<TPayload>)s.Action.Get();
                     var filter = (Predicate<TPayload>)s.Filter?.Get();
-                    if (action == null || (s.Filter != null && filter == null) || (filter != null && !filter(payload)))
-                        continue;
-                    deliveries.Add(Deliver(s.ThreadOption, () => action(payload)));
+                    if (action == null || (s.Filter != null && filter == null))
+                        Subscriptions.Remove(s);
+                    else if (filter == null || filter(payload))
+                        deliveries.Add(Deliver(s.ThreadOption, () => action(payload)));
                 }
             }
             deliveries.ForEach(d => d());
@@ -129,8 +129,6 @@ namespace Microsoft.Practices.Prism.PubSubEvents
             Filter = filter == null ? null : new DelegateReference(filter, keepAlive);
             ThreadOption = threadOption;
         }
-
-        public bool IsAlive => Action.Get() != null && (Filter == null || Filter.Get() != null);
     }
 
     /// <summary>Holds a delegate strongly, or only weakly through its target so that the subscriber can be collected.</summary>
