@@ -180,10 +180,10 @@ namespace QuavaVex
                 outputFile.Text = "";
             }
 
-            this.DataContext = this;
             mailTestUrl.Text = WebRequestor.Instance.JwsMailHost;
 
             this.JwsTestBinding = new ObservableCollection<JwsTestSupport>(JwsSupport.JwsApiCalls);
+            this.DataContext = this;
         }
 
 

@@ -11,7 +11,7 @@ namespace JalriTia.Tests
     public class JalriTiaTests
     {
         private static readonly string LocalAppData;
-        private static readonly Type Program = Assembly.Load("JalriTia").GetType("JalriTia.Program");
+        private static readonly Type Program = Assembly.Load("LanravexInstallCleaner").GetType("JalriTia.Program");
 
         static JalriTiaTests()
         {

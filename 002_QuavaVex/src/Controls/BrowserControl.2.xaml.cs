@@ -44,6 +44,7 @@ namespace QuavaVex.Controls
             set
             {
                 _browserNotificationInfo = value;
+                UiThreadRunAsync(() => notificationBar.PendingBrowserNotificationInfo = value);
                 NotifyPropertyChanged("BrowserNotificationInfo");
             }
         }
@@ -144,6 +145,8 @@ namespace QuavaVex.Controls
             _apiNeeded = true;
             _allowTabNavigationToExit = true;
             _CurrentSupportedProtocols = string.Empty;
+            _navData = new BeforeNavigationData();
+            _headers = new Dictionary<string, string>();
             apiWindow = new CefWindow(_uniqueId);
             authAPI = new AuthenticationAPI();
             cyvinixObject = new CyvinixObjectClass();
@@ -168,6 +171,8 @@ namespace QuavaVex.Controls
             RegisterJsObject("LanravexAPIWindow", apiWindow);
             RegisterJsObject("Desktop_AuthenticationAPI", authAPI);
             RegisterJsObject("cyvinix", cyvinixObject);
+            _certApi = new CertAPIObject();
+            RegisterJsObject("LanravexCertAPI", _certApi);
             _browser.TitleChanged += Browser_TitleChanged;
             _browser.StatusMessage += OnWebBrowserStatusMessage;
             _browser.IsBrowserInitializedChanged += Browser_IsBrowserInitializedChanged;
@@ -183,6 +188,25 @@ namespace QuavaVex.Controls
             Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
             _allowPopupsChangedToken = GlobalEventHandler.Instance.GetEvent<AllowPopupsChangedEvent>().Subscribe(OnPopupAllowStateChanged, true);
             _popupBlockedToken = GlobalEventHandler.Instance.GetEvent<PopUpEvent>().Subscribe(OnPopupBlocked, true);
+            notificationBar.IdentityChangeCallback = MimChangeNameAndPw;
+            SupportedProtocols = CefHandler.ZipAndLocalImageScheme + " " + CefHandler.DbScheme + " " + CefHandler.ResourceScheme + " " + CefHandler.AttachmentScheme;
+
+            BackCommand = new DelegateCommand(GoBack);
+            ForwardCommand = new DelegateCommand(GoForward);
+            ReloadCommand = new DelegateCommand(Reload);
+            UndoCommand = new DelegateCommand(Undo);
+            RedoCommand = new DelegateCommand(Redo);
+            CutCommand = new DelegateCommand(Cut);
+            CopyCommand = new DelegateCommand(Copy);
+            PasteCommand = new DelegateCommand(Paste);
+            SelectAllCommand = new DelegateCommand(SelectAll);
+            SendDeleteKeyCommand = new DelegateCommand(SendDeleteKey);
+            AddToFavoritesCommand = new DelegateCommand(AddCurrentPageToFavorites);
+            CtrlContextCommand = new DelegateCommand<string>(OnCommand, CanExecuteCommand);
+            UnblockPopupCommand = new DelegateCommand<BrowserPopUpInfo>(OpenBlockedPopup);
+            AllowPopupFromDomainCommand = new DelegateCommand(AllowPopupsForCurrentDomain);
+            BlockPopupFromDomainCommand = new DelegateCommand(BlockPopupsForCurrentDomain);
+            OpenPopupSettingsCommand = new DelegateCommand(() => CommandHandler.Instance.HandleCommand(new CommandData("settings", "browser")));
         }
 
         /// <summary>
@@ -330,6 +354,14 @@ namespace QuavaVex.Controls
         /// Send DELETE key to web browser
         /// </summary>
         private ICommand SendDeleteKeyCommand { get; set; }
+
+        private void SendDeleteKey()
+        {
+            const byte VK_DELETE = 0x2E;
+            _browser?.Focus();
+            Win32API.keybd_event(VK_DELETE, 0, 0, UIntPtr.Zero);
+            Win32API.keybd_event(VK_DELETE, 0, 0x0002 /*key up*/, UIntPtr.Zero);
+        }
 
         private bool IsFileAllowListed(string fileURL)
         {

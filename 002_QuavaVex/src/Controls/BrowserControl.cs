@@ -152,7 +152,7 @@ namespace QuavaVex.Controls
                 {
                     if (SchemeHandler.IsLanravexSchemeKeywordIntro(url) && request.TransitionType == TransitionType.LinkClicked)
                     {
-                        string destination = url.Remove(0, "lanravex://".Length);
+                        string destination = url.Remove(0, (url.StartsWith(SchemeHandler.Lanravex1722SchemeKeywordIntro, StringComparison.OrdinalIgnoreCase) ? SchemeHandler.Lanravex1722SchemeKeywordIntro : SchemeHandler.LanravexSchemeKeywordIntro).Length);
                         System.Windows.Application.Current?.Dispatcher?.BeginInvoke(new Action(() =>
                         {
                             CommandData cd = new CommandData() { command = "browseToKeyword", url = destination, forceNewWindow = true };

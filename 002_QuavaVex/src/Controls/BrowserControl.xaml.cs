@@ -474,6 +474,7 @@ namespace QuavaVex.Controls
 
                     case WindowOpenDisposition.NewWindow:
                         retWindow = new Views.BrowserWindow();
+                        (retWindow as Views.BrowserWindow).NavigateTo(true, "", info.FrameName);
                         ctrl = (retWindow as Views.BrowserWindow).GetBrowserControl();
                         break;
 
@@ -489,6 +490,7 @@ namespace QuavaVex.Controls
                         else
                         {
                             retWindow = temp.ToShowOnly = new BrowserWindow();
+                            (retWindow as Views.BrowserWindow).NavigateTo(true, "", info.FrameName);
                             ctrl = (retWindow as Views.BrowserWindow).GetBrowserControl();
                         }
                         break;

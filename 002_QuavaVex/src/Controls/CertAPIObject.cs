@@ -1,3 +1,5 @@
+using QuavaVex.Util;
+
 namespace QuavaVex.Controls
 {
     /// <summary>
@@ -5,5 +7,16 @@ namespace QuavaVex.Controls
     /// </summary>
     public class CertAPIObject
     {
+        /// <summary>
+        /// The user chose to proceed: the next certificate error for this page's guid and url is continued
+        /// (BrowserControl.OnCertificateError).
+        /// </summary>
+        public void addCertException(string certErrorGuid, string url)
+        {
+            if (!string.IsNullOrEmpty(certErrorGuid) && !string.IsNullOrEmpty(url))
+            {
+                CefHandler.CertExceptions[certErrorGuid] = url;
+            }
+        }
     }
 }

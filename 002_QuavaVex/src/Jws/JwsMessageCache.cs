@@ -396,7 +396,8 @@ namespace QuavaVex.Jws
                 folderId = "1";
             }
 
-            if (setCurrent)
+            // only when no folder is active yet: the mailbox's open folder stays as it is
+            if (setCurrent && String.IsNullOrWhiteSpace(_activeFolderId))
             {
                 ActiveFolderId = folderId;
             }

@@ -226,7 +226,10 @@ namespace QuavaVex.Jws
                 result = new JwsBatchRequest();
                 result.ShallowCopyProperties(this, null);
 
-                var batchSendRequest = result.requests[0];
+                // a copy of the message request, so the template keeps its payload for the next send
+                var batchSendRequest = new JwsBatchRequestElement();
+                batchSendRequest.ShallowCopyProperties(requests[0], null);
+                result.requests = new List<JwsBatchRequestElement>(requests) { [0] = batchSendRequest };
 
                 batchSendRequest.payloadTypeValue = JwsPayloadTypes.multipart;
                 batchSendRequest.payloadParts = new List<JwsPayloadPartElement>();

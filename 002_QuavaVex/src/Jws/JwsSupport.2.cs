@@ -113,7 +113,8 @@ namespace QuavaVex.Jws
             IJwsRequest request = (jwsRequest != null) ? jwsRequest : (string.IsNullOrEmpty(singleMessageId) ? _moveMessages : _moveAMessage);
             WebRequestState jas = JwsMailRequestWrapper(request, parameters, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updatedCancelationSource)
             {
-                return HandleMessageUpdates(updatedCancelationSource, jsonObj, state, null);
+                var result = HandleMessageUpdates(updatedCancelationSource, jsonObj, state, null);
+                return (jsonCallback?.Invoke(jsonObj, state) == false) ? JasRequestHandlerResult.Bad : result;
             } , false, true, null, GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, null, false, false, 0);
             jas.ContinuationList = ((continue_idList?.Any() == true) ? continue_idList.ToList<string>() : null);
 		}

@@ -383,7 +383,7 @@ namespace QuavaVex.Jws
         {
             error = string.Empty;
             
-            IJwsRequest jr = jwsRequest ?? _fetchGroup;
+            IJwsRequest jr = jwsRequest ?? _editGroup;
             JwsBatchRequestElement batchBase = jr as JwsBatchRequestElement;
 
             if (groupData == null || String.IsNullOrEmpty(groupData.Uid) || batchBase == null)

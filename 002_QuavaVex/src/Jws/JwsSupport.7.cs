@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using QuavaVex.Enums;
 using QuavaVex.Jas.Parameters.AddressBook;
 using QuavaVex.Jws.JsonPathDataReaders;
 using QuavaVex.Models;
@@ -64,6 +65,163 @@ namespace QuavaVex.Jws {
 		#endregion
 
 		#region setup request objects and instances
+
+		// Builds the request templates once, before the first call reaches them.
+		static JwsSupport() {
+			_logger = LogManager.GetLogger("JwsSupport");
+			messagesToDownload = new List<MessageToDownload>();
+
+			const string mailbox = "/ws/v3/mailboxes/@.id==" + CURRENT_MAILBOX_ID;
+			const string signInMailbox = "/ws/v3/mailboxes/@.id==" + CURRENT_MAILBOX_ID_BATCH_SUB;
+			const string message = mailbox + "/messages/@.id==";
+			const string messagesQuery = mailbox + "/messages/@.select==q?q=";
+			const string account = mailbox + "/accounts/@.id==" + ACCOUNT_ID;
+			const string alvavik = "/alvavik/v1/";
+			const string moveTo = "{\"message\":{\"folder\":{\"id\":\"[destFolderId]\"}[~spamChange]}}";
+			const string flagsTo = "{\"message\":{\"flags\":\"[messageFlags]\"}}";
+			const string filter = "{\"savedSearch\":{\"name\":\"[filterName]\",\"query\":\"[mailFilter]\",\"folder\":{\"id\":\"[folderId]\"},\"priority\":";
+
+			// the primary mailbox of the mailbox list, handed to the requests nested under it as $(mailboxId)
+			_primaryMailboxFilter = new JwsFiltersElement { select = new Dictionary<string, string> { ["mailboxId"] = "$..mailboxes[?(@.isPrimary==true)].id" } };
+			_attributeTestAndSet = new JwsFiltersElement { select = new Dictionary<string, string> { ["attrituteTestAndSet"] = "$..value.testAndSet" } };
+
+			_getAccountFoldersAndAttributes = new JwsBatchRequest(new JwsBatchRequestElement("GetMailboxes", "/ws/v3/mailboxes", _primaryMailboxFilter,
+				new JwsBatchRequestElement("GetAccounts", signInMailbox + "/accounts", JwsRequestMethods.GET),
+				new JwsBatchRequestElement("GetFolders", signInMailbox + "/folders", JwsRequestMethods.GET),
+				new JwsBatchRequestElement("GetAttributes", signInMailbox + "/attributes", JwsRequestMethods.GET)));
+			_getMailboxInfo = new JwsBatchRequest(new JwsBatchRequestElement("GetMailboxes", "/ws/v3/mailboxes", _primaryMailboxFilter,
+				new JwsBatchRequestElement("GetMailbox", signInMailbox, JwsRequestMethods.GET),
+				new JwsBatchRequestElement("GetAccounts", signInMailbox + "/accounts", JwsRequestMethods.GET),
+				new JwsBatchRequestElement("GetFolders", signInMailbox + "/folders", JwsRequestMethods.GET)));
+			_getFoldersAndAttributes = new JwsBatchRequest(new JwsBatchRequestElement("GetFolders", mailbox + "/folders", JwsRequestMethods.GET),
+				new JwsBatchRequestElement("GetAttributes", mailbox + "/attributes", JwsRequestMethods.GET));
+			_getAttribute = new JwsBatchRequest(new JwsBatchRequestElement("GetAttribute", mailbox + "/attributes/@.id==[attributeName]", JwsRequestMethods.GET, "[attributeName]")) { RequiredParameters = new List<string> { "[attributeName]" } };
+			_saveAttribute = new JwsBatchRequestElement("SaveAttribute", mailbox + "/attributes/@.id==[attributeName]", JwsRequestMethods.PUT, "[attributeName]", "[attributeValue]") { payload = "{\"value\":{\"[attributeName]\":\"[attributeValue]\"}}" };
+			_updateAccount = new JwsBatchRequestElement("UpdateAccount", account, JwsRequestMethods.PUT, ACCOUNT_ID, "[name]", "[value]") { payload = "{\"account\":{\"[name]\":\"[value]\"}}" };
+
+			// folders
+			_getFolders = new JwsBatchRequestElement("GetFolders", mailbox + "/folders", JwsRequestMethods.GET);
+			_createFolder = new JwsBatchRequestElement("CreateFolder", mailbox + "/folders", JwsRequestMethods.POST, "[folderName]") { payload = "{\"folder\":{\"name\":\"[folderName]\"}}" };
+			_renameFolder = new JwsBatchRequest(new JwsBatchRequestElement("RenameFolder", mailbox + "/folders/@.id==[folderId]", JwsRequestMethods.PUT, "[folderId]", "[folderName]") { payload = "{\"folder\":{\"name\":\"[folderName]\"}}" }) { RequiredParameters = new List<string> { "[folderId]", "[folderName]" } };
+			_deleteFolder = new JwsBatchRequest(new JwsBatchRequestElement("DeleteFolder", mailbox + "/folders/@.id==[folderId]", JwsRequestMethods.DELETE, "[folderId]")) { RequiredParameters = new List<string> { "[folderId]" } };
+
+			// messages
+			_getMessage = new JwsBatchRequestElement("GetMessage", message + "[messageId]", JwsRequestMethods.GET, "[messageId]");
+			_getMessageSimpleBody = new JwsBatchRequestElement("GetMessageSimpleBody", message + "[messageId]/content/simplebody/full", JwsRequestMethods.GET, "[messageId]");
+			_getMessageRawHeaders = new JwsBatchRequestElement("GetMessageRawHeaders", message + "[messageId]/content/rawheaders", JwsRequestMethods.GET, "[messageId]");
+			_getMessagesInFolderBatch = new JwsBatchRequestElement("GetMessagesInFolder", messagesQuery + "folderId%3A[folderId]&offset=[offset]&count=[count]", JwsRequestMethods.GET, "[folderId]", "[offset]", "[count]");
+			_queryMessagesInMailbox = new JwsBatchRequestElement("QueryMessages", messagesQuery + "[query]&offset=[offset]&count=[count]", JwsRequestMethods.GET, "[query]", "[offset]", "[count]");
+			_getChangesSinceModSeq = new JwsBatchRequestElement("GetChangesSinceModSeq", messagesQuery + "modSeq%3A[messagesModSeq]&count=[count]", JwsRequestMethods.GET, "[messagesModSeq]", "[count]");
+			_moveMessages = new JwsBatchRequestElement("MoveMessages", messagesQuery + "[query]", JwsRequestMethods.POST, "[query]", "[destFolderId]") { payload = moveTo };
+			_moveAMessage = new JwsBatchRequestElement("MoveMessage", message + "[mId]", JwsRequestMethods.POST, "[mId]", "[destFolderId]") { payload = moveTo };
+			_flagMessages = new JwsBatchRequestElement("FlagMessages", messagesQuery + "[query]", JwsRequestMethods.POST, "[query]", "[messageFlags]") { payload = flagsTo };
+			_flagAMessage = new JwsBatchRequestElement("FlagMessage", message + "[mId]", JwsRequestMethods.POST, "[mId]", "[messageFlags]") { payload = flagsTo };
+			_changeASchema = new JwsBatchRequestElement("ChangeSchema", message + "[mId]", JwsRequestMethods.POST, "[mId]", "[schemaOrg]") { payload = "{\"message\":{\"schemaOrg\":\"[schemaOrg]\"}}" };
+			_updateMessage = new JwsBatchRequestElement("UpdateMessage", message + "[mid]", JwsRequestMethods.POST, "[mid]", "[update]") { payload = "[update]" };
+			_updateMessages = new JwsBatchRequestElement("UpdateMessages", messagesQuery + "[midList]", JwsRequestMethods.POST, "[midList]", "[update]") { payload = "[update]" };
+			_deleteAMessage = new JwsBatchRequestElement("DeleteMessage", message + "[mId]", JwsRequestMethods.DELETE, "[mId]");
+			_deleteMessages = new JwsBatchRequestElement("DeleteMessages", messagesQuery + "[query]", JwsRequestMethods.DELETE, "[query]");
+			_getImage = new JwsBatchRequestElement("GetImage", message + "[mId]/content/parts/@.id==[pId]", JwsRequestMethods.GET, "[mId]", "[pId]");
+			_getImageThumbnail = new JwsBatchRequestElement("GetImageThumbnail", message + "[mId]/content/parts/@.id==[pId]/thumbnail?size=[thumbnailSize]", JwsRequestMethods.GET, "[mId]", "[pId]", "[thumbnailSize]");
+			GetTaskStatus = new JwsBatchRequestElement("GetTaskStatus", mailbox + "/tasks/@.id==[taskId]", JwsRequestMethods.GET, "[taskId]");
+
+			// save and send, the message at requests[0] (where attachments go)
+			_saveMessage = new JwsBatchRequest(new JwsBatchRequestElement("SaveMessage", mailbox + "/messages", JwsRequestMethods.POST, "[saveMessage]") { payload = "[saveMessage]" }) { RequiredParameters = new List<string> { "[saveMessage]" } };
+			_sendSavedMessage = new JwsBatchRequest(new JwsBatchRequestElement("SendMessage", message + "[mid]/send", JwsRequestMethods.POST, "[mid]", "[csid]") { payload = "{\"message\":{\"id\":\"[mid]\",\"csid\":\"[csid]\"}}" }) { RequiredParameters = new List<string> { "[mid]", "[csid]" } };
+			_sendMessage = new JwsBatchRequest(new JwsBatchRequestElement("SendMessage", mailbox + "/messages/send", JwsRequestMethods.POST, "[saveMessage]") { payload = "[saveMessage]" }) { RequiredParameters = new List<string> { "[saveMessage]" } };
+
+			// blocked senders, filters, vacation reply
+			_blockSenders = new JwsBatchRequestElement("BlockSender", account + "/blockedSenders", JwsRequestMethods.POST, ACCOUNT_ID, "[senders]") { payload = "{\"senders\":[\"[senders]\"]}" };
+			_getAllBlockedSenders = new JwsBatchRequestElement("GetAllBlockedSenders", account + "/blockedSenders", JwsRequestMethods.GET, ACCOUNT_ID);
+			_deleteBlockedSender = new JwsBatchRequestElement("DeleteBlockedSender", account + "/blockedSenders/@.id==[sender]", JwsRequestMethods.DELETE, ACCOUNT_ID, "[sender]");
+			_getAllMessageFilters = new JwsBatchRequestElement("GetAllMessageFilters", mailbox + "/attributes/@.id==filters", JwsRequestMethods.GET);
+			_wipeMessageFilters = new JwsBatchRequestElement("DeleteFilter", mailbox + "/attributes/@.id==filters", JwsRequestMethods.DELETE);
+			_getAllFilters = new JwsBatchRequestElement("GetAllFilters", mailbox + "/savedSearches", JwsRequestMethods.GET);
+			_getFilterById = new JwsBatchRequestElement("GetFilterById", mailbox + "/savedSearches/@.id==[savedSearchId]", JwsRequestMethods.GET, "[savedSearchId]");
+			_addMailFilter = new JwsBatchRequestElement("AddMailFilter", mailbox + "/savedSearches", JwsRequestMethods.POST, "[mailFilter]", "[filterName]", "[folderId]", "[priority]") { payload = filter + "[priority]}}" };
+			_updateMailFilter = new JwsBatchRequestElement("UpdateMailFilter", mailbox + "/savedSearches/@.id==[savedSearchId]", JwsRequestMethods.PUT, "[savedSearchId]", "[mailFilter]", "[filterName]", "[folderId]", "[filterPriority]") { payload = filter + "[filterPriority]}}" };
+			_deleteMailFilter = new JwsBatchRequestElement("DeleteMailFilter", mailbox + "/savedSearches/@.id==[savedSearchId]", JwsRequestMethods.DELETE, "[savedSearchId]");
+			_getVacationPreferences = new JwsBatchRequestElement("GetVacationPreferences", mailbox + "/attributes/@.id==vacationPreferences", JwsRequestMethods.GET);
+			_putVacationPreferences = new JwsBatchRequestElement("PutVacationPreferences", mailbox + "/attributes/@.id==vacationPreferences", JwsRequestMethods.PUT, "[vacationPreference]") { payload = "[vacationPreference]" };
+
+			// address book (the callers set the payloads)
+			_initAlvavik = new JwsBatchRequestElement("InitAlvavik", alvavik + "init", JwsRequestMethods.GET);
+			_getXobnifiedState = new JwsBatchRequestElement("GetXobnifiedState", alvavik + "xobnified_state", JwsRequestMethods.GET);
+			_fetchAllAddresses = new JwsBatchRequestElement("FetchAllAddresses", alvavik + "contacts", JwsRequestMethods.GET);
+			_fetchAllCuratedAddresses = new JwsBatchRequestElement("FetchAllCuratedAddresses", alvavik + "contacts/curated", JwsRequestMethods.GET);
+			_fetchAddress = new JwsBatchRequestElement("FetchAddress", alvavik + "contacts/[contactId]", JwsRequestMethods.GET, "[contactId]");
+			_createNewAddresses = new JwsBatchRequestElement("CreateNewAddresses", alvavik + "contacts", JwsRequestMethods.POST);
+			_createMultipleAddresses = new JwsBatchRequestElement("CreateMultipleAddresses", alvavik + "contacts", JwsRequestMethods.POST);
+			_updateAddress = new JwsBatchRequestElement("UpdateAddress", alvavik + "contacts/edit", JwsRequestMethods.POST);
+			_deleteAddresses = new JwsBatchRequestElement("DeleteAddresses", alvavik + "contacts/delete", JwsRequestMethods.POST);
+			_fetchAllGroups = new JwsBatchRequestElement("FetchAllGroups", alvavik + "groups", JwsRequestMethods.GET);
+			_fetchGroup = new JwsBatchRequestElement("FetchGroup", alvavik + "groups/[groupId]", JwsRequestMethods.GET, "[groupId]");
+			_createGroup = new JwsBatchRequestElement("CreateGroup", alvavik + "groups", JwsRequestMethods.POST);
+			_editGroup = new JwsBatchRequestElement("EditGroup", alvavik + "groups/[groupId]", JwsRequestMethods.POST, "[groupId]");
+			_renameGroup = new JwsBatchRequestElement("RenameGroup", alvavik + "groups/rename", JwsRequestMethods.POST);
+			_deleteGroup = new JwsBatchRequestElement("DeleteGroup", alvavik + "groups/[groupId]", JwsRequestMethods.DELETE, "[groupId]");
+			_getAlvavikPreference = new JwsBatchRequestElement("GetAlvavikPreference", alvavik + "preferences", JwsRequestMethods.GET);
+			_setAlvavikPreference = new JwsBatchRequestElement("SetAlvavikPreference", alvavik + "preferences", JwsRequestMethods.PUT);
+			_getAlvavikSuggestion = new JwsBatchRequestElement("GetAlvavikSuggestion", alvavik + "suggestions?query=[SuggestionQuery]", JwsRequestMethods.GET, "[SuggestionQuery]");
+			_getAlvavikContactSearch = new JwsBatchRequestElement("GetAlvavikContactSearch", alvavik + "contacts/search?query=[SuggestionQuery]", JwsRequestMethods.GET, "[SuggestionQuery]");
+
+			// the test window's list: each call with its template and the parameters it takes
+			JwsApiCalls = new List<JwsTestSupport> {
+				ApiCall("Custom request", (p, r) => Instance.GeneralJwsCall(p, r), null, true),
+				ApiCall("Load mailbox and folders", (p, r) => Instance.LoadMailboxAndFolders(p, r), _getAccountFoldersAndAttributes),
+				ApiCall("Get mailbox info", (p, r) => Instance.GetMailboxInfo(p, r), _getMailboxInfo),
+				ApiCall("Set attribute", (p, r) => Instance.SetAttribute(p, r), null, false, "[attributeName]", "[attributeValue]"),
+				ApiCall("Set account property", (p, r) => Instance.SetAccountPropertyString(p, r), _updateAccount),
+				ApiCall("Create folder", (p, r) => Instance.CreateFolder(p, r), _createFolder),
+				ApiCall("Rename folder", (p, r) => Instance.RenameFolder(p, r), _renameFolder),
+				ApiCall("Delete folder", (p, r) => Instance.DeleteFolder(p, r), _deleteFolder),
+				ApiCall("Get message", (p, r) => Instance.GetMessage(p, r), _getMessage),
+				ApiCall("Get message body", (p, r) => Instance.GetMessageBody(p, r), _getMessageSimpleBody),
+				ApiCall("Get messages in folder", (p, r) => Instance.GetMessages(p, r), _getMessagesInFolderBatch, false, "[folderId]", "[offset]=0"),
+				ApiCall("Search messages", (p, r) => Instance.SearchForMessages(p, r), _queryMessagesInMailbox, false, "[subjectWords]", "[mailAddress]", "[bodyWords]", "[contentWords]"),
+				ApiCall("Get message updates", (p, r) => Instance.GetMessageUpdates(p, r), _getChangesSinceModSeq, false, "[messagesModSeq]", "[count]=999"),
+				ApiCall("Move messages", (p, r) => Instance.MoveMessages(p, r), _moveMessages, false, "[query]=folderId:1 id:", "[destFolderId]"),
+				ApiCall("Update messages", (p, r) => Instance.UpdateMessages(p, r), _updateMessages, false, "[midList]", "[~changedFlags]"),
+				ApiCall("Delete messages", (p, r) => Instance.DeleteMessages(p, r), null, false, "[query]=folderId:1 id:"),
+				ApiCall("Hard delete messages", (p, r) => Instance.HardDeleteMessages(p, r), _deleteMessages, false, "[query]=folderId:1 id:"),
+				ApiCall("Save message", (p, r) => Instance.SaveMessage(p, r), _saveMessage),
+				ApiCall("Send message", (p, r) => Instance.SendMessage(p, r), null, false, "[saveMessage]"),
+				ApiCall("Download messages", (p, r) => Instance.DownloadMessages(p, r), null, false, "[sourceFolderId]", "[localFolderId]", "[messageIds]"),
+				ApiCall("Block sender", (p, r) => Instance.BlockSenders(p, r), _blockSenders, false, "[senders]"),
+				ApiCall("Get blocked senders", (p, r) => Instance.GetAllBlockedSenders(p, r), _getAllBlockedSenders, false),
+				ApiCall("Delete blocked sender", (p, r) => Instance.DeleteBlockedSender(p, r), _deleteBlockedSender, false, "[sender]"),
+				ApiCall("Get message filters", (p, r) => Instance.GetAllMessageFilters(p, r), _getAllMessageFilters, false),
+				ApiCall("Wipe message filters", (p, r) => Instance.WipeOldMessageFilters(p, r), _wipeMessageFilters, false),
+				ApiCall("Get all filters", (p, r) => Instance.GetAllFilters(p, r), _getAllFilters, false),
+				ApiCall("Get filter", (p, r) => Instance.GetFilterById(p, r), _getFilterById, false, "[savedSearchId]"),
+				ApiCall("Add mail filter", (p, r) => Instance.AddMailFilter(p, r), _addMailFilter, false, "[mailFilter]", "[filterName]"),
+				ApiCall("Update mail filter", (p, r) => Instance.UpdateMailFilter(p, r), _updateMailFilter, false, "[savedSearchId]", "[mailFilter]", "[filterName]"),
+				ApiCall("Delete mail filter", (p, r) => Instance.DeleteMailFilter(p, r), _deleteMailFilter, false, "[savedSearchId]"),
+				ApiCall("Init address book", (p, r) => Instance.InitAlvavik(p, r), _initAlvavik),
+				ApiCall("Get address book state", (p, r) => Instance.GetXobnifiedState(p, r), _getXobnifiedState),
+				ApiCall("Fetch all contacts", (p, r) => Instance.FetchAllAddresses(p, r), _fetchAllAddresses),
+				ApiCall("Fetch curated contacts", (p, r) => Instance.FetchAllCuratedAddresses(p, r), _fetchAllCuratedAddresses),
+				ApiCall("Fetch contact", (p, r) => Instance.FetchAddress(p, r), _fetchAddress),
+				ApiCall("Delete contact", (p, r) => Instance.DeleteAddresses(p, r), _deleteAddresses, false, "[editToken]"),
+				ApiCall("Fetch all groups", (p, r) => Instance.FetchAllGroups(p, r), _fetchAllGroups),
+				ApiCall("Fetch group", (p, r) => Instance.FetchGroup(p, r), _fetchGroup),
+				ApiCall("Delete group", (p, r) => Instance.DeleteGroup(p, r), _deleteGroup),
+				ApiCall("Get address book preference", (p, r) => Instance.GetAlvavikPreference(p, r), _getAlvavikPreference),
+				ApiCall("Set address book preference", (p, r) => Instance.SetAlvavikPreference(p, r), _setAlvavikPreference, false, "[EnablePik]"),
+				ApiCall("Recipient suggestions", (p, r) => Instance.GetAlvavikSuggestion(p, r), _getAlvavikSuggestion),
+				ApiCall("Contact search", (p, r) => Instance.GetAlvavikContactSearch(p, r), _getAlvavikContactSearch)
+			};
+		}
+
+		private static JwsTestSupport ApiCall(string title, JwsRequestWrapper call, IJwsRequest request, bool editable = false, params string[] parameters) {
+			return new JwsTestSupport {
+				Title = title,
+				ApiDelegate = call,
+				JwsRequest = request,
+				EditableRequest = editable,
+				Parameters = new List<string>(parameters.Any() ? parameters : request?.RequiredParameters ?? Enumerable.Empty<string>())
+			};
+		}
 
 		#region addressbook requests
 

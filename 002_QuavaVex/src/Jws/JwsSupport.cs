@@ -260,7 +260,7 @@ namespace QuavaVex.Jws
                 (jsonObj, state, myUpdateCancelationSource) =>
                 {
                     SaveMboxInfo(jsonObj, doLogin: true);
-                    JwsSupport.Instance.LoadIndexedFoldersJson(jsonObj, jwsPassTruth: true);
+                    JwsSupport.Instance.LoadIndexedFoldersJson(jsonObj, userChange, jwsPassTruth: true);
                     return JasRequestHandlerResult.Success;
                 }), true, isFromAccountLoad: true, retryCount: 0);
 
@@ -502,8 +502,6 @@ namespace QuavaVex.Jws
             {
                 Database.Instance.WithUserContext(userContext =>
                 {
-                    LocalStoreFolder.CreateFolder(parentFolder, adjFolderName, userContext);
-
                     parentFolder = parentFolder ?? LocalStoreFolder.GetLocalRootFolder();
                     EmailLocalFolders.CreateFolder(parentFolder.Path, adjFolderName, userContext);
                 });

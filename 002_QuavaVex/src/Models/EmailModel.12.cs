@@ -228,21 +228,12 @@ namespace QuavaVex.Models
                         }
                         else
                         {
-                            // Need to update the folder in LocalStore first
-                            bool created = false;
-                            Database.Instance.WithUserContext(userContext =>
+                            // JwsSupport.CreateFolder has stored the local folder and added it under its parent
+                            var newFolder = parentFolder?.SubFolders.FirstOrDefault(f => f.DisplayName == folderName);
+                            if (newFolder != null)
                             {
-                                created = LocalStoreFolder.CreateFolder(parentFolder, folderName, userContext);
-                            });
-
-                            if (created)
-                            {
-                                var newFolder = parentFolder?.SubFolders.FirstOrDefault(f => f.DisplayName == folderName);
-                                if (newFolder != null)
-                                {
-                                    asynCallback?.Invoke(true, "");
-                                    GlobalEventHandler.Instance.GetEvent<FolderCreatedEvent>().Publish(newFolder);
-                                }
+                                asynCallback?.Invoke(true, "");
+                                GlobalEventHandler.Instance.GetEvent<FolderCreatedEvent>().Publish(newFolder);
                             }
                             else
                             {

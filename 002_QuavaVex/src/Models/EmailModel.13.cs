@@ -81,9 +81,14 @@ namespace QuavaVex.Models
                 if (canMove)
                 {
                     RemoveEmailsFromCurrentFolder(ids, sourceId);
-                    JwsSupport.Instance.MoveMessages(sourceId, destination, ids);
+                    JwsSupport.Instance.MoveMessages(sourceId, destination, ids, jsonCallback: (json, state) =>
+                    {
+                        callback?.Invoke(!state.IsErrored());
+                        return true;
+                    });
+                    return;
                 }
-                callback?.Invoke(canMove);
+                callback?.Invoke(false);
                 return;
             }
 
@@ -210,7 +215,24 @@ namespace QuavaVex.Models
                 return false;
             }
 
-            SendDrafts(drafts).Wait();
+            // each send answers on its own; the result is true only when every draft went out
+            int unanswered = drafts.Count;
+            bool allSent = true;
+            var answered = new TaskCompletionSource<bool>();
+            SendDrafts(drafts, null, sent =>
+            {
+                allSent &= sent;
+                if (0 == Interlocked.Decrement(ref unanswered))
+                {
+                    answered.TrySetResult(allSent);
+                }
+            }).Wait();
+
+            if (!answered.Task.Result)
+            {
+                error = Resources.MailErrorSendMail;
+                return false;
+            }
             return true;
         }
 

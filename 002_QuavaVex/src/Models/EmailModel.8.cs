@@ -28,7 +28,7 @@ namespace QuavaVex.Models
 {
     public partial class EmailModel : BindableBase, IAddressBookHandler
     {
-        public async Task SendDrafts(IEnumerable<IMailInfo> drafts, IEnumerable<string> uids = null)
+        public async Task SendDrafts(IEnumerable<IMailInfo> drafts, IEnumerable<string> uids = null, Action<bool> sentCallback = null)
         {
             await Task.Run(() =>
             {
@@ -57,6 +57,7 @@ namespace QuavaVex.Models
                             }
                         }
 
+                        sentCallback?.Invoke(sentSuccessfully);
                         return true;
                     }));
 

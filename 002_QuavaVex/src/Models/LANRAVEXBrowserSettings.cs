@@ -162,7 +162,7 @@ namespace QuavaVex.Models
               (int)BrowserAllowPopups.onlyListed, _browserPrefs[(int)BrowserPrefCategory.popups]);
             _playSoundOnBlockedPopup = new DatabasePref<bool>("BrowserPref.PlaySoundOnBlockedPopup",
               true, _browserPrefs[(int)BrowserPrefCategory.popups]);
-            _allowMarketResearch = new DatabasePref<bool>("BrowserPref.PlaySoundOnBlockedPopup",
+            _allowMarketResearch = new DatabasePref<bool>("BrowserPref.AllowMarketResearch",
               false, _browserPrefs[(int)BrowserPrefCategory.popups]);
 
             // Tabs tab

@@ -932,12 +932,8 @@ namespace QuavaVex.Util
                         {
                             break;
                         }
-                        commandData.form = AddressBookPrintViewType;
-                        commandData.forceNewWindow = false;
-                        commandData.canSavePosition = false;
-                        commandData.modal = true;
-
-                        createdOrDisplayed = WindowManager.Instance.FormByName(commandData);
+                        // The open address book asks for the print options and prints them.
+                        (WindowManager.Instance.GetWindowByTypeName(AddressBookViewType) as ICanPrint)?.PrintWindow();
                         break;
 
                     case "chooseActionSounds":

@@ -109,7 +109,7 @@ namespace QuavaVex.Util
         public static MessageBoxEx.SelectedButton ShowLanravexMessage(string caption, string message, string cancelLabel = "", bool showNo = false, bool showIcon = true, string okLabel = "", string linkText = "", string linkUrl = "", string noLabel = "", bool defaultToNo = false, Action preDisplay = null, Action postDisplay = null, bool defaultToCancel = false, string detailText = "", bool showHelp = false, string helpUrl = "", IEnumerable<Inline> messageInlineElements = null, string adContext = "", bool hasIconButton = false, bool overrideTitleAlignment = false, bool isButtonOrangeRight = false, string leftButtonText = "", bool primaryButtonLocationRight = false, string okContent = "", string cancelContent = "", bool hideCancel = false, string metricId = "")
         {
             okLabel = string.IsNullOrEmpty(okLabel) ? (string.IsNullOrEmpty(okContent) ? leftButtonText : okContent) : okLabel;
-            cancelLabel = hideCancel ? null : (string.IsNullOrEmpty(cancelLabel) ? cancelContent : cancelLabel);
+            cancelLabel = hideCancel ? null : (cancelLabel == "" && !string.IsNullOrEmpty(cancelContent) ? cancelContent : cancelLabel);
             adContext = string.IsNullOrEmpty(adContext) ? metricId : adContext;
             if (Application.Current != null)
             {

@@ -1,6 +1,6 @@
 /*
  * Recognizes custom link schemes and dispatches them. Lanravex links become keyword lookups,
- * mailto links open a compose window, and aim links open a fixed messenger page.
+ * mailto links open a compose window, and aim links open a fixed messenger page in the chat pop-up.
  * HandleCustomSchemes tries the three handlers in that order and stops at the first one that
  * claims the input. Each handler decides by the text before the first colon, compared in lower
  * case. The mail and chat handlers switch to the WPF dispatcher thread before issuing commands.
@@ -152,7 +152,7 @@ namespace QuavaVex.Util
 			if (url == AimSchemeName)
 			{
 				System.Windows.Application.Current.Dispatcher.Invoke(() => {
-					CommandHandler.Instance.HandleCommand("http://messenger.example", null);
+					CommandHandler.Instance.HandleCommand(new CommandData(typeof(Views.ChatPopup).FullName) { command = "browsePopup", url = "http://messenger.example" }, null);
 				});
 
 				result = true;

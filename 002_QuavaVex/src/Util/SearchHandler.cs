@@ -27,7 +27,6 @@ namespace QuavaVex.Util
 			Video = 2,
 			/// <summary>Search dictionary instead of web pages</summary>
 			Dictionary = 4,
-			AutoComplete = Autocomplete,
 		}
 
         /// <summary>
@@ -181,7 +180,7 @@ namespace QuavaVex.Util
 		{
 			try
 			{
-				string url = GetSuggestionURL(invType) + queryString;
+				string url = GetSuggestionURL(invType) + TextFilter.Instance.EncodeUriComponent(queryString);
 				
 				var State = new WebRequestState(responseHandler);
 				if (responseHandler != null)

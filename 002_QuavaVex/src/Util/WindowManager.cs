@@ -262,7 +262,7 @@ namespace QuavaVex.Util
                         break;
                     }
                 }
-            });
+            }, true);
 
             return foundWindow;
         }
@@ -483,7 +483,7 @@ namespace QuavaVex.Util
                     Models.Metrics.Instance.TrackEvent("FailedToCreateClassByName", new Dictionary<string, string>() { {"c_str1", fullName} } );
                     retVal = null;
                 }
-            });
+            }, true);
             return retVal;
         }
 
@@ -522,7 +522,7 @@ namespace QuavaVex.Util
             }
 
             bool isNewWindow = toShow != null;
-            var win = toShow ?? (((openType <= CommandData.openBrowserType.OnlyIfActive) || commandData.modal) ? null : GetWindowByTypeOrName(commandData.form, nameAndData));
+            var win = toShow ?? (((openType <= CommandData.openBrowserType.HighestForceNew) || commandData.modal) ? null : GetWindowByTypeOrName(commandData.form, nameAndData));
 
             if (openType != CommandData.openBrowserType.OnlyIfActive && win == null)
             {
@@ -685,7 +685,7 @@ namespace QuavaVex.Util
             QuavaVex.ExtensionMethods.ExtensionMethods.StartOnUiThread(this, () =>
             {
                 retVal = InterernalCreateOrShow(commandData);
-            });
+            }, true);
             return retVal;
         }
 
@@ -695,7 +695,7 @@ namespace QuavaVex.Util
             QuavaVex.ExtensionMethods.ExtensionMethods.StartOnUiThread(this, () =>
             {
                 retVal = InterernalCreateOrShow(commandData, win);
-            });
+            }, true);
             return retVal;
         }
 

@@ -1,7 +1,8 @@
 /*
  * Backs the add-contact-category dialog. Add is enabled only while the name has non-blank text,
- * and the email model decides whether the name can be added. On success the dialog closes and a
- * ContactCategoryAdded event carries the name; otherwise the model's message is shown.
+ * and the email model decides whether the name can be added. On success the dialog closes, the
+ * name joins the model's categories and a ContactCategoryAdded event carries it; otherwise the
+ * model's message is shown.
  */
 using QuavaVex.Events;
 using QuavaVex.ExtensionMethods;
@@ -66,6 +67,7 @@ namespace QuavaVex.ViewModels
             if (EmailModel.Instance.CanAddCategory(CategoryName, out string message))
             {
                 CloseView();
+                EmailModel.Instance.AddCategory(CategoryName);
                 GlobalEventHandler.Instance.GetEvent<ContactCategoryAdded>().Publish(CategoryName);
                 return;
             }

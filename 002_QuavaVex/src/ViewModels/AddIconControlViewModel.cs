@@ -45,10 +45,16 @@ namespace QuavaVex.ViewModels
 
         public ICommand FavoriteToMail { get; private set; }
 
+        private AddIconData _selectedIconData;
+
         /// <summary>
         /// Set from the view. Every command body and GetDragData does nothing when it is null.
         /// </summary>
-        public AddIconData SelectedIconData { get; set; }
+        public AddIconData SelectedIconData
+        {
+            get { return _selectedIconData; }
+            set { SetProperty(ref _selectedIconData, value); }
+        }
 
         public string FilterText
         {

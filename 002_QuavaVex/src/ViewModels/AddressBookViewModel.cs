@@ -614,6 +614,7 @@ namespace QuavaVex.ViewModels
 
             GlobalEventHandler.Instance.GetEvent<ContactsUpdated>().Subscribe(this.OnContactUpdated);
             GlobalEventHandler.Instance.GetEvent<DistributionListUpdated>().Subscribe(this.OnDistributionListUpdated);
+            GlobalEventHandler.Instance.GetEvent<ContactCategoryAdded>().Subscribe(this.OnContactCategoryAdded);
 
             // subscribe to view's event
             GlobalEventHandler.Instance.GetEvent<ContactDeleteConfirmed>().Subscribe(this.OnDeleteConfirmed);
@@ -1348,8 +1349,15 @@ namespace QuavaVex.ViewModels
             }
             else
             {
+                string groupId = (this.SelectedGroupFilter?.Filter as IMailList)?.Uid
+                                    ?? EmailModel.Instance.AddressBook.GetFirstOrDefault(d => d.Type == ContactType.DistributionList && d.Distrolist_Name == this.SelectedGroupFilter?.DisplayName)?.Id;
+                if (groupId == null)
+                {
+                    return;
+                }
+
                 EmailModel.Instance.GetDistributionListAsync(
-                   EmailModel.Instance.AddressBook.GetFirstOrDefault(d => d.Type == ContactType.DistributionList && d.Distrolist_Name == this.SelectedGroupFilter.DisplayName).Id,
+                   groupId,
                     (bool success, string error, IMailList contact) =>
                     {
                         if (success)
@@ -1673,6 +1681,11 @@ namespace QuavaVex.ViewModels
         }
 
         private void OnDistributionListUpdated(string distributionList)
+        {
+            this.RefreshAddressBook(false);
+        }
+
+        private void OnContactCategoryAdded(string categoryName)
         {
             this.RefreshAddressBook(false);
         }

@@ -220,9 +220,16 @@ namespace QuavaVex.ViewModels
             this.SelectedItems.CollectionChanged -= OnSelectedItemsChanged;
         }
 
+        /// <summary>
+        /// opens a new mail with the selected downloads that still exist attached, as a mailto attachment is.
+        /// </summary>
         private void InsertInMail()
         {
-
+            var data = EmailModel.CreateMailDataContainer();
+            data.Attachments = this.SelectedItems.Where(item => File.Exists(item.FullPath))
+                .Select(item => (IAttachmentInfo)LocalAttachment.CreateFromFile(new FileInfo(item.FullPath))).ToList();
+            data.ShowParentAttachments = true;
+            CommandHandler.Instance.HandleCommand(new CommandData("composeMail") { forceNewWindow = true }, data);
         }
 
         private void LaunchHelp()

@@ -104,6 +104,7 @@ namespace QuavaVex.ViewModels
       {
         this._filter1Text = value;
         this.OnPropertyChanged<string>(() => this.Filter1Text);
+        this.OnPropertyChanged("CanSave");
       }
     }
 

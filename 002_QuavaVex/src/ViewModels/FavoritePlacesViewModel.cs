@@ -59,6 +59,7 @@ namespace QuavaVex.ViewModels
             HelpCommand = new DelegateCommand(LaunchHelp);
             ButtonGoCommand = new DelegateCommand(ButtonGoto, CanGoTo);
             GoCommand = new DelegateCommand(Goto, CanGoTo);
+            NewWindowCommand = new DelegateCommand(GotoInNewWindow);
             NewCommand = new DelegateCommand<IFavoriteItem>(CreateNew, CanCreateNew);
             EditCommand = new DelegateCommand(Edit, CanEdit);
             ManageCommand = new DelegateCommand(Manage);
@@ -646,6 +647,18 @@ namespace QuavaVex.ViewModels
                 }
             }
             FavoritesHandlerV2.Instance.GoToFavorite(title, url);
+        }
+
+        /// <summary>
+        /// Opens the selected favorite (or quick-find result) in a new browser window.
+        /// </summary>
+        private void GotoInNewWindow()
+        {
+            string url = QuickFindMode ? SelectedQuickFind?.Url : SelectedItems.FirstOrDefault()?.Url;
+            if (!string.IsNullOrWhiteSpace(url))
+            {
+                CommandHandler.Instance.HandleCommand(new CommandData() { url = url, args = CommandData.RequireNewWindow });
+            }
         }
 
         private void ButtonGoto()

@@ -1501,6 +1501,8 @@ namespace QuavaVex.ViewModels
 
         public ICommand MoveToNewFolderCommand { get; private set; }
 
+        public ICommand MessageStatusCommand { get; private set; }
+
         public ICommand CommandHandlerCommand { get; private set; }
 
         public ICommand DisplayType { get; private set; }
@@ -1567,6 +1569,13 @@ namespace QuavaVex.ViewModels
             IgnoreMailCommand = new DelegateCommand<object>(IgnoreMail);
             SaveMessagesLocalCommand = new DelegateCommand<object>(SaveMessagesLocal);
             MoveMessagesCommand = new DelegateCommand<object>(MoveMessages);
+            MessageStatusCommand = new DelegateCommand(() =>
+            {
+                if (HasSelectedRow)
+                {
+                    EmailModel.Instance.GetMessageStatus(MessageLocation, SelectedRows[0]);
+                }
+            });
             FilePreviewCommand = new DelegateCommand(() =>
             {
                 var selectedRow = SelectedRows.FirstOrDefault();
@@ -1640,7 +1649,13 @@ namespace QuavaVex.ViewModels
             });
             CommandHandlerCommand = new DelegateCommand<string>(cmd => CommandHandler.Instance.HandleCommand(cmd, null), cmd => true);
             SelectedItemChanged = new DelegateCommand<object>(obj => { });
-            FavoriteCommand = new DelegateCommand(() => { });
+            FavoriteCommand = new DelegateCommand(() => CommandHandler.Instance.HandleCommand(new CommandData()
+            {
+                // The add-favorite dialog saves the mailbox as a favorite, or hands it to this view's toolbar and mail commands.
+                form = typeof(Views.AddFavorite).ToString(),
+                ContextObject = new Models.Favorites.AddFavoriteParameters(string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname),
+                    CommandHandler.CommandDataToUrl(new CommandData("mailbox")), () => FavoriteToCarouselCommand.Execute(null), () => FavoriteToMail.Execute(null))
+            }, null));
             FavoriteToCarouselCommand = new DelegateCommand(() => { });
             FavoriteToMail = new DelegateCommand(() => { });
 

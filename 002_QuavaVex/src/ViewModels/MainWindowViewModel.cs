@@ -261,21 +261,21 @@ namespace QuavaVex.ViewModels
 			}
 		}
 
-		private Brush toolbarBackground;
+		private Brush toolbarBackground = ToolbarTheme.Default.Background;
 		public Brush ToolbarBackground
 		{
 			get { return toolbarBackground; }
 			set { SetProperty(ref toolbarBackground, value); }
 		}
 
-		private Brush toolbarTextColor;
+		private Brush toolbarTextColor = ToolbarTheme.Default.TextColor;
 		public Brush ToolbarTextColor
 		{
 			get { return toolbarTextColor; }
 			set { SetProperty(ref toolbarTextColor, value); }
 		}
 
-		private Brush urlbarBackground;
+		private Brush urlbarBackground = ToolbarTheme.Default.UrlBarBackground;
 		public Brush UrlbarBackground
 		{
 			get { return urlbarBackground; }
@@ -442,7 +442,7 @@ namespace QuavaVex.ViewModels
 
 			var command = new CommandData();
 			command.target = "_blank";
-			command.url = SearchHandler.BuildSearchURL(searchString, SearchHandler.SearchInvocationType.ToolbarSearchField, isAutoComplete ? SearchHandler.AdditionSearchFlags.AutoComplete : SearchHandler.AdditionSearchFlags.None);
+			command.url = SearchHandler.BuildSearchURL(searchString, SearchHandler.SearchInvocationType.ToolbarSearchField, isAutoComplete ? SearchHandler.AdditionSearchFlags.Autocomplete : SearchHandler.AdditionSearchFlags.None);
 			CommandHandler.Instance.ShowInBrowser(command.GetOpenType(), command.url, null);
 		}
 
@@ -1189,10 +1189,18 @@ namespace QuavaVex.ViewModels
 			_logger.Info("OnMdiEvent -> WebPageAvailable: {0}  WebPageLoading: {1}", WebPageAvailable, WebPageLoading);
 		}
 
+		long _lastNewEmailCount;
+
 		public void EmailPropertyChangedHandler(object sender, PropertyChangedEventArgs e)
 		{
 			if ("NewEmailCount" == e.PropertyName)
 			{
+				long count = EmailModel.Instance.NewEmailCount;
+				if (count > 0 && count > _lastNewEmailCount && GeneralSettings.Instance.PlayYGM && GeneralSettings.Instance.PlaySoundOnNewMail)
+				{
+					AudioHandler.PlayWavFile(AudioHandler.WavFileEnum.GotMail);
+				}
+				_lastNewEmailCount = count;
 				this.OnPropertyChanged(() => NewEmailCount);
 			}
 		}
@@ -1702,7 +1710,7 @@ namespace QuavaVex.ViewModels
 			}
 			else
 			{
-				FavoritesHandlerV2.Instance.Add(string.Empty, FavoriteAssetType.Bookmark, AddressBarUrl, BrowserTitle);
+				FavoritesHandlerV2.Instance.Add(string.Empty, FavoriteAssetType.Bookmark, BrowserTitle, AddressBarUrl);
 			}
 		}
 

@@ -179,7 +179,13 @@ namespace QuavaVex.ViewModels
             _bannerAdUrlBase = string.Empty;
             _towerAdUrlBase = string.Empty;
 
-            FavoriteCommand = new DelegateCommand(() => { });
+            FavoriteCommand = new DelegateCommand(() => CommandHandler.Instance.HandleCommand(new CommandData()
+            {
+                // The add-favorite dialog saves the mailbox as a favorite, or hands it to this view's toolbar and mail commands.
+                form = typeof(Views.AddFavorite).ToString(),
+                ContextObject = new Models.Favorites.AddFavoriteParameters(string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname),
+                    CommandHandler.CommandDataToUrl(new CommandData("mailbox")), () => FavoriteToCarouselCommand.Execute(null), () => FavoriteToMail.Execute(null))
+            }, null));
             FavoriteToCarouselCommand = new DelegateCommand(() => { });
             FavoriteToMail = new DelegateCommand(() => { });
             WindowClosing = new DelegateCommand<object>(OnWindowClosing);

@@ -4,8 +4,8 @@
  * detaches most of them again. Grid selection, sorting, double-clicks and window activation are
  * passed back to the model. On load it selects the first group and contact, then picks a tower or
  * banner ad from the window height. Tree-view handlers manage group selection, expansion and drag
- * highlighting, and the font-size menu items save a new size and re-sync the contact grid's header
- * height.
+ * highlighting, and hand contacts dragged from the grid to the model's drop; the font-size menu
+ * items save a new size and re-sync the contact grid's header height.
  */
 using System;
 using System.CodeDom.Compiler;
@@ -23,11 +23,18 @@ using QuavaVex.Models;
 using QuavaVex.Util;
 using QuavaVex.ViewModels;
 using Microsoft.Practices.Prism.Mvvm;
+using GongSolutions.Wpf.DragDrop;
 
 namespace QuavaVex.Views
 {
-    public partial class AddressBook : WindowWithAds, IView, ICanPrint
+    public partial class AddressBook : WindowWithAds, IView, ICanPrint, IDragSource
     {
+        /// <summary>
+        /// The contacts being dragged from the grid, while the drag lasts; the group tree hands it
+        /// to the model on drag-over and drop.
+        /// </summary>
+        private IDragInfo _contactDrag;
+
         /// <summary>
         /// Returned as-is by the AdHosts override; this code never assigns it.
         /// </summary>
@@ -288,7 +295,66 @@ namespace QuavaVex.Views
             // Marks the item under the pointer as a drag target through TreeViewUtility;
             // OnDragLeave clears the same flag.
             if (treeItem != null) TreeViewUtility.SetIsDragging(treeItem, true);
+
+            if (_contactDrag != null)
+            {
+                var dropInfo = new DropInfo(sender, e, _contactDrag, EventType.None);
+                this.Model.DragOver(dropInfo);
+                e.Effects = dropInfo.Effects;
+                e.Handled = true;
+            }
         }
+
+        /// <summary>
+        /// Contacts dragged from the grid onto a group or category are added to it by the model.
+        /// </summary>
+        private void AbGroups_OnDrop(object sender, DragEventArgs e)
+        {
+            var treeItem = TreeViewUtility.FindTreeViewItem(e.OriginalSource as DependencyObject);
+            if (treeItem != null) TreeViewUtility.SetIsDragging(treeItem, false);
+
+            if (_contactDrag != null)
+            {
+                this.Model.Drop(new DropInfo(sender, e, _contactDrag, EventType.None));
+                e.Handled = true;
+            }
+        }
+
+        #region IDragSource (the contact grid)
+
+        void IDragSource.StartDrag(IDragInfo dragInfo)
+        {
+            dragInfo.Data = dragInfo.SourceItems;
+            dragInfo.Effects = DragDropEffects.Copy;
+            _contactDrag = dragInfo;
+        }
+
+        bool IDragSource.CanStartDrag(IDragInfo dragInfo)
+        {
+            return dragInfo.SourceItems?.Cast<object>().Any() == true;
+        }
+
+        void IDragSource.Dropped(IDropInfo dropInfo)
+        {
+        }
+
+        void IDragSource.DragDropOperationFinished(DragDropEffects operationResult, IDragInfo dragInfo)
+        {
+            _contactDrag = null;
+        }
+
+        void IDragSource.DragCancelled()
+        {
+            _contactDrag = null;
+        }
+
+        bool IDragSource.TryCatchOccurredException(Exception exception)
+        {
+            _contactDrag = null;
+            return false;
+        }
+
+        #endregion
 
         private void AbGroups_OnDragLeave(object sender, DragEventArgs e)
         {
@@ -381,7 +447,7 @@ namespace QuavaVex.Views
         {
             if (MailSettings.Instance.AddressBookFontSize != newSize)
             {
-                MailSettings.Instance.AddressBookFontSize = newSize;
+                this.Model.AddressBookSettingsTextSizeCommand.Execute(newSize);
 
                 // Address card is overwritten since it can't easily react to changes in Address Book font size
                 this.Model.ShowContactDetail(null);

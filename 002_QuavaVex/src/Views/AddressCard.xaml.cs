@@ -43,6 +43,10 @@ namespace QuavaVex.Views
                 // index 3 runs AddCategoryCommand, while indexes 0 to 2 only change the selection.
                 if (comboBox.SelectedIndex == comboBox.Items.Count - 1)
                 {
+                    // The add item is not a category: the previous one stays selected until a new
+                    // category is added, so cancelling the dialog saves no "Add New".
+                    comboBox.SelectedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
+
                     // Selected the add item, so trigger the appropriate command
                     this.Model.AddCategoryCommand.Execute(null);
                 }

@@ -152,6 +152,9 @@ namespace QuavaVex.Views
             // to hide.
             UsingNewAddressControl = PrefCache.Instance.GetPref("Feature.UseNewAddressControl", true);
             InitAddressControl();
+            Loaded += Window_Loaded;
+            Unloaded += Window_Unloaded;
+            bccTosUpdated.IsVisibleChanged += bccTosUpdated_IsVisibleChanged;
 
             MailEditor.Browser.FocusHandler = new ExtendedBrowserFocusHandler(MailEditor);
 
@@ -376,6 +379,7 @@ namespace QuavaVex.Views
                     { QuavaVex.Properties.Resources.ComposeContextBold, Model.BoldCommand },
                     { QuavaVex.Properties.Resources.ComposeContextItalics, Model.ItalicsCommand },
                     { QuavaVex.Properties.Resources.ComposeContextUnderline, Model.UnderlineCommand },
+                    { QuavaVex.Properties.Resources.ComposeContextBackgroundColor, Model.SetTextBackgroundColorCommand },
                 };
 
                 // A tuple of label, null command and child list makes a submenu entry instead of a
@@ -481,15 +485,17 @@ namespace QuavaVex.Views
                 sendTosUpdated._createObjectDelegate += sendTosUpdated_m_createObjectDelegate;
                 ccTosUpdated._createObjectDelegate += sendTosUpdated_m_createObjectDelegate;
                 bccTosUpdated._createObjectDelegate += sendTosUpdated_m_createObjectDelegate;
-                // Both To controls share one grid cell, so one of them is collapsed according to
-                // the preference.
+                // Both To controls share one grid cell, as do both Cc controls, so one of each
+                // pair is collapsed according to the preference.
                 if (UsingNewAddressControl)
                 {
                      sendTos.Visibility = Visibility.Collapsed;
+                     copyTos.Visibility = Visibility.Collapsed;
                 }
                 else
                 {
                     sendTosUpdated.Visibility = Visibility.Collapsed;
+                    ccTosUpdated.Visibility = Visibility.Collapsed;
                 }
             }
             catch (Exception ex)

@@ -31,6 +31,7 @@ namespace QuavaVex.Views
         public LanravexPopup()
         {
             InitializeComponent();
+            Closed += (sender, e) => (DataContext as LanravexPopupViewModel)?.WindowClosing.Execute(null);
             this.browserControl.Focus();
             // A caller must set IsModal to true after construction and before the handle is
             // created for the frame change to apply.

@@ -354,6 +354,7 @@ namespace QuavaVex.Views
         {
             UserAccount.ActiveUserChanged -= OnActiveUserChanged;
             Model.PropertyChanged -= OnModelPropertyChanged;
+            Model.WindowClosedCommand.Execute(null);
             Model.CleanUp();
             // The flag is cleared as soon as closing starts, whether or not the close completes.
             SetIsOpenValue(false);

@@ -196,6 +196,8 @@ namespace QuavaVex.Views
             {
                 this._openingPosition.minOpenHeight = 470;
             }
+            // Gives the view model a delegate that closes this window (another user selected).
+            ViewModel.CloseView = this.Close;
             return isSaved;
         }
         private void OnPreviewCanExecuteHandler(object sender, CanExecuteRoutedEventArgs e)
@@ -330,6 +332,8 @@ namespace QuavaVex.Views
         public bool OnWindowClosing(bool force)
         {
             UserAccount.ActiveUserChanged -= OnActiveUserChanged;            
+            ViewModel?.WindowClosedCommand.Execute(null);
+            ViewModel?.CleanUp();
             SetIsOpenValue(false);
             return true;
         }

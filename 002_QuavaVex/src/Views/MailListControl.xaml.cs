@@ -774,7 +774,19 @@ namespace QuavaVex.Views
         {
             // Rebuilds the menu of the row that raised the event; a sender that is not a
             // DataGridRow gives a null menu, which RefreshContextMenu skips.
-            RefreshContextMenu((sender as DataGridRow)?.ContextMenu);
+            var rowMenu = (sender as DataGridRow)?.ContextMenu;
+            if (rowMenu != null)
+            {
+                // The row's own DataContext is the message; the menu's commands are the model's.
+                rowMenu.DataContext = DataContext;
+            }
+            RefreshContextMenu(rowMenu);
+        }
+
+        /// <summary>Closes the attachment preview the way the preview page's "ClosePreview" event does.</summary>
+        private void FilePreviewClose_Click(object sender, RoutedEventArgs e)
+        {
+            (DataContext as IBrowserEventListener)?.CyvinixEvent("ClosePreview");
         }
 
         /// <summary>

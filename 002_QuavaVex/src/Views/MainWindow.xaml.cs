@@ -934,11 +934,7 @@ namespace QuavaVex.Views
         </MenuItem.CommandParameter>
     </MenuItem>
     <Separator />
-    <MenuItem Header=""Choose Picture"" Command=""{Binding MenuCommand}"">
-        <MenuItem.CommandParameter>
-            <![CDATA[{""command"":""windowMethod"",""args"":""ChooseBackground""}]]>
-        </MenuItem.CommandParameter>
-    </MenuItem>
+    <MenuItem Header=""Choose Picture"" Command=""{Binding ChooseBackgroundCommand}"" />
     <Separator />
     <MenuItem Header=""Exit"" Command=""{Binding MenuCommand}"">
         <MenuItem.CommandParameter>
@@ -947,13 +943,33 @@ namespace QuavaVex.Views
     </MenuItem>
   </MenuItem>
   <MenuItem Header=""Debug"">
-    <MenuItem Header=""Edit FeatureFlags"" Command=""{Binding MenuCommand}"" CommandParameter=""formShow QuavaVex.EditFeatureFlags"" />
+    <MenuItem Header=""Edit FeatureFlags"" Command=""{Binding MenuCommand}"">
+        <MenuItem.CommandParameter>
+            <![CDATA[{""form"":""QuavaVex.EditFeatureFlags""}]]>
+        </MenuItem.CommandParameter>
+    </MenuItem>
     <Separator />
-    <MenuItem Header=""Show Token"" Command=""{Binding MenuCommand}"" CommandParameter=""formShow QuavaVex.TokenDisplay"" />
-    <MenuItem Header=""Show Test"" Command=""{Binding MenuCommand}"" CommandParameter=""formShow QuavaVex.MailTest"" />
+    <MenuItem Header=""Show Token"" Command=""{Binding MenuCommand}"">
+        <MenuItem.CommandParameter>
+            <![CDATA[{""form"":""QuavaVex.TokenDisplay""}]]>
+        </MenuItem.CommandParameter>
+    </MenuItem>
+    <MenuItem Header=""Show Test"" Command=""{Binding MenuCommand}"">
+        <MenuItem.CommandParameter>
+            <![CDATA[{""form"":""QuavaVex.MailTest""}]]>
+        </MenuItem.CommandParameter>
+    </MenuItem>
     <Separator />
-    <MenuItem Header=""Debug Sign On"" Command=""{Binding MenuCommand}"" CommandParameter=""toggleDevTools QuavaVex.Views.SignOn"" />
-    <MenuItem Header=""Debug Browser"" Command=""{Binding MenuCommand}"" CommandParameter=""toggleDevTools QuavaVex.Views.BrowserWindow"" />
+    <MenuItem Header=""Debug Sign On"" Command=""{Binding MenuCommand}"">
+        <MenuItem.CommandParameter>
+            <![CDATA[{""command"":""toggleDevTools"",""form"":""QuavaVex.Views.SignOn""}]]>
+        </MenuItem.CommandParameter>
+    </MenuItem>
+    <MenuItem Header=""Debug Browser"" Command=""{Binding MenuCommand}"">
+        <MenuItem.CommandParameter>
+            <![CDATA[{""command"":""toggleDevTools"",""form"":""QuavaVex.Views.BrowserWindow""}]]>
+        </MenuItem.CommandParameter>
+    </MenuItem>
     <Separator />
     <MenuItem Header=""No Click Tag"" Command=""{Binding MenuCommand}"" CommandParameter="""" />
     <MenuItem Header=""Unknown Click Tag Command"" Command=""{Binding MenuCommand}"" CommandParameter=""badCommand"" />
@@ -2461,7 +2477,7 @@ namespace QuavaVex.Views
 
         /// <summary>
         /// Gives the combo's editable text box (template part PART_EditableTextBox) the
-        /// Cut/Copy/Paste menu from the window resources. It returns quietly if the sender is not a
+        /// URL-bar menu from the window resources. It returns quietly if the sender is not a
         /// ComboBox or the part is missing, and logs any exception instead of letting it escape.
         /// </summary>
         private void urlInput_Loaded(object sender, RoutedEventArgs e)

@@ -1,6 +1,6 @@
 /*
  * Warning dialog shown before mail with pictures; the yes button sets DialogResult to true, first
- * turning off the warning in the shared MailSettings when the checkbox is ticked.
+ * turning off the warning in the shared MailSettings when the checkbox is ticked; the no button sets it to false.
  */
 using System.Windows;
 using QuavaVex.Models;
@@ -23,6 +23,11 @@ namespace QuavaVex.Views
                 MailSettings.Instance.WarnBeforeEmailWithPictures = false;
             DialogResult = true;
             
+        }
+
+        void noButton_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
         }
     }
 }

@@ -106,6 +106,7 @@ namespace QuavaVex.Views
             }
 
             this.Loaded += ReadMail_Loaded;
+            emailView.PageLoadDone += EmailView_OnPageLoadDone;
 
         }
 
@@ -553,6 +554,7 @@ namespace QuavaVex.Views
                 {
                     _allowAttechmentAction = false;
 
+                    menu.PlacementTarget = button;
                     menu.IsOpen = true;
                 }
             }

@@ -25,7 +25,7 @@ namespace QuavaVex.Views
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
-            if (!IdTextBox.Text.IsEmpty() && !PasswordTextBox.Text.IsEmpty())
+            if (itemData != null && !IdTextBox.Text.IsEmpty() && !PasswordTextBox.Text.IsEmpty())
             {
                 WebIdAndPassword newInput = new WebIdAndPassword();
                 newInput.Id = IdTextBox.Text;

@@ -65,6 +65,7 @@ namespace QuavaVex.Views
         public SignOn()
         {
             InitializeComponent();
+            Closed += (sender, e) => (DataContext as SignOnViewModel)?.WindowClosing.Execute(null);
 
             this.Loaded += (sender, e) =>
             {

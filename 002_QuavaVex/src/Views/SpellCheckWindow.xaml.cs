@@ -32,6 +32,8 @@ namespace QuavaVex.Views
             // Must follow InitializeComponent, which sets DataContext through the auto-wire;
             // before that call Model is null.
             Model.CloseAction = Close;
+            // The check starts once the window is shown, after the opener has set the context.
+            Loaded += (sender, e) => Model.LoadedCommand.Execute(null);
         }
 
         #endregion

@@ -1,6 +1,6 @@
 /*
- * Code-behind for the editor window, which hosts a BrowserControl named editor; it only loads its
- * XAML.
+ * Code-behind for the editor window, which hosts a BrowserControl named editor and tells the view
+ * model when the editor page is ready.
  */
 using QuavaVex.ExtensionMethods;
 using System.Windows;
@@ -16,6 +16,11 @@ namespace QuavaVex.Views
         public TextEditor()
         {
             InitializeComponent();
+        }
+
+        private void editor_OnReady(object sender, RoutedEventArgs e)
+        {
+            (DataContext as ViewModels.TextEditorViewModel)?.EditorReadyCommand.Execute(editor);
         }
     }
 }

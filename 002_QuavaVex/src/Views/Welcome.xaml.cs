@@ -28,6 +28,7 @@ namespace QuavaVex.Views
         public Welcome()
         {
             InitializeComponent();
+            Closed += (sender, e) => (DataContext as ViewModels.WelcomeViewModel)?.WindowClosing.Execute(null);
             browserControl.Focus();
         }
 

@@ -26,8 +26,10 @@ namespace QuavaVex.Views.SelectIcon
         }
 
 
-        private void FavIconDownloadFailed(object sender, ExceptionEventArgs e)
+        private void FavIconDownloadFailed(object sender, ExceptionRoutedEventArgs e)
         {
+            // A favicon that fails to download is replaced by the default icon.
+            (DataContext as SelectIconViewModel)?.ImageDownloadFailedCommand.Execute((sender as FrameworkElement)?.DataContext as Models.SelectIcon.IconAsset);
         }
     }
 }

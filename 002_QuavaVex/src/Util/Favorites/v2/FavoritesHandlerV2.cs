@@ -440,7 +440,7 @@ namespace QuavaVex.Util.Favorites.v2
                     finally
                     {
                         IsLoading = false;
-                        GlobalEventHandler.Instance.GetEvent<Events.FavoritesListRefreshed>().Publish(null);
+                        GlobalEventHandler.Instance.GetEvent<FavoritesListRefreshed>().Publish(null);
                     }
                 });
             }
@@ -448,7 +448,7 @@ namespace QuavaVex.Util.Favorites.v2
             {
                 logger.Error(ex, "Error getting favs.");
                 IsLoading = false;
-                GlobalEventHandler.Instance.GetEvent<Events.FavoritesListRefreshed>().Publish(null);
+                GlobalEventHandler.Instance.GetEvent<FavoritesListRefreshed>().Publish(null);
                 retVal.TrySetException(ex);
             }
             return retVal.Task;
@@ -578,6 +578,7 @@ namespace QuavaVex.Util.Favorites.v2
                 else
                 {
                     retVal.TrySetResult(string.Empty);
+                    GlobalEventHandler.Instance.GetEvent<FavoritesActionError>().Publish(Resources.FavoritesAddErrorMessage);
                     logger.Error("Error adding fav. Type: {0}. Has Name: {1}. Has Url: {2}. ParentId: {3}", requestData.type, !string.IsNullOrWhiteSpace(requestData.name), !string.IsNullOrWhiteSpace(requestData.url), requestData.parent_id);
                 }
 
@@ -855,6 +856,7 @@ namespace QuavaVex.Util.Favorites.v2
                                original.Name = toMove.Name;
                                original.Url = toMove.Url;
                                newParent = RefreshFavoritesListAfterMove(destinationId, newParent, toMove);
+                               PublishFavoriteModified(toMove.Id, toMove.Name, toMove.Url);
                            }
                        }
 
@@ -865,6 +867,10 @@ namespace QuavaVex.Util.Favorites.v2
                        retVal.TrySetResult(result);
 
                    });
+                }
+                else
+                {
+                    retVal.TrySetResult(result);
                 }
             }
             else
@@ -1008,6 +1014,7 @@ namespace QuavaVex.Util.Favorites.v2
                                             updated.Url = url;
                                     }
                                 }, false);
+                                PublishFavoriteModified(id, name ?? updated?.Name, url ?? updated?.Url);
 
                                 result.Success = true;
                             }
@@ -1039,6 +1046,15 @@ namespace QuavaVex.Util.Favorites.v2
             return retVal.Task;
         }
 
+        /// <summary>
+        /// Tells listeners (quick find) the new name and url of a favorite.
+        /// </summary>
+        private static void PublishFavoriteModified(string id, string name, string url)
+        {
+            GlobalEventHandler.Instance.GetEvent<FavoriteModified>().Publish(
+                new FavoriteAsset(url, name) { Id = int.TryParse(id, out int assetId) ? assetId : (int?)null });
+        }
+
         public async Task<bool> Delete(IEnumerable<string> ids)
         {
             if (ids != null)
@@ -1052,6 +1068,11 @@ namespace QuavaVex.Util.Favorites.v2
                         var deleteResponse = await Process<DeleteFavoriteResponse>(methodPath, "DELETE", action: "Delete");
 
                         var toDelete = this.Favorites.FindFavorite(id, out var parent);
+
+                        if (deleteResponse == null || !deleteResponse.Success)
+                        {
+                            GlobalEventHandler.Instance.GetEvent<FavoritesActionError>().Publish(Resources.FavoritesDeleteErrorMessage);
+                        }
 
                         ExtensionMethods.ExtensionMethods.StartOnUiThread(this, () =>
                         {
