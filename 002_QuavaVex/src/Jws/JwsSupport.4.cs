@@ -511,10 +511,7 @@ namespace QuavaVex.Jws
                                                CancellationTokenSource cancellationTokenSource = null, bool doNotQueue = false,
                                                bool skipErrorInterceptor = false, int delayOnRateLimit = 0,
                                                string host = null, string alvavikHost = null, string inMailboxId = null,
-                                               List<LocalAttachment> attachmentsToUpload = null, bool isCallbackExclusive = false,
-                                               bool enableLastknownStateChecker = true, int retryHierarchy = 0, int retryCount = 0,
-                                               bool isFromAccountLoad = false, bool mustNotRedirect = false, bool encryptMessageContent = false,
-                                               bool isMailRequest = false, bool isCallAfterAuthenticationCallback = false)
+                                               List<LocalAttachment> attachmentsToUpload = null)
         {
             if (cancellationTokenSource == null)
             {

@@ -327,8 +327,7 @@ namespace QuavaVex.Jws {
             });
             
             var requestState = JwsMailRequestWrapper(request, params1, resultCallback,
-                mustNotRedirect: jsonCallback != null && !saveBeforeSend,
-                encryptMessageContent: true, mailboxId: GetMailboxId(inMailboxId), 
+                mailboxId: GetMailboxId(inMailboxId), 
                 host: WebRequestor.Instance.JwsMailHost,
                 attachmentsToUpload: attachmentsToUpload);
             requestState.AttachmentsUploadProgressChanged = uploadProgressCallback;

@@ -64,7 +64,7 @@ namespace QuavaVex.Jws
                 JwsMailRequestWrapper(jw, parameters, (jsonObj, state, cancellationTokenSource) =>
                 {
                     return JasRequestHandlerResult.Success;
-                }, isCallbackExclusive: false, mailboxId: GetMailboxId(inMailboxId), host: WebRequestor.Instance.JwsMailHost).NeadsMainThread = false;
+                }, mailboxId: GetMailboxId(inMailboxId), host: WebRequestor.Instance.JwsMailHost).NeadsMainThread = false;
             }
         }
 
@@ -124,7 +124,7 @@ namespace QuavaVex.Jws
                     LogIfErrored(jsonObj, nameof(UpdateMailFilter));
 
                     return JasRequestHandlerResult.Success;
-                }, isCallbackExclusive: false, mailboxId: GetMailboxId(inMailboxId), host: WebRequestor.Instance.JwsMailHost).NeadsMainThread = false;
+                }, mailboxId: GetMailboxId(inMailboxId), host: WebRequestor.Instance.JwsMailHost).NeadsMainThread = false;
             }
         }
 
@@ -194,7 +194,7 @@ namespace QuavaVex.Jws
                     LogIfErrored(jsonObj, nameof(GetXobnifiedState));
                     callback?.Invoke(true);
                     return JasRequestHandlerResult.Success;
-                }, true, isMailRequest: true, mailboxId: null, host: WebRequestor.Instance.PachinkoHost, isCallAfterAuthenticationCallback: true)
+                }, true, mailboxId: null, host: WebRequestor.Instance.PachinkoHost)
                 .AddResponseHandler(XobnifiedResponseHandler);
         }
 
@@ -226,7 +226,7 @@ namespace QuavaVex.Jws
                 LogIfErrored(jsonObj, nameof(InitAlvavik));
 
                 return JasRequestHandlerResult.Success;
-            }, isCallbackExclusive: true, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+            }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
         }
 
         public void FetchAllAddresses(Dictionary<string, string> inParameters, IJwsRequest inJwsRequest = null)
@@ -250,7 +250,7 @@ namespace QuavaVex.Jws
                 callback?.Invoke(jResponse);
 
                 return JasRequestHandlerResult.Success;
-            }, isCallbackExclusive: true, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+            }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
         }
 
         public void FetchAllCuratedAddresses(Dictionary<string, string> inParameters, IJwsRequest inJwsRequest = null)
@@ -274,7 +274,7 @@ namespace QuavaVex.Jws
                 callback?.Invoke(jResponse);
 
                 return JasRequestHandlerResult.Success;
-            }, isCallbackExclusive: true, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+            }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
         }
 
         public void FetchAllGroups(Dictionary<string, string> inParameters, IJwsRequest inJwsRequest = null)
@@ -298,7 +298,7 @@ namespace QuavaVex.Jws
                 callback?.Invoke(jResponse);
 
                 return JasRequestHandlerResult.Success;
-            }, isCallbackExclusive: true, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+            }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
         }
 
         public void FetchGroup(Dictionary<string, string> inParameters, IJwsRequest inJwsRequest = null)
@@ -337,7 +337,7 @@ namespace QuavaVex.Jws
                     callback?.Invoke(jResponse);
 
                     return JasRequestHandlerResult.Success;
-                }, isCallbackExclusive: false, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+                }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
             }
         }
 
@@ -369,7 +369,7 @@ namespace QuavaVex.Jws
                     callback?.Invoke(jResponse);
 
                     return JasRequestHandlerResult.Success;
-                }, isCallbackExclusive: false, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+                }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
             }
         }
 
@@ -432,7 +432,7 @@ namespace QuavaVex.Jws
 
                         callback?.Invoke(null);
                         return JasRequestHandlerResult.Success;
-                    }, isCallbackExclusive: false, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+                    }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
                 }
             });
         }
@@ -465,7 +465,7 @@ namespace QuavaVex.Jws
                     callback?.Invoke(jResponse);
 
                     return JasRequestHandlerResult.Success;
-                }, isCallbackExclusive: false, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+                }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
             }
         }
 
@@ -505,7 +505,7 @@ namespace QuavaVex.Jws
                     {
                         return JasRequestHandlerResult.Bad;
                     }
-                }, isCallbackExclusive: true, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+                }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
             }
         }
 
@@ -548,7 +548,7 @@ namespace QuavaVex.Jws
 
                     return JasRequestHandlerResult.Success;
 
-                }, isCallbackExclusive: false, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
+                }, mailboxId: null, host: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;
             }
         }
 

@@ -102,7 +102,7 @@ namespace QuavaVex.Jws {
 			// folders
 			_getFolders = new JwsBatchRequestElement("GetFolders", mailbox + "/folders", JwsRequestMethods.GET);
 			_createFolder = new JwsBatchRequestElement("CreateFolder", mailbox + "/folders", JwsRequestMethods.POST, "[folderName]") { payload = "{\"folder\":{\"name\":\"[folderName]\"}}" };
-			_renameFolder = new JwsBatchRequest(new JwsBatchRequestElement("RenameFolder", mailbox + "/folders/@.id==[folderId]", JwsRequestMethods.PUT, "[folderId]", "[folderName]") { payload = "{\"folder\":{\"name\":\"[folderName]\"}}" }) { RequiredParameters = new List<string> { "[folderId]", "[folderName]" } };
+			_renameFolder = new JwsBatchRequest(new JwsBatchRequestElement("RenameFolder", mailbox + "/folders/@.id==[folderId]", JwsRequestMethods.PUT, "[folderId]", "[folderName]") { payload = new { folder = new { name = "[folderName]" } } }) { RequiredParameters = new List<string> { "[folderId]", "[folderName]" } };
 			_deleteFolder = new JwsBatchRequest(new JwsBatchRequestElement("DeleteFolder", mailbox + "/folders/@.id==[folderId]", JwsRequestMethods.DELETE, "[folderId]")) { RequiredParameters = new List<string> { "[folderId]" } };
 
 			// messages
@@ -125,9 +125,9 @@ namespace QuavaVex.Jws {
 			_getImageThumbnail = new JwsBatchRequestElement("GetImageThumbnail", message + "[mId]/content/parts/@.id==[pId]/thumbnail?size=[thumbnailSize]", JwsRequestMethods.GET, "[mId]", "[pId]", "[thumbnailSize]");
 			GetTaskStatus = new JwsBatchRequestElement("GetTaskStatus", mailbox + "/tasks/@.id==[taskId]", JwsRequestMethods.GET, "[taskId]");
 
-			// save and send, the message at requests[0] (where attachments go)
+			// save and send, the message at requests[0] (where attachments go); a batch request's payload is an object or a whole-payload placeholder
 			_saveMessage = new JwsBatchRequest(new JwsBatchRequestElement("SaveMessage", mailbox + "/messages", JwsRequestMethods.POST, "[saveMessage]") { payload = "[saveMessage]" }) { RequiredParameters = new List<string> { "[saveMessage]" } };
-			_sendSavedMessage = new JwsBatchRequest(new JwsBatchRequestElement("SendMessage", message + "[mid]/send", JwsRequestMethods.POST, "[mid]", "[csid]") { payload = "{\"message\":{\"id\":\"[mid]\",\"csid\":\"[csid]\"}}" }) { RequiredParameters = new List<string> { "[mid]", "[csid]" } };
+			_sendSavedMessage = new JwsBatchRequest(new JwsBatchRequestElement("SendMessage", message + "[mid]/send", JwsRequestMethods.POST, "[mid]", "[csid]") { payload = new { message = new { id = "[mid]", csid = "[csid]" } } }) { RequiredParameters = new List<string> { "[mid]", "[csid]" } };
 			_sendMessage = new JwsBatchRequest(new JwsBatchRequestElement("SendMessage", mailbox + "/messages/send", JwsRequestMethods.POST, "[saveMessage]") { payload = "[saveMessage]" }) { RequiredParameters = new List<string> { "[saveMessage]" } };
 
 			// blocked senders, filters, vacation reply

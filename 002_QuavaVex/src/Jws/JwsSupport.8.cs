@@ -347,7 +347,7 @@ namespace QuavaVex.Jws
                         if (true != cancellationTokenSource?.Token.IsCancellationRequested)
                         {
 
-                            var state_new = owner.JwsMailRequestWrapper(jwsRequest, requestParams, responseHandler, skipErrorMessage, startAsyncRequest, extension, mailboxId, server, requestIsOptomized, mailAttachments, cancellationTokenSource, enableLastknownStateChecker: false, retryHierarchy: 0);
+                            var state_new = owner.JwsMailRequestWrapper(jwsRequest, requestParams, responseHandler, skipErrorMessage, startAsyncRequest, extension, mailboxId, server, requestIsOptomized, mailAttachments, cancellationTokenSource);
                             state_new.ContinuationList = currentContinuationList;
                             state_new.Context = currentContext;
                         }
@@ -369,7 +369,7 @@ namespace QuavaVex.Jws
                 if (true != requestContext.cancellationTokenSource?.Token.IsCancellationRequested)
                 {
 
-                    var state_new = requestContext.owner.JwsMailRequestWrapper(requestContext.jwsRequest, requestContext.requestParams, requestContext.responseHandler, requestContext.skipErrorMessage, requestContext.startAsyncRequest, requestContext.extension, requestContext.mailboxId, requestContext.server, requestContext.requestIsOptomized, requestContext.mailAttachments, requestContext.cancellationTokenSource, enableLastknownStateChecker: false, retryHierarchy: 0);
+                    var state_new = requestContext.owner.JwsMailRequestWrapper(requestContext.jwsRequest, requestContext.requestParams, requestContext.responseHandler, requestContext.skipErrorMessage, requestContext.startAsyncRequest, requestContext.extension, requestContext.mailboxId, requestContext.server, requestContext.requestIsOptomized, requestContext.mailAttachments, requestContext.cancellationTokenSource);
                     state_new.ContinuationList = currentContinuationList;
                     state_new.Context = currentContext;
                 }

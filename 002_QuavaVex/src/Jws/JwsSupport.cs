@@ -262,7 +262,7 @@ namespace QuavaVex.Jws
                     SaveMboxInfo(jsonObj, doLogin: true);
                     JwsSupport.Instance.LoadIndexedFoldersJson(jsonObj, userChange, jwsPassTruth: true);
                     return JasRequestHandlerResult.Success;
-                }), true, isFromAccountLoad: true, retryCount: 0);
+                }), true);
 
                 isRequestCalledOnMainThread.NeadsMainThread = false;
         }
@@ -283,7 +283,7 @@ namespace QuavaVex.Jws
                     LogIfErrored(jsonObj, "UpdateFolders");
 
                     return JasRequestHandlerResult.Success;
-                }), true, isFromAccountLoad: true, retryCount: 0);
+                }), true);
 
             isFetchFoldersRequestCalledOnMainThread.NeadsMainThread = false;
         }
@@ -893,7 +893,7 @@ namespace QuavaVex.Jws
             }
         }
 
-        public void SearchForMessages(string mailAddress = null, string subjectWords = null, string bodyWords = null, string contentWords = null, DateTime? startDate = null, DateTime? endDate = null, string inMailboxId = null, int offset = 0, Dictionary<string, string> optionalParameters = null, Action<IEnumerable<JwsMessageData>> messagesCallback = null, IJwsRequest jwsRequest = null, bool? getAllMessages = null, bool searchContacts = false)
+        public void SearchForMessages(string mailAddress = null, string subjectWords = null, string bodyWords = null, string contentWords = null, DateTime? startDate = null, DateTime? endDate = null, string inMailboxId = null, int offset = 0, Dictionary<string, string> optionalParameters = null, Action<IEnumerable<JwsMessageData>> messagesCallback = null, IJwsRequest jwsRequest = null, bool? getAllMessages = null)
         {
             var parameters = optionalParameters ?? new Dictionary<string, string>();
             var query = new StringBuilder();

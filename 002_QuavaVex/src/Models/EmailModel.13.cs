@@ -23,6 +23,7 @@ namespace QuavaVex.Models
     public partial class EmailModel : BindableBase, IAddressBookHandler
     {
         private const double AlvavikPollMs = 2000;
+        private const int AlvavikPollTries = 30;
 
         #region Message actions
 
@@ -655,12 +656,7 @@ namespace QuavaVex.Models
             string error = string.Empty;
             JwsSupport.Instance.UpdateAddress(out error, contact, null, response =>
             {
-                var success = response?.resulting_contacts?.Any() == true;
-                if (success)
-                {
-                    GlobalEventHandler.Instance.GetEvent<ContactsUpdated>().Publish(response.resulting_contacts.Select(c => c.id).ToList());
-                }
-                callback?.Invoke(success, error);
+                callback?.Invoke(response?.resulting_contacts?.Any() == true, error);
             });
         }
 
@@ -764,10 +760,11 @@ namespace QuavaVex.Models
         }
 
         /// <summary>
-        /// Polls the Xobnified state until Alvavik is ready, then loads the address book.
+        /// Polls the Xobnified state until Alvavik is ready, then loads the address book; gives up after AlvavikPollTries polls.
         /// </summary>
         private void ContinueOnXobnifiedReady(AddresBookCallbackHandler callback, bool isAutomatic)
         {
+            int polls = 0;
             _xobnificationTimer?.Stop();
             _xobnificationTimer = new System.Timers.Timer(AlvavikPollMs) { AutoReset = false };
             _xobnificationTimer.Elapsed += (sender, e) =>
@@ -776,10 +773,15 @@ namespace QuavaVex.Models
                 {
                     GetAddressBookListingAlvavikAsync(callback, isAutomatic);
                 }
-                else
+                else if (++polls < AlvavikPollTries)
                 {
                     JwsSupport.Instance.GetXobnifiedState(out _);
                     (sender as System.Timers.Timer)?.Start();
+                }
+                else
+                {
+                    _logger.Warn("The address book did not become ready: {0}", JwsSupport.Instance.CurrentXobnifiedState);
+                    callback?.Invoke(false, string.Empty);
                 }
             };
             JwsSupport.Instance.GetXobnifiedState(out _);
@@ -787,10 +789,11 @@ namespace QuavaVex.Models
         }
 
         /// <summary>
-        /// Re-reads the groups until Alvavik lists the groups created here, then drops them from the missing list.
+        /// Re-reads the groups until Alvavik lists the groups created here (at most AlvavikPollTries times), then drops them from the missing list.
         /// </summary>
         private void ContinueOnAlvavikGroupUpdateReady()
         {
+            int polls = 0;
             _alvavikGroupUpdateTimer?.Stop();
             _alvavikGroupUpdateTimer = new System.Timers.Timer(AlvavikPollMs) { AutoReset = false };
             _alvavikGroupUpdateTimer.Elapsed += (sender, e) => SyncGroupsWithAlvavik((success, error) =>
@@ -798,7 +801,7 @@ namespace QuavaVex.Models
                 lock (missingGroupLocker)
                 {
                     _missingCreatedGroups.RemoveAll(g => AddressBookGroups?.all_groups?.Any(a => a.id == g.id) == true);
-                    if (_missingCreatedGroups.Any())
+                    if (_missingCreatedGroups.Any() && ++polls < AlvavikPollTries)
                     {
                         (sender as System.Timers.Timer)?.Start();
                         return;

@@ -564,7 +564,7 @@ namespace QuavaVex.Models
                 {
                     string sender = Enums.EmailSearchFilter.EmailAddressAndSubject == filter || Enums.EmailSearchFilter.EmailAddressOnly == filter ? keyword : null;
 
-                    string receiver = Enums.EmailSearchFilter.EmailAddressAndSubject == filter || Enums.EmailSearchFilter.EmailAll == filter ? keyword : null;
+                    string receiver = Enums.EmailSearchFilter.EmailAddressAndSubject == filter || Enums.EmailSearchFilter.SubjectOnly == filter || Enums.EmailSearchFilter.EmailAll == filter ? keyword : null;
 
                     string bodyText = Enums.EmailSearchFilter.EmailAll == filter ? keyword : null;
 
@@ -579,8 +579,7 @@ namespace QuavaVex.Models
                         0,
                         null,
                         null,
-                        null,
-                        searchContacts: true);
+                        null);
                 }
             }
 

@@ -1660,6 +1660,8 @@ namespace QuavaVex.ViewModels
             FavoriteToMail = new DelegateCommand(() => { });
 
             EmailModel.Instance.AllMailFolders.CollectionChanged += FolderCollectionChanged;
+            // Folders loaded before the mailbox opened raise no change: select the first folder now.
+            FolderCollectionChanged(this, null);
             SetMailFoldersVisible = SetFolderListVisibility;
             SetFolderListVisibility(PrefsHandler.ShowMailFolderList);
 
@@ -2119,7 +2121,6 @@ namespace QuavaVex.ViewModels
             {
                 CloseFilePreview();
                 var type = folder.Type;
-                UpdateModeProperty(type);
 
                 var folderTabIndex = _folderTypesWithTabs.IndexOf(type);
                 if (folderTabIndex < 0)
@@ -2134,6 +2135,9 @@ namespace QuavaVex.ViewModels
                     else if (_folderTypesWithTabs.Count <= SelectedTabIndex)
                         SelectedTabIndex = 0;
                 }
+
+                // After the tab change: selecting the More tab resets the mode for its own (folderless) tab type.
+                UpdateModeProperty(type);
 
                 if (MailFolderType.SearchFakeFolderType != type && MailFolderType.InvalidType != type)
                 {

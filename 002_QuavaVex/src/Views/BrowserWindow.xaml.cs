@@ -93,6 +93,12 @@ namespace QuavaVex.Views
 
 			_browserWindowCount++;
 			InitializeComponent();
+			// The XAML compiler attaches no handler named on an element of this assembly's own types.
+			Loaded += TabbedBrowser_Loaded;
+			Unloaded += TabbedBrowser_Unloaded;
+			Closed += TabbedBrowser_Closed;
+			ContentRendered += TabbedBrowser_ContentRendered;
+			BrowserTabs.SelectionChanged += BrowserTabs_SelectionChanged;
 
 			BrowserWindowViewModel viewModel = this.DataContext as BrowserWindowViewModel;
 			if(viewModel != null)

@@ -54,6 +54,8 @@ namespace QuavaVex.Views
             JwsSupport.CurrentMailViewType = JwsSupport.MailViewType.headers;
 
             InitializeComponent();
+            // The XAML compiler attaches no handler named on an element of this assembly's own types.
+            mailSearchInput.KeyDown += mailSearchInput_KeyDown;
 
             UserAccount.ActiveUserChanged += OnActiveUserChanged;
             EmailModel.Instance.MailboxOpenedRefreshRate();

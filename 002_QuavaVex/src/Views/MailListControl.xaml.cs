@@ -69,6 +69,18 @@ namespace QuavaVex.Views
         public MailListControl()
         {
             InitializeComponent();
+            // The XAML compiler attaches no handler named on an element of this assembly's own types.
+            inboxData.SelectionChanged += inboxData_SelectionChanged;
+            inboxData.Sorting += inboxData_Sorting;
+            inboxData.Sorted += inboxData_Sorted;
+            inboxData.PreviewMouseDown += InboxData_PreviewMouseDown;
+            inboxData.PreviewMouseMove += InboxData_PreviewMouseMove;
+            inboxData.PreviewMouseUp += InboxData_PreviewMouseUp;
+            inboxData.PreviewTouchDown += InboxData_PreviewTouchDown;
+            inboxData.PreviewTouchMove += InboxData_PreviewTouchMove;
+            inboxData.PreviewTouchUp += InboxData_PreviewTouchUp;
+            inboxData.PreviewKeyDown += InboxData_PreviewKeyDown;
+            inboxData.PreviewKeyUp += InboxData_PreviewKeyUp;
 
             Loaded += MailList_Loaded;
             Unloaded += MailList_Unloaded;

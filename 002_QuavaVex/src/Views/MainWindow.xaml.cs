@@ -170,6 +170,16 @@ namespace QuavaVex.Views
             InitializeComponent();
             _logger.Warn("InitializeComponent finished.");
 
+            // The XAML compiler attaches no handler named on an element of this assembly's own types.
+            urlInput.Loaded += urlInput_Loaded;
+            urlInput.KeyDown += urlInput_KeyDown;
+            urlInput.SelectionChanged += urlInput_SelectionChanged;
+            urlInput.DropDownOpened += urlInput_DropDownOpened;
+            urlInput.DropDownClosed += urlInput_DropDownClosed;
+            urlInput.GotFocus += urlInput_GotFocusOrMouse;
+            urlInput.PreviewMouseDown += urlInput_PreviewMouseDown;
+            mdiCanvas.Loaded += mdiCanvas_Loaded;
+
             // Subscribed with a strong reference, so the handler stays alive without another
             // reference to it. The key code is first looked up in the menu-derived accelerators;
             // failing that, every window KeyBinding whose gesture encodes to the same integer is

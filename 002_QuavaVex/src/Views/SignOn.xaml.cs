@@ -99,6 +99,7 @@ namespace QuavaVex.Views
                 this.Close();
             }
 
+            signOnBrowser.IsVisibleChanged += signOnBrowser_IsVisibleChanged;
             signOnBrowser.Browser.FocusHandler =
                 new ExtendedBrowserFocusHandler(signOnBrowser);
         }

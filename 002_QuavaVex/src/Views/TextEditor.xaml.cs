@@ -16,6 +16,8 @@ namespace QuavaVex.Views
         public TextEditor()
         {
             InitializeComponent();
+            // The XAML compiler attaches no handler named on an element of this assembly's own types.
+            editor.OnReady += editor_OnReady;
         }
 
         private void editor_OnReady(object sender, RoutedEventArgs e)
