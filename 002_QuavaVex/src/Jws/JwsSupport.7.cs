@@ -346,7 +346,7 @@ namespace QuavaVex.Jws {
 			inParameters["[groupId]"] = groupId;
 
 			JwsMailRequestWrapper(req, inParameters, (jsonObj, state, cancellationTokenSource) => {
-				LogIfErrored(jsonObj, "FetchAddress");
+				LogIfErrored(jsonObj, "DeleteGroup");
 
 				return JasRequestHandlerResult.Success;
 			}, false, true, alvavikHost: WebRequestor.Instance.AlvavikHost).NeadsMainThread = false;

@@ -996,6 +996,7 @@ namespace QuavaVex.ViewModels
 
             FieldEnterKey = new DelegateCommand<string>(this.OnCommand);
 			ChooseBackgroundCommand = new DelegateCommand(this.ChooseBackground);
+			AddAFavorite = new DelegateCommand(() => CommandHandler.Instance.HandleCommand(new CommandData("addFavorite"), null));
 
 			if (Application.Current != null)
 			{
