@@ -93,6 +93,28 @@ namespace QuavaVex.Tests
         }
 
         [Fact]
+        public void EditorAndEmojiPages_FindTheLibrariesTheyLoadInTheEmbeddedZip()
+        {
+            using (var stream = typeof(TextFilter).Assembly.GetManifestResourceStream("QuavaVex.htmlresources.zip"))
+            using (var zip = new System.IO.Compression.ZipArchive(stream))
+            {
+                string editor;
+                using (var reader = new StreamReader(zip.GetEntry("StartEditor.html").Open()))
+                {
+                    editor = reader.ReadToEnd();
+                }
+                // The waol-embed handler looks a page's relative URL up with '\' between folders.
+                var script = System.Text.RegularExpressions.Regex.Match(editor, "<script src=\"([^\"]+)\"").Groups[1].Value;
+                Assert.Contains("tinyMCE", new StreamReader(zip.GetEntry(script.Replace('/', '\\')).Open()).ReadToEnd());
+                foreach (var loaded in new[] { @"tinymce\themes\modern\theme.min.js", @"tinymce\skins\lightgray\skin.min.css", @"tinymce\plugins\print\plugin.min.js", @"emojione\emojione.min.css" })
+                {
+                    Assert.NotNull(zip.GetEntry(loaded));
+                }
+                Assert.Contains("toImage", new StreamReader(zip.GetEntry(@"emojione\emojione.min.js").Open()).ReadToEnd());
+            }
+        }
+
+        [Fact]
         public void AbTest_RegistryAssignmentIsKeptUntilTheTestExpires()
         {
             const string name = "HTestAb";
