@@ -12,6 +12,10 @@ namespace QuavaVex.Views
         {
             InitializeComponent();
             DataContext = new DownloadManagerViewModel();
+            // The XAML compiler attaches no handler named on an element of this assembly's own types.
+            Activated += Window_Activated;
+            Deactivated += Window_Deactivated;
+            Closed += Window_Closed;
         }
 
         private DownloadManagerViewModel Model => DataContext as DownloadManagerViewModel;
