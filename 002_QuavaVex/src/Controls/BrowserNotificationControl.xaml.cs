@@ -69,7 +69,6 @@ namespace QuavaVex.Controls
             this.UpdatePasswordMessage = "";
             this.AllowWebcamMessage = "";
 
-            this.DataContext = this;
             this.SavePasswordCommand = new DelegateCommand(this.SavePassword);
             this.NeverSavePasswordCommand = new DelegateCommand(this.NeverSavePassword);
             this.DismissSavePasswordCommand = new DelegateCommand(this.DismissSavePassword);
@@ -78,6 +77,8 @@ namespace QuavaVex.Controls
             this.AllowWebcamCommand = new DelegateCommand(this.AllowWebcam);
             this.BlockWebcamCommand = new DelegateCommand(this.BlockWebcam);
             this.LearnMoreCommand = new DelegateCommand<string>(this.LearnMore);
+            // Set after the commands: they raise no change notice, so the buttons read them once.
+            this.DataContext = this;
 
             LANRAVEXBrowserSettings.Instance.PropertyChanged += this.LANRAVEXBrowserSettings_PropertyChanged;
             UserAccount.ActiveUserChanged += this.UserAccount_ActiveUserChanged;
@@ -377,6 +378,8 @@ namespace QuavaVex.Controls
 
             if (this.PendingBrowserNotificationInfo.WebcamRequest)
             {
+                this.AllowWebcamMessage = Properties.Resources.AllowWebcamNotificationText;
+                this.NotifyPropertyChanged("AllowWebcamMessage");
                 this.CurrentNotificationType = NotificationType.AllowWebcam;
                 return;
             }

@@ -16,5 +16,8 @@ namespace QuavaVex.Models
 
         public string SearchText { get; set; }
         public EmailSearchFilter SearchType { get; set; }
+
+        /// <summary>The text the mailbox's search history box (AutoCompleteUrlBar) filters its entries by.</summary>
+        public override string ToString() => SearchText;
     }
 }

@@ -114,6 +114,7 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter2Source = value;
+        this.OnPropertyChanged("Filter2Source");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -124,6 +125,8 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter2Text = value;
+        this.OnPropertyChanged("Filter2Text");
+        this.OnPropertyChanged("CanSave");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -134,6 +137,7 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter3Source = value;
+        this.OnPropertyChanged("Filter3Source");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -144,6 +148,8 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter3Text = value;
+        this.OnPropertyChanged("Filter3Text");
+        this.OnPropertyChanged("CanSave");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -154,6 +160,7 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter4Source = value;
+        this.OnPropertyChanged("Filter4Source");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -164,6 +171,8 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter4Text = value;
+        this.OnPropertyChanged("Filter4Text");
+        this.OnPropertyChanged("CanSave");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -174,6 +183,7 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter5Source = value;
+        this.OnPropertyChanged("Filter5Source");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -184,6 +194,8 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter5Text = value;
+        this.OnPropertyChanged("Filter5Text");
+        this.OnPropertyChanged("CanSave");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -194,6 +206,7 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter6Source = value;
+        this.OnPropertyChanged("Filter6Source");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -204,6 +217,8 @@ namespace QuavaVex.ViewModels
       set
       {
         this._filter6Text = value;
+        this.OnPropertyChanged("Filter6Text");
+        this.OnPropertyChanged("CanSave");
         ((DelegateCommandBase) this.SaveCommand).RaiseCanExecuteChanged();
       }
     }
@@ -258,32 +273,32 @@ namespace QuavaVex.ViewModels
       {
         if (filters.Count >= 1)
         {
-          this.Filter1Source.FilterOnSource = filters[0].Item1;
+          this.Filter1Source = this.FilterOnSources.First(s => s.FilterOnSource == filters[0].Item1);
           this.Filter1Text = filters[0].Item2;
         }
         if (filters.Count >= 2)
         {
-          this.Filter2Source.FilterOnSource = filters[1].Item1;
+          this.Filter2Source = this.FilterOnSources.First(s => s.FilterOnSource == filters[1].Item1);
           this.Filter2Text = filters[1].Item2;
         }
         if (filters.Count >= 3)
         {
-          this.Filter3Source.FilterOnSource = filters[2].Item1;
+          this.Filter3Source = this.FilterOnSources.First(s => s.FilterOnSource == filters[2].Item1);
           this.Filter3Text = filters[2].Item2;
         }
         if (filters.Count >= 4)
         {
-          this.Filter4Source.FilterOnSource = filters[3].Item1;
+          this.Filter4Source = this.FilterOnSources.First(s => s.FilterOnSource == filters[3].Item1);
           this.Filter4Text = filters[3].Item2;
         }
         if (filters.Count >= 5)
         {
-          this.Filter5Source.FilterOnSource = filters[4].Item1;
+          this.Filter5Source = this.FilterOnSources.First(s => s.FilterOnSource == filters[4].Item1);
           this.Filter5Text = filters[4].Item2;
         }
         if (filters.Count >= 6)
         {
-          this.Filter6Source.FilterOnSource = filters[5].Item1;
+          this.Filter6Source = this.FilterOnSources.First(s => s.FilterOnSource == filters[5].Item1);
           this.Filter6Text = filters[5].Item2;
         }
         string targetFolderId = savedSearch.decorations[0].id.Replace("F", "");
@@ -313,7 +328,7 @@ namespace QuavaVex.ViewModels
         query = query + this.Filter6Source.FilterOnSource.ToString() + ":\\\"" + this.Filter6Text + "\\\" ";
       if (this.NewFilter)
       {
-        long priority = MailSettings.Instance.MailFiltersList.Last<SavedSearch>().priority;
+        long priority = MailSettings.Instance.MailFiltersList.LastOrDefault<SavedSearch>()?.priority ?? 0L;
         if (priority < 1999L)
           ++priority;
         JwsSupport.Instance.AddMailFilter(out response, query, this.FilterName, (string) null, this.TargetFolder.Id, (string) null, priority, (IJwsRequest) null, new WebRequestJsonReader(this.AddMailFiltersCallback));

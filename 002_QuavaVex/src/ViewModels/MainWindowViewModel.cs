@@ -996,7 +996,6 @@ namespace QuavaVex.ViewModels
 
             FieldEnterKey = new DelegateCommand<string>(this.OnCommand);
 			ChooseBackgroundCommand = new DelegateCommand(this.ChooseBackground);
-			AddAFavorite = new DelegateCommand(() => CommandHandler.Instance.HandleCommand(new CommandData("addFavorite"), null));
 
 			if (Application.Current != null)
 			{

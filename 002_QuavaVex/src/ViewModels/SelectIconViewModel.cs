@@ -205,7 +205,10 @@ namespace QuavaVex.ViewModels
             }
             set
             {
-                SetProperty(ref selectedImagePath, value);
+                if (SetProperty(ref selectedImagePath, value))
+                {
+                    OnPropertyChanged(() => CanSave);
+                }
             }
         }
 

@@ -743,6 +743,30 @@ namespace QuavaVex.Views
             }
         }
 
+        /// <summary>Files dragged over the attachment list: the model's AttachmentsListDropHandler picks the effect.</summary>
+        private void AttachmentList_DragOver(object sender, DragEventArgs e)
+        {
+            var handler = Model?.AttachmentsListDropHandler;
+            if (handler != null)
+            {
+                var dropInfo = new GongSolutions.Wpf.DragDrop.DropInfo(sender, e, null, GongSolutions.Wpf.DragDrop.EventType.None);
+                handler.DragOver(dropInfo);
+                e.Effects = dropInfo.Effects;
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>Files dropped on the attachment list are attached by the model's AttachmentsListDropHandler.</summary>
+        private void AttachmentList_Drop(object sender, DragEventArgs e)
+        {
+            var handler = Model?.AttachmentsListDropHandler;
+            if (handler != null)
+            {
+                handler.Drop(new GongSolutions.Wpf.DragDrop.DropInfo(sender, e, null, GongSolutions.Wpf.DragDrop.EventType.None));
+                e.Handled = true;
+            }
+        }
+
         /// <summary>
         /// Runs on every visibility change but acts only when the Bcc control becomes visible.
         /// </summary>

@@ -25,6 +25,7 @@ using QuavaVex.Jws;
 using QuavaVex.Models;
 using QuavaVex.ViewModels;
 using Microsoft.Practices.Prism.PubSubEvents;
+using GongSolutions.Wpf.DragDrop;
 
 namespace QuavaVex.Views
 {
@@ -201,15 +202,35 @@ namespace QuavaVex.Views
             TreeViewItem tviItem;
             if ((tviItem = TreeViewUtility.FindTreeViewItem(e.OriginalSource as DependencyObject)) != null)
                 TreeViewUtility.SetIsDragging(tviItem, true);
+
+            // The model (an IDropTarget) decides whether the folder under the pointer takes the dragged mail.
+            var dropTarget = DataContext as IDropTarget;
+            if (dropTarget != null)
+            {
+                var dropInfo = new DropInfo(sender, e, null, EventType.None);
+                dropTarget.DragOver(dropInfo);
+                e.Effects = dropInfo.Effects;
+                e.Handled = true;
+            }
         }
         //set the IsDragging property to false when not dragging over a Folder
         private void FolderTreeView_OnDragLeave(object sender, DragEventArgs e)
         {
-            // XAML also wires Drop to this handler, so the highlight clears after a drop as well
-            // as when the pointer leaves.
             TreeViewItem tviItem;
             if ((tviItem = TreeViewUtility.FindTreeViewItem(e.OriginalSource as DependencyObject)) != null)
                 TreeViewUtility.SetIsDragging(tviItem, false);
+        }
+
+        /// <summary>Clears the highlight like a leave, then hands the dropped mail to the model.</summary>
+        private void FolderTreeView_OnDrop(object sender, DragEventArgs e)
+        {
+            FolderTreeView_OnDragLeave(sender, e);
+            var dropTarget = DataContext as IDropTarget;
+            if (dropTarget != null)
+            {
+                dropTarget.Drop(new DropInfo(sender, e, null, EventType.None));
+                e.Handled = true;
+            }
         }
     }
 }

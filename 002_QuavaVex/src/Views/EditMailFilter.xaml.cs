@@ -14,6 +14,32 @@ namespace QuavaVex.Views
             InitializeComponent();
 
             Model.CloseAction = new Action(this.Close);
+            Loaded += (sender, e) => ShowFilledRows();
+        }
+
+        /// <summary>
+        /// A filter opened for editing (SetContext runs before the window shows) gets the rows of
+        /// its terms shown, as the + buttons would show them.
+        /// </summary>
+        private void ShowFilledRows()
+        {
+            var rows = new[]
+            {
+                Tuple.Create(Model.Filter2Text, Add1Button, Filter2SourceCombo, Filter2TextBox),
+                Tuple.Create(Model.Filter3Text, Add2Button, Filter3SourceCombo, Filter3TextBox),
+                Tuple.Create(Model.Filter4Text, Add3Button, Filter4SourceCombo, Filter4TextBox),
+                Tuple.Create(Model.Filter5Text, Add4Button, Filter5SourceCombo, Filter5TextBox),
+                Tuple.Create(Model.Filter6Text, Add5Button, Filter6SourceCombo, Filter6TextBox)
+            };
+            foreach (var row in rows)
+            {
+                if (!string.IsNullOrEmpty(row.Item1))
+                {
+                    row.Item2.IsEnabled = false;
+                    row.Item3.Visibility = Visibility.Visible;
+                    row.Item4.Visibility = Visibility.Visible;
+                }
+            }
         }
 
         private ViewModels.EditMailFilterViewModel Model

@@ -181,6 +181,10 @@ namespace QuavaVex.Views
                 // than once, for example when the control is taken out of the tree and put back.
                 Model.PropertyChanged -= Model_PropertyChanged;
                 Model.PropertyChanged += Model_PropertyChanged;
+                // Unloaded unhooks RowsDeleted, and a tab page is unloaded and loaded again each
+                // time its tab is left and chosen again.
+                inboxData.RowsDeleted -= inboxData_RowsDeleted;
+                inboxData.RowsDeleted += inboxData_RowsDeleted;
                 UpdateLocationColumnVisibility();
                 // NavigateList and LocateMessageInList are handed to the model so it can step
                 // through and find messages in the order the grid shows them, not the order of its

@@ -1484,11 +1484,6 @@ namespace QuavaVex.Views
         /// signed in, and disables them all otherwise. The check runs each time the menu opens, so
         /// sign-in changes apply on the next opening.
         /// </summary>
-        private void CarouselAddIcon_Click(object sender, RoutedEventArgs e)
-        {
-            (DataContext as MainWindowViewModel)?.AddAFavorite.Execute(null);
-        }
-
         private void Button_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
             FrameworkElement target = sender as FrameworkElement;

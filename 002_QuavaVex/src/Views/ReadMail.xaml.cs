@@ -107,6 +107,8 @@ namespace QuavaVex.Views
 
             this.Loaded += ReadMail_Loaded;
             emailView.PageLoadDone += EmailView_OnPageLoadDone;
+            // The model's WindowClosing ends list navigation and drops its mailbox event subscriptions.
+            Closed += (sender, e) => Model?.WindowClosing.Execute(null);
 
         }
 

@@ -52,14 +52,13 @@ namespace QuavaVex.Views.Settings.General
         }
 
         /// <summary>
-        /// Reports true only when the grid's Visibility is Visible; a hidden or collapsed grid, or
-        /// a sender that is not a Grid, reports false.
+        /// Reports whether the grid is now shown (IsVisible), so leaving the tab reports false.
         /// </summary>
         private void Grid_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (this.DataContext is BackgroundSettingsViewModel viewmodel)
             {
-                viewmodel.UiDisplayed(sender is Grid grid && grid.Visibility == Visibility.Visible);
+                viewmodel.UiDisplayed(e.NewValue is bool shown && shown);
             }
         }
     }
