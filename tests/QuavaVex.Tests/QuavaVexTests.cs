@@ -93,6 +93,26 @@ namespace QuavaVex.Tests
         }
 
         [Fact]
+        public void Resources_ValuesReadAsData_HaveTheFormTheirReadersTake()
+        {
+            // SettingsWindowViewModel reads "name\ncontrol" pairs and finds a page by the same index in the US names.
+            var lines = new[] { "\r\n", "\n" };
+            var pages = Resources.SettingsPageNames.Split(lines, StringSplitOptions.RemoveEmptyEntries);
+            Assert.True(pages.Length > 0 && pages.Length % 2 == 0);
+            Assert.Equal(pages.Length / 2, Resources.SettingsUSPageNames.Split(lines, StringSplitOptions.RemoveEmptyEntries).Length);
+            // A file-dialog filter is "description|pattern" pairs.
+            foreach (var filter in new[] { Resources.ExportDlgFilter, Resources.LegacyImportDlgFilter, Resources.AllFilesExtensionFilter,
+                Resources.ReadMailSaveMailFileExtensions, Resources.SupportedFilesExtensions, Resources.TextFilesExtensions })
+            {
+                Assert.Equal(0, filter.Split('|').Length % 2);
+            }
+            int.Parse(Resources.MailSentWidthWithAd);
+            // The data folder is %LOCALAPPDATA% (no trailing separator) + ProductFolder, where the uninstall helper looks for it.
+            Assert.Equal(@"\QuavaVexData", Resources.ProductFolder);
+            Assert.Equal(Resources.LocalEmailRoot, Resources.ReadMailSavedOnMyPcCommand);
+        }
+
+        [Fact]
         public void EditorAndEmojiPages_FindTheLibrariesTheyLoadInTheEmbeddedZip()
         {
             using (var stream = typeof(TextFilter).Assembly.GetManifestResourceStream("QuavaVex.htmlresources.zip"))
