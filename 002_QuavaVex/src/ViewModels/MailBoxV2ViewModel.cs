@@ -104,7 +104,7 @@ namespace QuavaVex.ViewModels
         private bool _timeFilterIsOn;
         private string _quickFindCriteria;
         private DateTime _filterTimeStart;
-        private DateTime _filterTimeEnd;
+        private DateTime _filterTimeEnd = DateTime.MaxValue;
         private bool _showCustomDateFilter;
         private string _dateFilterTitle;
         private string _statusMessage;
@@ -1656,8 +1656,10 @@ namespace QuavaVex.ViewModels
                 ContextObject = new Models.Favorites.AddFavoriteParameters(string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname),
                     CommandHandler.CommandDataToUrl(new CommandData("mailbox")), () => FavoriteToCarouselCommand.Execute(null), () => FavoriteToMail.Execute(null))
             }, null));
-            FavoriteToCarouselCommand = new DelegateCommand(() => { });
-            FavoriteToMail = new DelegateCommand(() => { });
+            FavoriteToCarouselCommand = new DelegateCommand(() => ToolbarHandler.Instance.AddItemToCarousel(CommandHandler.CommandDataToUrl(new CommandData("mailbox")), null,
+                string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname), true, ToolbarItemData.ItemSources.UserGenerated));
+            FavoriteToMail = new DelegateCommand(() => this.AddUrlToMail(CommandHandler.CommandDataToUrl(new CommandData("mailbox")),
+                string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname)));
 
             EmailModel.Instance.AllMailFolders.CollectionChanged += FolderCollectionChanged;
             // Folders loaded before the mailbox opened raise no change: select the first folder now.

@@ -124,7 +124,7 @@ namespace QuavaVex.ViewModels
 
             this.ScreenName = UserAccount.ActiveScreenname;
 
-            string mailboxAdPlacementString = PrefCache.Instance.GetPref("Pref.MailboxAdPlacement");
+            string mailboxAdPlacementString = PrefCache.Instance.GetPref("Pref.MailboxAdPlacement", "", true);
             AdPlacementType adPlacementType = AdPlacementType.TowerAdOnly;
 
             if (!String.IsNullOrWhiteSpace(mailboxAdPlacementString) && Enum.TryParse(mailboxAdPlacementString, true, out AdPlacementType mailboxAdPlacement))

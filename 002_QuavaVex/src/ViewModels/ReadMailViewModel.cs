@@ -186,8 +186,10 @@ namespace QuavaVex.ViewModels
                 ContextObject = new Models.Favorites.AddFavoriteParameters(string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname),
                     CommandHandler.CommandDataToUrl(new CommandData("mailbox")), () => FavoriteToCarouselCommand.Execute(null), () => FavoriteToMail.Execute(null))
             }, null));
-            FavoriteToCarouselCommand = new DelegateCommand(() => { });
-            FavoriteToMail = new DelegateCommand(() => { });
+            FavoriteToCarouselCommand = new DelegateCommand(() => ToolbarHandler.Instance.AddItemToCarousel(CommandHandler.CommandDataToUrl(new CommandData("mailbox")), null,
+                string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname), true, ToolbarItemData.ItemSources.UserGenerated));
+            FavoriteToMail = new DelegateCommand(() => this.AddUrlToMail(CommandHandler.CommandDataToUrl(new CommandData("mailbox")),
+                string.Format(Properties.Resources.MailBoxTitleFormatString, UserAccount.ActiveScreenname)));
             WindowClosing = new DelegateCommand<object>(OnWindowClosing);
             ReportSpamCommand = new DelegateCommand<object>(OnReportSpamCommand);
             DownloadSelectedItemCommand = new DelegateCommand<IAttachmentInfo>(DownloadSelectedAttachment);
