@@ -19,6 +19,7 @@ namespace CefSharp
         IKeyboardHandler KeyboardHandler { get; set; }
         ILifeSpanHandler LifeSpanHandler { get; set; }
         ILoadHandler LoadHandler { get; set; }
+        IMediaAccessHandler MediaAccessHandler { get; set; }
         IContextMenuHandler MenuHandler { get; set; }
         IRenderProcessMessageHandler RenderProcessMessageHandler { get; set; }
         IRequestHandler RequestHandler { get; set; }

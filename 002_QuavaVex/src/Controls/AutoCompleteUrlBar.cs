@@ -4,6 +4,7 @@
  */
 using System;
 using System.Windows.Controls;
+using System.Windows.Input;
 using QuavaVex.Models;
 
 namespace QuavaVex.Controls
@@ -41,9 +42,11 @@ namespace QuavaVex.Controls
             {
                 return true;
             }
-            var text = (item as HistoryData)?.Url ?? item?.ToString();
+            var text = TextOf(item);
             return text != null && text.IndexOf(typed, StringComparison.OrdinalIgnoreCase) >= 0;
         }
+
+        private static string TextOf(object item) => (item as HistoryData)?.Url ?? item?.ToString();
 
         /// <summary>Typing (not picking an entry) re-filters the history and opens the list while anything matches.</summary>
         private void EditBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -52,8 +55,21 @@ namespace QuavaVex.Controls
             {
                 return;
             }
+            var caret = _editBox.CaretIndex;
             Items.Refresh();
             IsDropDownOpen = !Items.IsEmpty && !string.IsNullOrEmpty(_editBox.Text);
+            // Opening the list selects all the text; the next key would replace what was typed.
+            _editBox.Select(caret, 0);
+        }
+
+        /// <summary>Enter on typed text (not a picked entry) closes the list without taking the key, so the owner's KeyDown still runs.</summary>
+        protected override void OnPreviewKeyDown(KeyEventArgs e)
+        {
+            if (e.Key == Key.Enter && IsDropDownOpen && !Equals(Text, TextOf(SelectedItem)))
+            {
+                IsDropDownOpen = false;
+            }
+            base.OnPreviewKeyDown(e);
         }
     }
 }

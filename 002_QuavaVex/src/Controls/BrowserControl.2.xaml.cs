@@ -164,6 +164,7 @@ namespace QuavaVex.Controls
                 DragHandler = this,
                 JsDialogHandler = this,
                 LoadHandler = this,
+                MediaAccessHandler = this,
                 DownloadHandler = downloadHandler,
                 RenderProcessMessageHandler = new BrowserControlSupport.RenderProcessMessageHandler()
             };

@@ -558,6 +558,7 @@ namespace QuavaVex.Views
 				windowViewModel.FavIconFromBrowserControl -= CurrentBrowserFavIcon;
 			}
 
+			BrowserInfoModel.DropBrowser(this);
 			ITabs model = this.DataContext as ITabs;
 			if(model != null)
 			{
@@ -565,7 +566,6 @@ namespace QuavaVex.Views
 			}
 			else
 			{
-				BrowserInfoModel.DropBrowser(this);
 				result = true;
 			}
 

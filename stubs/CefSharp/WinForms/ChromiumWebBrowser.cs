@@ -28,6 +28,7 @@ namespace CefSharp.WinForms
         public IKeyboardHandler KeyboardHandler { get; set; }
         public ILifeSpanHandler LifeSpanHandler { get; set; }
         public ILoadHandler LoadHandler { get; set; }
+        public IMediaAccessHandler MediaAccessHandler { get; set; }
         public IContextMenuHandler MenuHandler { get; set; }
         public IRenderProcessMessageHandler RenderProcessMessageHandler { get; set; }
         public IRequestHandler RequestHandler { get; set; }
