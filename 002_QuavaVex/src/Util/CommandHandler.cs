@@ -865,7 +865,8 @@ namespace QuavaVex.Util
                         break;
                     
                     case "closeWindows":
-                        WindowManager.Instance.CloseWindows();
+                        WindowManager.Instance.MdiManager?.FindFirstMdiChild((int)Win32API.CMDSHOW.SW_CLOSEOTHERS);
+                        WindowManager.Instance.MdiManager?.FindFirstMdiChild((int)Win32API.CMDSHOW.SW_CLOSE);
                         break;
 
                     case "deleteSavedPositions":
