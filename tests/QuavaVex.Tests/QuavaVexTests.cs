@@ -110,6 +110,17 @@ namespace QuavaVex.Tests
             // The data folder is %LOCALAPPDATA% (no trailing separator) + ProductFolder, where the uninstall helper looks for it.
             Assert.Equal(@"\QuavaVexData", Resources.ProductFolder);
             Assert.Equal(Resources.LocalEmailRoot, Resources.ReadMailSavedOnMyPcCommand);
+            // The address book loads, saves and lists "no category" under one name.
+            Assert.Equal(Resources.CategoryUncategorized, Resources.Uncategorized);
+            Assert.Contains("bad.example", string.Format(Resources.BrowserSettingsBadDomainName, "bad.example"));
+            Assert.Contains("someone", string.Format(Resources.MailBoxTitleFormatString, "someone"));
+            // BusinessMetrics appends the locale token to each page name and sends site sections and channels as URL parameters.
+            Assert.Equal("Launch Mail", string.Format("Launch Mail{0}", Resources.ResourceManager.GetString("Rapid_PageName_Locale_Token")));
+            foreach (var key in new[] { "Rapid_SiteSection_Mail", "Rapid_SiteSection_AddressBook", "Rapid_SiteSection_Chat", "Rapid_SiteSection_Settings",
+                "Rapid_SiteSection_Popup", "Rapid_SiteSection_DownloadManager", "Rapid_SiteSection_AddFavorite", "Comscore_Channel_Mail", "Comscore_Channel_DownloadManager" })
+            {
+                Assert.Matches("^[A-Za-z]+$", Resources.ResourceManager.GetString(key));
+            }
         }
 
         [Fact]

@@ -550,6 +550,7 @@ namespace QuavaVex.Models
         /// </summary>
         public void StartMailIdMigration()
         {
+            SetAccountMigratedToOath(true);
             PrefCache.Instance.SetPref("EmailMigratedToOath", true, false);
             Database.Instance.WithUserWrapper(wrapper => Database.Instance.ExecuteWithTransactionWrapper(wrapper,
                 "INSERT OR IGNORE INTO uidTranslation (lanravexUid, senderEmail, subject, timestamp) SELECT uid, senderEmail, subject, timestamp FROM emailList WHERE isOathUid = 0;"));
@@ -753,6 +754,8 @@ namespace QuavaVex.Models
                 if (contacts != null)
                 {
                     AddressBook.ValidateAndAppend(() => true, true, contacts);
+                    foreach (var category in contacts.Select(c => c.Category).Where(c => !string.IsNullOrWhiteSpace(c)).Distinct())
+                        AddCategory(category);
                     SyncGroupsWithAlvavik((success, groupError) => StartLoadingAddressBookTypeaheads(true));
                 }
                 callback?.Invoke(contacts != null, error);

@@ -1,6 +1,7 @@
 using System;
 using System.Data.Linq;
 using System.Data.SQLite;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using QuavaVex.Models;
@@ -144,7 +145,7 @@ namespace QuavaVex.Util
         }
 
         /// <summary>
-        /// Copies the signed-on user's database into fileName, protected by password. done gets
+        /// Copies the signed-on user's database into fileName, protected by password (plain when it is empty). done gets
         /// null on success or the error text.
         /// </summary>
         public void RunExport(string fileName, bool synchronous, string password, Action<string> done)
@@ -190,13 +191,24 @@ namespace QuavaVex.Util
         {
             try
             {
+                bool plainExport = toFile && string.IsNullOrEmpty(password);
                 using (var userContext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname))
-                using (var file = OpenFile(fileName, password))
+                using (var file = plainExport ? null : OpenFile(fileName, password))
                 {
                     var user = userContext?.Connection as SQLiteConnection;
                     if (user == null)
                         return "No user database is open.";
-                    if (toFile)
+                    if (plainExport)
+                    {
+                        // The engine backs up only between databases encrypted alike; VACUUM INTO with an empty key writes a plain copy.
+                        File.Delete(fileName);
+                        using (var cmd = new SQLiteCommand("VACUUM INTO @file", user))
+                        {
+                            cmd.Parameters.Add(new SQLiteParameter("@file", new Uri(fileName).AbsoluteUri + "?key="));
+                            cmd.ExecuteNonQuery();
+                        }
+                    }
+                    else if (toFile)
                         user.BackupDatabase(file, "main", "main", -1, null, 0);
                     else
                         file.BackupDatabase(user, "main", "main", -1, null, 0);

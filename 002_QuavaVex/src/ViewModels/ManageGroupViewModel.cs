@@ -248,7 +248,8 @@ namespace QuavaVex.ViewModels
 
                 if(removeFromCategory.Any())
                 {
-                    EmailModel.Instance.BulkUpdateContactsCategoryAsync(removeFromCategory, null, Resources.CategoryUncategorized);
+                    EmailModel.Instance.BulkUpdateContactsCategoryAsync(removeFromCategory, (success, error) =>
+                        GlobalEventHandler.Instance.GetEvent<ContactsUpdated>().Publish(removeFromCategory), Resources.CategoryUncategorized);
                 }
             }
             else
@@ -282,6 +283,11 @@ namespace QuavaVex.ViewModels
                 {                    
                     GlobalEventHandler.Instance.GetEvent<DistributionListUpdated>().Publish(distributionListId);
                     
+                }
+                else if (IsCategory)
+                {
+                    EmailModel.Instance.AddCategory(GroupName.Trim());
+                    GlobalEventHandler.Instance.GetEvent<ContactsUpdated>().Publish(SelectedContacts.Select(c => c.Id).ToList());
                 }
 
                 CloseView();
