@@ -1,6 +1,8 @@
-// Stand-in for Squirrel's SquirrelAwareApp: calls the hook that the installer's command line names.
+// Stand-in for Squirrel's SquirrelAwareApp: calls the hook that the installer's command line names; after an
+// install, update, obsolete or uninstall hook the process ends (only the first-run launch goes on).
 using System;
 using System.Linq;
+using Splat;
 
 namespace Squirrel
 {
@@ -25,8 +27,19 @@ namespace Squirrel
                 case "--squirrel-updated": hook = onAppUpdate; break;
                 case "--squirrel-obsolete": hook = onAppObsoleted; break;
                 case "--squirrel-uninstall": hook = onAppUninstall; break;
+                default: return;
             }
-            hook?.Invoke(new NuGet.SemanticVersion(args[1]).Version);
+            // A hook launch ends here, as the installer expects: 0 once the hook has run, -1 when it threw.
+            try
+            {
+                hook?.Invoke(new NuGet.SemanticVersion(args[1]).Version);
+            }
+            catch (Exception ex)
+            {
+                Locator.Current.GetService<ILogger>()?.Write(ex, "Squirrel hook " + args[0] + " failed", typeof(SquirrelAwareApp), LogLevel.Error);
+                Environment.Exit(-1);
+            }
+            Environment.Exit(0);
         }
     }
 }
