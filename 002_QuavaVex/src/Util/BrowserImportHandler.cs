@@ -7,6 +7,10 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
 using QuavaVex.Enums;
 using QuavaVex.ExtensionMethods;
 using QuavaVex.Models;
@@ -61,6 +65,7 @@ namespace QuavaVex.Util
                 string loginData = CopyToTemp(Path.Combine(ChromeProfile, "Login Data"));
                 if (loginData != null)
                 {
+                    byte[] key = ChromeKey();
                     using (var connection = OpenReadOnly(loginData))
                     using (var command = new SQLiteCommand("SELECT origin_url, username_value, password_value FROM logins WHERE blacklisted_by_user = 0", connection))
                     using (var reader = command.ExecuteReader())
@@ -69,7 +74,7 @@ namespace QuavaVex.Util
                         {
                             string domain = (reader.IsDBNull(0) ? string.Empty : reader.GetString(0)).FindDomainMatch();
                             string user = reader.IsDBNull(1) ? string.Empty : reader.GetString(1);
-                            string password = reader.IsDBNull(2) ? null : Unprotect((byte[])reader.GetValue(2));
+                            string password = reader.IsDBNull(2) ? null : Unprotect((byte[])reader.GetValue(2), key);
                             if (string.IsNullOrEmpty(domain) || string.IsNullOrEmpty(user) || password == null)
                                 continue;
                             new WebIdAndPassword { Domain = domain, Id = user, WebPassword = password }.InsertOrUpdate();
@@ -202,19 +207,41 @@ namespace QuavaVex.Util
         }
 
         /// <summary>
-        /// Chrome's older password values are DPAPI blobs; newer ones ("v10"/"v11") are AES-GCM
-        /// under a profile key and are skipped, as is everything where DPAPI is not available.
+        /// Chrome's older password values are DPAPI blobs; newer ones ("v10"/"v11") are AES-256-GCM under the profile key:
+        /// a 12-byte nonce after the prefix, the 16-byte tag at the end. Values that can't be read (e.g. "v20") are skipped.
         /// </summary>
-        static string Unprotect(byte[] value)
+        static string Unprotect(byte[] value, byte[] key)
         {
-            if (value.Length == 0 || (value.Length > 3 && value[0] == 'v' && value[1] == '1'))
+            bool aesGcm = value.Length > 3 && value[0] == 'v' && value[1] == '1';
+            if (value.Length == 0 || (aesGcm && key == null))
                 return null;
             try
             {
-                return Encoding.UTF8.GetString(ProtectedData.Unprotect(value, null, DataProtectionScope.CurrentUser));
+                if (!aesGcm)
+                    return Encoding.UTF8.GetString(ProtectedData.Unprotect(value, null, DataProtectionScope.CurrentUser));
+                var cipher = new GcmBlockCipher(new AesEngine());
+                cipher.Init(false, new AeadParameters(new KeyParameter(key), 128, value.Skip(3).Take(12).ToArray()));
+                var plain = new byte[cipher.GetOutputSize(value.Length - 15)];
+                cipher.DoFinal(plain, cipher.ProcessBytes(value, 15, value.Length - 15, plain, 0));
+                return Encoding.UTF8.GetString(plain);
             }
-            catch (Exception ex) when (ex is CryptographicException || ex is PlatformNotSupportedException || ex is DllNotFoundException || ex is EntryPointNotFoundException)
+            catch (Exception ex) when (ex is CryptographicException || ex is InvalidCipherTextException || ex is PlatformNotSupportedException || ex is DllNotFoundException || ex is EntryPointNotFoundException)
             {
+                return null;
+            }
+        }
+
+        // The profile key: os_crypt.encrypted_key in "Local State" beside the profile folder, base64 of "DPAPI" and a DPAPI blob.
+        static byte[] ChromeKey()
+        {
+            try
+            {
+                string key = (string)JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(ChromeProfile), "Local State"))).SelectToken("os_crypt.encrypted_key");
+                return ProtectedData.Unprotect(Convert.FromBase64String(key).Skip(5).ToArray(), null, DataProtectionScope.CurrentUser);
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn(ex, "Chrome's Local State key can't be read");
                 return null;
             }
         }
