@@ -198,18 +198,23 @@ namespace QuavaVex.Util
                     var user = userContext?.Connection as SQLiteConnection;
                     if (user == null)
                         return "No user database is open.";
+                    // The engine backs up only between databases encrypted alike; VACUUM INTO with an empty key writes a plain copy,
+                    // and a plain file is imported through a copy encrypted with a throw-away key.
                     if (plainExport)
-                    {
-                        // The engine backs up only between databases encrypted alike; VACUUM INTO with an empty key writes a plain copy.
-                        File.Delete(fileName);
-                        using (var cmd = new SQLiteCommand("VACUUM INTO @file", user))
-                        {
-                            cmd.Parameters.Add(new SQLiteParameter("@file", new Uri(fileName).AbsoluteUri + "?key="));
-                            cmd.ExecuteNonQuery();
-                        }
-                    }
+                        VacuumInto(user, fileName, string.Empty);
                     else if (toFile)
                         user.BackupDatabase(file, "main", "main", -1, null, 0);
+                    else if (string.IsNullOrEmpty(password))
+                    {
+                        string copy = Path.GetTempFileName(), key = Guid.NewGuid().ToString("N");
+                        try
+                        {
+                            VacuumInto(file, copy, key);
+                            using (var encrypted = OpenFile(copy, key))
+                                encrypted.BackupDatabase(user, "main", "main", -1, null, 0);
+                        }
+                        finally { File.Delete(copy); }
+                    }
                     else
                         file.BackupDatabase(user, "main", "main", -1, null, 0);
                 }
@@ -219,6 +224,16 @@ namespace QuavaVex.Util
             {
                 _logger.Error(ex, "{0} of {1} failed", toFile ? "Export" : "Import", fileName);
                 return ex.Message;
+            }
+        }
+
+        static void VacuumInto(SQLiteConnection source, string fileName, string key)
+        {
+            File.Delete(fileName);
+            using (var cmd = new SQLiteCommand("VACUUM INTO @file", source))
+            {
+                cmd.Parameters.Add(new SQLiteParameter("@file", new Uri(fileName).AbsoluteUri + "?key=" + key));
+                cmd.ExecuteNonQuery();
             }
         }
     }
