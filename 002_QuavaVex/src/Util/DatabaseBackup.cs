@@ -199,12 +199,12 @@ namespace QuavaVex.Util
                     if (user == null)
                         return "No user database is open.";
                     // The engine backs up only between databases encrypted alike; VACUUM INTO with an empty key writes a plain copy,
-                    // and a plain file is imported through a copy encrypted with a throw-away key.
+                    // and a plain file is imported into an encrypted user database through a copy encrypted with a throw-away key.
                     if (plainExport)
                         VacuumInto(user, fileName, string.Empty);
                     else if (toFile)
                         user.BackupDatabase(file, "main", "main", -1, null, 0);
-                    else if (string.IsNullOrEmpty(password))
+                    else if (string.IsNullOrEmpty(password) && Database.Instance.PasswordProtected)
                     {
                         string copy = Path.GetTempFileName(), key = Guid.NewGuid().ToString("N");
                         try
