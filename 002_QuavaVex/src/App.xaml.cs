@@ -1287,6 +1287,7 @@ namespace QuavaVex {
 
       // Record settings in backup to allow cleanup of database restore if all user data is lost and database is recreated
       bool recordInstallSettings = false;
+      installBackupStarted = false;
 
       foreach (string arg in arguments) {
         if (string.Equals(arg, "--option", StringComparison.OrdinalIgnoreCase)) {
@@ -1395,22 +1396,26 @@ namespace QuavaVex {
       }
     }
 
+    private static bool installBackupStarted = false;
+
     protected static void BackupInstallArguement(string arguement) {
-      // WriteAllText replaces the file, so only the last recognized argument of a run remains in
-      // the backup.
-      File.WriteAllText(UpdateHandler.GetInstallSettingsBackupPath(), arguement + Environment.NewLine);
+      // The first argument of a pass replaces the file and later ones are appended, so every
+      // recognized argument of the run remains in the backup.
+      if (installBackupStarted) File.AppendAllText(UpdateHandler.GetInstallSettingsBackupPath(), arguement + Environment.NewLine);
+      else File.WriteAllText(UpdateHandler.GetInstallSettingsBackupPath(), arguement + Environment.NewLine);
+      installBackupStarted = true;
     }
 
     /// <summary>
-    /// The backup lines are fed through ParseCommandLineArgs, which applies its first-argument skip
-    /// to them as well.
+    /// The backup lines are fed through ParseCommandLineArgs behind an empty placeholder, which its
+    /// first-argument skip consumes in place of the executable path.
     /// </summary>
     protected static void LoadSettingsFromBackup() {
       if (File.Exists(UpdateHandler.GetInstallSettingsBackupPath())) {
         string[] arguements = File.ReadAllLines(UpdateHandler.GetInstallSettingsBackupPath());
 
         if (arguements.Count() > 0) {
-          ParseCommandLineArgs(arguements);
+          ParseCommandLineArgs(new[] { string.Empty }.Concat(arguements).ToArray());
         }
       }
     }
