@@ -5,7 +5,7 @@
  * whether the popup is open and which row is highlighted, or to SelectSelectedItem, which commits
  * the highlighted row or an exact text match and expands groups when required. Routed commands
  * bound in the constructor act on a single entry, and a global AddressRemoveRequest subscription
- * removes entries until the hosting window closes. When a preference is on, key releases also
+ * removes entries until the control is unloaded or its hosting window closes. When a preference is on, key releases also
  * start a background fetch of remote suggestions, which then replaces the contents of
  * AvailableList on the UI thread.
  */
@@ -343,30 +343,20 @@ namespace QuavaVex.Controls
             ExpandGroupsOnSend = PrefCache.Instance.GetPref("Feature.ExpandGroupsOnSend", false, false);
             // Removal requests from elsewhere in the app arrive on the UI thread. Prism is told to
             // keep a strong reference to the handler, so the subscription lasts until
-            // OnParentWindowClosed removes it. The filter admits only requests whose data is
-            // already in this control's SelectedList, so several address boxes can share the one
-            // event.
-            deleteRequestToken = GlobalEventHandler.Instance.GetEvent<AddressRemoveRequest>().Subscribe(data =>
-                                                                                                    {
-                                                                                                        // Executing a routed command through ICommand routes
-                                                                                                        // it from the element that currently has keyboard
-                                                                                                        // focus; RemoveCommand_Execute then removes the
-                                                                                                        // entry and returns focus to the search box.
-                                                                                                        if (data != null && RemoveCommand != null)
-                                                                                                        {
-                                                                                                            ((ICommand)RemoveCommand)?.Execute(data);
-                                                                                                        }
-                                                                                                    },ThreadOption.UIThread,true,data =>
-                                                                                                    {
-                                                                                                       return SelectedList.Contains(data);
-                                                                                                    });
+            // OnParentWindowClosed removes it, on Unloaded or when the window closes. The filter
+            // admits only requests whose data is already in this control's SelectedList, so
+            // several address boxes can share the one event.
+            deleteRequestToken = SubscribeRemoveRequest();
             // The window is reachable only once the control sits in a loaded tree, so the Closed
             // hook that ends the subscription is attached here rather than in the constructor.
+            // A subscription ended by Unloaded is renewed here as well.
             Loaded += (s, e) =>
                       {
+                          if (deleteRequestToken == null) { deleteRequestToken = SubscribeRemoveRequest(); }
                           parentWindow = Window.GetWindow(this);
                          if(parentWindow!=null) { parentWindow.Closed += OnParentWindowClosed; }
                       };
+            Unloaded += (s, e) => OnParentWindowClosed(this, EventArgs.Empty);
             
         }
 
@@ -380,7 +370,8 @@ namespace QuavaVex.Controls
         private Window parentWindow;
 
         /// <summary>
-        /// Ends the removal-request subscription when the hosting window closes. Because the
+        /// Ends the removal-request subscription when the control is unloaded or the hosting
+        /// window closes. Because the
         /// subscription holds a strong reference, it would otherwise keep this control reachable
         /// from the global event. The handler then unhooks itself from the window.
         /// </summary>
@@ -389,8 +380,27 @@ namespace QuavaVex.Controls
             if (deleteRequestToken != null)
             {
                 GlobalEventHandler.Instance.GetEvent<AddressRemoveRequest>().Unsubscribe(deleteRequestToken);
+                deleteRequestToken = null;
             }
-            parentWindow.Closed -= OnParentWindowClosed;
+            if (parentWindow != null) { parentWindow.Closed -= OnParentWindowClosed; }
+        }
+
+        private Microsoft.Practices.Prism.PubSubEvents.SubscriptionToken SubscribeRemoveRequest()
+        {
+            return GlobalEventHandler.Instance.GetEvent<AddressRemoveRequest>().Subscribe(data =>
+                                                                                                    {
+                                                                                                        // The routed command is executed with this control
+                                                                                                        // as its target, so it reaches the binding here;
+                                                                                                        // RemoveCommand_Execute then removes the
+                                                                                                        // entry and returns focus to the search box.
+                                                                                                        if (data != null && RemoveCommand != null)
+                                                                                                        {
+                                                                                                            RemoveCommand.Execute(data, this);
+                                                                                                        }
+                                                                                                    },ThreadOption.UIThread,true,data =>
+                                                                                                    {
+                                                                                                       return SelectedList.Contains(data);
+                                                                                                    });
         }
 
         #endregion
@@ -448,6 +458,7 @@ namespace QuavaVex.Controls
             if (item != null)
             {
                 var mailing = EmailModel.Instance.AddressBook.GetFirstOrDefault(d => d.Id == item.ContactID);
+                if (mailing == null) { return; }
                 SelectedList.Remove(item);
                 foreach (var distItem in mailing.DistroList)
                 {
@@ -499,7 +510,7 @@ namespace QuavaVex.Controls
                         }
                     }
                 }
-                Clipboard.SetText(text);
+                StringUtil.SafeClipboardText(text);
             }
         }
 
@@ -825,6 +836,15 @@ namespace QuavaVex.Controls
                                         }, false);
 
                                     
+                                }
+                                else if (!success)
+                                {
+                                    // Keeps the chosen group as one entry when its members cannot be fetched.
+                                    ExtensionMethods.ExtensionMethods.StartOnUiThread(this, () =>
+                                    {
+                                        SelectedList.Add(selected);
+                                        Refresh();
+                                    }, false);
                                 }
                             }
                             catch (Exception e)
@@ -1303,6 +1323,7 @@ namespace QuavaVex.Controls
         private void FetchSuggestionsFromAlvavik()
         {
             _cachedString = CurrentSearchText;
+            _fetchGeneration++;
             var bw = new BackgroundWorker();
             bw.DoWork += DoFetchSuggestionsFromAlvavik;
             bw.RunWorkerAsync();
@@ -1333,6 +1354,7 @@ namespace QuavaVex.Controls
         private void DoFetchSuggestionsFromAlvavikUsingSuggestions()
         {
             var serverUrl = string.Empty;
+            var generation = _fetchGeneration;
             JwsSupport.Instance.GetAlvavikSuggestion(out serverUrl, _cachedString, null,
                                                    response =>
                                                        {
@@ -1343,6 +1365,7 @@ namespace QuavaVex.Controls
                                                                    new Action(
                                                                        () =>
                                                                            {
+                                                                               if (generation != _fetchGeneration) { return; }
                                                                                var results = new List<string>();
                                                                                var searchDataListBox = _searchDataListBox;
                                                                                ListCollectionView available =
@@ -1393,6 +1416,7 @@ namespace QuavaVex.Controls
         private void DoFetchSuggestionsFromAlvavikUsingContacts()
         {
             var serverUrl = string.Empty;
+            var generation = _fetchGeneration;
             JwsSupport.Instance.GetAlvavikContactSearch(out serverUrl, _cachedString, null,
                                                    response =>
                                                    {
@@ -1403,6 +1427,7 @@ namespace QuavaVex.Controls
                                                                new Action(
                                                                    () =>
                                                                    {
+                                                                       if (generation != _fetchGeneration) { return; }
                                                                        var results = new List<string>();
                                                                        var searchDataListBox = _searchDataListBox;
                                                                        ListCollectionView available =
@@ -1452,6 +1477,10 @@ namespace QuavaVex.Controls
         /// the background worker.
         /// </summary>
         private string _cachedString = string.Empty;
+        /// <summary>
+        /// Counts started fetches; only results of the latest one are applied.
+        /// </summary>
+        private int _fetchGeneration = 0;
         #endregion
 
         
