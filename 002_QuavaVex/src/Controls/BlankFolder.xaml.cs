@@ -37,7 +37,7 @@ namespace QuavaVex.Controls
         {
             // AdUrl is read only when the control is shown, so a change to AdUrl while it is
             // already visible takes effect on the next show.
-            if ((Visibility)e.NewValue == Visibility.Visible)
+            if ((bool)e.NewValue)
                 emptyListAd.Address = AdUrl;
             else
                 emptyListAd.Address = "about:blank";
