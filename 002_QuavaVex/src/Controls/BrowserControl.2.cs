@@ -1050,7 +1050,7 @@ namespace QuavaVex.Controls
         
         public Task RunScrptFromThreadpool(string script, Action<object> callback, int retryDelay = 0)
         {
-            Task t = null;
+            Task t = Task.FromResult<object>(null);
 
             if (_browser != null && _browser.GetMainFrame() != null)
                 t =  Task.Run(() => _browser.EvaluateScriptAsync(script, null)).ContinueWith(
@@ -1060,16 +1060,19 @@ namespace QuavaVex.Controls
                         {
                             // Delay and try again.
                             Thread.Sleep(retryDelay);
-                            _browser.EvaluateScriptAsync(script);
+                            _browser.EvaluateScriptAsync(script).ContinueWith(t2 => callback?.Invoke(ScriptResult(t2)));
                         }
                         else
                         {
-                            callback?.Invoke(t1);
+                            callback?.Invoke(ScriptResult(t1));
                         }
                     });
 
             return t;
         }
+
+        // The callback gets the script's value (empty when the script failed), not the task.
+        private static object ScriptResult(Task<JavascriptResponse> t) => t.Status == TaskStatus.RanToCompletion ? t.Result?.Result ?? string.Empty : string.Empty;
         #endregion Download state, settings & navigation functions
 
         #region helper functions
