@@ -117,7 +117,7 @@ namespace QuavaVex.Controls
 
         public void MimChangeNameAndPw(WebIdAndPassword idAndPw)
         {
-            if (idAndPw != null && _mimLastUsername != idAndPw.Id && _mimLastPassword != idAndPw.WebPassword)
+            if (idAndPw != null && (_mimLastUsername != idAndPw.Id || _mimLastPassword != idAndPw.WebPassword))
             {
                 IFrame frame = GetBrowser().GetFrame(BrowserNotificationOwningFrameId);
 
