@@ -762,7 +762,7 @@ findPwAndNameIntervalId = setInterval(findPwAndName, 1000);
         private static Int32 GetZoomPercentageFromLevel(double level)
         {
             Int32 zoomPercent = 100;
-            if (!ZoomValuesEqual(level, 0.0) && !ZoomValuesEqual(level, 1.0))
+            if (!ZoomValuesEqual(level, 0.0))
             {
                 zoomPercent = (Int32)(Math.Pow(1.2, level) * 100.0);
             }
