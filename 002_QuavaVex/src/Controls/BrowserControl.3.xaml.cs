@@ -392,7 +392,7 @@ namespace QuavaVex.Controls
             {
                 lock (_currentAddressLock)
                 {
-                    if (_previousAddress != value)
+                    if (_currentAddress != value)
                     {
                         _previousAddress = _currentAddress;
                     }
@@ -809,7 +809,7 @@ namespace QuavaVex.Controls
                                         case 0x020A: // 522
                                             if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
                                             {
-                                                short increment = (short)(((int)message.WParam) >> 16);
+                                                short increment = (short)(((long)message.WParam) >> 16);
                                                 ScrollWheel(increment);
                                             }
                                             break;
