@@ -189,7 +189,7 @@ namespace QuavaVex.Controls
                         var commandData = new CommandData()
                         {
                             form = windowClassName,
-                            target = (name != "_blank") ? name : ("#" + BrowserControl.NextId().ToString()),  // creates a unique target for anonymous windows
+                            target = (!String.IsNullOrEmpty(name) && name.ToLower().CompareTo("_blank") != 0) ? name : ("#" + BrowserControl.NextId().ToString()),  // creates a unique target for anonymous windows
                             url = inUrl,
                             forceNewWindow = true,
                             scaled = true,
