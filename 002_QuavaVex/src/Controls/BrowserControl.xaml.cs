@@ -152,7 +152,7 @@ namespace QuavaVex.Controls
                         //secondary Ctrl+Plus
                         windowsKeyCode = 0xBB;
                     }
-                    if (VK_INSERT == windowsKeyCode || 0x6D == windowsKeyCode)
+                    if (0x6D == windowsKeyCode)
                     {
                         //secondary Ctrl+Minus
                         windowsKeyCode = 0xBD;
@@ -797,6 +797,7 @@ namespace QuavaVex.Controls
 
             if (toLoad?.Any() == true)
             {
+                opened = true;
                 new Action(async () =>
                 {
                     foreach (var openInfo in toLoad)
