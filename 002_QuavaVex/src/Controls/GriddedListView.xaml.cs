@@ -294,7 +294,18 @@ namespace QuavaVex.Controls
         {
             InitializeComponent();
             this.Unloaded += GriddedListView_Unloaded;
+            this.Loaded += GriddedListView_Loaded;
 
+        }
+
+        private void GriddedListView_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (_lastListener == null && _listItems is INotifyCollectionChanged changed)
+            {
+                changed.CollectionChanged += OnCollectionChanged;
+                _lastListener = changed;
+                OnCollectionChanged(null, null);
+            }
         }
 
         private void GriddedListView_Unloaded(object sender, RoutedEventArgs e)
@@ -725,7 +736,7 @@ namespace QuavaVex.Controls
                 {
                     var previousId = updatedMailId;
                     AddSelectedAttachments(item as AttachedMailPart, attachments, ref updatedMailId);
-                    if (previousId != null && previousId != updatedMailId)
+                    if (previousId != null && item is AttachedMailPart part && previousId != part.email.id)
                     {
                         allTheSame = true;
                     }
