@@ -67,6 +67,12 @@ namespace QuavaVex.Controls
             {
                 textProperty.RemoveValueChanged(this, OnValueChange);
             };
+            // load event handler; removing first keeps a single registration
+            this.Loaded += (object sender, RoutedEventArgs e) =>
+            {
+                textProperty.RemoveValueChanged(this, OnValueChange);
+                textProperty.AddValueChanged(this, OnValueChange);
+            };
 
         }
 
