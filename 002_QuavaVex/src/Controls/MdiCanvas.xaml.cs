@@ -562,25 +562,34 @@ namespace QuavaVex.Controls {
             try {
                 if (null != mdiChild) {
                     SetLastActiveChildWindow(mdiChild);
-                    var focused = FocusManager.GetFocusedElement(mdiChild);
-                    if (null == focused || this == focused) {
-                        /* Force some focus on the window */
-                        mdiChild.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
-                    } else {
-                        /* Restore the last focused element to the window */
-                        focused.Focus();
+                    try {
+                        var focused = FocusManager.GetFocusedElement(mdiChild);
+                        if (null == focused || this == focused) {
+                            /* Force some focus on the window */
+                            mdiChild.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+                        } else {
+                            /* Restore the last focused element to the window */
+                            focused.Focus();
+                        }
+                    } catch (Exception ex) {
+                        _logger.Warn(ex, "Exception while restoring focus on child window activation.");
                     }
                 }
                 /* make sure each child window knows it isn't active anymore. */
                 foreach (var item in mdiClient.ChildWindows) {
-                    if (item.Key != mdiClient.BackgroundHWnd &&
-                        item.Value != null && item.Value is IActivateMdiChild) {
-                        (item.Value as IActivateMdiChild).OnActiveChildChanged(item.Value == mdiChild);
+                    try {
+                        if (item.Key != mdiClient.BackgroundHWnd &&
+                            item.Value != null && item.Value is IActivateMdiChild) {
+                            (item.Value as IActivateMdiChild).OnActiveChildChanged(item.Value == mdiChild);
+                        }
+                        WindowManager.Instance.ActivationCleanup(item.Value, item.Value == mdiChild);
+                    } catch (Exception ex) {
+                        _logger.Warn(ex, "Exception while notifying a child window of activation.");
                     }
-                    WindowManager.Instance.ActivationCleanup(item.Value, item.Value == mdiChild);
                 }
                 GlobalEventHandler.Instance.GetEvent<MdiEvent>().Publish(new MdiEventData(MdiEventData.MdiCommand.Activated, mdiChild));
-            } catch (Exception) {
+            } catch (Exception ex) {
+                _logger.Warn(ex, "Exception while processing child window activation.");
             }
         }
 
