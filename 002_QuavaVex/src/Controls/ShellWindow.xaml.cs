@@ -342,12 +342,12 @@ namespace QuavaVex.Controls
                 if (!string.IsNullOrEmpty(username) || !string.IsNullOrEmpty(password))
                 {
                     var sb = new StringBuilder("var gLanravexScriptInterval; (function(){ var lastTextInputCount = 0; var lastPwdInputCount = 0; var lastUserElement = null; ");
+                    sb.Append("var clearout = ");
+                    sb.Append(clearout ? "true; " : "false; ");
                     sb.Append("if (gLanravexScriptInterval) clearInterval(gLanravexScriptInterval); gLanravexScriptInterval = setInterval(function (){ ");
                     sb.AppendFormat("var username = \"{0}\"; ", HttpUtility.JavaScriptStringEncode(username));
                     sb.AppendFormat("var password = \"{0}\"; ", HttpUtility.JavaScriptStringEncode(password));
                     sb.AppendFormat("var multiIdKey = \"{0}\"; ", BrowserNotificationRndId);
-                    sb.Append("var clearout = ");
-                    sb.Append(clearout ? "true; " : "false; ");
                     sb.Append(@"
             var userFieldCodeRefAttrPatt = /user|usr|login|email|uname|account/i;
             var userFieldLabelPatt = /user|login|account|email/i;
@@ -441,7 +441,7 @@ namespace QuavaVex.Controls
                         }
                         else if (textInput.id)
                         {
-                            var labels = document.querySelectorAll(""label[for=""+textInput.id+""]"");
+                            var labels = document.querySelectorAll(""label[for=""+CSS.escape(textInput.id)+""]"");
                             if (labels && labels.length > 0 && userFieldLabelPatt.test(labels[0].innerText)) 
                             {
                                 candidate.score += 1;
@@ -486,7 +486,7 @@ namespace QuavaVex.Controls
                 lastPwdInputCount = passwordInputs.length;
                 if(!filledPwdField){
                     for (var i = 0; i < passwordInputs.length; ++i) {
-                        if(passwordInputs[i].value)
+                        if(passwordInputs[i])
                         {
                             if (clearout) passwordInputs[i].value = '';
                             if(passwordInputs[i].value.length == 0)
