@@ -82,7 +82,7 @@ namespace QuavaVex.Data
                 if (dictionary.TryGetValue("jwsDisposition", out value))
                     attachment.JwsDisposition = (value != null) ? value.ToString() : null;
                 if (dictionary.TryGetValue("messageReference", out value))
-                    attachment.MessageReference = value as JwsMessageReference;
+                    attachment.MessageReference = (value != null) ? serializer.ConvertToType<JwsMessageReference>(value) : null;
 
                 if (!string.IsNullOrEmpty(attachment.Path) && attachment.Size > 0)
                     return result;
@@ -114,6 +114,7 @@ namespace QuavaVex.Data
                         }
                         catch (Exception exc)
                         {
+                            key = mInfo.Name;
                             string val = "UNKNOWN";
                             if (value != null)
                                 val = value.ToString();
