@@ -48,7 +48,7 @@ namespace QuavaVex.ExtensionMethods
             if (actualEnumType == enumType)
                 return enumValues;
     
-            Array tempArray = Array.CreateInstance(actualEnumType, enumValues.Length + 1);
+            Array tempArray = Array.CreateInstance(typeof(object), enumValues.Length + 1);
             enumValues.CopyTo(tempArray, 1);
             return tempArray;
         }
