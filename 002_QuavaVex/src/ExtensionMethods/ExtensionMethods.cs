@@ -81,7 +81,7 @@ namespace QuavaVex.ExtensionMethods
         {
             var memInfo = enumVal.GetType().GetMember(enumVal.ToString());
 
-            return memInfo != null ? memInfo[0].GetCustomAttributes(typeof(T), false).Cast<T>() : null;
+            return memInfo != null && memInfo.Length > 0 ? memInfo[0].GetCustomAttributes(typeof(T), false).Cast<T>() : Enumerable.Empty<T>();
         }
 
         /// <summary>
@@ -571,7 +571,7 @@ namespace QuavaVex.ExtensionMethods
             if (!(messageData?.simpleBody?.attachments?.Any() == true || attachmentsToUpload?.Any() == true))
                 return;
 
-            var imagesToRemoveFromHtmlDoc = attachmentsToUpload.Where(item => item.IsInline).ToList();
+            var imagesToRemoveFromHtmlDoc = attachmentsToUpload?.Where(item => item.IsInline).ToList() ?? new List<LocalAttachment>();
             var existingImagesToRemoveFromSimpleBody = messageData?.simpleBody?.attachments?.Where(item => String.Equals("inline", item.disposition)).ToList();
 
             // BUILD A "MAP" OF CONTENT ID TO FILE
@@ -580,7 +580,7 @@ namespace QuavaVex.ExtensionMethods
             //      2. Remove the associated markup from the email - (conditionally) if the associated file is being removed
             Dictionary<string, int> FileToPostition = new Dictionary<string, int>();
             int postition = 0;
-            foreach (var item in attachmentsToUpload)
+            foreach (var item in attachmentsToUpload ?? Enumerable.Empty<LocalAttachment>())
             {
                 if (!String.IsNullOrEmpty(item.Path))
                 {
@@ -592,14 +592,14 @@ namespace QuavaVex.ExtensionMethods
             }
 
             // Get Inline images from message and update contentIds
-            if (imagesToRemoveFromHtmlDoc.Any())
+            if (imagesToRemoveFromHtmlDoc.Any() || existingImagesToRemoveFromSimpleBody?.Any() == true)
             {
                 // DATT-2116 ticket mentions that this should use fileName but we should probably use embeddedImageSource or path instead
                 messageData.simpleBody.html = TextFilter.Instance.TraverseHtmlNodes(messageData?.simpleBody?.html, (Action<HtmlNode>)(imgNode =>
                 {
                     try
                     {
-                        string srcFile = HttpUtility.UrlDecode(imgNode.Attributes["src"].Value.Replace("waol-embed://quavavex.htmlresources.zip/", "")); // Need to remove the embed:// protocol to get normalized path
+                        string srcFile = HttpUtility.UrlDecode(imgNode.Attributes["src"].Value.ReplaceInsensitive("waol-embed://quavavex.htmlresources.zip/", "")); // Need to remove the embed:// protocol to get normalized path
                         srcFile = srcFile?.ToLower().Replace("\\", "/");
                         int position = 0;
                         if (FileToPostition.TryGetValue(srcFile, out position))
@@ -698,6 +698,10 @@ namespace QuavaVex.ExtensionMethods
                             {
                                 return subfolder;
                             }
+                        }
+                        else
+                        {
+                            break;
                         }
                     }
                 }
@@ -1651,7 +1655,7 @@ namespace QuavaVex.ExtensionMethods
                   "Illegal base64url string!");
             }
 
-            return Encoding.Default.GetString(Convert.FromBase64String(incoming));
+            return Encoding.UTF8.GetString(Convert.FromBase64String(incoming));
         }
 
         // https://stackoverflow.com/questions/1416934/how-to-compress-a-string-in-c-sharp
@@ -1673,7 +1677,12 @@ namespace QuavaVex.ExtensionMethods
                     using (var gzStream = new GZipStream(memoryStream,
                       CompressionMode.Decompress))
                     {
-                        gzStream.Read(buffer, 0, buffer.Length);
+                        int totalRead = 0;
+                        int read;
+                        while (totalRead < buffer.Length && (read = gzStream.Read(buffer, totalRead, buffer.Length - totalRead)) > 0)
+                        {
+                            totalRead += read;
+                        }
                     }
 
                     return Encoding.UTF8.GetString(buffer);
@@ -1782,7 +1791,7 @@ namespace QuavaVex.ExtensionMethods
         {
             if (!string.IsNullOrEmpty(str) && str.Contains(from, StringComparison.OrdinalIgnoreCase))
             {
-                str = Regex.Replace(str, from, to, RegexOptions.IgnoreCase);
+                str = Regex.Replace(str, Regex.Escape(from), to?.Replace("$", "$$"), RegexOptions.IgnoreCase);
             }
             return str;
         }
@@ -2095,7 +2104,7 @@ namespace QuavaVex.ExtensionMethods
         {
             for (int index = list.Count() - 1; 0 < index; index--)
             {
-                if (list[index] == list[index - 1])
+                if (object.Equals(list[index], list[index - 1]))
                 {
                     list.RemoveAt(index);
                 }
