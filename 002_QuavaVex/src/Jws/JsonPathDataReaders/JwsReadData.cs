@@ -127,7 +127,7 @@ namespace QuavaVex.Jws.JsonPathDataReaders
                 {
                     return (string)error.SelectToken("$..code");
                 }
-                error = jsonData?.SelectToken("$..error");
+                error = jsonData?.SelectTokens("$..error")?.FirstOrDefault();
                 if (null != error && JTokenType.String == error.Type)
                 {
                     return (string)error;
