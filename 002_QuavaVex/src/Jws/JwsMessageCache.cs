@@ -157,6 +157,7 @@ namespace QuavaVex.Jws
                 }
 
                 // Now append those messages if there is anything to append                    
+                var refreshCancellation = folderRefreshCancellation;
                 var refreshTask = Task.Run(() =>
                 {
                     // Do filtering here instead of expecting each append to do it.
@@ -165,18 +166,18 @@ namespace QuavaVex.Jws
                         toAppend = toAppend.Where(folderFilter);
                     }
 
-                    if (!(folderRefreshCancellation?.IsCancellationRequested ?? false))
+                    if (!(refreshCancellation?.IsCancellationRequested ?? false))
                     {
                         bool worked = ActiveFolder.ValidateAndAppend(() => { return FolderIsActive(value); },
-                            true, toAppend, folderRefreshCancellation?.Token);
+                            true, toAppend, refreshCancellation?.Token);
                         _logger.Warn("JwsMessageCache -> set ActiveFolderId, Folder: {0}  IsActive: {1}, Clear the Observable Collection and add {2} items.", value, worked, toAppend?.Count());
 
-                        if (!(folderRefreshCancellation?.IsCancellationRequested ?? false))
+                        if (!(refreshCancellation?.IsCancellationRequested ?? false))
                         {
-                            AppendAttachments(ActiveFolderImages, ActiveFolderFiles, value, true, toAppend, folderRefreshCancellation?.Token);
+                            AppendAttachments(ActiveFolderImages, ActiveFolderFiles, value, true, toAppend, refreshCancellation?.Token);
                         }
                     }
-                }, folderRefreshCancellation.Token); // pass the cancellation token to the Task.Run so it's helpful
+                }, refreshCancellation.Token); // pass the cancellation token to the Task.Run so it's helpful
                 ret = refreshTask;
             }
 
@@ -1092,7 +1093,7 @@ namespace QuavaVex.Jws
                     {
                         // Remove from the fetched cache
                         IMailInfo _;
-                        folder.TryRemove(id, out _);
+                        folder?.TryRemove(id, out _);
                         _logger.Info("JwsMessageCache Cache: {0}, Removed Id: {1}", folderId, id);
                     }
 
@@ -1123,11 +1124,11 @@ namespace QuavaVex.Jws
                         foreach (var message in deleted)
                         {
                             Database.Instance.ExecuteWithTransactionWrapper(sqlWrapper, "UPDATE OR IGNORE mailMessages set folderId = '0' where uid = {0} AND " +
-                                "EXISTS (SELECT uid FROM emailLocalFolders WHERE emailLocalFolders.uid = {0});", message);
+                                "EXISTS (SELECT uid FROM emailLocalFolders WHERE emailLocalFolders.uid = {0});", message.id);
                             Database.Instance.ExecuteWithTransactionWrapper(sqlWrapper, "DELETE FROM mailMessages where uid = {0} AND " +
-                                "NOT EXISTS (SELECT uid FROM emailLocalFolders WHERE emailLocalFolders.uid = {0});", message);
+                                "NOT EXISTS (SELECT uid FROM emailLocalFolders WHERE emailLocalFolders.uid = {0});", message.id);
                             Database.Instance.ExecuteWithTransactionWrapper(sqlWrapper, "DELETE FROM emailMessageBody where uid = {0} AND " +
-                                "NOT EXISTS (SELECT uid FROM emailLocalFolders WHERE emailLocalFolders.uid = {0});", message);
+                                "NOT EXISTS (SELECT uid FROM emailLocalFolders WHERE emailLocalFolders.uid = {0});", message.id);
                         }
                     }, wrapper);
                 }
@@ -1190,7 +1191,7 @@ namespace QuavaVex.Jws
                                 now += reloadLockout; // to prevent rapid bouncing
 
                                 lastTime = now;
-                                _reloadedFolders.Add(folderId, lastTime);
+                                _reloadedFolders[folderId] = lastTime;
                                 _logger.Error("Message count mismatch in folder: {0}, Total message delta: {1}, Unread message Delta {2}", folderId,
                                     messageInFolder.folder.total - localCachedMessageCount,
                                     messageInFolder.folder.unread - localCachedUnreadMessageCount);
