@@ -83,6 +83,7 @@ namespace QuavaVex.Jws
             (int)HttpStatusCode.GatewayTimeout
         };
         private Dictionary<int, string> _errorLookup = new Dictionary<int, string>();
+        private readonly object _errorLookupLock = new object();
 
         #endregion
 
@@ -103,30 +104,33 @@ namespace QuavaVex.Jws
                 errorString = errorCode.ToString();
             }
 
-            if (0 == _errorLookup?.Count)
+            string result = string.Empty;
+            lock (_errorLookupLock)
             {
-                var parsedMessages = Resources.JwsNumberedErrorMessages.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                var curScan = string.Empty;
-
-                foreach (var messageOrNum in parsedMessages)
+                if (0 == _errorLookup?.Count)
                 {
-                    var curMessage = messageOrNum.TrimStart();
-                    var curError = 0;
+                    var parsedMessages = Resources.JwsNumberedErrorMessages.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                    var curScan = string.Empty;
 
-                    if (int.TryParse(curMessage, out curError))
+                    foreach (var messageOrNum in parsedMessages)
                     {
-                        _errorLookup.Add(curError, curScan);
-                    }
-                    else
-                    {
-                        curScan = curMessage;
+                        var curMessage = messageOrNum.TrimStart();
+                        var curError = 0;
+
+                        if (int.TryParse(curMessage, out curError))
+                        {
+                            _errorLookup.Add(curError, curScan);
+                        }
+                        else
+                        {
+                            curScan = curMessage;
+                        }
                     }
                 }
-            }
 
-            string result = string.Empty;
-            if (_errorLookup?.TryGetValue(errorCode, out result) != true)
-                result = Resources.JwsDefaultErrorMessage;
+                if (_errorLookup?.TryGetValue(errorCode, out result) != true)
+                    result = Resources.JwsDefaultErrorMessage;
+            }
 
             result += Resources.JwsErrorCodes + errorString;
             return result;
@@ -963,6 +967,7 @@ namespace QuavaVex.Jws
                 if(state.Retrying)
                 {
                     // get a new web request created ('state') since reusing the old one doesn't work.  When reused it fills the old one instead of throwing 
+                    CleanupActiveRequest(response, state);
                     state = InternalMailRequest(urlAndContent.Item1, urlAndContent.Item2, urlAndContent.Item3.GetId(), null,
                         urlAndContent.Item3.HttpMethod(), skipErrorMessage, false, urlAndContent.Item3 is JwsBatchRequest);
                     response = GetStreamOrStringFormInlineRequest(state);
@@ -998,7 +1003,7 @@ namespace QuavaVex.Jws
                     response = new StreamOrString("");
                 }
 
-                if (!skipErrorMessage) MailErrorInterceptor(response, state);
+                if (!skipErrorMessage) MailErrorInterceptor(response, state, true);
             }
             catch (Exception e)
             {
@@ -1006,6 +1011,10 @@ namespace QuavaVex.Jws
 
                 DialogHandler.ShowLanravexMessage(Resources.Error,
                     string.Format(Resources.JwsWindowsException, e.Message, e.HResult, 6010), null);
+            }
+            finally
+            {
+                CleanupActiveRequest(null, state);
             }
 
             return null;
