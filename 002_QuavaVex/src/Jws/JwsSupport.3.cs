@@ -204,6 +204,7 @@ namespace QuavaVex.Jws
                     else
                     {
                         _logger.Warn("Unable to make a System.Uri from: {0}", downloadUrl);
+                        dataCallback?.Invoke(null);
                     }
                 }
             }
@@ -224,7 +225,7 @@ namespace QuavaVex.Jws
                     { "c_str1", mesg },
                     { "c_str2", isMail ? "1" : "2" }
                 });
-
+                dataCallback?.Invoke(null);
             }
             catch (Exception e)
             {
@@ -237,6 +238,7 @@ namespace QuavaVex.Jws
                     "DownloadAttachmentByUrl -> {0} Url: {1}  Origional Url: {2}",
                     isMail ? "Step 2 after the WebRequest redirect" : "Step 1 before the WebRequest redirect",
                     downloadUrl, origionalUrl ?? string.Empty);
+                dataCallback?.Invoke(null);
             }
         }
 
@@ -281,6 +283,7 @@ namespace QuavaVex.Jws
                             }
 
                             redirect = response?.Result?.Headers?[HttpResponseHeader.Location];
+                            response?.Result?.Dispose();
                             if (string.IsNullOrEmpty(redirect) || redirect.StartsWith("["))
                             {
                                 _logger.Warn("DownloadAttachment -> Step 1 we received not IsFaulted on download of: {0}  But it gave no redirect url.");
@@ -382,7 +385,7 @@ namespace QuavaVex.Jws
 
             if (anyOpthings.ContainsKey("[value]") == false)
             {
-                anyOpthings["[value]"] = propertyValue.Replace("\"", "\\\"");
+                anyOpthings["[value]"] = propertyValue.Replace("\\", "\\\\").Replace("\"", "\\\"");
             }
 
             if (anyOpthings.ContainsKey(JwsSupport.ACCOUNT_ID) == false)
@@ -722,6 +725,14 @@ namespace QuavaVex.Jws
             {
                 lock (_jwsFolders)
                 {
+                    if (_jwsFolders.TryGetValue(id, out JwsFolder removed) && removed?.name != null)
+                    {
+                        var removedName = removed.name.Trim().ToLower();
+                        if (_jwsFolderIdsByName.TryGetValue(removedName, out var mappedId) && mappedId == id)
+                        {
+                            _jwsFolderIdsByName.Remove(removedName);
+                        }
+                    }
                     _jwsFolders.Remove(id);
                 }
             }
@@ -748,7 +759,13 @@ namespace QuavaVex.Jws
                     existing = _jwsFolders[minFolder.id];
                     if (!string.IsNullOrWhiteSpace(minFolder.name))     // Paranoid since required by JWS.
                     {
+                        var oldName = _jwsFolders[minFolder.id].name?.Trim().ToLower();
+                        if (oldName != null && _jwsFolderIdsByName.TryGetValue(oldName, out var oldId) && oldId == minFolder.id)
+                        {
+                            _jwsFolderIdsByName.Remove(oldName);
+                        }
                         _jwsFolders[minFolder.id].name = minFolder.name;
+                        _jwsFolderIdsByName[minFolder.name.Trim().ToLower()] = minFolder.id;
                     }
 
                     // Assign conditionally, in case of partial update.  But the fields match "updateFolder".
