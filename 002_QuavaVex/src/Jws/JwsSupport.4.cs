@@ -553,7 +553,7 @@ namespace QuavaVex.Jws
         public void GeneralJwsCall(IJwsRequest jwsRequest, string inMailboxId = null, Dictionary<string, string> optionalParameters = null)
         {
             Dictionary<string, string> parameters = optionalParameters ?? new Dictionary<string, string>();
-            JwsMailRequestWrapper(jwsRequest, parameters);
+            JwsMailRequestWrapper(jwsRequest, parameters, mailboxId: inMailboxId);
         }
 
         public void GeneralJwsCall(Dictionary<string, string> inParameters, IJwsRequest inJwsRequest = null)
@@ -612,7 +612,7 @@ namespace QuavaVex.Jws
 
         public void GetMessages(Dictionary<string, string> inParameters, IJwsRequest inJwsRequest = null)
         {
-            GetMessages(null, null, int.Parse(inParameters?["[offset]"] ?? "0"), inParameters, null, inJwsRequest, null);
+            GetMessages(null, null, int.Parse(((inParameters?.ContainsKey("[offset]") == true) ? inParameters["[offset]"] : null) ?? "0"), inParameters, null, inJwsRequest, null);
         }
         
         private bool IsCountChunkSizeFastest()
