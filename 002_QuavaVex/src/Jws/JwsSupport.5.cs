@@ -341,7 +341,7 @@ namespace QuavaVex.Jws {
             {
                 messageData = saveMessageJson.JsonNetDeserialize<JwsSaveMessage>();
             }
-            SaveMessage(messageData, null, inParameters, null, null, jwsRequest);
+            SendMessage(messageData, null, inParameters, null, null, jwsRequest);
         }
 
         public void DownloadMessages(Dictionary<string, string> inParameters, IJwsRequest jwsRequest = null)
