@@ -29,7 +29,7 @@ namespace QuavaVex.Jws
                 : Guid.NewGuid().ToString();
             string error = string.Empty;
 
-            AddMailFilter(out error, mailFilter, filterName, mailboxId);
+            AddMailFilter(out error, mailFilter, filterName, mailboxId, jwsRequest: inJwsRequest);
         }
 
         public void AddMailFilter(out string error
