@@ -103,6 +103,7 @@ namespace QuavaVex.Jws
                                     });
                                 });
                             }
+                            return JwsSupport.JasRequestHandlerResult.Success;
                         }
                         else
                         {
