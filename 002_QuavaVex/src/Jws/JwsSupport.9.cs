@@ -121,7 +121,7 @@ namespace QuavaVex.Jws
                 {
                     _logger.Info($"DownloadServerMessagesToLocal chunk:  Last chunk  Requested: {messagesRequestedThisChunk}");
                 }
-                downloadList = messagesToDownload.Take(messagesRequestedThisChunk);
+                downloadList = messagesToDownload.Take(messagesRequestedThisChunk).ToList();
             }
             foreach (var item in downloadList)
             {
