@@ -587,7 +587,7 @@ namespace QuavaVex.Jws
                                                                               (jsonObj, state, cancellationTokenSource) =>
                                                                               {
                                                                                   var msgData = jsonObj
-                                                                                                .JwsGetSavedMessage()
+                                                                                                .JwsGetSavedMessage()?
                                                                                                 .ToObject<JwsMessageData>();
                                                                                   
                                                                                   dataCallback?.Invoke(msgData);
