@@ -94,7 +94,7 @@ namespace QuavaVex.Jws
 
             IJwsRequest request = jwsRequest ?? JwsSupport.GetTaskStatus;
 
-            JwsRequestor.Instance.MailRequest(request, new WebRequestJsonReader(this.TaskResponseHandler), false, true, curOptionalParms, null, JwsSupport.Instance.GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, false, false, 0);
+            JwsRequestor.Instance.MailRequest(request, new WebRequestJsonReader((jsonObj, state) => this.TaskResponseHandler(jsonObj, state) && jsonCallback?.Invoke(jsonObj, state) != false), false, true, curOptionalParms, null, JwsSupport.Instance.GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, false, false, 0);
         }
 
         private static bool HandleTask(string taskId, CancellationToken token, string[] inAffectedFolders = null)
