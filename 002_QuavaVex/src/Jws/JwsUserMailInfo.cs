@@ -25,7 +25,7 @@ namespace QuavaVex.Jws
             this.emailAliases = null;
             try
             {
-                sendingName = (string)jsonObj.SelectToken("$..result.accounts[*].sendingName");
+                sendingName = (string)jsonObj.SelectTokens("$..result.accounts[*].sendingName").FirstOrDefault();
                 primaryEmail = (string)jsonObj.SelectToken("$..result.accounts[?(@.isPrimary == true)].email");
                 emailAliases = new HashSet<string>();
                 var allEmails = jsonObj.SelectTokens("$..result.accounts[*].email");
