@@ -93,25 +93,29 @@ namespace QuavaVex
                         this.substValues.Text += "\n";
                     }
                 }
+            }
+            else
+            {
+                this.substValues.Text = "";
+            }
 
-                if (this.SelectedTest.EditableRequest)
+            if (true == this.SelectedTest?.EditableRequest)
+            {
+                if (null != this.SelectedTest.JwsRequest)
                 {
-                    if (null != this.SelectedTest.JwsRequest)
-                    {
-                        ApiPath.Text = this.SelectedTest.JwsRequest.GetBaseUrl();
-                    }
-
-                    this.requestMethod.Text = this.SelectedTest.JwsRequest?.HttpMethod().ToString() ?? "";
-
-                    // Update the mailPostDataRequest string with the suggested JsonPayload...
-                    this.mailPostDataRequest.Text = this.SelectedTest.JwsRequest?.GetSerializedJsonPayload() ?? "";
+                    ApiPath.Text = this.SelectedTest.JwsRequest.GetBaseUrl();
                 }
-                else
-                {
-                    ApiPath.Text = "";
-                    this.requestMethod.Text = "";
-                    this.mailPostDataRequest.Text = "";
-                }
+
+                this.requestMethod.Text = this.SelectedTest.JwsRequest?.HttpMethod().ToString() ?? "";
+
+                // Update the mailPostDataRequest string with the suggested JsonPayload...
+                this.mailPostDataRequest.Text = this.SelectedTest.JwsRequest?.GetSerializedJsonPayload() ?? "";
+            }
+            else
+            {
+                ApiPath.Text = "";
+                this.requestMethod.Text = "";
+                this.mailPostDataRequest.Text = "";
             }
         }
 
@@ -265,10 +269,10 @@ namespace QuavaVex
                 {
                     paramStatements.ToList().ForEach(item =>
                     {
-                        var parts = item.Split(new[] {'='}, StringSplitOptions.RemoveEmptyEntries);
+                        var parts = item.Split(new[] {'='}, 2, StringSplitOptions.RemoveEmptyEntries);
                         if (null != parts && 2 == parts.Length)
                         {
-                            substParams.Add(parts[0], parts[1]);
+                            substParams[parts[0]] = parts[1];
                         }
                     });
                 }
@@ -292,7 +296,15 @@ namespace QuavaVex
                 else
                 {
                     // Editable, so we build the request from what is in the form... 
-                    IJwsRequest request = GetApiRequest();
+                    IJwsRequest request;
+                    try
+                    {
+                        request = GetApiRequest();
+                    }
+                    catch (ArgumentException)
+                    {
+                        return;
+                    }
 
                     try
                     {
