@@ -82,6 +82,7 @@ namespace QuavaVex
             // Cleared whenever the dialog closes, including on cancel, so each choice replaces
             // earlier attachments instead of adding to them.
             _toAttach.Clear();
+            files.Text = string.Empty;
 
             // Get the selected file name and display in a TextBox 
             if (result == true)
