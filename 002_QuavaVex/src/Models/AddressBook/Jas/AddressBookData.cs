@@ -206,7 +206,7 @@ namespace QuavaVex.Models.AddressBook.Jas
             if (!String.IsNullOrWhiteSpace(email))
             {
                 email = email.Trim();
-                match = Emails.Any(d => String.Compare(d.Value, email, StringComparison.InvariantCultureIgnoreCase) == 0) ||
+                match = (Emails?.Any(d => String.Compare(d.Value, email, StringComparison.InvariantCultureIgnoreCase) == 0) ?? false) ||
                         String.Compare(this.Screenname, email, StringComparison.InvariantCultureIgnoreCase) == 0;
             }
 
