@@ -87,7 +87,11 @@ namespace QuavaVex.Models.AddressBook.alvavik
             /* Make sure the primary email remains the primary email ;) */
             if (contact != null && contact.Emails.Any())
             {
-                contact.Emails.FirstOrDefault().Primary = true;
+                var primary = emails.FirstOrDefault(e => e.Primary) ?? emails.First();
+                emails.Remove(primary);
+                emails.Insert(0, primary);
+                primary.Primary = true;
+                contact.Emails = emails;
             }
 
             return contact;
