@@ -258,6 +258,7 @@ namespace QuavaVex.Models.AddressBook.alvavik
                         {
                             var emailEntry = new Models.AddressBook.Jas.EmailEntry();
                             emailEntry.Value = te;
+                            emailEntry.Score = e.score;
                             if (string.IsNullOrEmpty(e.type) == false)
                             {
                                 if (e.type.ToLower().Contains("primary"))
