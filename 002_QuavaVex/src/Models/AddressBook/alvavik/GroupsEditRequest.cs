@@ -59,7 +59,7 @@ namespace QuavaVex.Models.AddressBook.alvavik
                         var data = new EndpointAndName
                         {
                             ep = "smtp:" + mail.PrimaryEmail,
-                            name = mail.Name.FirstName + mail.Name.LastName
+                            name = (mail.Name.FirstName + " " + mail.Name.LastName).Trim()
                         };
 
                         result.Add(data);
