@@ -2,6 +2,7 @@ using QuavaVex.Jws;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
 
 namespace QuavaVex.Models.AddressBook.alvavik
 {
@@ -81,12 +82,12 @@ namespace QuavaVex.Models.AddressBook.alvavik
 
         public void ParseRawQuery()
         {
-            string[] setsOfQueries = rawQuery.Replace("\"", "").Replace(": ", ":").Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+            MatchCollection setsOfQueries = Regex.Matches(rawQuery, @"(\w+):\s*(?:\\?""([^""]*?)\\?""|([^\s""]+))");
 
-            foreach (string possibleQuery in setsOfQueries)
+            foreach (Match possibleQuery in setsOfQueries)
             {
-                string[] parse = possibleQuery.Split(new char[] { ':' }, System.StringSplitOptions.RemoveEmptyEntries);
-                if (parse.Length == 2)
+                string[] parse = { possibleQuery.Groups[1].Value, possibleQuery.Groups[2].Success ? possibleQuery.Groups[2].Value : possibleQuery.Groups[3].Value };
+                if (parse.Length == 2 && parse[1].Length > 0)
                 {
                     //assign
                     if (string.Equals(parse[0], "from", System.StringComparison.InvariantCultureIgnoreCase))
@@ -233,13 +234,13 @@ namespace QuavaVex.Models.AddressBook.alvavik
         public void PopulateFolderInfo()
         {
             //The first decoration is the one that is the folder.
-            if (decorations[0]?.type == "FOLDER")
+            if (decorations?.FirstOrDefault()?.type == "FOLDER")
             {
                 long folderIdLong;
                 if (long.TryParse(decorations[0].id.Replace("F", ""), out folderIdLong))
                 {
                     DestinationFolderId = folderIdLong.ToString();
-                    var destinationFolderName = JwsSupport.Instance.GetFolder(DestinationFolderId).DisplayName;
+                    var destinationFolderName = JwsSupport.Instance.GetFolder(DestinationFolderId)?.DisplayName;
                     if (string.IsNullOrEmpty(destinationFolderName))
                     {
                         DestinationFolderName = Properties.Resources.StatusUnknown;
