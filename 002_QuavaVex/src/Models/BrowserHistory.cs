@@ -57,7 +57,7 @@ namespace QuavaVex.Models
                     }
                 }
                 Match m = protocolMatch.Match(this.Url);
-                return (m != null && m.Success) ? this.Url.Substring(m.Length) : this.Url;
+                return (m != null && m.Success && m.Index == 0) ? this.Url.Substring(m.Length) : this.Url;
             }
         }
 
