@@ -101,7 +101,8 @@ namespace QuavaVex.Models
                 comscoreUrl = FireComscorePanel(pageName);
                 FireComscoreTag(type, pageName, comscoreUrl);
 
-                FireRapid(type, pageName, viewContext, mailKey, query, pageType, previewPane);
+                FireRapid(type, pageName, viewContext, mailKey, query, pageType, previewPane)
+                    .ContinueWith(t => _logger.Error(t.Exception, "Exception in TrackView."), TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
