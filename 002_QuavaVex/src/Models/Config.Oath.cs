@@ -92,9 +92,9 @@ namespace QuavaVex.Models
 
             string url = string.Format("{0}/{1}", AuthDomain, RequestTokenApi);
             string postData = string.Format("grant_type=bootstrap_code&refresh_token={0}&client_id={1}&client_secret={2}&dest_url={3}",
-                UserAccount.Active.OnLineRefreshToken,
-                ClientId,
-                AuthSecret,
+                System.Web.HttpUtility.UrlEncode(UserAccount.Active.OnLineRefreshToken),
+                System.Web.HttpUtility.UrlEncode(ClientId),
+                System.Web.HttpUtility.UrlEncode(AuthSecret),
                 System.Web.HttpUtility.UrlEncode(WebSessionRedirectUri)
                 );
 
@@ -168,10 +168,10 @@ namespace QuavaVex.Models
             {
                 string url = string.Format("{0}/{1}", AuthDomain, WebSessionApi);
                 string postData = string.Format("access_token={0}&dest_url={1}&client_id={2}&acrumb={3}",
-                    accessToken,
+                    System.Web.HttpUtility.UrlEncode(accessToken),
                     System.Web.HttpUtility.UrlEncode(WebSessionRedirectUri),
-                    this.ClientId,
-                    _webSessionBootstrapCrumb);
+                    System.Web.HttpUtility.UrlEncode(this.ClientId),
+                    System.Web.HttpUtility.UrlEncode(_webSessionBootstrapCrumb));
 
                 _displayUrl = url;
                 _query = postData;
@@ -202,7 +202,7 @@ namespace QuavaVex.Models
                         case "expires":
                             if (av.Length != 2)
                                 continue;
-                            cookie.Expires = Convert.ToDateTime(av[1]);
+                            cookie.Expires = Convert.ToDateTime(av[1], CultureInfo.InvariantCulture);
                             continue;
                         case "path":
                             if (av.Length != 2)
