@@ -307,7 +307,7 @@ namespace QuavaVex.Models
                         (context?.Connection as SQLiteConnection).ChangePassword(noPwForBackup ? string.Empty : password);
                     }
                     else if (noPwForBackup)
-                        (context?.Connection as SQLiteConnection).ChangePassword(string.Empty);
+                        (context?.Connection as SQLiteConnection)?.ChangePassword(string.Empty);
                 }
             }
             return (context?.Connection as SQLiteConnection);
@@ -546,9 +546,9 @@ namespace QuavaVex.Models
         {
             lock (_connectionCollectionsLock)
             {
-                foreach (var connection in _connectionByOwner.Values.ToList())
+                foreach (var owner in _connectionByOwner.Keys.ToList())
                 {
-                    Database.DropAUseOfAConnection(connection);
+                    Database.DropAUseOfAConnection(owner);
                 }
                 _connectionByOwner.Clear();
                 _connectionByUser.Clear();
@@ -843,7 +843,8 @@ namespace QuavaVex.Models
                 GC.WaitForPendingFinalizers();
             }
             bool fileExists = File.Exists(filePath);
-            while (fileExists)
+            DateTime deadline = DateTime.Now.AddMilliseconds(MaxDbSpinlockWait);
+            while (fileExists && (DateTime.Now < deadline))
             {
                 try
                 {
@@ -1110,8 +1111,7 @@ namespace QuavaVex.Models
                 oldCacheProductFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
                     Properties.Resources.OldProductFolder;
             }
-            if (!String.IsNullOrEmpty(oldProductFolder)
-                 && !String.IsNullOrEmpty(oldCacheProductFolder)
+            if (!String.IsNullOrEmpty(oldCacheProductFolder)
                  && Directory.Exists(oldCacheProductFolder)
                  && !Directory.Exists(cacheProductFolder))
             {
@@ -1310,6 +1310,8 @@ namespace QuavaVex.Models
                 string destPath = Path.Combine(Folder, "DecryptionError", username + ".sqlite.backup");
                 if (File.Exists(srcPath))
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+                    File.Copy(srcPath, destPath, true);
                     _logger.LogOnce(LogLevel.Warn, "FailedDatFileDecryption - backup file: {0}", destPath);
                 }
                 else
@@ -1318,6 +1320,8 @@ namespace QuavaVex.Models
                 destPath = Path.Combine(Folder, "DecryptionError", "." + username + ".dat");
                 if (File.Exists(srcPath))
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+                    File.Copy(srcPath, destPath, true);
                     _logger.LogOnce(LogLevel.Warn, "FailedDatFileDecryption - encrypted password file: {0}", destPath);
                 }
                 else
@@ -2262,7 +2266,7 @@ namespace QuavaVex.Models
                                             if (null != connection) connection.Close();
                                             _connectionByUser.Remove(userName);
                                         }
-                                        throw MakeFileRecoveryException(exi.Message, exi, filePath, userName, true, false, ((_EncryptedOrNotValidFile == exi.HResult) || (_NotADatabase == ex.HResult) || (_DiskImageIsMalformed == ex.HResult)));
+                                        throw MakeFileRecoveryException(exi.Message, exi, filePath, userName, true, false, ((_EncryptedOrNotValidFile == exi.HResult) || (_NotADatabase == exi.HResult) || (_DiskImageIsMalformed == exi.HResult)));
                                     }
                                 }
                                 else throw ex;
@@ -2583,9 +2587,10 @@ namespace QuavaVex.Models
             {
                 try
                 {
+                    SQLiteConnection connection = null;
                     try
                     {
-                        SQLiteConnection connection = CreateDbConnection("Data Source={0};Version=3;", fileEx.FilePath + ".tmp");
+                        connection = CreateDbConnection("Data Source={0};Version=3;", fileEx.FilePath + ".tmp");
                         if (PasswordProtected && !IsNewCommonName(fileEx.Id))
                         {
                             connection.SetPassword(GeneratePassword(fileEx.Id));
@@ -2603,6 +2608,7 @@ namespace QuavaVex.Models
                     }
                     catch (Exception exi)
                     {
+                        connection?.Dispose();
                         if (_logger.LogOnce(isUsersDb, LogLevel.Error, exi, "DBCleanup - Unable to access - File {0}", fileEx?.FilePath))
                         {
                             Metrics.Instance.TrackDiagnostic("DbCleanup_failure", new Dictionary<string, string> { { "c_str1", isUsersDb ? "[user db]" : "[global db]" }, { "c_str2", "file inaccessible" } });
@@ -2788,6 +2794,13 @@ namespace QuavaVex.Models
             // Let the finalizers release the file.
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            lock (_dbTestInProgressLock)
+            {
+                if (isUser)
+                    _userDbTestInProgress = false;
+                else
+                    _globalDbTestInProgress = false;
+            }
             throw MakeFileRecoveryException(ex.Message, ex, isUser ? GetFileFullUserPath(userName) : FileFullPath, isUser ? userName : CommonFileName, isUser);
         }
         public void DBIntegrityTest(string userName, DataContext context, SQLiteConnection connection)
@@ -3392,6 +3405,7 @@ namespace QuavaVex.Models
                 }
                 if (_dc == null)
                 {
+                    lock (_connectionCollectionsLock)
                     lock (_dbConnectionLocker)
                     {
                         _dc = OpenGlobalContextForConnection(_dbConnection);
@@ -3409,6 +3423,7 @@ namespace QuavaVex.Models
                 {
                     try
                     {
+                        lock (_connectionCollectionsLock)
                         lock (_dbConnectionLocker)
                         {
                             if (null != _dbConnection)
@@ -3449,7 +3464,7 @@ namespace QuavaVex.Models
                                 _logger.LogOnce(LogLevel.Error, exd, "Unable to delete newly created file: {0}", FileFullPath);
                             }
                         }
-                        if ((_EncryptedOrNotValidFile == exi.HResult) || (_NotADatabase == ex.HResult) || (_DiskImageIsMalformed == ex.HResult))
+                        if ((_EncryptedOrNotValidFile == exi.HResult) || (_NotADatabase == exi.HResult) || (_DiskImageIsMalformed == exi.HResult))
                         {
                             lock (_dbConnectionLocker)
                             {
@@ -3762,7 +3777,8 @@ namespace QuavaVex.Models
         {
             lock (_connectionCollectionsLock)
             {
-                return QuerySingleValue(GetCommandForAppropriateContext(IsGlobal), paramateriedStatement, nameBase, values);
+                using (SQLiteCommand cmd = GetCommandForAppropriateContext(IsGlobal))
+                    return QuerySingleValue(cmd, paramateriedStatement, nameBase, values);
             }
         }
 
