@@ -210,9 +210,10 @@ namespace QuavaVex.Models.Email
             {
                 var folderPaths = folder.SubFolders.SelectManyNested(s => s.SubFolders).Select(f => f.Path).ToList();
                 folderPaths.Insert(0, folder.Path);
-                var rows = table.Where(localMail => folderPaths.Contains(localMail.Folder));
+                var rows = table.Where(localMail => folderPaths.Contains(localMail.Folder)).ToList();
 
                 table.DeleteAllOnSubmit(rows);
+                Database.Instance.Submit(context);
 
                 // find out what the deleted uids where so we can clean up the email tables
                 var uids = new List<string>();
@@ -256,7 +257,7 @@ namespace QuavaVex.Models.Email
                         path = destination.Path + FolderSeparator + folderName;
                         if (row.Folder != originalPath)
                         {
-                            path = row.Folder.Replace(originalPath, path);
+                            path = path + row.Folder.Substring(originalPath.Length);
                         }
                         table.InsertOnSubmit(new EmailLocalFolders
                         {
@@ -561,6 +562,8 @@ namespace QuavaVex.Models.Email
                 DataContext localContext = context ?? Database.Instance.OpenUserContext(null, true);
                 if (localContext != null)
                 {
+                    try
+                    {
                     Table<EmailLocalFolders> localTable = Database.Instance.GetTable<EmailLocalFolders>(localContext);
                     if (localTable != null)
                     {
@@ -649,9 +652,13 @@ namespace QuavaVex.Models.Email
                         EmailModel.Instance.AddAttachmentsToDownloadQueue(new[] { inUid });
                     }
 
-                    if (context != localContext)
+                    }
+                    finally
                     {
-                        localContext.Dispose();
+                        if (context != localContext)
+                        {
+                            localContext.Dispose();
+                        }
                     }
                 }
                 LocalStoreFolder.MakeLocalAutoFolder(outgoing, context);
@@ -793,7 +800,7 @@ namespace QuavaVex.Models.Email
             if (Database.Instance.UserContext != null)
             {
                 EmailLocalFolders row = Database.Instance.GetTable<EmailLocalFolders>(Database.Instance.UserContext).Where(row1 => row1.uid == inUid)
-                    .SingleOrDefault();
+                    .FirstOrDefault();
                 if (row != null)
                 {
                     if (Resources.LocalEmailSent.Replace("\r\n", "\n") == row.Folder) { folderType = MailFolderType.LocalSent; }
