@@ -294,7 +294,7 @@ namespace QuavaVex.Models.Email
                         newPath = destination.Path + "\n" + folderName;
                         if (item.Folder != existingPath)
                         {
-                            newPath = item.Folder.Replace(existingPath, newPath);
+                            newPath = newPath + item.Folder.Substring(existingPath.Length);
                             folder.SubFolders.SelectManyNested(f => f.SubFolders).FirstOrDefault(l => l.Path == item.Folder).UpdateLocal(newPath);
                         }
                         else
@@ -332,13 +332,13 @@ namespace QuavaVex.Models.Email
             if (baseLocal == null)
             {
                 baseLocal = new LocalStoreFolder(Properties.Resources.LocalEmailRoot);
-                Database.Instance.InsertNew(baseLocal, Database.Instance.UserContext);
+                Database.Instance.InsertNew(baseLocal, localFolderTable.Context);
                 madeLocalFolders = true;
             }
 
             if (saveIfCreated && madeLocalFolders)
             {
-                Database.Instance.Submit(Database.Instance.UserContext, false, false);
+                Database.Instance.Submit(localFolderTable.Context, false, false);
             }
 
             return madeLocalFolders;
