@@ -312,7 +312,7 @@ namespace QuavaVex.Models
         private string AdjustBody(string body)
             {
             string  adjusted = body ?? "";
-            if ( 0 != adjustmentCode )
+            if ( (adjustmentCode & (int)AdjustmentCodes.FormatHTML) != 0 )
                 {
                 try
                     {
@@ -333,7 +333,7 @@ namespace QuavaVex.Models
             return adjusted;
             }
 
-        private string GetDecomppressedBody()
+        internal string GetStoredBody()
             {
             string decompressedBody = "";
             if ( !String.IsNullOrEmpty(internalBody) )
@@ -363,6 +363,13 @@ namespace QuavaVex.Models
                          }
                      }
                  }
+
+            return decompressedBody ?? "";
+            }
+
+        private string GetDecomppressedBody()
+            {
+            string decompressedBody = GetStoredBody();
 
             // Clean IMGs
             // Replace tags and the tokens substituted for links and/or images when the message was blocked
@@ -630,6 +637,7 @@ namespace QuavaVex.Models
                 bcc             = bcc,
                 replyToAddrs    = replyToAddrs,
                 Folder          = Folder,
+                FolderId        = FolderId,
                 IsPlain         = IsPlain,
                 Attachments     = Attachments,
                 IsVirusScanned  = IsVirusScanned,
@@ -669,7 +677,7 @@ namespace QuavaVex.Models
                                 i.Path = newUrl ;
                             }
                         }
-                    record.body = TextFilter.Instance.ReplaceEmbeddedMailImage(record.body, oldUrl, newUrl);
+                    record.body = TextFilter.Instance.ReplaceEmbeddedMailImage(record.GetStoredBody(), oldUrl, newUrl);
 
                     db.Submit(context);
 
