@@ -37,6 +37,11 @@ namespace QuavaVex.Models
         /// </summary>
         public bool ShowNewOldFolderStyle { get; set; }
 
+        /// <summary>
+        /// Set while JasRefresh falls back to refreshing the current folder.
+        /// </summary>
+        private bool _currentFolderFallbackActive;
+
 
         public void RequestRemoteMailFolders(bool automatic = false, Action chainedAction = null)
         {
@@ -827,9 +832,20 @@ namespace QuavaVex.Models
 
                 if (!_inboxRefreshStarted)
                 {
-                    if (!CurrentFolderRefresh())
+                    if (!this._currentFolderFallbackActive)
                     {
-                        this.RequestRemoteMailFolders(true);
+                        this._currentFolderFallbackActive = true;
+                        try
+                        {
+                            if (!CurrentFolderRefresh())
+                            {
+                                this.RequestRemoteMailFolders(true);
+                            }
+                        }
+                        finally
+                        {
+                            this._currentFolderFallbackActive = false;
+                        }
                     }
                 }
                 else
@@ -963,6 +979,7 @@ namespace QuavaVex.Models
                 var operationTimer = new System.Timers.Timer(request.Method == "DELETE" ? 1000 : this.jasRetryDelayMs);
                 operationTimer.Elapsed += delegate
                 {
+                    operationTimer.Dispose();
                     if (!request.IsTest)
                     {
                         if (renewToken)
