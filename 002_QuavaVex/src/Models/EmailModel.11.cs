@@ -277,8 +277,8 @@ namespace QuavaVex.Models
                     {
                         _logger.Info("JAS request will resume when a new token arrives");
 
-                        // retry now with new token
-                        JasRequest(jsonWithBrackets, morePostParameters, state, attachments, false, false, true);
+                        // retry now with new token (started here: the caller got null)
+                        JasRequest(jsonWithBrackets, morePostParameters, state, attachments, needsSyncMessages, skipErrorHandler, true);
                     }) == true)
             {
                 _logger.Info("Waiting on new token. Drop request.");
