@@ -75,7 +75,7 @@ namespace QuavaVex.Models
                             return;
                         }
 
-                        var uids = uncachedEmails.Select(d => d.uid);
+                        var uids = uncachedEmails.Select(d => d.uid).ToList();
                         BulkGetMessagesAsync(
                             sourceFolder,
                             uids,
@@ -105,7 +105,10 @@ namespace QuavaVex.Models
                                 }
                                 else
                                 {
-                                    MessagesProcessed += uids.Count();
+                                    lock (saveMessageLock)
+                                    {
+                                        MessagesProcessed += uids.Count();
+                                    }
                                     logger.Error("Error in BulkGetMessagesAsync callback - uids: " + string.Join(",", uids.ToArray()));
                                 }
                             },
