@@ -195,7 +195,7 @@ namespace QuavaVex.Models
                 // cache all folders and messages.
                 retVal = JwsSupport.Instance.MessageCache.GetFolder(GetJwsFolderId(folder), initialSync: false, setCurrent: true)
                               ?.Values
-                               .Where(message => true != message.IsRead)
+                               .Where(message => !newMailOnly || true != message.IsRead)
                                .OrderByDescending(e => e.emailTimestampMs)
                                .ToList()
                                .Take(count);
