@@ -113,7 +113,7 @@ namespace QuavaVex.Models
                     }
                     BulkProcessJasResponses<EmailData>(req.ToJson(false), false, (success, data, items) =>
                     {
-                        callback(success, items);
+                        callback?.Invoke(success, items);
                     });
                 }
             }
@@ -275,7 +275,13 @@ namespace QuavaVex.Models
                     {
                         retVal.TrySetException(e);
                     }
-                }, cancellationToken);
+                }, cancellationToken).ContinueWith(t =>
+                {
+                    if (t.IsCanceled)
+                    {
+                        retVal.TrySetCanceled();
+                    }
+                });
             }
             return retVal.Task;
         }
