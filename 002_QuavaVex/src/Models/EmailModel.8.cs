@@ -115,7 +115,9 @@ namespace QuavaVex.Models
         {
             if (GetSelectedMailBody == null)
             {
-                loadParentBody = true;
+                // No selection: load the whole body, then compose as with a selection.
+                GetSelectedMailBody = async (mail, setBody) => setBody(TextFilter.Instance.ToEmailHtml(await mail.GetBodyAdjustedForDisplayAsync(true, null, null), false));
+                loadParentBody = false;
             }
             IMailData emailData = CreateMailDataContainer(sourceMail, option, false, loadParentBody, true);
             if (emailData.MessageBody != null)
@@ -193,7 +195,7 @@ namespace QuavaVex.Models
                         }
 
                         emailData.ReplyPrefix = Resources.ReplySubjectStringPrefix;
-                        emailData.QuotedMessagePrefix = string.Format(Resources.RepliedMailQuotedMessagePrefixStringFormat, MailAndBodyInfoExtensions.ReceivedTimeStamp(sourceMail), sourceMail.from[0].Email);
+                        emailData.QuotedMessagePrefix = string.Format(Resources.RepliedMailQuotedMessagePrefixStringFormat, MailAndBodyInfoExtensions.ReceivedTimeStamp(sourceMail), sourceMail.from.Count > 0 ? sourceMail.from[0].Email : string.Empty);
 
                         if (GetSelectedMailBody != null)
                         {
@@ -576,19 +578,22 @@ namespace QuavaVex.Models
                     return;
                 }
 
-                MessagesProcessed++;
-
-                savedMessagesInfo.Add(new SavedMessageInfo() { Subject = subject, Timestamp = DateTime.Now.ToLongTimeString() });
-                if ((DateTime.Now - lastRefreshTime).TotalSeconds >= 1.5 || MessagesProcessed >= TotalMessagesToProcess)
+                lock (saveMessageLock)
                 {
-                    GlobalEventHandler.Instance.GetEvent<MessageSavedEvent>().Publish(new MessageSavedEventArgs(UserAccount.ActiveScreenname)
+                    MessagesProcessed++;
+
+                    savedMessagesInfo.Add(new SavedMessageInfo() { Subject = subject, Timestamp = DateTime.Now.ToLongTimeString() });
+                    if ((DateTime.Now - lastRefreshTime).TotalSeconds >= 1.5 || MessagesProcessed >= TotalMessagesToProcess)
                     {
-                        MessagesInfo = new List<SavedMessageInfo>(savedMessagesInfo),
-                        Saved = MessagesProcessed,
-                        Total = TotalMessagesToProcess
-                    });
-                    lastRefreshTime = DateTime.Now;
-                    savedMessagesInfo.Clear();
+                        GlobalEventHandler.Instance.GetEvent<MessageSavedEvent>().Publish(new MessageSavedEventArgs(UserAccount.ActiveScreenname)
+                        {
+                            MessagesInfo = new List<SavedMessageInfo>(savedMessagesInfo),
+                            Saved = MessagesProcessed,
+                            Total = TotalMessagesToProcess
+                        });
+                        lastRefreshTime = DateTime.Now;
+                        savedMessagesInfo.Clear();
+                    }
                 }
 
                 if (saveToDatabase && message != null)
@@ -621,6 +626,7 @@ namespace QuavaVex.Models
                 if (destination is string || (destination as MailFolderBase)?.IsLocal == MOVE)
                 {
                     SaveMessagesToLocalFolder(currentFolder, selectedRows, destination, MOVE);
+                    success = true;
                     callback?.Invoke(success);
                 }
                 // Remote move.
