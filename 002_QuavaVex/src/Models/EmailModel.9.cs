@@ -154,6 +154,7 @@ namespace QuavaVex.Models
                 if (JwsSupport.UseJwsApi())
                 {
                     JwsSupport.Instance.SetAccountPropertyString("sendingName", displayName ?? string.Empty, "1", null, null, null);
+                    retVal.TrySetResult(true);
                 }
                 else
                 {
@@ -300,7 +301,11 @@ namespace QuavaVex.Models
                     {
                         Signatures.Add(newSignature);
                         success = true;
-                        SaveSignatureChanges(callback);
+                        SaveSignatureChanges(callback).ContinueWith(t =>
+                        {
+                            _logger.Error("AddSignature failed - {0}", t.Exception?.GetBaseException().Message);
+                            callback?.Invoke(false, t.Exception?.GetBaseException().Message);
+                        }, TaskContinuationOptions.OnlyOnFaulted);
                     }
                     else
                     {
@@ -342,55 +347,70 @@ namespace QuavaVex.Models
             Task.Run(() =>
             {
                 int totalCount = contactIds.Count();
+                if (totalCount == 0)
+                {
+                    callback?.Invoke(true, string.Empty);
+                    return;
+                }
                 int expectedUpdateCount = totalCount;
                 int actualUpdateCount = 0;
                 int actualFetchCount = 0;
                 var success = true;
+                var countLock = new object();
                 foreach (var uid in contactIds)
                 {
                     GetContactAsync(uid,
                         (fetchSuccess, fetchError, contactDetails) =>
                         {
-                            actualFetchCount++;
+                            lock (countLock)
+                            {
+                                actualFetchCount++;
+                            }
                             if (fetchSuccess)
                             {
                                 contactDetails.Category = category;
                                 UpdateContactAsync(contactDetails,
                                     (updateSuccess, updateError) =>
                                     {
-                                        actualUpdateCount++;
-                                        if (!updateSuccess)
+                                        lock (countLock)
                                         {
-                                            success = false;
-                                            if (string.IsNullOrWhiteSpace(updateError))
+                                            actualUpdateCount++;
+                                            if (!updateSuccess)
                                             {
-                                                updateError = "UNKNOWN";
+                                                success = false;
+                                                if (string.IsNullOrWhiteSpace(updateError))
+                                                {
+                                                    updateError = "UNKNOWN";
+                                                }
+                                                _logger.Error("UpdateContactsCategoryAsync - Contact update FAILED for uid: {0}. Error: {1}", uid, updateError);
                                             }
-                                            _logger.Error("UpdateContactsCategoryAsync - Contact update FAILED for uid: {0}. Error: {1}", uid, updateError);
-                                        }
-                                        if (actualUpdateCount == expectedUpdateCount && callback != null)
-                                        {
-                                            string responseText = string.Empty;
-                                            if (success == false)
+                                            if (actualUpdateCount == expectedUpdateCount && callback != null)
                                             {
-                                                responseText = Properties.Resources.SomeAddressBookEntriesWereNotUpdated;
+                                                string responseText = string.Empty;
+                                                if (success == false)
+                                                {
+                                                    responseText = Properties.Resources.SomeAddressBookEntriesWereNotUpdated;
+                                                }
+                                                callback(success, responseText);
                                             }
-                                            callback(success, responseText);
                                         }
                                     });
                             }
                             else
                             {
-                                expectedUpdateCount--;
-                                success = false;
-                                if (string.IsNullOrWhiteSpace(fetchError))
+                                lock (countLock)
                                 {
-                                    fetchError = "UNKNOWN";
-                                }
-                                _logger.Error("UpdateContactsCategoryAsync - Contact fetch FAILED for uid: {0}. Error : {1}", uid, fetchError);
-                                if (expectedUpdateCount == 0 && actualFetchCount == totalCount && callback != null)
-                                {
-                                    callback(false, Properties.Resources.SomeAddressBookEntriesWereNotUpdated);
+                                    expectedUpdateCount--;
+                                    success = false;
+                                    if (string.IsNullOrWhiteSpace(fetchError))
+                                    {
+                                        fetchError = "UNKNOWN";
+                                    }
+                                    _logger.Error("UpdateContactsCategoryAsync - Contact fetch FAILED for uid: {0}. Error : {1}", uid, fetchError);
+                                    if (actualUpdateCount == expectedUpdateCount && actualFetchCount == totalCount && callback != null)
+                                    {
+                                        callback(false, Properties.Resources.SomeAddressBookEntriesWereNotUpdated);
+                                    }
                                 }
                             }
                         });
@@ -509,10 +529,22 @@ namespace QuavaVex.Models
                                     result.Uid = groupResponse.created_group.id;
                                     callback?.Invoke(true, errorString, result);
                                 }
+                                else
+                                {
+                                    callback?.Invoke(false, errorString, null);
+                                }
 
+                            }
+                            else
+                            {
+                                callback?.Invoke(false, errorString, null);
                             }
 
                         });
+                    }
+                    else
+                    {
+                        callback?.Invoke(false, errorString, null);
                     }
 
                 });
@@ -537,6 +569,11 @@ namespace QuavaVex.Models
                                 }
                                 ContinueOnAlvavikGroupUpdateReady();
                             }
+                        }
+                        if (response.created_group?.id == null)
+                        {
+                            callback?.Invoke(false, errorString, null);
+                            return;
                         }
                         result = new DistributionListActionResponse();
                         result.Uid = response.created_group.id;
