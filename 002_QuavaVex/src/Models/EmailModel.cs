@@ -432,7 +432,7 @@ namespace QuavaVex.Models
 				if ((foundF.TotalMessageCount + (int)failureAmount != counted) || (foundF.Type != MailFolderType.Drafts && foundF.UnreadMessageCount != unread))
 				{
 					failureBits |= (int)EMailSyncTestFailureReasons.COUNTS_OUT_OF_SYNC;
-					if (foundF.Type != MailFolderType.Drafts && Math.Abs(unreadDelta) * 100 > foundF.UnreadMessageCount)
+					if (foundF.Type != MailFolderType.Drafts && Math.Abs(unreadDelta) * 2 > foundF.UnreadMessageCount)
 						failureBits |= (int)EMailSyncTestFailureReasons.COUNTS_WORSE_THAN_50;
 
 
