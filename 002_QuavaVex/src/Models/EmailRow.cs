@@ -106,6 +106,7 @@ namespace QuavaVex.Models
             emailTimestamp = DateUtil.ToDateTime((long)row[COLUMN_TIMESTAMP]);
             AttachmentType = ParseAttachmentType(row);
             EmailCategory = ParseEmailChromeCategory(row);
+            _chromeType = QuavaVex.Enums.EmailChromeCategory.Undefined;
             IsRead = Convert.ToBoolean(row[COLUMN_IS_READ]);
             IsBrandNew = !Convert.ToBoolean(row[COLUMN_IS_READ_COPY]);
             IsDraft = Convert.ToBoolean(row[COLUMN_IS_DRAFT]);
@@ -135,6 +136,7 @@ namespace QuavaVex.Models
                 emailTimestamp = other.emailTimestamp;
                 AttachmentType = other.AttachmentType;
                 EmailCategory = other.EmailCategory;
+                _chromeType = QuavaVex.Enums.EmailChromeCategory.Undefined;
                 IsBrandNew = other.IsBrandNew;
                 IsRead = other.IsRead;
                 IsDeleted = other.IsDeleted;
