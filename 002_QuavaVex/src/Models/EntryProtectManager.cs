@@ -177,6 +177,7 @@ namespace QuavaVex.Models
                                         { "c_str1", currentVersion },
                                         { "c_int1", process.ExitCode.ToString() }
                                     });
+                                process.Dispose();
                             }
 
                             if (oldUninstallSucceded)
@@ -227,6 +228,7 @@ namespace QuavaVex.Models
                                                                    : "needs initial install" },
                                         { "c_int1", process.ExitCode.ToString() }
                                     });
+                                process.Dispose();
                             }
                             else
                             {
@@ -342,6 +344,7 @@ namespace QuavaVex.Models
                     {
                         oldUninstallProcess.WaitForExit();
                     }
+                    oldUninstallProcess.Dispose();
                 }
                 else
                 {
@@ -370,6 +373,7 @@ namespace QuavaVex.Models
                     {
                         uninstallProcess.WaitForExit();
                     }
+                    uninstallProcess.Dispose();
                 }
                 else
                 {
