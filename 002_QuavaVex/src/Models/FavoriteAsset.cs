@@ -76,6 +76,10 @@ namespace QuavaVex.Models
                                 return folder;
                             }
                         }
+                        else
+                        {
+                            return null;
+                        }
                     }
                 }
             }
