@@ -379,6 +379,10 @@ namespace QuavaVex.Models.Favorites
 						userContext = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname);
 					}
 					favoritesTable = Database.Instance.GetTable<FavoriteCacheRow>(userContext);
+					if (createdContext && favoritesTable != null)
+					{
+						return favoritesTable.Where(fav => !fav.OnServer).ToList().AsQueryable();
+					}
 				}
 				catch (Exception ex)
 				{
