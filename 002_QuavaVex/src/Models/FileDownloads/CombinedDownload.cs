@@ -423,6 +423,7 @@ namespace QuavaVex.Models.FileDownloads
 			if (SaveStream != null)
 			{
 				Task task = downloadData.CopyToAsync(SaveStream);
+				await task;
 				SizeSaved = amtReadSoFar;
 				SizeDownloaded = amtReadSoFar;
 				if (TotalSize != 0 && amtReadSoFar >= TotalSize)
@@ -456,6 +457,7 @@ namespace QuavaVex.Models.FileDownloads
 			if (SaveStream != null)
 			{
 				Task task = SaveStream.WriteAsync((byte[])downloadData, (int)(SizeSaved + offset), (int)(amtReadSoFar - SizeDownloaded));
+				await task;
 				SizeSaved = amtReadSoFar;
 				SizeDownloaded = amtReadSoFar;
 				if ((TotalSize != 0) && (amtReadSoFar >= TotalSize))
