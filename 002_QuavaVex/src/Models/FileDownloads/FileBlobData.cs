@@ -109,7 +109,7 @@ namespace QuavaVex.Models.FileDownloads
             SubType = subType;
             Content = new System.Data.Linq.Binary(dataBuffer);
         }
-        public string GetMimeType(string defaultType="test/plain")
+        public string GetMimeType(string defaultType="text/plain")
         {
             string type = defaultType;
             if (BaseType != null && 0 < BaseType.Length)
