@@ -284,8 +284,8 @@ namespace QuavaVex.Models
             UserAccount.Active.IsAwaitingToken = true;
             var exchangeRefreshToken = new WebRequestChain(new WebRequestSetup(WebRequestor.Instance.PostAuthAsynchronous),
                 tokenHandler, $"{AuthDomain}/{RequestTokenApi}",
-                $"grant_type=refresh_token&refresh_token={refToken}&client_id={ClientId}" +
-                $"&client_secret={AuthSecret}", null,
+                $"grant_type=refresh_token&refresh_token={refToken.SafeEscapeDataString()}&client_id={ClientId.SafeEscapeDataString()}" +
+                $"&client_secret={AuthSecret.SafeEscapeDataString()}", null,
                 string.IsNullOrEmpty(GetUserDataApi) ? ((retry==null) ? null : new WebRequestChain(retry)) :
                 new WebRequestChain(new WebRequestSetup(WebRequestor.Instance.PostAuthAsynchronous),
                 userDataHandler, $"{AuthDomain}/{GetUserDataApi}", "oauth_version=2.0", null, ((retry==null) ? null : new WebRequestChain(retry))));
@@ -338,6 +338,7 @@ namespace QuavaVex.Models
                     UserAccount currentAccount = UserAccount.Active;
                     UserAccount reqAccount = UserAccount.GetAccount(screenName);
                     reqAccount.OnLineRefreshToken = currentAccount.OnLineRefreshToken;
+                    reqAccount.RefreshToken = currentAccount.RefreshToken;
                     reqAccount.EncodedToken = currentAccount.EncodedToken;
                     reqAccount.TokenExpiration = currentAccount.TokenExpiration;
                     reqAccount.Idp = currentAccount.Idp;
@@ -522,7 +523,7 @@ namespace QuavaVex.Models
                                 string.IsNullOrEmpty(GetUserDataApi) ? null :
                                 new WebRequestChain(new WebRequestSetup(WebRequestor.Instance.PostAuthAsynchronous),
                                 userDataHandler, $"{AuthDomain}/{GetUserDataApi}",
-                                "oauth_version = 2.0", null, null));
+                                "oauth_version=2.0", null, null));
                             exchangeCodeForTokens.run();
                         }
                         else
