@@ -69,7 +69,7 @@ namespace QuavaVex.Models
                     }
                 }
             }
-            catch (ArgumentOutOfRangeException e)
+            catch (ArgumentException e)
             {
                 _logger.Error(e, "Corrupt carousel store.");
             }
