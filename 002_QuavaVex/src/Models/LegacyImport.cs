@@ -222,6 +222,8 @@ namespace QuavaVex.Models
       {
          bool retVal = false;
          IsImporting = true;
+         try
+         {
 
          using (LegacyImport importObj = new LegacyImport())
          {
@@ -271,7 +273,11 @@ namespace QuavaVex.Models
                }
             }
          }
-         IsImporting = false;
+         }
+         finally
+         {
+            IsImporting = false;
+         }
          return retVal;
       }
 
@@ -654,7 +660,7 @@ namespace QuavaVex.Models
 
          if (!String.IsNullOrEmpty(placeHolder))
          {
-            data.body = data.body.Replace(placeHolder, download.MakeUrl());
+            data.body = data.GetStoredBody().Replace(placeHolder, download.MakeUrl());
          }
       }
 
@@ -1022,7 +1028,7 @@ namespace QuavaVex.Models
                      data.body = ""; // (Column is non-null)
                   }
 
-                  if (String.IsNullOrEmpty(row.senderEmail) && String.IsNullOrEmpty(row.To) && String.IsNullOrEmpty(row.subject) && (((Binary)null == data.compressedBody) || String.IsNullOrEmpty(data.body)))
+                  if (String.IsNullOrEmpty(row.senderEmail) && String.IsNullOrEmpty(row.To) && String.IsNullOrEmpty(row.subject) && (((Binary)null == data.compressedBody) && String.IsNullOrEmpty(data.body)))
                   {
                      _logger.Error("The EMAIL to import has no sender, no recipient, no subject and no body for UID: {0}.", mail.dwCustomData);
                      return;
@@ -1268,6 +1274,8 @@ namespace QuavaVex.Models
                      }
                   }
 
+                  SubmitToDb(info);
+
                   if (JwsSupport.UseJwsApi())
                   {
                      JwsConvertOldMail.ImportFromOldEmailTables(info.UserContext, userName, true);
@@ -1487,6 +1495,7 @@ namespace QuavaVex.Models
                               else if (MessageBoxEx.SelectedButton.No == showUserConf)
                               {
                                  PrefCache.Instance.SetPref("MailImportedVersion", ImportVersionMail, info.UserContext.UserName);
+                                 PrefCache.Instance.SetPref("FavoritesImportedVersion", ImportVersionFavorites, info.UserContext.UserName);
                                  countAttempted++;
                               }
                               // User didn't say OK
@@ -1743,7 +1752,7 @@ namespace QuavaVex.Models
             --maxAttempts;
          }
 
-         if (0 == maxAttempts)
+         if (0 == maxAttempts && !CheckLANRAVEXAppMutex())
          {
             return LegacyRunningState.LegacyRunning;
          }
@@ -1889,7 +1898,10 @@ namespace QuavaVex.Models
             {
                DialogHandler.ShowMessage(Resources.LegacyRunningInAnotherSessionCaption, Resources.LegacyRunningInAnotherSession, MessageBoxButton.OK, MessageBoxImage.Error);
             }
-            retVal = false;
+            else
+            {
+               retVal = false;
+            }
          }
          catch (Exception ex)
          {
@@ -1900,29 +1912,41 @@ namespace QuavaVex.Models
       #endregion
 
       #region Unlock all mutexes
+      private static void ReleaseIfOwned(Mutex mutex)
+      {
+         try
+         {
+            mutex.ReleaseMutex();
+         }
+         catch (ApplicationException)
+         {
+            // Not owned by this thread, nothing to release
+         }
+      }
+
       private void ReleaseAllMutexes()
       {
          if (_lanravex_app_Mutex != null)
          {
-            _lanravex_app_Mutex.ReleaseMutex();
+            ReleaseIfOwned(_lanravex_app_Mutex);
             _lanravex_app_Mutex.Dispose();
             _lanravex_app_Mutex = null;
          }
          if (_lanravex_inst_Mutex != null)
          {
-            _lanravex_inst_Mutex.ReleaseMutex();
+            ReleaseIfOwned(_lanravex_inst_Mutex);
             _lanravex_inst_Mutex.Dispose();
             _lanravex_inst_Mutex = null;
          }
          if (_lanravex_uninst_Mutex != null)
          {
-            _lanravex_uninst_Mutex.ReleaseMutex();
+            ReleaseIfOwned(_lanravex_uninst_Mutex);
             _lanravex_uninst_Mutex.Dispose();
             _lanravex_uninst_Mutex = null;
          }
          if (_lanravex_shutting_down_Mutex != null)
          {
-            _lanravex_shutting_down_Mutex.ReleaseMutex();
+            ReleaseIfOwned(_lanravex_shutting_down_Mutex);
             _lanravex_shutting_down_Mutex.Dispose();
             _lanravex_shutting_down_Mutex = null;
          }
