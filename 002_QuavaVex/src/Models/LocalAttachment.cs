@@ -48,7 +48,7 @@ namespace QuavaVex.Models
             var dateIndex = DateUtil.ToJavaTime(DateTime.Now);
             var local = new LocalAttachment()
             {
-                Size = base64Data.Length,
+                Size = Convert.FromBase64String(base64Data).LongLength,
                 Id = string.Format(isImage ? @"AOLP.{0}" : @"Embedded{0}", dateIndex),
                 ImageEmbedUrl = string.Format(isImage ? @"cid:AOLP.{0}" : @"", dateIndex),
                 Name = string.Format(@"Embedded{0}{1}", dateIndex, ext),
