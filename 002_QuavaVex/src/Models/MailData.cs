@@ -95,7 +95,7 @@ namespace QuavaVex.Models
                                     });
                                 this.ShowParentAttachments = true;
                             }
-                            else
+                            else if (this.Attachments?.Any() != true)
                             {
                                 this.Attachments = null;
                             }
