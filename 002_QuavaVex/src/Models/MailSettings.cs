@@ -1052,7 +1052,10 @@ namespace QuavaVex.Models
                 _pendingAddBlockSender = "";
                 
                 FetchBlockedEmailAddressesCallback(data, request);
-                AppendAddressToBlockedAddresses(capturedPendingAddBlockSender, false);
+                if (_fetchBlockedSenderComplete)
+                {
+                    AppendAddressToBlockedAddresses(capturedPendingAddBlockSender, false);
+                }
             }
 
             return true;
@@ -1117,23 +1120,25 @@ namespace QuavaVex.Models
             {
 
                 string error = string.Empty;
-                Task.Run(() => UploadBlockedEmailAddresses(newBlockedSenders, out error));
-                if (!string.IsNullOrEmpty(error))
+                Task.Run(() => UploadBlockedEmailAddresses(newBlockedSenders, out error)).ContinueWith(t => ExtensionMethods.ExtensionMethods.StartOnUiThread(() =>
                 {
-                    _logger.Error("Error while appending to blocked addresses: " + error);
-                    DialogHandler.ShowLanravexMessage(Resources.Error, string.Format(Resources.AddressAddedToBlockedSendersFailed, inputAddress));
-                }
-                else
-                {
-                    DialogHandler.ShowLanravexMessage(Resources.AddressAddedToBlockedSendersHeader, string.Format(Resources.AddressAddedToBlockedSenders, inputAddress));
-
-                    // increment the list from itself so both don't have to be updated in all cases in UploadBlockedEmailAddresses
-                    if(BlockedEmailAddresses.Length > 0)
+                    if (!string.IsNullOrEmpty(error))
                     {
-                        BlockedEmailAddresses += ", ";
+                        _logger.Error("Error while appending to blocked addresses: " + error);
+                        DialogHandler.ShowLanravexMessage(Resources.Error, string.Format(Resources.AddressAddedToBlockedSendersFailed, inputAddress));
                     }
-                    BlockedEmailAddresses += inputAddress;
-                }
+                    else
+                    {
+                        DialogHandler.ShowLanravexMessage(Resources.AddressAddedToBlockedSendersHeader, string.Format(Resources.AddressAddedToBlockedSenders, inputAddress));
+
+                        // increment the list from itself so both don't have to be updated in all cases in UploadBlockedEmailAddresses
+                        if(BlockedEmailAddresses.Length > 0)
+                        {
+                            BlockedEmailAddresses += ", ";
+                        }
+                        BlockedEmailAddresses += inputAddress;
+                    }
+                }));
             }
             catch (Exception e)
             {
@@ -1164,6 +1169,8 @@ namespace QuavaVex.Models
                                 var message = string.Format(Resources.NotAValidEmailAddress, errorOutput);
                                 DialogHandler.ShowLanravexMessage(Resources.Error, message);
                             });
+                            error = errorOutput;
+                            return;
                         }
 
                         JwsSupport.Instance.BlockSenders(out error, reformattedBlockedSenderString);
@@ -1443,43 +1450,46 @@ namespace QuavaVex.Models
         public List<MailFolderBase> FilterFolders { get; private set; } = new List<MailFolderBase>();
         public void BuildFilterFolderDictionary(bool forceUpdate = false)
         {
-            if (!forceUpdate && FilterFolders.IsEmpty() == false && FilterFolderDictionaryById.IsEmpty() == false)
+            lock (_fetchLock)
             {
-                // Suppress duplicate Update calls.
-                return;
-            }
-
-            FilterFolderDictionaryById.Clear();
-            FilterFolders.Clear();
-
-            // Add local folders to dictionary.
-            foreach (var mailFolder in EmailModel.Instance.AllMailFolders)
-            {
-                if (mailFolder.Type == MailFolderType.Deleted || mailFolder.Type == MailFolderType.Spam)
+                if (!forceUpdate && FilterFolders.IsEmpty() == false && FilterFolderDictionaryById.IsEmpty() == false)
                 {
-                    FilterFolderDictionaryById.Add(mailFolder.Id, mailFolder);
-                    FilterFolders.Add(mailFolder);
-                }
-            }
-
-            // Add the user created folders.
-            MailFolderBase rootServerFolder = EmailModel.Instance.AllMailFolders.FirstOrDefault(f => f.Type == MailFolderType.RemoteSaved);
-            if (rootServerFolder != null)
-            {
-                IEnumerable<MailFolderBase> userFolders;
-                if (JwsSupport.UseJwsApi())
-                {
-                    userFolders = rootServerFolder.SubFolders.Where(f => !f.IsLocal).OrderBy(item => item.DisplayName.ToLower());
-                }
-                else
-                {
-                    userFolders = rootServerFolder.SubFolders.Where(f => !f.IsLocal);
+                    // Suppress duplicate Update calls.
+                    return;
                 }
 
-                foreach (var userMailFolder in userFolders)
+                FilterFolderDictionaryById.Clear();
+                FilterFolders.Clear();
+
+                // Add local folders to dictionary.
+                foreach (var mailFolder in EmailModel.Instance.AllMailFolders)
                 {
-                    FilterFolderDictionaryById.Add(userMailFolder.Id, userMailFolder);
-                    FilterFolders.Add(userMailFolder);
+                    if (mailFolder.Type == MailFolderType.Deleted || mailFolder.Type == MailFolderType.Spam)
+                    {
+                        FilterFolderDictionaryById.Add(mailFolder.Id, mailFolder);
+                        FilterFolders.Add(mailFolder);
+                    }
+                }
+
+                // Add the user created folders.
+                MailFolderBase rootServerFolder = EmailModel.Instance.AllMailFolders.FirstOrDefault(f => f.Type == MailFolderType.RemoteSaved);
+                if (rootServerFolder != null)
+                {
+                    IEnumerable<MailFolderBase> userFolders;
+                    if (JwsSupport.UseJwsApi())
+                    {
+                        userFolders = rootServerFolder.SubFolders.Where(f => !f.IsLocal).OrderBy(item => item.DisplayName.ToLower());
+                    }
+                    else
+                    {
+                        userFolders = rootServerFolder.SubFolders.Where(f => !f.IsLocal);
+                    }
+
+                    foreach (var userMailFolder in userFolders)
+                    {
+                        FilterFolderDictionaryById.Add(userMailFolder.Id, userMailFolder);
+                        FilterFolders.Add(userMailFolder);
+                    }
                 }
             }
         }
@@ -1493,6 +1503,7 @@ namespace QuavaVex.Models
                     {
                         response.TryGetValue("enable_pik", out bool value);
                         _enableBlockAllButPeopleIKnow = value;
+                        OnPropertyChanged("EnableBlockAllButPeopleIKnow");
                     }
                 });
             }
