@@ -11,6 +11,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -322,7 +323,7 @@ namespace QuavaVex.Models
 
                     if (sanitizedInput.ToLower().Contains(_userProfilePath.ToLower()))
                     {
-                        sanitizedInput = sanitizedInput.Replace(_userProfilePath, "%USERPROFILE%");
+                        sanitizedInput = Regex.Replace(sanitizedInput, Regex.Escape(_userProfilePath), "%USERPROFILE%", RegexOptions.IgnoreCase);
                     }
                 }
             }
@@ -403,12 +404,15 @@ namespace QuavaVex.Models
             _populatedSystemInfo = true;
             try
             {
-                var searcher = new ManagementClass("Win32_ComputerSystem");
-                foreach (var managementObject in searcher.GetInstances())
+                using (var searcher = new ManagementClass("Win32_ComputerSystem"))
+                using (var instances = searcher.GetInstances())
                 {
-                    MachineManufacturer = managementObject.Properties["Manufacturer"].Value.ToString();
-                    MachineModel = managementObject.Properties["Model"].Value.ToString();
-                    break;
+                    foreach (var managementObject in instances)
+                    {
+                        MachineManufacturer = managementObject.Properties["Manufacturer"].Value.ToString();
+                        MachineModel = managementObject.Properties["Model"].Value.ToString();
+                        break;
+                    }
                 }
             }
             catch (Exception) { /* Ignore */ }
@@ -454,12 +458,15 @@ namespace QuavaVex.Models
             _populatedProcessorInfo = true;
             try
             {
-                var searcher = new ManagementClass("Win32_Processor");
-                foreach (var managementObject in searcher.GetInstances())
+                using (var searcher = new ManagementClass("Win32_Processor"))
+                using (var instances = searcher.GetInstances())
                 {
-                    ProcessorName = managementObject.Properties["Name"].Value.ToString();
-                    ProcessorSpeed = managementObject.Properties["MaxClockSpeed"].Value.ToString();
-                    break;
+                    foreach (var managementObject in instances)
+                    {
+                        ProcessorName = managementObject.Properties["Name"].Value.ToString();
+                        ProcessorSpeed = managementObject.Properties["MaxClockSpeed"].Value.ToString();
+                        break;
+                    }
                 }
             }
             catch (Exception) { /* Ignore */ }
