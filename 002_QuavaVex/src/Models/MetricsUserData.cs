@@ -224,10 +224,10 @@ namespace QuavaVex.Models
                             lock (_classLock)
                             {
                                 _awaitingTasks.Remove(tcs);
-                            }
-                            if (!tcs.Task.IsCompleted)
-                            {
-                                tcs.TrySetResult(new UserData(_userData));
+                                if (!tcs.Task.IsCompleted)
+                                {
+                                    tcs.TrySetResult(new UserData(_userData));
+                                }
                             }
                         }
                     }
@@ -391,7 +391,10 @@ namespace QuavaVex.Models
             public string GetItemValue(string name)
             {
                 string fetched = "";
-                _nameToValue.TryGetValue(name, out fetched);
+                if (!_nameToValue.TryGetValue(name, out fetched))
+                {
+                    fetched = "";
+                }
                 return fetched;
             }
 
