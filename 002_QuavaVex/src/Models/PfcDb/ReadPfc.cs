@@ -221,7 +221,7 @@ namespace QuavaVex.Models.PfcDb
 
                     dwSignature = pfc.Reader.ReadInt32();
                     contentLength = pfc.Reader.ReadInt32();
-                    read_success = (CONTENT_SIGNATURE == dwSignature);
+                    read_success = read_success && (CONTENT_SIGNATURE == dwSignature);
                     if (read_success)
                     {
                         int stringIndent = 0;
@@ -491,7 +491,7 @@ namespace QuavaVex.Models.PfcDb
                 bool read_success = true;
                 try
                 {
-                    base.Readin(pfc);
+                    bool header_ok = base.Readin(pfc);
 
                     wClass = pfc.Reader.ReadInt16();
                     dwFlags = pfc.Reader.ReadInt32();
@@ -519,7 +519,7 @@ namespace QuavaVex.Models.PfcDb
                         objData = pfc.Reader.ReadBytes(objDataLen);
                     }
 
-                    read_success = true;
+                    read_success = header_ok;
                 }
                 catch (Exception readEx)
                 {
