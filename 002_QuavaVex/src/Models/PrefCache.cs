@@ -366,7 +366,7 @@ namespace QuavaVex.Models
                                 return (2 == userKeySplit.Length && userKeySplit[0] == user && userKeySplit[1].StartsWith(keyPrefix));
                             }
                             )
-                            .Select(k => k.Value));
+                            .Select(k => k.Value).ToList());
                     }
                 }
             }
@@ -558,7 +558,7 @@ namespace QuavaVex.Models
             lock (_prefAccessLock)
             {
                 string userPrefix = MakePrefKey(user);
-                names = _prefsCache.Keys.Where(k => k.StartsWith(userPrefix)).Select(k => k.Substring(k.IndexOf(':') + 1));
+                names = _prefsCache.Keys.Where(k => k.StartsWith(userPrefix)).Select(k => k.Substring(k.IndexOf(':') + 1)).ToList();
             }
 
             return names;
@@ -966,9 +966,10 @@ namespace QuavaVex.Models
             toDeleteByUser.Clear();
 
             // Notify a delete flusher that we're done
-            if (_countDownHandler != null && !_countDownHandler.IsSet)
+            var countDownHandler = _countDownHandler;
+            if (countDownHandler != null && !countDownHandler.IsSet)
             {
-                _countDownHandler.Signal();
+                countDownHandler.Signal();
             }
         }
 
