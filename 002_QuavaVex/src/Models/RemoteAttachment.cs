@@ -41,7 +41,7 @@ namespace QuavaVex.Models
         public long Size { get; set; }
 
         [DataMember(Name = "isRemote")]
-        public bool IsRemote => true;
+        public bool IsRemote { get { return true; } private set { } }
 
         [DataMember(Name = "path")]
         public string Path
