@@ -231,6 +231,7 @@ namespace QuavaVex.Models
             catch (Exception ex)
             {
                 _logger.Error(ex, "While convertion the input stream to List<SoundAsset>.");
+                throw;
             }
 
             return ConvertToList(deserializeResults as Dictionary<string, IEnumerable<CombinedSoundAsset>>, onlyUserSelectable);
@@ -287,6 +288,9 @@ namespace QuavaVex.Models
                     }
 
                     var column = line.Split('\t');
+
+                    if (column.Length < 9)
+                        continue;
 
                     ActionSoundAssetFullData csvRow = new ActionSoundAssetFullData
                     {
