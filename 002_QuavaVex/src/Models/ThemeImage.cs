@@ -231,7 +231,7 @@ namespace QuavaVex.Models
 
         public long MakeDefault(bool force = false, SqlTransactionWrapper wrapper = null)
         {
-            long newSelectedOrder = 0;
+            long newSelectedOrder = SelectedOrder;
 
             Database.Instance.WithUserWrapper(userSqlWrapper =>
             {
