@@ -38,7 +38,7 @@ namespace QuavaVex.Models
                 var tbl = Database.Instance.GetTable<ToolbarEntriesData>(tartgetDBContext);
                 try
                 {
-                    result = (from c in tbl.OrderBy(t => t.position) select c).ToList<ToolbarEntriesData>();
+                    result = sortByPosition ? (from c in tbl.OrderBy(t => t.position) select c).ToList<ToolbarEntriesData>() : tbl.ToList<ToolbarEntriesData>();
                 }
                 catch(Exception ex)
                 {
