@@ -1155,7 +1155,10 @@ namespace QuavaVex.Models
                 if (createNewIfNeeded && String.IsNullOrEmpty(activeGuid))
                 {
                     Byte[] bytes = new Byte[32];
-                    new System.Security.Cryptography.RNGCryptoServiceProvider().GetNonZeroBytes(bytes);
+                    using (var rng = new System.Security.Cryptography.RNGCryptoServiceProvider())
+                    {
+                        rng.GetNonZeroBytes(bytes);
+                    }
 
                     var sb = new System.Text.StringBuilder(1024);
                     foreach (byte b in bytes)
