@@ -212,7 +212,10 @@ namespace QuavaVex.Util.ActionSounds
                                 Directory.CreateDirectory(soundsFolder);
                             }
 
-                            await Client.DownloadFileTaskAsync(url, destination);
+                            using (var client = new WebClient())
+                            {
+                                await client.DownloadFileTaskAsync(url, destination);
+                            }
                             
                             info.LocalPath = destination;
                             info.Checksum = FileUtility.ComputeChecksum(destination);
