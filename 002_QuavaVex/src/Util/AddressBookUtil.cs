@@ -34,7 +34,9 @@ namespace QuavaVex.Util
 
                                 if (!contact.PersonalNotes.Contains(currAddress))
                                 {
-                                    contact.PersonalNotes = contact.PersonalNotes + currAddress;
+                                    contact.PersonalNotes = contact.PersonalNotes.Length > 0
+                                        ? contact.PersonalNotes + Environment.NewLine + currAddress
+                                        : currAddress;
                                     Jws.JwsSupport.Instance.UpdateAddress(out error, contact, null, null);
                                 }
 
