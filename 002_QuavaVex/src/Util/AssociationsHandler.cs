@@ -374,7 +374,7 @@ namespace QuavaVex.Util
             {
                 if(commandKey != null)
                 {
-                    string commandVal = String.Format("{0} \"%1\"", GetTargetExe(false));
+                    string commandVal = String.Format("\"{0}\" \"%1\"", GetTargetExe(false));
                     commandKey.SetValue("", commandVal);
                 }
             } // Software\Classes\__protocol__\Shell\Open\command}
