@@ -151,7 +151,7 @@ namespace QuavaVex.Util
                 DeleteLargeVisitedLinks();
 
                 LineLogger();
-                if (File.Exists(Path.Combine(_cachePath, ".dead")))
+                if (_cachePath != null && File.Exists(Path.Combine(_cachePath, ".dead")))
                 {
                     CleanupCache(true, false);
                 }
@@ -391,6 +391,7 @@ namespace QuavaVex.Util
                 if (!Cef.Initialize(Settings, performDependencyCheck: false, browserProcessHandler: new BrowserProcessHandler()))
                 {
                     _logger.Fatal("Cef.Initialize failed.");
+                    return false;
                 } 
                 LineLogger();
                 //https://github.com/cefsharp/CefSharp/issues/2965
@@ -465,7 +466,7 @@ namespace QuavaVex.Util
             }
             public string GetMimeType()
             {
-                return _data.GetMimeType("test/plain");
+                return _data.GetMimeType("text/plain");
             }
             public long Size()
             {
@@ -1056,7 +1057,7 @@ namespace QuavaVex.Util
                             bool openResults = false;
                             if (URI.Scheme == ResourceScheme)
                             {
-                                string zipName = URI.AbsoluteUri.Replace(ResourceScheme, "").Replace("//", "").Replace("/", @"\");
+                                string zipName = URI.AbsoluteUri.Replace(ResourceScheme + ":", "").Replace("//", "").Replace("/", @"\");
                                 string filePath = AppDomain.CurrentDomain.BaseDirectory + zipName;
                                 _fileStreamData = new FileToStream(filePath);
                                 handled = openResults = !string.IsNullOrWhiteSpace(_fileStreamData.GetMimeType());
