@@ -239,7 +239,7 @@ namespace QuavaVex.Util
                     {
                         if (folder.Children.Any(c => c.Type == FavoriteAssetType.Folder))
                         {
-                            var nestedIndicator = new MenuItem { Header = item.Header, Command = item.Command, CommandParameter = item.CommandParameter };
+                            var nestedIndicator = new MenuItem { Header = item.Header, Command = saveCommand, CommandParameter = folder };
 
                             if (!trackMetric)
                                 nestedIndicator.SetValue(MetricsProperties.IsTrackedProperty, false);
