@@ -59,7 +59,14 @@ namespace QuavaVex.Util
 
         public void WaitForAllCookies()
         {
-            gotAllCookies.WaitOne(TimeSpan.FromSeconds(10));
+            try
+            {
+                gotAllCookies.WaitOne(TimeSpan.FromSeconds(10));
+            }
+            catch (ObjectDisposedException)
+            {
+                // CefSharp disposes the visitor once the visit is done.
+            }
         }
 
         public void Dispose()
@@ -70,6 +77,10 @@ namespace QuavaVex.Util
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                gotAllCookies.Dispose();
+            }
         }
     }
 }
