@@ -44,7 +44,7 @@ namespace QuavaVex.Util
                 case nameof(Int64):
                     PrefCache.Instance.SetPref(_key, Convert.ToInt64(value));
                     break;
-                case "Float":
+                case nameof(Single):
                 case nameof(Double):
                     PrefCache.Instance.SetPref(_key, Convert.ToDouble(value));
                     break;
