@@ -227,6 +227,7 @@ namespace QuavaVex.Util
                 extension = extension.Substring(1);
             }
 
+            SaveDialog.Filter = string.Empty;
             if (!string.IsNullOrWhiteSpace(fileExtensionFilter))
             {
                 SaveDialog.Filter = fileExtensionFilter;
@@ -308,7 +309,11 @@ namespace QuavaVex.Util
             prompt.Controls.Add(label2);
             prompt.AcceptButton = confirmation;
 
-            return prompt.ShowDialog() == DialogResult.OK ? textBox.Text : "";
+            using (label1.Font)
+            using (prompt)
+            {
+                return prompt.ShowDialog() == DialogResult.OK ? textBox.Text : "";
+            }
         }
 
         public static string ShowBrowseFolderDialog()
