@@ -102,13 +102,21 @@ namespace QuavaVex.Util
 		{
 			// A url already in the map is still pending, so a second request for it before
 			// completion starts nothing and does not update LastImageUrl.
-			if (!(browserHost is null) && !ImageUrlMap.ContainsKey(url))
+			var startDownload = false;
+			lock (imageUrlMapLock)
 			{
-				// GetTempFileName creates an empty file and returns its path, and the download
-				// later writes its bytes there.
-				ImageUrlMap[url] = Path.GetTempFileName();
-				LastImageUrl = url;
+				if (!(browserHost is null) && !ImageUrlMap.ContainsKey(url))
+				{
+					// GetTempFileName creates an empty file and returns its path, and the download
+					// later writes its bytes there.
+					ImageUrlMap[url] = Path.GetTempFileName();
+					LastImageUrl = url;
+					startDownload = true;
+				}
+			}
 
+			if (startDownload)
+			{
 				browserHost.StartDownload(url);
 			}
 		}
@@ -123,7 +131,13 @@ namespace QuavaVex.Util
 
 					// Continuing with false skips the save dialog, so the image goes straight to
 					// the reserved temp path.
-					if (ImageUrlMap.TryGetValue(downloadItem.OriginalUrl, out downloadPath))
+					bool isClipboardImage;
+					lock (imageUrlMapLock)
+					{
+						isClipboardImage = ImageUrlMap.TryGetValue(downloadItem.OriginalUrl, out downloadPath);
+					}
+
+					if (isClipboardImage)
 					{
 						// This is for 'Copy Image', which should not clutter the download history
 						callback.Continue(downloadPath, false);
@@ -177,8 +191,14 @@ namespace QuavaVex.Util
 			if (!(downloadItem is null) && downloadItem.IsComplete && File.Exists(downloadItem.FullPath))
 			{
 				var originalImagePath = string.Empty;
-				if (ImageUrlMap.TryGetValue(downloadItem.OriginalUrl, out originalImagePath) &&
-					(downloadItem.FullPath == originalImagePath))
+				bool isClipboardImage;
+				lock (imageUrlMapLock)
+				{
+					isClipboardImage = ImageUrlMap.TryGetValue(downloadItem.OriginalUrl, out originalImagePath) &&
+						(downloadItem.FullPath == originalImagePath);
+				}
+
+				if (isClipboardImage)
 				{
 					// The image was downloaded for clipboard retrieval
 					if (downloadItem.OriginalUrl == LastImageUrl && downloadItem.MimeType.StartsWith("image/", StringComparison.InvariantCultureIgnoreCase))
@@ -214,7 +234,10 @@ namespace QuavaVex.Util
 					}
 
 					// Removing the mapping lets the same url be copied again later.
-					ImageUrlMap.Remove(downloadItem.OriginalUrl);
+					lock (imageUrlMapLock)
+					{
+						ImageUrlMap.Remove(downloadItem.OriginalUrl);
+					}
 				}
 				else
 				{
@@ -237,11 +260,11 @@ namespace QuavaVex.Util
 					SaveDownloadHistory(downloadItem);
 				}
 			}
-			else if (!(downloadItem is null) && downloadItem.IsInProgress && !string.IsNullOrWhiteSpace(downloadItem.FullPath))
+			else if (!(downloadItem is null) && !downloadItem.IsComplete && !string.IsNullOrWhiteSpace(downloadItem.FullPath))
 			{
-				// In-progress updates keep the record current. A cancelled download only loses its
-				// in-memory entry, and nothing is saved.
-				if (!downloadItem.IsCancelled)
+				// In-progress updates keep the record current. A cancelled or failed download only
+				// loses its in-memory entry and any temp image, and nothing is saved.
+				if (downloadItem.IsInProgress && !downloadItem.IsCancelled)
 				{
 					SaveDownloadHistory(downloadItem);
 				}
@@ -249,6 +272,25 @@ namespace QuavaVex.Util
 				{
 					// downloadItem.Id is only valid when downloadItem is valid
 					DownloadHistory.Remove(downloadItem.Id);
+
+					lock (imageUrlMapLock)
+					{
+						var tempImagePath = string.Empty;
+						if (ImageUrlMap.TryGetValue(downloadItem.OriginalUrl, out tempImagePath) &&
+							(downloadItem.FullPath == tempImagePath))
+						{
+							try
+							{
+								File.Delete(tempImagePath);
+							}
+							catch (Exception ex)
+							{
+								_logger.Error(ex, "Error trying to delete temp downloaded item");
+							}
+
+							ImageUrlMap.Remove(downloadItem.OriginalUrl);
+						}
+					}
 				}
 			}
 		}
