@@ -224,6 +224,7 @@ namespace QuavaVex.Util
                             DragDrop.AddQueryContinueDragHandler(this._image ?? this._uiElement, this.DragContinueHandler);
 
                             DragDrop.DoDragDrop(this._image ?? this._uiElement, data, DragDropEffects.Link);
+                            DragDrop.RemoveQueryContinueDragHandler(this._image ?? this._uiElement, this.DragContinueHandler);
                         }
 
                         // DoDragDrop blocks until the drop completes, so the flag is cleared only
