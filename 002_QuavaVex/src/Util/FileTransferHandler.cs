@@ -10,6 +10,7 @@ using System.IO;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using QuavaVex.ExtensionMethods;
 using System.Data.Linq;
@@ -183,7 +184,7 @@ namespace QuavaVex.Util
 
             Action FireDownloadCompleteIfLastDownload = () =>
             {
-                if (++count == attachmentInfos.Count() && !String.IsNullOrWhiteSpace(downloadSessionId))
+                if (Interlocked.Increment(ref count) == attachmentInfos.Count() && !String.IsNullOrWhiteSpace(downloadSessionId))
                 {
                     GlobalEventHandler.Instance.GetEvent<DownloadProgressUpdated>().Publish(new DownloadProgressUpdateArgs() { SessionId = downloadSessionId, PercentComplete = 100, IsComplete = true });
                 }
@@ -313,18 +314,17 @@ namespace QuavaVex.Util
                                                 long adjustedDownloadSizeTotal = 0;
                                                 if (100 == e.ProgressPercentage)
                                                 {
-                                                    totalDownloaded += e.TotalBytesToReceive;
-                                                    adjustedDownloadSizeTotal = totalDownloaded;
+                                                    adjustedDownloadSizeTotal = Interlocked.Add(ref totalDownloaded, e.TotalBytesToReceive);
                                                 }
                                                 else
                                                 {
-                                                    adjustedDownloadSizeTotal = (totalDownloaded + e.BytesReceived);
+                                                    adjustedDownloadSizeTotal = (Interlocked.Read(ref totalDownloaded) + e.BytesReceived);
                                                 }
-                                                if (totalDownloaded == 0)
+                                                if (totalToDownload == 0)
                                                 {
-                                                    totalDownloaded = 1;
+                                                    totalToDownload = 1;
                                                 }
-                                                UpdateOverallDownloadProgress((int)(100.0 * (adjustedDownloadSizeTotal) / totalToDownload));
+                                                UpdateOverallDownloadProgress((int)Math.Min(100.0, 100.0 * (adjustedDownloadSizeTotal) / totalToDownload));
                                             }
                                             catch (Exception ex)
                                             {
@@ -388,13 +388,16 @@ namespace QuavaVex.Util
                                                 {
                                                     var errorMessage = response.Exception?.InnerException?.Message ?? response.Exception?.Message;
                                                     _logger.Error(response.Exception, "DownloadMailAttachments -> Step 1 failed to download: {0}  with the message: {1}", url, errorMessage);
+                                                    FireDownloadCompleteIfLastDownload();
                                                 }
                                                 else
                                                 {
                                                     urlTrie = response?.Result?.Headers?[HttpResponseHeader.Location];
+                                                    response.Result?.Dispose();
                                                     if (String.IsNullOrEmpty(urlTrie) || urlTrie.StartsWith("["))
                                                     {
                                                         _logger.Warn("DownloadMailAttachments -> Step 1 we received not IsFaulted on download of: {0}  But it gave no redirect url.", url);
+                                                        FireDownloadCompleteIfLastDownload();
                                                     }
                                                     else
                                                     {
@@ -455,6 +458,10 @@ namespace QuavaVex.Util
                                                 }
                                                 FireDownloadCompleteIfLastDownload();
                                             }
+                                            else
+                                            {
+                                                FireDownloadCompleteIfLastDownload();
+                                            }
                                         }
                                     }
                                 }
@@ -468,6 +475,7 @@ namespace QuavaVex.Util
                     else
                     {
                         downloadCompleteCallback?.Invoke("");
+                        FireDownloadCompleteIfLastDownload();
                     }
                 }
                 catch (Exception e)
