@@ -8,23 +8,31 @@ namespace QuavaVex.Util
 {
     public class HttpClientWrapper
     {
+        private static NLog.Logger _logger = NLog.LogManager.GetLogger("HttpClientWrapper");
         private static HttpClient _requestClient = new HttpClient(new WebRequestHandler() { CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.CacheIfAvailable), UseCookies = false });
 
         public static async void DownloadStringWithHttpResponse(string url, Action<string, System.Net.Http.HttpResponseMessage> handler, CancellationTokenSource cancelationSource = null)
         {
+            try
+            {
             if (cancelationSource != null)
             {
                 var response = await _requestClient.GetAsync(url, cancelationSource.Token);
-                response.Content.ReadAsStringAsync().ContinueWith((stringTask) => {
+                await response.Content.ReadAsStringAsync().ContinueWith((stringTask) => {
                     handler?.Invoke(stringTask.Result, response);
                 },cancelationSource.Token);
             }
             else
             {
                 var response = await _requestClient.GetAsync(url);
-                response.Content.ReadAsStringAsync().ContinueWith((stringTask) => {
+                await response.Content.ReadAsStringAsync().ContinueWith((stringTask) => {
                     handler?.Invoke(stringTask.Result, response);
                 });
+            }
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn(ex, "DownloadStringWithHttpResponse failed.");
             }
         }
 
