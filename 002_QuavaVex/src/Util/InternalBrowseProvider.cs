@@ -92,6 +92,8 @@ namespace QuavaVex.Util
 
         public void Shutdown()
         {
+            UserAccount.ActiveUserChanged -= OnUserStateChange;
+
             lock (_objectLock)
             {
                 ShutdownBrowserControl(_browserControl, false);
@@ -486,6 +488,7 @@ namespace QuavaVex.Util
             {
                 _logger.Info($"Got response {result}");
 
+                lock (_objectLock)
                 try
                 {
                     KeyValuePair<BrowserControl, BrowseResponseDelegate> pair =
@@ -535,6 +538,7 @@ namespace QuavaVex.Util
             {
                 _logger.Info($"Got response {result}");
 
+                lock (_objectLock)
                 try
                 {
                     _responseDelegateByFrame[frameName]?.Invoke(result);
