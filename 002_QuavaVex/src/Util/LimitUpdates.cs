@@ -58,6 +58,7 @@ namespace QuavaVex.Util {
         _nextUpdate = _emptyValue;
       }
 
+      try {
       do {
         // have to wait for the first change to the system?
         if (delayFirst) {
@@ -82,8 +83,14 @@ namespace QuavaVex.Util {
           _limitIsOn = Comparer<T>.Default.Compare(currentUpdate, _emptyValue) != 0;
         }
       } while (_limitIsOn);
-
-      _countdownHandler?.Signal();
+      } catch {
+        lock (_updateLock) {
+          _limitIsOn = false;
+        }
+        throw;
+      } finally {
+        _countdownHandler?.Signal();
+      }
     }
 
     private T _emptyValue;
