@@ -45,7 +45,7 @@ namespace QuavaVex.Util
         {
             lock(flagChangeLock)
             {
-                return suspendCollectionChangeNotification;
+                return !suspendCollectionChangeNotification;
             }
         }
 
@@ -197,6 +197,7 @@ namespace QuavaVex.Util
                     }
                     catch (System.Exception e)
                     {
+                        ItemChanges.Clear();
                         _logger.Error(e);
                     }
                 }
