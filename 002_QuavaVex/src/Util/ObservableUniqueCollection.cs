@@ -88,7 +88,10 @@ namespace QuavaVex.Util
 
         public new void Append(params T[] items)
         {
-            InternalAppend(items);
+            lock (locker)
+            {
+                InternalAppend(items);
+            }
         }
 
         private void InternalUpdateAndClean(Dictionary<string, T> rowsToUpdate, bool removeNonMatchesInObservable = false, bool reduceRowsToUpdate = false)
