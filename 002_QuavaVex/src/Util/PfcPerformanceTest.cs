@@ -19,6 +19,8 @@ namespace QuavaVex.Util
         {
             _logger.Info("PfcPerformanceTest - preparing to import from: {0}", dbScreenName);
             HashData.OverrideHashWithGUID = true;
+            try
+            {
 
             var db = Database.Instance;
             List<EmailData> input = null;
@@ -45,7 +47,7 @@ namespace QuavaVex.Util
 
                 try
                 {
-                    while (importedCount < maxCount)
+                    while (importedCount < maxCount && input.Count > 0)
                     {
                         _logger.Info("PfcPerformanceTest - Pass {0}.", ++passes);
 
@@ -104,7 +106,11 @@ namespace QuavaVex.Util
                 _logger.Info("PfcPerformanceTest - {0} Emails imported in {1} ms.", importedCount, (DateTime.Now - start).TotalMilliseconds);
             }
 
-            HashData.OverrideHashWithGUID = false;
+            }
+            finally
+            {
+                HashData.OverrideHashWithGUID = false;
+            }
         }
 
         public async Task RunTests(int maxCount = 1000, int attachmentEvery = 32, string dbScreenName = null)
