@@ -70,7 +70,7 @@ namespace QuavaVex.Util.Preferences
 
         public async Task<T> GetAsync<T>(string key) where T : new() {
             var task = ProcessAsync<T>(getSettingsUrl, key, "text/plain");
-            return task.Result;
+            return await task;
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace QuavaVex.Util.Preferences
                         Authorization = new AuthenticationHeaderValue("Bearer", UserAccount.Active.EncodedToken),
                     },
                 }) {
-                    var response = await HttpClientWrapper.Client.SendAsync(request, _cancellation.Token);
+                    using (var response = await HttpClientWrapper.Client.SendAsync(request, _cancellation.Token))
                     if (response.StatusCode == HttpStatusCode.OK) {
                         var body = await response.Content.ReadAsStringAsync();
                         if (!string.IsNullOrWhiteSpace(body) && !_cancellation.Token.IsCancellationRequested) {
@@ -123,6 +123,7 @@ namespace QuavaVex.Util.Preferences
                     (message, requestState) => {
 
                     if(!requestState.IsIntendedForCurrentUser) {
+                        retVal.TrySetResult(new T());
                         return true; //this request is not intended for this user but we should still mark it completed
                     }
 
