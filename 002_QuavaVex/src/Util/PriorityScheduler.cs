@@ -39,6 +39,7 @@ namespace QuavaVex.Util
 				_logger.Error("Attempting to schedule a task on parent thread.  This can possibly cause a deadlock.");
 			}
 			PriorityScheduler scheduler;
+			lock (_allSchedulers)
 			if (!_allSchedulers.TryGetValue(threadName, out scheduler))
 			{
 				_allSchedulers[threadName] = scheduler = new PriorityScheduler(priority, threadName);
