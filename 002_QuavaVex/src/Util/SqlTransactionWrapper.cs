@@ -193,12 +193,19 @@ namespace QuavaVex.Util
                     if(Context.Connection.State.HasFlag(System.Data.ConnectionState.Broken))
                     {
                         _logger.LogOnce(NLog.LogLevel.Error, "The DB connection was broken.  Close it down before starting a transaction.");
-                        Context?.Transaction?.Connection?.Close();
+                        Context.Connection.Close();
                     }
                     if (!Context.Connection.State.HasFlag(System.Data.ConnectionState.Open))
                     {
                         _logger.LogOnce(NLog.LogLevel.Error, "DB connection isn't open.  Open the connection before starting a transaction");
-                        Context?.Transaction?.Connection?.Open();
+                        try
+                        {
+                            Context.Connection.Open();
+                        }
+                        catch (Exception e)
+                        {
+                            _logger.BaseLogger.Error(e, "Failed to open the DB connection.");
+                        }
                     }
                     if(Context.Connection.State.HasFlag(System.Data.ConnectionState.Connecting))
                     {
