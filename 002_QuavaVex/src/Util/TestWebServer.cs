@@ -213,8 +213,8 @@ namespace QuavaVex.Util
                                     }
 
 
-                                    etagCount++;
-                                    var delta = etagCount - (etagCount % this.EtagReuseCount);
+                                    var etagNumber = Interlocked.Increment(ref etagCount);
+                                    var delta = etagNumber - (etagNumber % this.EtagReuseCount);
                                     currentEtag = delta.ToString();
                                     ctx.Response.AppendHeader("Cache-Control", "no-cache");
                                     ctx.Response.AppendHeader("ETag", currentEtag);
@@ -222,10 +222,14 @@ namespace QuavaVex.Util
 
                                 if (!IsEtagInUse || requestEtag != currentEtag)
                                 {
-                                    var requestData = _requestData?.FirstOrDefault();
-                                    if (1 < _requestData?.Count)
+                                    ServerRequestData requestData;
+                                    lock (_requestDataLock)
                                     {
-                                        _requestData?.RemoveAt(0);
+                                        requestData = _requestData?.FirstOrDefault();
+                                        if (1 < _requestData?.Count)
+                                        {
+                                            _requestData?.RemoveAt(0);
+                                        }
                                     }
 
                                     if (null != requestData?.mimeType)
@@ -240,7 +244,7 @@ namespace QuavaVex.Util
                                             ctx.Response.AppendHeader(key, requestData.headers.Get(key));
                                         }
                                     }
-                                    byte[] buf = Encoding.UTF8.GetBytes(requestData?.content);
+                                    byte[] buf = Encoding.UTF8.GetBytes(requestData?.content ?? "");
                                     if (0 < requestData?.delayMs)
                                     {
                                         Thread.Sleep(requestData?.delayMs ?? 10);
@@ -262,7 +266,8 @@ namespace QuavaVex.Util
                                     else if (requestData?.content?.StartsWith(filePrefix) == true)
                                     {
                                         ctx.Response.StatusCode = statusCode;
-                                        FileStream fs = new FileStream(requestData?.content.Substring(filePrefix.Length), FileMode.Open);
+                                        using (FileStream fs = new FileStream(requestData?.content.Substring(filePrefix.Length), FileMode.Open))
+                                        {
                                         long bytesLeft = fs.Length;
                                         ctx.Response.ContentLength64 = bytesLeft;
                                         buf = new byte[10 * 1024];
@@ -274,6 +279,7 @@ namespace QuavaVex.Util
                                             bytesHandled += toHandle;
                                         }
                                         fs.Close();
+                                        }
                                         ctx.Response.OutputStream.Close();
                                     }
                                     else
@@ -318,6 +324,7 @@ namespace QuavaVex.Util
                             }
                             catch (Exception)
                             {
+                                statusCode = (int)HttpStatusCode.InternalServerError;
                             }
                             finally
                             {
