@@ -71,6 +71,7 @@ namespace QuavaVex.Util
                 if (!wasSuccessful)
                 {
                     _logger.BaseLogger.Error("TransactionLocker failed to release - _lastOwner: {0}\r\nLast Opener - Stack Trace: {1}", _lastOwnerHash, _lastSuccessfullAcquireLockStack);
+                    _singleTranscationLock.Dispose();
                     _singleTranscationLock = new Mutex();
                     _singleTranscationLock.WaitOne(10);
                     _lastSuccessfullAcquireLockStack = "";
@@ -111,21 +112,23 @@ namespace QuavaVex.Util
         /// <param name="owningObj">object requesting lock</param>
         public void Release(object owningObj)
         {
+            int owningObjHashCode = owningObj == null ? 0 : owningObj.GetHashCode();
+            _logger.BaseLogger.Info($"TransactionLocker lock requested relase for: {owningObjHashCode}   last owner: {_lastOwnerHash}");
+            int lastOwnerHash = _lastOwnerHash;
+            string lastStack = _lastSuccessfullAcquireLockStack;
+
+            if(owningObjHashCode == _lastOwnerHash)
+            {
+                _lastSuccessfullAcquireLockStack = "";
+                _lastOwnerHash = -1;
+            }
             try
             {
                 _singleTranscationLock.ReleaseMutex();
             }
             catch (Exception ex)
             {
-                _logger.LogOnce(ex.HResult.ToString(), NLog.LogLevel.Error, ex, "TransactionLocker ReleaseMutex failed - _lastOwner: {0}\r\nLast Opener - Stack Trace: {1}", _lastOwnerHash, _lastSuccessfullAcquireLockStack);
-            }
-            int owningObjHashCode = owningObj == null ? 0 : owningObj.GetHashCode();
-            _logger.BaseLogger.Info($"TransactionLocker lock requested relase for: {owningObjHashCode}   last owner: {_lastOwnerHash}");
-
-            if(owningObjHashCode == _lastOwnerHash)
-            {
-                _lastSuccessfullAcquireLockStack = "";
-                _lastOwnerHash = -1;
+                _logger.LogOnce(ex.HResult.ToString(), NLog.LogLevel.Error, ex, "TransactionLocker ReleaseMutex failed - _lastOwner: {0}\r\nLast Opener - Stack Trace: {1}", lastOwnerHash, lastStack);
             }
         }
     }
