@@ -449,6 +449,7 @@ namespace QuavaVex.Util
 
                             if (result == System.Windows.Forms.DialogResult.Yes)
                             {
+                                bool applied = false;
                                 for (int attempts = 0; attempts < 2; attempts++)
                                 {
                                     try
@@ -459,12 +460,18 @@ namespace QuavaVex.Util
                                         // UpdateApp downloads the installer from the CDN and leans on it being installed to deal with a corner case of installing as a new machine name.
                                         await manager.UpdateApp();
                                         CurrentStatus = UpdateStatus.NeedRestart;
+                                        applied = true;
                                         break;
                                     }
                                     catch (Exception e)
                                     {
                                         _logger.Error(e, "Failed to apply update.");
                                     }
+                                }
+
+                                if (!applied)
+                                {
+                                    return;
                                 }
 
                                 UpdateHandler.RestartTrayApp();
@@ -493,6 +500,7 @@ namespace QuavaVex.Util
                             if (result == System.Windows.Forms.DialogResult.Yes)
                             {
                                 Metrics.Instance.TrackEvent(Metrics.DlBeaconEvents.UpdateStartedEvent.ToString(), null);
+                                bool applied = false;
                                 for (int attempts = 0; attempts < 2; attempts++)
                                 {
                                     if (attempts > 0)
@@ -510,6 +518,7 @@ namespace QuavaVex.Util
                                         // UpdateApp downloads the installer from the CDN and leans on it being installed to deal with a corner case of installing as a new machine name.
                                         await manager.UpdateApp();
                                         CurrentStatus = UpdateStatus.NeedRestart;
+                                        applied = true;
                                         break;
                                     }
                                     catch (Exception e)
@@ -520,6 +529,10 @@ namespace QuavaVex.Util
                                             System.Windows.Forms.MessageBox.Show("Failed to apply update.");
                                         }
                                     }
+                                }
+                                if (!applied)
+                                {
+                                    return;
                                 }
                                 UpdateHandler.RestartTrayApp();
 
@@ -958,8 +971,11 @@ namespace QuavaVex.Util
                     File.Copy(quavavexIconLocation, lanravexStubPath, true);
                 }
 
-                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default).CreateSubKey(UpdateHandler.currentVersionRegSubKey + "\\" + "QuavaVex", RegistryKeyPermissionCheck.ReadWriteSubTree);
-                key.SetValue("DisplayName", shortcutName, RegistryValueKind.String);
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default))
+                using (RegistryKey key = baseKey.CreateSubKey(UpdateHandler.currentVersionRegSubKey + "\\" + "QuavaVex", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    key.SetValue("DisplayName", shortcutName, RegistryValueKind.String);
+                }
 
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -1028,7 +1044,7 @@ namespace QuavaVex.Util
 
 
                 // do the same for the tray stub.
-                string pathTotrayStub = Path.Combine(localappFolder, UpdateHandler.APPLICATION_NAME);
+                string pathTotrayStub = localappFolder;
                 pathTotrayStub = Path.Combine(pathTotrayStub, UpdateHandler.TRAY_ICON_APP_NAME + ".exe");
 
                 string pathToTrayExecutableStub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, UpdateHandler.TRAY_ICON_APP_NAME);
@@ -1162,6 +1178,7 @@ namespace QuavaVex.Util
                 }
             }
 
+            dest.Refresh();
             if (!dest.Exists)
             {
                 _logger.Error("Failed to install uninstall cleaner app into data folder.");
@@ -1216,8 +1233,9 @@ namespace QuavaVex.Util
         {
             try
             {
-                ManagementObjectSearcher wmiData = new ManagementObjectSearcher(@"\\" + Environment.MachineName + @"\root\SecurityCenter2", "SELECT * FROM AntivirusProduct");
-                ManagementObjectCollection data = wmiData.Get();
+                using (ManagementObjectSearcher wmiData = new ManagementObjectSearcher(@"\\" + Environment.MachineName + @"\root\SecurityCenter2", "SELECT * FROM AntivirusProduct"))
+                using (ManagementObjectCollection data = wmiData.Get())
+                {
 
                 if (data.Count > 0)
                 {
@@ -1244,6 +1262,7 @@ namespace QuavaVex.Util
                     {
                         _logger.Warn("No anti-virus detected.");
                     }
+                }
                 }
             }
             catch (Exception e)
