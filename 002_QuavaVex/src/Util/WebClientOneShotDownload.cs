@@ -62,6 +62,7 @@ namespace QuavaVex.Util
                     _hiddenClient.Dispose();
                     _hiddenClient = null;
                 }
+                DownloadDataAndCleanup(this, null);
             }
         }
 
@@ -111,6 +112,7 @@ namespace QuavaVex.Util
                     _hiddenClient.Dispose();
                     _hiddenClient = null;
                 }
+                DownloadFileAndCleanup(this, new AsyncCompletedEventArgs(ex, false, null));
             }
         }
 
