@@ -220,7 +220,7 @@ namespace QuavaVex.Util
                     {
                         if (!_queuedRequests.Remove(completedRequest))
                         {
-                            if (0 < _queuedRequests.Count)
+                            if (null == completedRequest && 0 < _queuedRequests.Count)
                             {
                                 nextUrgentState = _queuedRequests.First();
                             }
