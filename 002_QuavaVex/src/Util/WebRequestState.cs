@@ -297,6 +297,7 @@ $"--{WebRequestor.PostBoundary}\r\nContent-Disposition: form-data; name=\"{idInF
 				}
 			} catch (Exception e) {
 				_logger.Error(e, "Failed to convert file to post data.");
+				throw;
 			}
 			return currentStream;
 		}
@@ -384,17 +385,27 @@ $"--{WebRequestor.PostBoundary}\r\nContent-Disposition: form-data; name=\"{name}
 				using (System.IO.Stream toServer = Request.EndGetRequestStream(asynchronousResult)) {
 					StreamRequest(toServer);
 				}
-				BeginGetResponseWithTimeoutIfNeeded();
+				if (Request != null) {
+					BeginGetResponseWithTimeoutIfNeeded();
+				}
 			} catch (WebException webEx) {
 				if ((RetryUrl != null) && (RetryUrl.Contains("phishlock.sentrybay.com"))) {
 					Metrics.Instance.TrackDiagnostic("PhishlockCallFailed", new Dictionary<string, string> { { "c_str1", webEx.Status.ToString() } });
 				}
 				_logger.Error(webEx, "Web exception handling the asynchronous data stream to the server.");
+				if (Request != null) {
+					ExceptionStatus = webEx.Status == WebExceptionStatus.Success ? WebExceptionStatus.UnknownError : webEx.Status;
+					CallHandlerAndCleanup(new StreamOrString(""));
+				}
 			} catch (Exception ex) {
 				if ((RetryUrl != null) && (RetryUrl.Contains("phishlock.sentrybay.com"))) {
 					Metrics.Instance.TrackDiagnostic("PhishlockCallFailed", new Dictionary<string, string> { { "c_str1", "unknown" } });
 				}
 				_logger.Error(ex, "Error handling the asynchronous data stream to the server.");
+				if (Request != null) {
+					ExceptionStatus = WebExceptionStatus.UnknownError;
+					CallHandlerAndCleanup(new StreamOrString(""));
+				}
 			}
 		}
 
@@ -404,7 +415,9 @@ $"--{WebRequestor.PostBoundary}\r\nContent-Disposition: form-data; name=\"{name}
 				(PostBytes?.Any() ?? false))) {
 
 				Request.ContentType = ContentType;
-				StreamRequest(Request.GetRequestStream());
+				using (System.IO.Stream toServer = Request.GetRequestStream()) {
+					StreamRequest(toServer);
+				}
 			}
 		}
 
@@ -475,7 +488,7 @@ $"--{WebRequestor.PostBoundary}\r\nContent-Disposition: form-data; name=\"{name}
                 }
             }
             // only if we are not replacing this state witht the retry will we clear this state
-            if (proceedToHandleResponse || (retried == Retrying)) {
+            if (retried == Retrying) {
                 Request = null;
                 _responseErrorHandler = null;
                 _responseStreamHandler = null;
