@@ -235,6 +235,10 @@ namespace QuavaVex.Util
                 {
                     _userName = null;
                 }
+                else
+                {
+                    _userName = value;
+                }
             }
         }
 
@@ -329,7 +333,7 @@ namespace QuavaVex.Util
                 if (JwsSupport.UseJwsApi() && delay > 0)
                 {
                     var cancelationToken = JwsTask.GetCurrentCancelationTokenSource().Token;
-                    Task.Delay(delay, cancelationToken).Wait();
+                    try { Task.Delay(delay, cancelationToken).Wait(); } catch (AggregateException) when (cancelationToken.IsCancellationRequested) { return; }
                     if (cancelationToken.IsCancellationRequested)
                     {
                         return;
