@@ -82,7 +82,7 @@ namespace QuavaVex.ViewModels
         {
             // After the ordering done in the load callback, the first item is a featured copy when
             // any entry is featured, and otherwise the moved default-category entry.
-            get { return IconData == null ? null : IconData[0].Category; }
+            get { return IconData == null || IconData.Count == 0 ? null : IconData[0].Category; }
         }
 
         /// <summary>
@@ -121,11 +121,12 @@ namespace QuavaVex.ViewModels
             // entry added to the carousel as user-generated.
             FavoriteToCarouselCommand = new DelegateCommand(async () =>
             {
-                if (null != SelectedIconData)
+                var selected = SelectedIconData;
+                if (null != selected)
                 {
-                    var iconLocalSource = await FavIconHandler.Instance.MakeToolbarIconFromUrlAsync(SelectedIconData.CustomIconLink);
-                    ToolbarHandler.Instance.AddItemToCarousel(SelectedIconData.UrlCommand, iconLocalSource, SelectedIconData.Title, true, ToolbarItemData.ItemSources.UserGenerated);
-                    Metrics.Instance.TrackAction("AddFavoriteWindow", "addToCarousel", new Dictionary<string, string>() {{ "c_str1", SelectedIconData.Title } });
+                    var iconLocalSource = await FavIconHandler.Instance.MakeToolbarIconFromUrlAsync(selected.CustomIconLink);
+                    ToolbarHandler.Instance.AddItemToCarousel(selected.UrlCommand, iconLocalSource, selected.Title, true, ToolbarItemData.ItemSources.UserGenerated);
+                    Metrics.Instance.TrackAction("AddFavoriteWindow", "addToCarousel", new Dictionary<string, string>() {{ "c_str1", selected.Title } });
                 }
             });
 
@@ -236,6 +237,10 @@ namespace QuavaVex.ViewModels
                 }
                 else
                 {
+                    if (url.StartsWith(TestWebServer.TestPrefixes[0]))
+                    {
+                        TestWebServer.Instance.Stop();
+                    }
                     return false;
                 }
             });
