@@ -798,9 +798,9 @@ namespace QuavaVex.ViewModels
                                 return fetchGroupResult.Task;
                             });
 
-                            fetchGroup.Wait(TimeSpan.FromSeconds(1));
+                            Task.WhenAny(fetchGroup, Task.Delay(TimeSpan.FromSeconds(1))).Wait();
 
-                            if (fetchGroup.IsCompleted)
+                            if (fetchGroup.Status == TaskStatus.RanToCompletion)
                             {
                                 retVal.Add(fetchGroup.Result);
                             }
@@ -812,10 +812,19 @@ namespace QuavaVex.ViewModels
 
                 string jsTemplate = @"var frames = document.getElementsByTagName('iframe'); var f; if (frames.length==0) {{f = document.createElement('iframe'); f.name = 'toPrint'; f.style.position = 'absolute'; f.style.top = '-100px'; f.style.width = '50px'; f.style.height = '50px'; f.src='waol-embed://QuavaVex.htmlresources.zip/AddressBookPrintTemplate.html'; document.body.appendChild(f); }} ";
 
-                var mainFrame = browser.GetBrowser().MainFrame;
+                JavascriptResponse setResult = null;
+                try
+                {
+                    var mainFrame = browser.GetBrowser().MainFrame;
 
-                var setResult = await mainFrame.EvaluateScriptAsync(jsTemplate);
-                if (setResult.Success)
+                    setResult = await mainFrame.EvaluateScriptAsync(jsTemplate);
+                }
+                catch (Exception scriptException)
+                {
+                    logger.Error(scriptException, "Print AddressBook exception.");
+                }
+
+                if (setResult?.Success == true)
                 {
                     try
                     {
@@ -885,6 +894,10 @@ namespace QuavaVex.ViewModels
                         this.IsPrinting = false;
                     }
                 }
+                else
+                {
+                    this.IsPrinting = false;
+                }
             }
             else
             {
@@ -937,7 +950,7 @@ namespace QuavaVex.ViewModels
                                 try
                                 {
                                     // Bail if there's a request pending for a different group
-                                    if (success && contact != null && mailList.Uid == contact.Uid)
+                                    if (success && contact != null && (this.SelectedGroupFilter?.Filter as IMailList)?.Uid == contact.Uid)
                                     {
                                         this.SelectedGroup = contact;
 
@@ -1128,7 +1141,7 @@ namespace QuavaVex.ViewModels
                     {
                         EmailModel.Instance.UpdateDistributionListAsync(distributionList.Name,
                                                                     distributionList,
-                                                                    this.Contacts.Except(this.SelectedContacts).Select(contact => contact.Id),
+                                                                    (this.SelectedGroup?.DistroList_Contact_Uid_List ?? this.Contacts.Select(contact => contact.Id)).Except(this.SelectedContacts.Select(contact => contact.Id)),
                                                                     null,
                                                                     new AddresBookCallbackHandler<IMailList>((success, error, response) =>
                                                                     {
@@ -1791,7 +1804,7 @@ namespace QuavaVex.ViewModels
             if (contact != null)
             {
                 IAddressBookEntry entry = contact.Source;
-                if (this.SelectedGroupFilter != null && entry != null && entry.Type == ContactType.Contact || contact.IsInAdditionalContacts)
+                if (this.SelectedGroupFilter != null && ((entry != null && entry.Type == ContactType.Contact) || contact.IsInAdditionalContacts))
                 {
                     switch (this.SelectedGroupFilter.Grouping)
                     {
