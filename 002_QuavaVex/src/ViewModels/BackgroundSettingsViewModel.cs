@@ -61,7 +61,7 @@ namespace QuavaVex.ViewModels
       };
       this.ResetCommand = (ICommand) new DelegateCommand(new Action(this.OnResetCommand));
       this.ShowPixabay = (ICommand) new DelegateCommand(new Action(this.OnShowPixabay));
-      this._busyStateSubToken = GlobalEventHandler.Instance.GetEvent<SettingBusyToggle>().Subscribe(new Action<bool>(this.OnBusyStateChanged), Application.Current?.Dispatcher != null ? ThreadOption.UIThread : ThreadOption.PublisherThread, true);
+      this._busyStateSubToken = GlobalEventHandler.Instance.GetEvent<SettingBusyToggle>().Subscribe(new Action<bool>(this.OnBusyStateChanged), Application.Current?.Dispatcher != null ? ThreadOption.UIThread : ThreadOption.PublisherThread, false);
       string pref = DesktopBackgroundHandler.Instance.SelectedImageProvider();
       ImageProvider imageProvider = ImageProvider.FromMyPc;
       if (!string.IsNullOrEmpty(pref))
