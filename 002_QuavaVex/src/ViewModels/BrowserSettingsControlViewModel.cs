@@ -349,7 +349,7 @@ namespace QuavaVex.ViewModels
 
         void RunBrowserImport()
         {
-            switch (SelectedBrowser.ToLower())
+            switch ((SelectedBrowser ?? string.Empty).ToLower())
             {
                 case "chrome":
                     bool proceed = true;
