@@ -393,6 +393,7 @@ namespace QuavaVex.ViewModels
         {
             BrowserInfoModel.OnTitleChanged -= OnTitleChanged;
             UserAccount.ActiveUserChanged -= OnUserChanged;
+            Settings.PropertyChanged -= Settings_PropertyChanged;
 
             bool keepRemoving = true;
             while (keepRemoving && _browserList.Count > 0)
