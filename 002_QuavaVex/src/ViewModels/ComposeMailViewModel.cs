@@ -672,13 +672,17 @@ namespace QuavaVex.ViewModels
         /// </remarks>
         public void AdjustMailSizeFromJavascriptCallback(string messageBody)
         {
-            double size = (CleanupBodyAndUpdateInlineImages(messageBody)).Length;
-            if (InlineImages != null)
+            double size;
+            lock (inlineImages)
             {
-                foreach (KeyValuePair<string, string> inlineImage in InlineImages)
+                size = (CleanupBodyAndUpdateInlineImages(messageBody)).Length;
+                if (InlineImages != null)
                 {
-                    LocalAttachment attachment = LocalAttachment.CreateFromInlineImage(inlineImage.Value, inlineImage.Key);
-                    size += (attachment?.Size ?? 0);
+                    foreach (KeyValuePair<string, string> inlineImage in InlineImages)
+                    {
+                        LocalAttachment attachment = LocalAttachment.CreateFromInlineImage(inlineImage.Value, inlineImage.Key);
+                        size += (attachment?.Size ?? 0);
+                    }
                 }
             }
             size /= 1000000.0;
@@ -798,8 +802,11 @@ namespace QuavaVex.ViewModels
                     {
                         int lastIndex = bodyTextTrimmed.Length - 1;
 
-                        if (bodyTextTrimmed.LastIndexOf(Environment.NewLine) == lastIndex ||
-                            bodyTextTrimmed.LastIndexOf(Convert.ToChar(10)) == lastIndex)
+                        if (bodyTextTrimmed.EndsWith(Environment.NewLine, StringComparison.Ordinal))
+                        {
+                            bodyTextTrimmed = bodyTextTrimmed.Substring(0, bodyTextTrimmed.Length - Environment.NewLine.Length);
+                        }
+                        else if (bodyTextTrimmed.LastIndexOf(Convert.ToChar(10)) == lastIndex)
                         {
                             bodyTextTrimmed = bodyTextTrimmed.Substring(0, lastIndex);
                         }
@@ -2142,7 +2149,7 @@ audio controls / source works in compose but does not send
                         {
                             SendTo = EmailListConverter.Convert(ToRecipients, typeof(string), null, CultureInfo.InvariantCulture).ToString();
                             CopyTo = EmailListConverter.Convert(CcRecipients, typeof(string), null, CultureInfo.InvariantCulture).ToString();
-                            if (BccRecipients.Any())
+                            if (BccRecipients != null && BccRecipients.Any())
                             {
                                 Bcc = EmailListConverter.Convert(BccRecipients, typeof(string), null, CultureInfo.InvariantCulture).ToString();
                             }
@@ -2184,13 +2191,11 @@ audio controls / source works in compose but does not send
                     {
                         SendTo = EmailListConverter.Convert(ToRecipients, typeof(string), null, CultureInfo.InvariantCulture).ToString();
                         CopyTo = EmailListConverter.Convert(CcRecipients, typeof(string), null, CultureInfo.InvariantCulture).ToString();
-                        if (BccRecipients.Any())
+                        if (BccRecipients != null && BccRecipients.Any())
                         {
                             Bcc = EmailListConverter.Convert(BccRecipients, typeof(string), null, CultureInfo.InvariantCulture).ToString();
                         }
                     }
-
-                    RequestEditContent(true);
                     
                     try
                     {
@@ -2212,6 +2217,8 @@ audio controls / source works in compose but does not send
                     {
                         await WrapUpAutoSaveTask;
                     }
+
+                    RequestEditContent(true);
                 }
                 else
                 {
@@ -2722,33 +2729,36 @@ audio controls / source works in compose but does not send
 
             if (snapshot == false)
             {
-                CleanUpMailData(mailData);
-
-                // NOTE - FLOW: Moved this, need it for inlines now but should always be local
-                foreach (KeyValuePair<string, string> inlineImage in InlineImages)
+                lock (inlineImages)
                 {
-                    LocalAttachment attachment = LocalAttachment.CreateFromInlineImage(inlineImage.Value, inlineImage.Key);
-                    if (attachment == null)
+                    CleanUpMailData(mailData);
+
+                    // NOTE - FLOW: Moved this, need it for inlines now but should always be local
+                    foreach (KeyValuePair<string, string> inlineImage in InlineImages)
                     {
-                        // Check for path to see if this was a remote path (i.e. it had been saved
-                        // and the inlines already copied. We won't have a local version of the file
-                        string valueLookup = inlineImage.Value;
-                        if (snapshot == false &&
-                            InlineImages.ContainsValue(valueLookup))
+                        LocalAttachment attachment = LocalAttachment.CreateFromInlineImage(inlineImage.Value, inlineImage.Key);
+                        if (attachment == null)
                         {
-                            // User attributes an error: There's a bug where image paths are getting prepended with the working directory so these will not ever exist. LANRAVEX-184644
-                            Util.DialogHandler.ShowLanravexMessage(
-                                Properties.Resources.ComposeMailTitle,
-                                string.Format(Properties.Resources.ComposeMailAttachmentNotFoundFormatString, inlineImage.Value));
-                            throw new OperationCanceledException(
-                                string.Format(
-                                    "Aborted send/save because attachment '{0}' was not found.",
-                                    Path.GetFileName(inlineImage.Value)));
+                            // Check for path to see if this was a remote path (i.e. it had been saved
+                            // and the inlines already copied. We won't have a local version of the file
+                            string valueLookup = inlineImage.Value;
+                            if (snapshot == false &&
+                                InlineImages.ContainsValue(valueLookup))
+                            {
+                                // User attributes an error: There's a bug where image paths are getting prepended with the working directory so these will not ever exist. LANRAVEX-184644
+                                Util.DialogHandler.ShowLanravexMessage(
+                                    Properties.Resources.ComposeMailTitle,
+                                    string.Format(Properties.Resources.ComposeMailAttachmentNotFoundFormatString, inlineImage.Value));
+                                throw new OperationCanceledException(
+                                    string.Format(
+                                        "Aborted send/save because attachment '{0}' was not found.",
+                                        Path.GetFileName(inlineImage.Value)));
+                            }
                         }
-                    }
-                    else
-                    {
-                        mailData.Attachments.Add(attachment);
+                        else
+                        {
+                            mailData.Attachments.Add(attachment);
+                        }
                     }
                 }
             }
@@ -2814,13 +2824,17 @@ audio controls / source works in compose but does not send
                 if (executed && t.IsFaulted == false)
                 {
                     JavascriptResponse response = t.Result;
+                    if (response == null)
+                    {
+                        throw new OperationCanceledException("Aborted send/save because the mail editor content was not available.");
+                    }
                     string messageBody = response.Success ? (response.Result == null ? null : response.Result.ToString()) : response.Message;
                     InternalPrepareMailData(messageBody, snapshot, mailData);
                 }
                 else
                 {
                     string message = "Unknown";
-                    if (executed && t.Result != null)
+                    if (executed && t.Status == TaskStatus.RanToCompletion && t.Result != null)
                     {
                         message = t.Result.Message;
                     }
@@ -3269,6 +3283,7 @@ audio controls / source works in compose but does not send
                 {
                     if (disposing)
                     {
+                        Models.UserAccount.ActiveUserChanged -= OnActiveUserChanged;
                         if (attachments != null)
                         {
                             attachments.CollectionChanged -= Attachments_CollectionChanged;
