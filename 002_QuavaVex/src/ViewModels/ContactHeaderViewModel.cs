@@ -132,7 +132,7 @@ namespace QuavaVex.ViewModels
                     {
                         if (!homeAddressFound || "home" == endpoint.type)
                         {
-                            Address = ep.Substring(5).Trim(';').Replace(";", ", ");
+                            Address = ep.Substring(4).Trim(';').Replace(";", ", ");
                             homeAddressFound = true;
                         }
                     }
