@@ -82,6 +82,10 @@ namespace QuavaVex.ViewModels.DesktopBackgrounds
 
               handler(matched, searchTerm);
             }
+            else
+            {
+              handler(Enumerable.Empty<Photo>(), searchTerm);
+            }
 
             return;
           });
@@ -101,7 +105,7 @@ namespace QuavaVex.ViewModels.DesktopBackgrounds
         if (hq.Any())
         {
           var max = hq.Count();
-          var random = new Random(unchecked((int)DateTime.Now.Ticks)).Next(0, max - 1);
+          var random = new Random(unchecked((int)DateTime.Now.Ticks)).Next(0, max);
           var image = hq[random];
 
           var tdata = new ThemeData
