@@ -329,6 +329,8 @@ namespace QuavaVex.ViewModels
             {
                 GlobalEventHandler.Instance.GetEvent<Events.FolderListChangedEvent>().Unsubscribe(folderSubscriptionToken);
             }
+
+            EmailModel.Instance.AllMailFolders.CollectionChanged -= FolderCollectionChanged;
         }
 
         #endregion // Event Cleanup
