@@ -99,6 +99,14 @@ namespace QuavaVex.ViewModels
             if (disposing) {
                 this.adRefresher?.Dispose();
                 this.adRefresher = null;
+                if (this.progressChangedToken != null)
+                {
+                    GlobalEventHandler.Instance.GetEvent<DownloadProgressUpdated>().Unsubscribe(this.progressChangedToken);
+                }
+                if (this.fileRenamedToken != null)
+                {
+                    GlobalEventHandler.Instance.GetEvent<DownloadRenamed>().Unsubscribe(this.fileRenamedToken);
+                }
             }
 
             this.disposed = true;
@@ -359,6 +367,14 @@ namespace QuavaVex.ViewModels
                                 if (index >= 0)
                                 {
                                     this.Filenames[index] = Path.GetFileName(args.NewPath);
+                                    if (string.Equals(this.FullPath, args.OriginalPath, StringComparison.OrdinalIgnoreCase))
+                                    {
+                                        this.FullPath = args.NewPath;
+                                    }
+                                    if (this.SingleFile)
+                                    {
+                                        this.Title = string.Format("{0} - {1}", QuavaVex.Properties.Resources.DownloadConfirmationTitle, this.Filenames.FirstOrDefault());
+                                    }
                                 }
                             }
                         }, ThreadOption.UIThread, true, args => args != null && args.SessionId == this.SessionId);
