@@ -184,22 +184,26 @@ namespace QuavaVex.ViewModels
 
         private void RefreshQuickFind()
         {
+            string currentCriteria = QuickFindCriteria;
             Task.Run(() =>
             {
                 // Clear selection
                 SelectedQuickFind = null;
 
                 // If the criteria is empty, just clear the results and return
-                if (string.IsNullOrEmpty(QuickFindCriteria))
+                if (string.IsNullOrEmpty(currentCriteria))
                 {
                     lock (quickFindLock)
                     {
-                        QuickFindResults.Clear();
+                        if (currentCriteria == QuickFindCriteria)
+                        {
+                            QuickFindResults.Clear();
+                        }
                     }
                     return;
                 }
 
-                string criteria = QuickFindCriteria.ToLower();
+                string criteria = currentCriteria.ToLower();
 
                 IEnumerable<IFavoriteItem> quickFindResults = favoritesHandler.Favorites
                                     .SelectManyNested(f => f.Children)
@@ -210,6 +214,10 @@ namespace QuavaVex.ViewModels
 
                 lock (quickFindLock)
                 {
+                    if (currentCriteria != QuickFindCriteria)
+                    {
+                        return;
+                    }
                     QuickFindResults.Clear();
                     foreach (IFavoriteItem f in quickFindResults)
                     {
@@ -462,7 +470,7 @@ namespace QuavaVex.ViewModels
             }
             else
             {
-                assetsToDelete = SelectedItems.Where(f => !f.IsRootFolder);
+                assetsToDelete = SelectedItems.Where(f => !f.IsRootFolder).ToList();
             }
 
             MessageBoxResult result = DialogHandler.ShowMessage(Resources.FavoritePlaces, GetDeleteConfirmationMessage(assetsToDelete), MessageBoxButton.YesNo, MessageBoxImage.Question);
