@@ -110,6 +110,10 @@ namespace QuavaVex.ViewModels
 
         private void InitUserList()
         {
+            if (UserAccount.Accounts == null)
+            {
+                return;
+            }
             _UserList = new ObservableCollection<string>(UserAccount.Accounts);
             //Remove the active user from the "other users" list
             _UserList.RemoveAll(x => x == UserAccount.ActiveScreenname);
