@@ -23,6 +23,8 @@ namespace QuavaVex.ViewModels
     {
         public delegate void ControlEvent();
 
+        private static NLog.Logger _logger = NLog.LogManager.GetLogger(nameof(LocalFilesDesktopViewModel));
+
         public Boolean areImagesLoaded = false;
 
         public long MaxLocalImages { get; private set; }
@@ -38,6 +40,7 @@ namespace QuavaVex.ViewModels
             GlobalEventHandler.Instance.GetEvent<SettingClosing>().Subscribe((eve) => ThemeData.EndDownload(true));
             if (!deferLoadingForTesting)
             {
+                areImagesLoaded = true;
                 LoadImages();
             }
         }
@@ -176,7 +179,7 @@ namespace QuavaVex.ViewModels
             }
         }
 
-        private void AddImage()
+        private async void AddImage()
         {
             var ofd = new OpenFileDialog
             {
@@ -191,7 +194,14 @@ namespace QuavaVex.ViewModels
             var selected = ofd.ShowDialog();
             if ((selected == true) && ofd.FileNames.Any())
             {
-                LoadLocalImages(ofd.FileNames, false, true);
+                try
+                {
+                    await LoadLocalImages(ofd.FileNames, false, true);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, "Exception while adding local background images.");
+                }
             }
         }
 
