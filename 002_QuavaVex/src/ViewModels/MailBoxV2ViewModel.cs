@@ -433,7 +433,7 @@ namespace QuavaVex.ViewModels
             {
                 try
                 {
-                    _eTabFillColor = value;
+                    SetProperty(ref _eTabFillColor, value);
                     if (Application.Current == null)
                     {
                         return;
@@ -468,7 +468,7 @@ namespace QuavaVex.ViewModels
             {
                 try
                 {
-                    _eTabTextColor = value;
+                    SetProperty(ref _eTabTextColor, value);
                     if (Application.Current == null)
                     {
                         return;
@@ -503,7 +503,7 @@ namespace QuavaVex.ViewModels
             {
                 try
                 {
-                    _eTabFillSelectedColor = value;
+                    SetProperty(ref _eTabFillSelectedColor, value);
                     if (Application.Current == null)
                     {
                         return;
@@ -550,7 +550,7 @@ namespace QuavaVex.ViewModels
             {
                 try
                 {
-                    _eTabTextSelectedColor = value;
+                    SetProperty(ref _eTabTextSelectedColor, value);
                     if (Application.Current == null)
                     {
                         return;
@@ -711,7 +711,7 @@ namespace QuavaVex.ViewModels
                         }
                         else
                         {
-                            MailListImages.Filter = QuickFindFilter;
+                            MailListImages.Filter = QuickFindImagesFilter;
                         }
                     }
                 }
@@ -888,6 +888,10 @@ namespace QuavaVex.ViewModels
             {
                 if (forceIfUnchanged || !ReferenceEquals(_selectedFolder, folder))
                 {
+                    if (_selectedFolder != null && !ReferenceEquals(_selectedFolder, folder))
+                    {
+                        _selectedFolder.PropertyChanged -= OnCurrentFolderPropertyChanged;
+                    }
                     _selectedFolder = folder;
 
                     OnPropertyChanged(() => SelectedFolder);
@@ -1952,7 +1956,8 @@ namespace QuavaVex.ViewModels
                 }
             }
 
-            AddSearchToHistory(new MailSearchItem(searchString.ToLower(), CurrentEmailSearchFilter));
+            var searchItem = new MailSearchItem(searchString.ToLower(), CurrentEmailSearchFilter);
+            new Action(() => AddSearchToHistory(searchItem)).StartOnUiThread();
         }
 
         public void SearchMailAsync()
@@ -2471,6 +2476,7 @@ namespace QuavaVex.ViewModels
                 tokenSourceWebSearch.Cancel();
             }
             tokenSourceWebSearch = new CancellationTokenSource();
+            var webSearchToken = tokenSourceWebSearch.Token;
 
             if (userInput != SelectedWebSearch)
             {
@@ -2478,7 +2484,7 @@ namespace QuavaVex.ViewModels
                 {
                     Task.Run(async () =>
                     {
-                        await Task.Delay(AutoCompleteStartDelay, tokenSourceWebSearch.Token);
+                        await Task.Delay(AutoCompleteStartDelay, webSearchToken);
                         SearchHandler.GetSearchSuggestionsFromServer(userInput, SearchSuggestionCallback, SearchHandler.SearchInvocationType.InboxSearchField);
                     });
                 }
@@ -3069,7 +3075,7 @@ namespace QuavaVex.ViewModels
         }
         private void OpenSpamFolder()
         {
-            var f = MailFolders.FirstOrDefault(fold => fold.Type == MailFolderType.Spam);
+            var f = MailFolders.SelectManyNested(fold => fold.SubFolders).FirstOrDefault(fold => fold.Type == MailFolderType.Spam);
             var isSearch = Mode == MailboxActionType.SearchResults;
             var spamFolderParam = new SwitchFolderParam(f, isSearch);
             GlobalEventHandler.Instance.GetEvent<SwitchFolderRequest>().Publish(spamFolderParam);
@@ -3082,7 +3088,7 @@ namespace QuavaVex.ViewModels
 
         private void OpenDeletedFolder()
         {
-            var f = MailFolders.FirstOrDefault(fold => fold.Type == MailFolderType.Deleted);
+            var f = MailFolders.SelectManyNested(fold => fold.SubFolders).FirstOrDefault(fold => fold.Type == MailFolderType.Deleted);
             var isSearch = Mode == MailboxActionType.SearchResults;
             var deletedFolderParam = new SwitchFolderParam(f, isSearch);
             GlobalEventHandler.Instance.GetEvent<SwitchFolderRequest>().Publish(deletedFolderParam);
@@ -3331,9 +3337,9 @@ namespace QuavaVex.ViewModels
         {
             if (disposing)
             {
+                _disposed = true;
                 if (folderChangeCancellation != null)
                 {
-                    _disposed = true;
                     folderChangeCancellation.Dispose();
                 }
 
