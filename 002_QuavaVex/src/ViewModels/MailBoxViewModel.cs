@@ -501,6 +501,7 @@ namespace QuavaVex.ViewModels
             }
 
             tokenSourceWebSearch = new CancellationTokenSource();
+            var webSearchToken = tokenSourceWebSearch.Token;
 
             if (userInput != SelectedWebSearch)
             {
@@ -508,8 +509,18 @@ namespace QuavaVex.ViewModels
                 {
                     Task.Run(async () =>
                     {
-                        await Task.Delay(AutoCompleteStartDelay, tokenSourceWebSearch.Token);
-                        SearchHandler.GetSearchSuggestionsFromServer(userInput, SearchSuggestionCallback, SearchHandler.SearchInvocationType.InboxSearchField);
+                        try
+                        {
+                            await Task.Delay(AutoCompleteStartDelay, webSearchToken);
+                            SearchHandler.GetSearchSuggestionsFromServer(userInput, SearchSuggestionCallback, SearchHandler.SearchInvocationType.InboxSearchField);
+                        }
+                        catch (OperationCanceledException)
+                        {
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.Warn(ex, "Exception while doing UpdateSearchSuggesstionList.");
+                        }
                     });
                 }
                 catch (Exception e)
