@@ -610,16 +610,16 @@ namespace QuavaVex.ViewModels
                 return;
             }
 
-            if (currentFolder != null)
-            {
-                currentFolder.PropertyChanged -= OnCurrentFolderPropertyChanged;
-            }
             bool idChanged = currentFolder?.Id != nextFolder?.Id;
 
             bool oldFolderIdIsUnknown = string.IsNullOrEmpty(currentFolder?.Id);
 
             if (currentFolder?.Type != nextFolder?.Type || idChanged)
             {
+                if (currentFolder != null)
+                {
+                    currentFolder.PropertyChanged -= OnCurrentFolderPropertyChanged;
+                }
                 this.StartOnUiThread(() =>
                 {
                     _isEmpty = false; OnPropertyChanged(() => IsEmpty);
@@ -638,9 +638,9 @@ namespace QuavaVex.ViewModels
 
                     logger.Warn("MailListViewModel:SwitchToFolder switching to {0} - {1}.", nextFolder?.Path, nextFolder?.Type);
 
-                    ChangeFolder(nextFolder, oldFolderIdIsUnknown);
-
                     AssignCurrentFolder(nextFolder);
+
+                    ChangeFolder(nextFolder, oldFolderIdIsUnknown);
 
                     logger.Warn("MailListViewModel:SwitchToFolder ChangeFolder is complete.");
                 }, false);
@@ -657,13 +657,14 @@ namespace QuavaVex.ViewModels
 
             MailList.MoveCurrentToPosition(SelectedIndex);
             var previousFolderType = currentFolder?.Type;
-            if (currentFolder != null)
-            {
-                currentFolder.PropertyChanged -= OnCurrentFolderPropertyChanged;
-            }
+            var previousFolder = currentFolder;
             bool oldFolderIdIsUnknown = string.IsNullOrEmpty(currentFolder?.Id);
             if (AssignCurrentFolder(nextFolder))
             {
+                if (previousFolder != null)
+                {
+                    previousFolder.PropertyChanged -= OnCurrentFolderPropertyChanged;
+                }
 
                 if (currentFolder == null ||
                     currentFolder.Path != QuavaVex.Models.EmailModel.Instance.CurrentFolder)
@@ -1312,7 +1313,7 @@ namespace QuavaVex.ViewModels
             {
                 this.StartOnUiThread(() =>
                 {
-                    if (this.SelectedIndex != e.OldStartingIndex)
+                    if (this.SelectedIndex < 0)
                     {
                         this.SelectedIndex = Math.Min(e.OldStartingIndex, this.MailList.Cast<object>().Count() - 1);
                     }
@@ -1946,13 +1947,27 @@ namespace QuavaVex.ViewModels
         {
             if (disposing)
             {
+                this.Disposed = true;
                 if (this.folderChangeCancellation != null)
                 {
-                    this.Disposed = true;
                     this.folderChangeCancellation.Dispose();
                 }
 
                 QuavaVex.Models.EmailModel.Instance.PropertyChanged -= OnEmailModelPropertyChanged;
+
+                if (JwsSupport.UseJwsApi())
+                {
+                    JwsSupport.Instance.MessageCache.ActiveCollectionChanged -= InboxDataList_CollectionChanged;
+                }
+                else
+                {
+                    QuavaVex.Models.EmailModel.Instance.CurrentFolderDataList.CollectionChanged -= InboxDataList_CollectionChanged;
+                }
+
+                if (MailList != null)
+                {
+                    MailList.CollectionChanged -= OnMailListChanged;
+                }
 
                 if (this.CurrentFolder != null)
                 {
