@@ -414,6 +414,7 @@ namespace QuavaVex.ViewModels
 			}
 
 			tokenSource = new CancellationTokenSource();
+			var token = tokenSource.Token;
 			if (userInput != SelectedSearch)
 			{
 				UserInput = userInput;
@@ -422,7 +423,7 @@ namespace QuavaVex.ViewModels
 				{
 					Task.Run(async () =>
 					{
-						await Task.Delay(AutoCompleteStartDelay, tokenSource.Token);
+						await Task.Delay(AutoCompleteStartDelay, token);
 						SearchHandler.GetSearchSuggestionsFromServer(userInput, this.SearchSuggestionCallback, SearchHandler.SearchInvocationType.ToolbarSearchField);
 					});
 				}
@@ -1327,7 +1328,7 @@ namespace QuavaVex.ViewModels
 
 					PasHandler.Instance.GetSignaturesAsync().ContinueWith((t) =>
 					{
-						if (t.Result != null && t.Status == TaskStatus.RanToCompletion)
+						if (t.Status == TaskStatus.RanToCompletion && t.Result != null)
 						{
 							var signatures = t.Result;
 
