@@ -81,6 +81,40 @@ namespace QuavaVex.Tests
             Assert.True(Assert.Single(book[1].Emails).Primary);
         }
 
+        // A1/A6: a contact has one primary email: the one typed primary, else the best-scored one.
+        [Fact]
+        public void A1_ContactEmails_OnePrimaryTheTypedOneElseTheBestScored()
+        {
+            var curated = new Contact { id = "c1", endpoints = new List<EndpointWithType> {
+                new EndpointWithType { ep = "smtp:work@example.org", type = "work" }, new EndpointWithType { ep = "smtp:home@example.org", type = "primary" } } }.ConvertToAddressBookData();
+            Assert.Equal("home@example.org", Assert.Single(curated.Emails, e => e.Primary).Value);
+
+            var ranked = JObject.Parse(@"{""id"":""c2"",""endpoints"":[{""ep"":""smtp:old@example.org"",""score"":0.1},{""ep"":""smtp:new@example.org"",""score"":0.9}]}")
+                .ToObject<ContactTransfer>().ConvertToAddressBookData();
+            Assert.Equal("new@example.org", ranked.PrimaryEmail);
+        }
+
+        // JwsSupport loads the user's accounts into UserMailInfo; a mailbox with an alias has two accounts.
+        [Fact]
+        public void UserMailInfo_TwoAccounts_LoadsNamePrimaryEmailAndAliases()
+        {
+            var info = new JwsUserMailInfo();
+            info.Load(JObject.Parse(@"{""result"":{""accounts"":[
+                {""email"":""ann@example.org"",""isPrimary"":true,""sendingName"":""Ann Lee""},
+                {""email"":""Ann.Alias@example.org"",""isPrimary"":false,""sendingName"":""Ann""}]}}"));
+            Assert.Equal(("Ann Lee", "ann@example.org"), (info.sendingName, info.primaryEmail));
+            Assert.True(info.IsKnownEmailAlias("ann.alias@example.org"));
+        }
+
+        // Mail filters: the filter list and the edit dialog get each field's whole quoted value back from the saved query.
+        [Fact]
+        public void SavedSearch_RawQuery_KeepsEveryWordOfAQuotedValue()
+        {
+            var search = new SavedSearch { rawQuery = @"from:""ann@example.org"" subject:""quarterly sales report""" };
+            search.ParseRawQuery();
+            Assert.Equal(("ann@example.org", "quarterly sales report"), (search.from, search.subject));
+        }
+
         // FavoritesHandlerV2's JavaScriptSerializer with its FavoriteItemConverter; reached by reflection since the tests
         // do not reference System.Web.Extensions (ExtensionMethods.SafeDeserializeOrNew, which wraps it, does not load under Mono).
         static object FavoritesSerializer()
