@@ -192,5 +192,29 @@ namespace QuavaVex.Tests
                 Assert.ThrowsAny<SQLiteException>(() => missing.Open());
             }
         }
+
+        [Fact]
+        public void LegacyCarousel971_TruncatedStoreKeepsItemsReadSoFar()
+        {
+            // A 9.7.1 toolbar value with two items whose second one is cut off two bytes in.
+            var item = BitConverter.GetBytes(7u).Concat(BitConverter.GetBytes(9u)).Concat(new byte[] { 1 })
+                .Concat(Encoding.Default.GetBytes("icon\0url\0tip\0label\0"));
+            var bytes = BitConverter.GetBytes(108u).Concat(BitConverter.GetBytes((ushort)2)).Concat(item).Concat(new byte[] { 7, 0 }).ToArray();
+            var path = Path.Combine(Home, "Toolbar.lst");
+            File.Delete(path);
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
+            {
+                connection.Open();
+                using (var command = new SQLiteCommand("CREATE TABLE entries(kind INTEGER, seq INTEGER, key TEXT, value BLOB);" +
+                    "INSERT INTO entries VALUES (3, 1, NULL, @v);", connection))
+                {
+                    command.Parameters.AddWithValue("@v", bytes);
+                    command.ExecuteNonQuery();
+                }
+            }
+            var carousel = new LegacyCarouselDatabase(path, "Screen Name").GetCarousel();
+            Assert.Equal(new[] { "label" }, carousel.Select(c => c.Label));
+            Assert.Equal("url", carousel[0].Url);
+        }
     }
 }
