@@ -26,6 +26,19 @@ namespace QuavaVex.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task LimitUpdates_KeepsApplyingAfterACallbackThrew()
+        {
+            var countdown = new System.Threading.CountdownEvent(1);
+            var limiter = new LimitUpdates<int>(0, 1, false, countdown);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => limiter.ApplyChange(1, v => throw new InvalidOperationException()));
+            Assert.Equal(1, countdown.CurrentCount);
+
+            var applied = new System.Collections.Generic.List<int>();
+            await limiter.ApplyChange(2, applied.Add);
+            Assert.Equal(new[] { 2 }, applied);
+        }
+
+        [Fact]
         public void TextFilter_HtmlToText_KeepsBlocksAndDropsScripts()
         {
             var text = TextFilter.Instance.HtmlToText("<html><head><title>T</title><style>p{}</style></head><body><p>Hello&nbsp;<b>you</b></p>" +
