@@ -179,6 +179,18 @@ namespace QuavaVex.Tests
         }
 
         [Fact]
+        public void WebClientOneShotDownload_UrlThatCannotStart_StillCallsTheCompletionHandler()
+        {
+            bool dataHandled = false;
+            new WebClientOneShotDownload("not a url").SafeDownloadDataAsync((sender, e) => dataHandled = true);
+            Assert.True(dataHandled);
+
+            System.ComponentModel.AsyncCompletedEventArgs fileResult = null;
+            new WebClientOneShotDownload("not a url").SafeDownloadFileAsync((sender, e) => fileResult = e, Path.Combine(Home, "download.bin"));
+            Assert.IsType<UriFormatException>(fileResult?.Error);
+        }
+
+        [Fact]
         public void LegacyDatabase_ReadsListsTablesAndValuesInOrder()
         {
             var path = Path.Combine(Home, "main.idx");
