@@ -10,6 +10,7 @@ using QuavaVex.Models.AddressBook.alvavik;
 using QuavaVex.Models.Favorites;
 using QuavaVex.Models.Favorites.V2;
 using QuavaVex.Enums;
+using QuavaVex.ExtensionMethods;
 using Xunit;
 
 namespace QuavaVex.Tests
@@ -113,6 +114,18 @@ namespace QuavaVex.Tests
             var search = new SavedSearch { rawQuery = @"from:""ann@example.org"" subject:""quarterly sales report""" };
             search.ParseRawQuery();
             Assert.Equal(("ann@example.org", "quarterly sales report"), (search.from, search.subject));
+        }
+
+        // F3: FavoritesHandlerV2 finds a saved folder path in the favorites tree; a missing middle folder gives no match
+        // and its parent as the ancestor to add under, not a like-named folder one level up.
+        [Fact]
+        public void F3_FindFolder_StopsAtAMissingMiddleFolder()
+        {
+            var news = new FavoriteItem(null, "News", FavoriteAssetType.Folder) { Children = new System.Collections.ObjectModel.ObservableCollection<IFavoriteItem>() };
+            news.Children.Add(new FavoriteItem(null, "Sport", FavoriteAssetType.Folder));
+            var root = new FavoriteItem(null, "Favorites", FavoriteAssetType.Folder) { Children = new System.Collections.ObjectModel.ObservableCollection<IFavoriteItem> { news } };
+            Assert.Null(root.FindFolder("Favorites\nNews\nWorld\nSport", out var ancestor, out var ancestorPath));
+            Assert.Equal((news, "Favorites\nNews"), (ancestor, ancestorPath));
         }
 
         // FavoritesHandlerV2's JavaScriptSerializer with its FavoriteItemConverter; reached by reflection since the tests

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using QuavaVex.Enums;
+using QuavaVex.ExtensionMethods;
 using QuavaVex.Jws;
 using QuavaVex.Jws.JsonPathDataReaders;
 using Xunit;
@@ -79,6 +80,17 @@ namespace QuavaVex.Tests
             var plain = JObject.Parse(Fill(save.GetSerializedJsonPayload(), parameters))["requests"][0];
             Assert.Equal(("/ws/v3/mailboxes/@.id==mb1/messages", "c1"), ((string)plain["uri"], (string)plain["payload"]["message"]["csid"]));
             Assert.Null(plain["payloadParts"]);
+        }
+
+        // M4: a draft saved with no new file keeps the inline images its html still shows and drops the others.
+        [Fact]
+        public void M4_SaveMessage_KeepsShownInlineImagesWithoutNewUploads()
+        {
+            var save = new JwsSaveMessage(null, "<p>Hi<img id=\"ii_1\" src=\"cid:ii_1\"></p>");
+            var shown = new JwsAttachment { disposition = "inline", contentId = "ii_1" };
+            save.simpleBody.attachments = new List<JwsAttachment> { shown, new JwsAttachment { disposition = "inline", contentId = "ii_2" } };
+            save.UpdateJwsInlineImages(new List<Models.LocalAttachment>());
+            Assert.Equal(new[] { shown }, save.simpleBody.attachments);
         }
 
         // A1/A4: the contact card and a group's members are fetched by the ids FetchAddress and FetchGroup fill in,
