@@ -468,7 +468,10 @@ namespace QuavaVex.Models
                 return;
             }
 
-            MessagesProcessed += savedMessages.Count;
+            lock (saveMessageLock)
+            {
+                MessagesProcessed += savedMessages.Count;
+            }
             GlobalEventHandler.Instance.GetEvent<MessageSavedEvent>().Publish(new MessageSavedEventArgs(UserAccount.ActiveScreenname)
             {
                 MessagesInfo = savedMessages.Select(m => new SavedMessageInfo { Subject = m.subject, Timestamp = DateTime.Now.ToLongTimeString() }).ToList(),
