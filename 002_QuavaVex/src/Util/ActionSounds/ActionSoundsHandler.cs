@@ -21,8 +21,6 @@ namespace QuavaVex.Util.ActionSounds
         private readonly string soundIndexUrl = PrefsHandler.SoundAssetsBaseUrl + PrefsHandler.SoundAssetsIndexFilename;
         private readonly string soundsFolder = Path.Combine($"{Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}{Resources.ProductFolder}", @"sounds\");
 
-        private readonly Lazy<WebClient> webClient = new Lazy<WebClient>();
-        
         public ObservableCollection<string> Categories { get; } = new ObservableCollection<string>();
 
         public ActionSoundsHandler()
@@ -31,14 +29,6 @@ namespace QuavaVex.Util.ActionSounds
             this.GetAssets();
         }
 
-
-        private WebClient Client
-        {
-            get
-            {
-                return this.webClient.Value;
-            }
-        }
 
         public ObservableCollection<ActionSoundAssetFullData> Sounds { get { return Assets; } }
 
