@@ -193,17 +193,7 @@ namespace QuavaVex.Tests
         [Fact]
         public void LegacyDatabase_ReadsListsTablesAndValuesInOrder()
         {
-            var path = Path.Combine(Home, "main.idx");
-            File.Delete(path);
-            using (var connection = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
-            {
-                connection.Open();
-                using (var command = new SQLiteCommand("CREATE TABLE entries(kind INTEGER, seq INTEGER, key TEXT, value BLOB);" +
-                    "INSERT INTO entries VALUES (1, 2, NULL, 'second'), (1, 1, NULL, 'first'), (2, 1, 'nick', 'Screen Name'), (3, 1, NULL, x'0102');", connection))
-                {
-                    command.ExecuteNonQuery();
-                }
-            }
+            var path = WriteLegacyStore("main.idx", "(1, 2, NULL, 'second'), (1, 1, NULL, 'first'), (2, 1, 'nick', 'Screen Name'), (3, 1, NULL, x'0102')");
             using (var db = new LegacyDatabase(path))
             {
                 db.Open();
@@ -225,21 +215,28 @@ namespace QuavaVex.Tests
             var item = BitConverter.GetBytes(7u).Concat(BitConverter.GetBytes(9u)).Concat(new byte[] { 1 })
                 .Concat(Encoding.Default.GetBytes("icon\0url\0tip\0label\0"));
             var bytes = BitConverter.GetBytes(108u).Concat(BitConverter.GetBytes((ushort)2)).Concat(item).Concat(new byte[] { 7, 0 }).ToArray();
-            var path = Path.Combine(Home, "Toolbar.lst");
+            var path = WriteLegacyStore("Toolbar.lst", "(3, 1, NULL, @v)", bytes);
+            var carousel = new LegacyCarouselDatabase(path, "Screen Name").GetCarousel();
+            Assert.Equal(new[] { "label" }, carousel.Select(c => c.Label));
+            Assert.Equal("url", carousel[0].Url);
+        }
+
+        // A legacy store file: one entries table with the given rows; @v stands for value.
+        static string WriteLegacyStore(string name, string rows, byte[] value = null)
+        {
+            var path = Path.Combine(Home, name);
             File.Delete(path);
             using (var connection = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
             {
                 connection.Open();
                 using (var command = new SQLiteCommand("CREATE TABLE entries(kind INTEGER, seq INTEGER, key TEXT, value BLOB);" +
-                    "INSERT INTO entries VALUES (3, 1, NULL, @v);", connection))
+                    "INSERT INTO entries VALUES " + rows + ";", connection))
                 {
-                    command.Parameters.AddWithValue("@v", bytes);
+                    command.Parameters.AddWithValue("@v", value);
                     command.ExecuteNonQuery();
                 }
             }
-            var carousel = new LegacyCarouselDatabase(path, "Screen Name").GetCarousel();
-            Assert.Equal(new[] { "label" }, carousel.Select(c => c.Label));
-            Assert.Equal("url", carousel[0].Url);
+            return path;
         }
     }
 }
