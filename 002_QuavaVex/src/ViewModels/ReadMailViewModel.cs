@@ -1407,7 +1407,7 @@ namespace QuavaVex.ViewModels
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception zipEx)
                 {
                     // Hmm, looks like this wasn't an archive file
                     if (filesUnzipped == 0)
@@ -1422,6 +1422,11 @@ namespace QuavaVex.ViewModels
                             _logger.Error(ex, "Unable to import the attachment file: {0}", importData.importedArchivePath);
                             return;
                         }
+                    }
+                    else
+                    {
+                        _logger.Error(zipEx, "Unable to unpack the attachment archive: {0}", importData.importedArchivePath);
+                        return;
                     }
                 }
                 importData.importedArchivePath = null;
@@ -1438,7 +1443,7 @@ namespace QuavaVex.ViewModels
                 {
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (DisplayedMail.uid == uid)
+                        if (DisplayedMail?.uid == uid)
                         {
                             Database.Instance.WithUserContext((userContext) =>
                             {
@@ -1577,6 +1582,7 @@ namespace QuavaVex.ViewModels
                             }
                             else if ((emailData.adjustmentCode & 8) != 0)
                             {
+                                MailIsReadyToBeUsed(userContext, emailData, folder, MailHeader);
                                 // We already know it isn't on the server, don't go fetch it. 
                                 if (!string.IsNullOrWhiteSpace(emailData.importedArchivePath))
                                 {
@@ -2169,6 +2175,15 @@ namespace QuavaVex.ViewModels
                         DialogHandler.ShowLanravexMessage(Properties.Resources.ErrorSavingMail, Properties.Resources.ErrorSavingMail + ": " + subject);
                     }
                 }
+            }
+            else if (e.Frame.IsMain)
+            {
+                if (PrintableEmailGenerator?.GetBrowser() != null)
+                {
+                    PrintableEmailGenerator.Browser.FrameLoadEnd -= OnPrintableMailLoaded;
+                }
+                IsSaving = false;
+                _logger.Error("Error saving mail because the printable page did not load. Status: {0}", e.HttpStatusCode);
             }
         }
 
