@@ -319,8 +319,8 @@ namespace QuavaVex.ViewModels
                         if (EmailModel.Instance.Signatures.Count < this.MaxSignatureCount)
                         {
                             ResetEditorStyleToDefault();
-                            this.LoadSignature(null);
                             this.NewSignature = true;
+                            this.LoadSignature(null);
                         }
                         else
                         {
@@ -366,7 +366,13 @@ namespace QuavaVex.ViewModels
             }
 
             string newSig = NewSignature ? "False" : "True";
-            this.Address = string.Format(urlFormat, TextFilter.Instance.EncodeUriComponent(this.SignatureContent), newSig);
+            string allData = string.Format(urlFormat, TextFilter.Instance.EncodeUriComponent(this.SignatureContent), newSig);
+            string current_language = Thread.CurrentThread.CurrentUICulture.Name;
+            if (!String.IsNullOrWhiteSpace(current_language) && current_language.ToLower() != "en-us")
+            {
+                allData = allData + "&language=" + current_language;
+            }
+            this.Address = allData;
         }
 
         public bool CanToggleDefaultAndDelete
