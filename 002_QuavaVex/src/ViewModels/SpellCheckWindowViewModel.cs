@@ -232,7 +232,7 @@ namespace QuavaVex.ViewModels {
 			// Replace word for current occurrence
 			ReplaceWord(selectedSpelling);
 			// Try to get next misspelling
-			GetNextMisspelling(false);
+			GetNextMisspelling(true);
 		}
 
 		private void GetNextMisspelling(bool skipCurrentWord = false) {
