@@ -121,23 +121,38 @@ namespace QuavaVex.ViewModels
             if (editor != null && EditorReady)
             {
                 IsSaving = true;
-                string script = "tinyMCE.get('editArea').getContent({ format: 'text' });";
-
-                var response = await editor.MainFrame.EvaluateScriptAsync(script);
-                if (response != null && response.Result != null)
+                try
                 {
-                    string text = response.Result.ToString();
-                    try
+                    string script = "tinyMCE.get('editArea').getContent({ format: 'text' });";
+
+                    var response = await editor.MainFrame.EvaluateScriptAsync(script);
+                    if (response != null && response.Result != null)
                     {
-                        File.WriteAllText(path, text.Replace("\n", Environment.NewLine));
-                        FileName = Path.GetFileName(path);
-                        Title = FileName;
-                    }
-                    catch
-                    {
+                        string text = response.Result.ToString();
+                        try
+                        {
+                            File.WriteAllText(path, text.Replace("\n", Environment.NewLine));
+                            FileName = Path.GetFileName(path);
+                            Title = FileName;
+                        }
+                        catch (Exception e)
+                        {
+                            Logger _logger = LogManager.GetLogger("TextEditorViewModel");
+                            _logger.Error(e, "Error saving text file.");
+                            DialogHandler.ShowLanravexMessage(Resources.Error, e.Message);
+                        }
                     }
                 }
-                IsSaving = false;
+                catch (Exception ex)
+                {
+                    Logger _logger = LogManager.GetLogger("TextEditorViewModel");
+                    _logger.Error(ex, "Error reading editor content for save.");
+                    DialogHandler.ShowLanravexMessage(Resources.Error, ex.Message);
+                }
+                finally
+                {
+                    IsSaving = false;
+                }
             }
         }
 
