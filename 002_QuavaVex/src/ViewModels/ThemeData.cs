@@ -53,6 +53,9 @@ namespace QuavaVex.ViewModels
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex);            
+                        _bitmapImageSource = null;
+                        _ms?.Dispose();
+                        _ms = null;
                     }
                 }
                 return _bitmapImageSource;
@@ -245,18 +248,24 @@ namespace QuavaVex.ViewModels
                         InternalEndDownload();
                         _imgRequest = WebRequestor.Instance.AdjustRequestStateForData(ref inUrl, "", (data, request) =>
                         {                            
-                            var ms = data.GetStream();
-                            if (!request.IsErrored() && ms != null)
+                            try
                             {
-                                using (System.Drawing.Image img = System.Drawing.Image.FromStream(ms))
+                                var ms = data.GetStream();
+                                if (!request.IsErrored() && ms != null)
                                 {
-                                    RawImageToThemeImage(this, img, DownloadInfo);
+                                    using (System.Drawing.Image img = System.Drawing.Image.FromStream(ms))
+                                    {
+                                        RawImageToThemeImage(this, img, DownloadInfo);
+                                    }
                                 }
                             }
-                            GlobalEventHandler.Instance.GetEvent<SettingBusyToggle>().Publish(false);
-                            lock (_imgRequestLock)
+                            finally
                             {
-                                _imgRequest = null;
+                                GlobalEventHandler.Instance.GetEvent<SettingBusyToggle>().Publish(false);
+                                lock (_imgRequestLock)
+                                {
+                                    _imgRequest = null;
+                                }
                             }
                             return true;
                         }, "GET");
