@@ -326,6 +326,12 @@ namespace QuavaVex.Views
             }
         }
 
+        protected override void OnClosed(EventArgs e)
+        {
+            UserAccount.ActiveUserChanged -= UserAccount_ActiveUserChanged;
+            base.OnClosed(e);
+        }
+
         private void InitializeAutoCompleteTextboxes()
         {
             // Each field's suggestion search sees only the address being typed after the last
