@@ -60,16 +60,22 @@ namespace QuavaVex.Views.Debug
             if (_localeIndex > 0 && index == _localeIndex)
             {
                 System.Drawing.Bitmap label = (System.Drawing.Bitmap)Properties.Resources.ResourceManager.GetObject("LocaleLabel");
-                ImagePreviewer.Source = Imaging.CreateBitmapSourceFromHBitmap(label.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty,
+                IntPtr hBitmap = label.GetHbitmap();
+                ImagePreviewer.Source = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty,
                     BitmapSizeOptions.FromWidthAndHeight(label.Width, label.Height));
+                Win32API.DeleteObject(hBitmap);
+                label.Dispose();
                 return;
             }
 
             if (_langIndex > 0 && index == _langIndex)
             {
                 System.Drawing.Bitmap label = (System.Drawing.Bitmap)Properties.Resources.ResourceManager.GetObject("LangLabel");
-                ImagePreviewer.Source = Imaging.CreateBitmapSourceFromHBitmap(label.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty,
+                IntPtr hBitmap = label.GetHbitmap();
+                ImagePreviewer.Source = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty,
                     BitmapSizeOptions.FromWidthAndHeight(label.Width, label.Height));
+                Win32API.DeleteObject(hBitmap);
+                label.Dispose();
                 return;
             }
 
