@@ -319,6 +319,7 @@ namespace QuavaVex.Views
         /// </summary>
         private void AddPublishedFavoritesToUserSet(IEnumerable<IFavoriteItem> publishedFavs, IFavoriteItem dropTarget)
         {
+            publishedFavs = publishedFavs.ToList();
             if (publishedFavs.Any())
             {
                 IEnumerable<IFavoriteItem> copy = null;
@@ -398,6 +399,8 @@ namespace QuavaVex.Views
                 // the user and is not the root, so published folders never receive items.
                 if (targetParent == null || ((targetParent.CreatedByUser == false) && (!targetParent.IsRootFolder)))
                 {
+                    if (TreeViewUtility.FindTreeViewItem(e.OriginalSource as DependencyObject) is TreeViewItem overItem)
+                        TreeViewUtility.SetIsDragging(overItem, false);
                     return;
                 }
 
@@ -431,7 +434,7 @@ namespace QuavaVex.Views
                             MoveFavorites(targetId, targetType, targetElement);
                             //filter out user created favs and add published favs to user set
                             IEnumerable<IFavoriteItem> publishedFavs = this.Model.SelectedItems.Where(f => (f.IsRootFolder == false && f.CreatedByUser == false));
-                            AddPublishedFavoritesToUserSet(publishedFavs, target);
+                            AddPublishedFavoritesToUserSet(publishedFavs, target.Type == FavoriteAssetType.Folder ? target : targetParent);
                         }
                     }
                     else
@@ -707,6 +710,8 @@ namespace QuavaVex.Views
         private void favoritesTreeView_Loaded(object sender, RoutedEventArgs e)
         {
             //select top item
+            if (favoritesTreeView.Items.Count == 0)
+                return;
             TreeViewItem firstItem = favoritesTreeView.ItemContainerGenerator.ContainerFromItem(favoritesTreeView.Items[0]) as TreeViewItem;
             if (firstItem != null)
             {
