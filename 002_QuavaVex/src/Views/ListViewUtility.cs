@@ -121,7 +121,7 @@ namespace QuavaVex.Views
         }
         public static void SetAllowSort(DependencyObject obj, string value)
         {
-            obj.SetValue(AllowSortProperty, value);
+            obj.SetValue(AllowSortProperty, Convert.ToBoolean(value));
         }
 
         private static void OnAllowSortChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
