@@ -229,7 +229,6 @@ namespace QuavaVex.Views
             var copyCommandBinding = new CommandBinding(ApplicationCommands.Copy, OnCopy);
             copyCommandBinding.PreviewCanExecute += copyCommandBinding_PreviewCanExecute;
             copyCommandBinding.PreviewExecuted += copyCommandBinding_PreviewExecuted;
-            CommandManager.RegisterClassCommandBinding(typeof(MailHeaderControl), copyCommandBinding);
             this.CommandBindings.Add(copyCommandBinding);
 
             // The order matters: the toggle is reset first so RefreshMailHeader puts the expanded
@@ -241,6 +240,14 @@ namespace QuavaVex.Views
                     PopulateHeaderTables();
                 };
             Loaded += MailHeaderControl_Loaded;
+            Loaded += (sender, ev) =>
+                {
+                    copyCommandBinding.PreviewCanExecute -= copyCommandBinding_PreviewCanExecute;
+                    copyCommandBinding.PreviewCanExecute += copyCommandBinding_PreviewCanExecute;
+                    copyCommandBinding.PreviewExecuted -= copyCommandBinding_PreviewExecuted;
+                    copyCommandBinding.PreviewExecuted += copyCommandBinding_PreviewExecuted;
+                    RefreshMailHeader();
+                };
             // Detaches the preview copy handlers and empties the document; the tables and rows
             // stay in their fields.
             Unloaded += (sender, ev) =>
