@@ -251,7 +251,10 @@ namespace QuavaVex.Views
 
             // Mirrors the subscriptions made in Loaded and the constructor; OnParentWindowClosed
             // removes the same handlers again when the window closes.
-            Model.PropertyChanged -= Model_PropertyChanged;
+            if (Model != null)
+            {
+                Model.PropertyChanged -= Model_PropertyChanged;
+            }
             inboxData.RowsDeleted -= inboxData_RowsDeleted;
             MailSettings.Instance.PropertyChanged -= OnMailSettingChanged;
         }
@@ -327,6 +330,7 @@ namespace QuavaVex.Views
                     if (hideFolderListLink != null)
                     {
                         hideFolderListLink.Focus();
+                        e.Handled = true;
                         return;
                     }
                         
@@ -372,6 +376,7 @@ namespace QuavaVex.Views
                         if (button != null)
                         {
                             button.Focus();
+                            e.Handled = true;
                         }
                     }
                 }
