@@ -275,22 +275,22 @@ namespace QuavaVex.Views
         {
             if (_lanravex_app_Mutex != null)
             {
-                _lanravex_app_Mutex.ReleaseMutex();
+                try { _lanravex_app_Mutex.ReleaseMutex(); } catch (Exception) { }
             }
 
             if (_lanravex_inst_Mutex != null)
             {
-                _lanravex_inst_Mutex.ReleaseMutex();
+                try { _lanravex_inst_Mutex.ReleaseMutex(); } catch (Exception) { }
             }
 
             if (_lanravex_uninst_Mutex != null)
             {
-                _lanravex_uninst_Mutex.ReleaseMutex();
+                try { _lanravex_uninst_Mutex.ReleaseMutex(); } catch (Exception) { }
             }
 
             if (_lanravex_shutting_down_Mutex != null)
             {
-                _lanravex_shutting_down_Mutex.ReleaseMutex();
+                try { _lanravex_shutting_down_Mutex.ReleaseMutex(); } catch (Exception) { }
             }
         }
         #endregion  Constructors
@@ -1735,7 +1735,12 @@ namespace QuavaVex.Views
                     if (true == result)
                         li.IsChecked = true;
                     else
+                    {
+                        _lanravex_app_Mutex.Dispose();
+                        _lanravex_app_Mutex = null;
+                        li.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
+                    }
                 }
                 catch (System.Threading.AbandonedMutexException) { }
             }
@@ -1774,7 +1779,12 @@ namespace QuavaVex.Views
                     if (true == result)
                         li.IsChecked = true;
                     else
+                    {
+                        _lanravex_inst_Mutex.Dispose();
+                        _lanravex_inst_Mutex = null;
+                        li.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
+                    }
                 }
                 catch (System.Threading.AbandonedMutexException) { }
             }
@@ -1813,7 +1823,12 @@ namespace QuavaVex.Views
                     if (true == result)
                         li.IsChecked = true;
                     else
+                    {
+                        _lanravex_uninst_Mutex.Dispose();
+                        _lanravex_uninst_Mutex = null;
+                        li.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
+                    }
                 }
                 catch (System.Threading.AbandonedMutexException) { }
             }
@@ -1851,7 +1866,12 @@ namespace QuavaVex.Views
                     if (true == result)
                         li.IsChecked = true;
                     else
+                    {
+                        _lanravex_shutting_down_Mutex.Dispose();
+                        _lanravex_shutting_down_Mutex = null;
+                        li.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
+                    }
                 }
                 catch (System.Threading.AbandonedMutexException) { }
             }
