@@ -233,6 +233,7 @@ namespace QuavaVex.Views
                                 // OnBrowserMouseOverBrowserChanged when it closes the popup.
                                 if (ContainsBrowser(qap, out qapBrowser))
                                 {
+                                    qapBrowser.IsMouseOverBrowserChanged -= OnBrowserMouseOverBrowserChanged;
                                     qapBrowser.IsMouseOverBrowserChanged += OnBrowserMouseOverBrowserChanged;
                                 }
                             }
@@ -244,30 +245,27 @@ namespace QuavaVex.Views
 
         /// <summary>
         /// Returns the nearest ancestor Popup, or null when the walk reaches the root. Testing
-        /// starts at the grandparent. Each visual ancestor's logical parent is also checked,
+        /// starts at the element itself. Each visual ancestor's logical parent is also checked,
         /// because content inside a popup sits in a separate visual tree whose chain does not reach
         /// the Popup itself.
         /// </summary>
         private static DependencyObject GetParentPopup(DependencyObject element)
         {
-            DependencyObject parent = VisualTreeHelper.GetParent(element);
+            DependencyObject parent = element;
 
             while (parent != null)
             {
-                parent = VisualTreeHelper.GetParent(parent);
-
                 if (parent is Popup)
                     break;
 
-                if (parent != null)
+                DependencyObject logicalParent = LogicalTreeHelper.GetParent(parent);
+                if (logicalParent is Popup)
                 {
-                    DependencyObject logicalParent = LogicalTreeHelper.GetParent(parent);
-                    if (logicalParent is Popup)
-                    {
-                        parent = logicalParent;
-                        break;
-                    }
+                    parent = logicalParent;
+                    break;
                 }
+
+                parent = VisualTreeHelper.GetParent(parent);
             }
 
             return parent;
