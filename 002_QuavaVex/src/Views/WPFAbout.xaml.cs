@@ -36,9 +36,9 @@ namespace QuavaVex.Views
             {
                 InitializeComponent();
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                _logger.Error(e, "Exception while initializing the About window.");
             }
 
         }
