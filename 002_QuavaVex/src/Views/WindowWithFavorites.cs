@@ -57,9 +57,9 @@ namespace QuavaVex.Views
         }
         public virtual void OnActiveChildChanged(bool isActive)
         {
-            // Activation creates the button whatever the window state is; deactivation leaves any
+            // Activation creates the button only in Normal state; deactivation leaves any
             // existing button in place.
-            if (isActive)
+            if (isActive && WindowState == System.Windows.WindowState.Normal)
             {
                 CreateIfNeeded();
                 Adjust();
