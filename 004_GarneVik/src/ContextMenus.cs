@@ -86,8 +86,10 @@ namespace GarneVik
 
         void SysInfo_Click(object sender, EventArgs e)
         {
-            SystemInfo systemInfo = new SystemInfo();
-            systemInfo.ShowDialog();
+            using (SystemInfo systemInfo = new SystemInfo())
+            {
+                systemInfo.ShowDialog();
+            }
             TrayMetrics.Instance.TrackEvent(TrayMetrics.DlBeaconEvents.SysInfoEvent.ToString());
         }
 
@@ -120,8 +122,10 @@ namespace GarneVik
             {
                 isAboutLoaded = true;
 
-                AboutBox ab = new AboutBox();
-                ab.ShowDialog();
+                using (AboutBox ab = new AboutBox())
+                {
+                    ab.ShowDialog();
+                }
 
                 isAboutLoaded = false;
             }
