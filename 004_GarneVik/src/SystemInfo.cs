@@ -57,22 +57,27 @@ namespace GarneVik
             StringBuilder info = new StringBuilder(string.Empty);
             try
             {
-                ManagementClass managementClass = new ManagementClass(stringIn);
-                ManagementObjectCollection instances = managementClass.GetInstances();
-                PropertyDataCollection properties = managementClass.Properties;
-                foreach (ManagementObject instance in instances)
+                using (ManagementClass managementClass = new ManagementClass(stringIn))
+                using (ManagementObjectCollection instances = managementClass.GetInstances())
                 {
-                    foreach (PropertyData property in properties)
+                    PropertyDataCollection properties = managementClass.Properties;
+                    foreach (ManagementObject instance in instances)
                     {
-                        try
+                        using (instance)
                         {
-                            info.AppendLine(property.Name + ":  " + instance.Properties[property.Name].Value.ToString());
+                            foreach (PropertyData property in properties)
+                            {
+                                try
+                                {
+                                    info.AppendLine(property.Name + ":  " + instance.Properties[property.Name].Value.ToString());
+                                }
+                                catch
+                                {
+                                }
+                            }
                         }
-                        catch
-                        {
-                        }
+                        info.AppendLine();
                     }
-                    info.AppendLine();
                 }
             }
             catch
