@@ -288,7 +288,7 @@ namespace GarneVik
                 if (_timeZoneOffset.Length == 0)
                 {
                     TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-                    _timeZoneOffset = String.Format("{0}{1}", offset.Hours > 0 ? "+" : "-", offset.ToString(@"hh\:mm"));
+                    _timeZoneOffset = String.Format("{0}{1}", offset < TimeSpan.Zero ? "-" : "+", offset.ToString(@"hh\:mm"));
                 }
                 return _timeZoneOffset;
             }
