@@ -93,6 +93,15 @@ namespace GarneVik.Tests
             Assert.EndsWith("&etrg=backgroundPost", beacon);
         }
 
+        // GarneVik.runsettings sets TZ=UTC: a zero offset is sent as +00:00.
+        [Fact]
+        public void TrackEvent_SendsZeroUtcOffsetWithPlusSign()
+        {
+            TrayMetrics.Instance.TrackEvent(TrayMetrics.DlBeaconEvents.LaunchApp.ToString());
+
+            Assert.Contains("&_tzoff=%2B00%3A00&", TestEnv.WaitForBeacon("outcm=Tray_LaunchApp"));
+        }
+
         // The channel comes from the user's registry preference (gm when unset); with nothing installed the
         // forced-update branch runs.
         [Theory]
