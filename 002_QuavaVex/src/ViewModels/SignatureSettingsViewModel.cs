@@ -60,14 +60,13 @@ namespace QuavaVex.ViewModels
                 current_language = string.Empty;
             }
 
-            string allData = string.Format(urlFormat, TextFilter.Instance.EncodeUriComponent(SignatureContent), "True");
-
+            // Kept in the format, so every address the editor is given carries the language.
             if (!String.IsNullOrWhiteSpace(current_language))
             {
-                allData = allData + "&language=" + current_language;
+                urlFormat = urlFormat + "&language=" + current_language;
             }
 
-            this.Address = allData;
+            this.Address = string.Format(urlFormat, TextFilter.Instance.EncodeUriComponent(SignatureContent), "True");
         }
 
         #endregion
@@ -366,13 +365,7 @@ namespace QuavaVex.ViewModels
             }
 
             string newSig = NewSignature ? "False" : "True";
-            string allData = string.Format(urlFormat, TextFilter.Instance.EncodeUriComponent(this.SignatureContent), newSig);
-            string current_language = Thread.CurrentThread.CurrentUICulture.Name;
-            if (!String.IsNullOrWhiteSpace(current_language) && current_language.ToLower() != "en-us")
-            {
-                allData = allData + "&language=" + current_language;
-            }
-            this.Address = allData;
+            this.Address = string.Format(urlFormat, TextFilter.Instance.EncodeUriComponent(this.SignatureContent), newSig);
         }
 
         public bool CanToggleDefaultAndDelete
