@@ -129,25 +129,17 @@ namespace QuavaVex.ViewModels
                     if (response != null && response.Result != null)
                     {
                         string text = response.Result.ToString();
-                        try
-                        {
-                            File.WriteAllText(path, text.Replace("\n", Environment.NewLine));
-                            FileName = Path.GetFileName(path);
-                            Title = FileName;
-                        }
-                        catch (Exception e)
-                        {
-                            Logger _logger = LogManager.GetLogger("TextEditorViewModel");
-                            _logger.Error(e, "Error saving text file.");
-                            DialogHandler.ShowLanravexMessage(Resources.Error, e.Message);
-                        }
+                        File.WriteAllText(path, text.Replace("\n", Environment.NewLine));
+                        FileName = Path.GetFileName(path);
+                        Title = FileName;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception e)
                 {
+                    // Reading the editor's content or writing the file failed.
                     Logger _logger = LogManager.GetLogger("TextEditorViewModel");
-                    _logger.Error(ex, "Error reading editor content for save.");
-                    DialogHandler.ShowLanravexMessage(Resources.Error, ex.Message);
+                    _logger.Error(e, "Error saving text file.");
+                    DialogHandler.ShowLanravexMessage(Resources.Error, e.Message);
                 }
                 finally
                 {
