@@ -18,9 +18,9 @@ namespace QuavaVex.Tests
     // Jobs' response and request handling, run the way JwsSupport, EmailModel and FavoritesHandlerV2 join it.
     public class JobTests
     {
-        // M1: JwsSupport.LoadIndexedFoldersJson reads the folder list, hides INVISIBLE/CHATS and finds the special folders.
+        // JwsSupport.LoadIndexedFoldersJson reads the folder list, hides INVISIBLE/CHATS and finds the special folders.
         [Fact]
-        public void M1_FolderListResponse_SkipsHiddenFoldersAndFindsSpecialOnes()
+        public void FolderListResponse_SkipsHiddenFoldersAndFindsSpecialOnes()
         {
             var json = JObject.Parse(@"{""result"":{""folders"":[
                 {""id"":""1"",""name"":""Inbox"",""types"":[""INBOX""],""unread"":3,""total"":10},
@@ -33,9 +33,9 @@ namespace QuavaVex.Tests
             Assert.Null(JwsReadData.JwsGetFolders(JObject.Parse(@"{""result"":{}}"), "INVISIBLE"));
         }
 
-        // M2: JwsSupport.HandleMessageUpdates turns result.messages into JwsMessageData grouped by folder.
+        // JwsSupport.HandleMessageUpdates turns result.messages into JwsMessageData grouped by folder.
         [Fact]
-        public void M2_MessageUpdates_GiveFolderFlagsSenderAndDate()
+        public void MessageUpdates_GiveFolderFlagsSenderAndDate()
         {
             var json = JObject.Parse(@"{""result"":{""messages"":[
                 {""id"":""m1"",""folder"":{""id"":""1"",""total"":7},""flags"":{""read"":true},
@@ -47,7 +47,7 @@ namespace QuavaVex.Tests
             Assert.Equal(7, JwsReadData.JwsMailFolderCountFromMessageData(json));
         }
 
-        // M11 (rename folder) and other batch responses: a failed sub-request is found by id and its error code read, a missing one counts as 200.
+        // Rename folder and other batch responses: a failed sub-request is found by id and its error code read, a missing one counts as 200.
         [Fact]
         public void Jws_BatchResponse_ErrorsAndHttpCodesPerRequest()
         {
@@ -61,9 +61,9 @@ namespace QuavaVex.Tests
             Assert.Equal("", JwsReadData.JwsGetError(JObject.Parse(@"{""result"":{}}"), "Move"));
         }
 
-        // A1/A6: EmailModel loads Alvavik's contacts-by-rank response; only user-curated contacts enter the address book.
+        // EmailModel loads Alvavik's contacts-by-rank response; only user-curated contacts enter the address book.
         [Fact]
-        public void A1_ContactsByRankResponse_KeepsCuratedContactsWithTheirEndpoints()
+        public void ContactsByRankResponse_KeepsCuratedContactsWithTheirEndpoints()
         {
             var response = JObject.Parse(@"{""total-ranked-contacts-count"":2,""contacts-with-ranks"":[
                 {""id"":""c1"",""is_user_curated"":true,""name"":{""name"":""Ann Lee"",""first_name"":""Ann"",""last_name"":""Lee""},
@@ -82,9 +82,9 @@ namespace QuavaVex.Tests
             Assert.True(Assert.Single(book[1].Emails).Primary);
         }
 
-        // A1/A6: a contact has one primary email: the one typed primary, else the best-scored one.
+        // A contact has one primary email: the one typed primary, else the best-scored one.
         [Fact]
-        public void A1_ContactEmails_OnePrimaryTheTypedOneElseTheBestScored()
+        public void ContactEmails_OnePrimaryTheTypedOneElseTheBestScored()
         {
             var curated = new Contact { id = "c1", endpoints = new List<EndpointWithType> {
                 new EndpointWithType { ep = "smtp:work@example.org", type = "work" }, new EndpointWithType { ep = "smtp:home@example.org", type = "primary" } } }.ConvertToAddressBookData();
@@ -116,10 +116,10 @@ namespace QuavaVex.Tests
             Assert.Equal(("ann@example.org", "quarterly sales report"), (search.from, search.subject));
         }
 
-        // F3: FavoritesHandlerV2 finds a saved folder path in the favorites tree; a missing middle folder gives no match
+        // FavoritesHandlerV2 finds a saved folder path in the favorites tree; a missing middle folder gives no match
         // and its parent as the ancestor to add under, not a like-named folder one level up.
         [Fact]
-        public void F3_FindFolder_StopsAtAMissingMiddleFolder()
+        public void FindFolder_StopsAtAMissingMiddleFolder()
         {
             var news = new FavoriteItem(null, "News", FavoriteAssetType.Folder) { Children = new System.Collections.ObjectModel.ObservableCollection<IFavoriteItem>() };
             news.Children.Add(new FavoriteItem(null, "Sport", FavoriteAssetType.Folder));
@@ -143,9 +143,9 @@ namespace QuavaVex.Tests
         static T Deserialize<T>(object serializer, string json) =>
             (T)serializer.GetType().GetMethods().Single(m => m.Name == "Deserialize" && m.IsGenericMethod).MakeGenericMethod(typeof(T)).Invoke(serializer, new object[] { json });
 
-        // F1: FavoritesHandlerV2.Get reads the favorites tree; success follows the HTTP status.
+        // FavoritesHandlerV2.Get reads the favorites tree; success follows the HTTP status.
         [Fact]
-        public void F1_GetFavoritesResponse_ReadsTreeAndStatus()
+        public void GetFavoritesResponse_ReadsTreeAndStatus()
         {
             var serializer = FavoritesSerializer();
             var response = Deserialize<GetFavoritesResponse>(serializer, @"{""data"":[
@@ -158,9 +158,9 @@ namespace QuavaVex.Tests
             Assert.True(response.Success);
         }
 
-        // F2: FavoritesHandlerV2.Add posts the new favorite with the service's field names and type strings.
+        // FavoritesHandlerV2.Add posts the new favorite with the service's field names and type strings.
         [Fact]
-        public void F2_AddFavoriteRequest_SerializesServiceFields()
+        public void AddFavoriteRequest_SerializesServiceFields()
         {
             var request = new AddFavoriteRequest<string, string, string, string>(FavoriteItem.ConvertTypeEnumToString(FavoriteAssetType.Folder), "News", null, "p1");
             var serializer = FavoritesSerializer();

@@ -32,10 +32,10 @@ namespace QuavaVex.Tests
             return text;
         }
 
-        // M9/M8: moving messages to Spam sends the message ids as the query and the target folder with the spam flag;
+        // Moving messages to Spam sends the message ids as the query and the target folder with the spam flag;
         // a plain move leaves the optional flag out and stays valid JSON.
         [Fact]
-        public void M9_MoveMessages_FillsQueryFolderAndSpamFlag()
+        public void MoveMessages_FillsQueryFolderAndSpamFlag()
         {
             var move = Template("Move messages");
             var parameters = new Dictionary<string, string>
@@ -52,9 +52,9 @@ namespace QuavaVex.Tests
             Assert.Null(JObject.Parse(Fill(move.GetSerializedJsonPayload(), parameters))["message"]["flags"]);
         }
 
-        // M11: renaming a folder goes in a batch whose request id is the one the response reader looks up.
+        // Renaming a folder goes in a batch whose request id is the one the response reader looks up.
         [Fact]
-        public void M11_RenameFolder_BatchCarriesTheIdItsReaderLooksUp()
+        public void RenameFolder_BatchCarriesTheIdItsReaderLooksUp()
         {
             var rename = Template("Rename folder");
             Assert.Equal(("/ws/v3/batch", JwsRequestMethods.POST), (rename.GetBaseUrl(), rename.HttpMethod()));
@@ -66,10 +66,10 @@ namespace QuavaVex.Tests
             Assert.False(JwsReadData.JwsHttpCodeSucceeded(refused, "RenameFolder"));
         }
 
-        // M4: a message sent with attachments goes as parts (the message, then each file); the template keeps its
+        // A message sent with attachments goes as parts (the message, then each file); the template keeps its
         // message payload, so the next send, without attachments, still carries the message.
         [Fact]
-        public void M4_SaveMessage_AttachmentsGoInPartsAndLeaveTheTemplateWhole()
+        public void SaveMessage_AttachmentsGoInPartsAndLeaveTheTemplateWhole()
         {
             var save = Template("Save message");
             var parameters = new Dictionary<string, string> { ["[mailboxId]"] = "mb1", ["[saveMessage]"] = "{\"message\":{\"csid\":\"c1\"}}" };
@@ -82,9 +82,9 @@ namespace QuavaVex.Tests
             Assert.Null(plain["payloadParts"]);
         }
 
-        // M4: a draft saved with no new file keeps the inline images its html still shows and drops the others.
+        // A draft saved with no new file keeps the inline images its html still shows and drops the others.
         [Fact]
-        public void M4_SaveMessage_KeepsShownInlineImagesWithoutNewUploads()
+        public void SaveMessage_KeepsShownInlineImagesWithoutNewUploads()
         {
             var save = new JwsSaveMessage(null, "<p>Hi<img id=\"ii_1\" src=\"cid:ii_1\"></p>");
             var shown = new JwsAttachment { disposition = "inline", contentId = "ii_1" };
@@ -93,10 +93,10 @@ namespace QuavaVex.Tests
             Assert.Equal(new[] { shown }, save.simpleBody.attachments);
         }
 
-        // A1/A4: the contact card and a group's members are fetched by the ids FetchAddress and FetchGroup fill in,
+        // The contact card and a group's members are fetched by the ids FetchAddress and FetchGroup fill in,
         // from the address-book service's paths (which carry "alvavik", so JwsRequestor adds the service's namespace header).
         [Fact]
-        public void A1_ContactAndGroupFetches_FillTheIdsTheirCallersSet()
+        public void ContactAndGroupFetches_FillTheIdsTheirCallersSet()
         {
             var contact = Template("Fetch contact");
             var group = Template("Fetch group");

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace QuavaVex.Tests
 {
-    // M4 spell check: SpellingUtil opens the npm dictionaries that the build copies under Resources\ (SpellingUtil
+    // Spell check: SpellingUtil opens the npm dictionaries that the build copies under Resources\ (SpellingUtil
     // itself reads the cobrand from PrefCache, which needs WPF, so the same files are opened here as it opens them).
     public class SpellingDictionaryTests
     {
@@ -14,7 +14,7 @@ namespace QuavaVex.Tests
         }
 
         [Fact]
-        public void M4_CopiedDictionaries_AcceptOrdinaryWordsAndFlagMisspellings()
+        public void CopiedDictionaries_AcceptOrdinaryWordsAndFlagMisspellings()
         {
             var enUs = Open("en_us.aff", "en_us.dic");
             foreach (var word in new[] { "review", "project", "budget", "Tuesday", "regards" })
