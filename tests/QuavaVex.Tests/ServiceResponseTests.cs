@@ -15,8 +15,8 @@ using Xunit;
 
 namespace QuavaVex.Tests
 {
-    // Jobs' response and request handling, run the way JwsSupport, EmailModel and FavoritesHandlerV2 join it.
-    public class JobTests
+    // The web services' response and request handling, run the way JwsSupport, EmailModel and FavoritesHandlerV2 join it.
+    public class ServiceResponseTests
     {
         // JwsSupport.LoadIndexedFoldersJson reads the folder list, hides INVISIBLE/CHATS and finds the special folders.
         [Fact]
