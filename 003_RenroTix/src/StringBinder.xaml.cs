@@ -16,9 +16,9 @@ namespace RenroTix {
                                                                                     )
         );
         public static void OnPropertyChanged (object sender, System.Windows.DependencyPropertyChangedEventArgs args) {
-            RenroTix.StringBinder value = sender as StringBinder;
-            if (value != null)
-                value.Retry();
+            RenroTix.StringBinder binder = sender as StringBinder;
+            if (binder != null)
+                binder.Retry();
         }
         ///<summary>Changed
         /// Handler called with the current Value.
