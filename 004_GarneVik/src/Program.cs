@@ -155,11 +155,11 @@ namespace GarneVik
             {
                 return;
             }
-            Program.RECT rECT;
-            Program.GetClientRect(windowHandle, out rECT);
-            for (int i = 0; i < rECT.right; i += 5)
+            Program.RECT clientRect;
+            Program.GetClientRect(windowHandle, out clientRect);
+            for (int i = 0; i < clientRect.right; i += 5)
             {
-                for (int j = 0; j < rECT.bottom; j += 5)
+                for (int j = 0; j < clientRect.bottom; j += 5)
                 {
                     Program.SendMessage(windowHandle, 512u, 0, (j << 16) + i);
                 }
