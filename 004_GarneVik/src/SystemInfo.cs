@@ -52,12 +52,12 @@ namespace GarneVik
             return info.ToString();
         }
 
-        private string DeviceInformation(string stringIn)
+        private string DeviceInformation(string wmiClassName)
         {
             StringBuilder info = new StringBuilder(string.Empty);
             try
             {
-                using (ManagementClass managementClass = new ManagementClass(stringIn))
+                using (ManagementClass managementClass = new ManagementClass(wmiClassName))
                 using (ManagementObjectCollection instances = managementClass.GetInstances())
                 {
                     PropertyDataCollection properties = managementClass.Properties;
