@@ -261,7 +261,7 @@ namespace GarneVik
         {
             return
                 String.IsNullOrEmpty(TrayUpdateHandler.CurrentVersion) ||
-                TrayUpdateHandler.CurrentVersion == "11.0.65535" ||
+                TrayUpdateHandler.CurrentVersion == "11.0." + TrayUpdateHandler.DEV_VERSION ||
                 TrayUpdateHandler.ReleaseChannel == "alpha";
         }
 
