@@ -1,9 +1,9 @@
 namespace RenroTix.Properties {
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.FeatureFlagsDesigner.FeatureFlagsSingleFileGenerator", "11.0.0.0")]
-    internal sealed partial class FeatureFlags : global::System.Configuration.ApplicationSettingsBase {
-        private static FeatureFlags defaultInstance = ((FeatureFlags)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new FeatureFlags())));
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "11.0.0.0")]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
         
-        public static FeatureFlags Default {
+        public static Settings Default {
             get {
                 return defaultInstance;
             }
