@@ -237,24 +237,24 @@ namespace QuavaVex.Models
                             }
                             SendAddresses.Add(newSendAddressInfo);
                         }
-                        foreach (var array in data.Identities)
+                        foreach (var identityFields in data.Identities)
                         {
                             var info = new IdentityInfo();
-                            if (array.Length > 0)
+                            if (identityFields.Length > 0)
                             {
-                                info.IdentityName = array[0];
+                                info.IdentityName = identityFields[0];
                             }
-                            if (array.Length > 1)
+                            if (identityFields.Length > 1)
                             {
-                                info.EmailAddress = array[1];
+                                info.EmailAddress = identityFields[1];
                             }
-                            if (array.Length > 2)
+                            if (identityFields.Length > 2)
                             {
-                                info.DisplayFromName = array[2];
+                                info.DisplayFromName = identityFields[2];
                             }
-                            if (array.Length > 3)
+                            if (identityFields.Length > 3)
                             {
-                                info.ProviderName = array[3];
+                                info.ProviderName = identityFields[3];
                             }
                             Identities.Add(info);
                         }
@@ -762,10 +762,10 @@ namespace QuavaVex.Models
 
                         Instance.GetContactAsync(existing.Id, (success, error, contactdetails) =>
                         {
-                            IContact contact2 = contactdetails;
+                            IContact foundContact = contactdetails;
                             if (success && contactdetails != null)
                             {
-                                CommandHandler.Instance.HandleCommand(new CommandData("addressCard") { ContextObject = contact2 });
+                                CommandHandler.Instance.HandleCommand(new CommandData("addressCard") { ContextObject = foundContact });
                             }
                         });
                     }

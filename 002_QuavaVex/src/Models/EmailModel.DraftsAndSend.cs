@@ -128,7 +128,7 @@ namespace QuavaVex.Models
             {
                 GetMessageRequest req = new GetMessageRequest { MessageId = uid, Folder = folder, StripImagesFromUnknownSenders = blockContentsFromUnknonwnSender, StripLinksFromUnknownSenders = blockContentsFromUnknonwnSender };
                 var getRequestJson = req.ToJson();
-                var reqState = JasRequest(getRequestJson, isAutomatic ? AutomaticFlag : String.Empty, (data, obj) =>
+                var reqState = JasRequest(getRequestJson, isAutomatic ? AutomaticFlag : String.Empty, (data, state) =>
                 {
                     var emailData = LoadEmailItemData(data, getRequestJson);
 
@@ -179,7 +179,7 @@ namespace QuavaVex.Models
             }
             else
             {
-                JasRequest(getRequestParam, String.Empty, (streamOrString, obj) =>
+                JasRequest(getRequestParam, String.Empty, (streamOrString, state) =>
                 {
                     var jasMessage = LoadEmailItemData(streamOrString, getRequestParam);
                     PrepareEditableDraft(jasMessage, true);

@@ -166,7 +166,7 @@ namespace QuavaVex.Models
             MailRows result = null;
             GetMessagesRequest request = null;
             int count = 0;
-            int okMails = 0;
+            int unreadCount = 0;
             bool more = false;
             List<EmailAction> allActions = null;
 
@@ -325,12 +325,12 @@ namespace QuavaVex.Models
 
                     if (0 < count)
                     {
-                        foreach (object[] j in result.rows)
+                        foreach (object[] rowValues in result.rows)
                         {
-                            EmailRow rowEntry = new EmailRow(j, request.CacheId);
+                            EmailRow rowEntry = new EmailRow(rowValues, request.CacheId);
                             if (!(rowEntry.IsRead ?? false))
                             {
-                                okMails++;
+                                unreadCount++;
                             }
                             changes.Add(rowEntry);
 
@@ -453,7 +453,7 @@ namespace QuavaVex.Models
                         // Omit when it is a continuation since the counts will not be correct.
                         if (!state.RetryQueryString.Contains("contctx"))
                         {
-                            CheckForListFoldersCountDiscrepancy(request.Folder, count, okMails);
+                            CheckForListFoldersCountDiscrepancy(request.Folder, count, unreadCount);
                         }
 
                         GetMessagesRequest.UpdateRowCacheId();
@@ -470,10 +470,10 @@ namespace QuavaVex.Models
                             state.ContinuationList.RemoveAt(0);
 
 
-                            var ogmer = new GetMessagesRequest(folder, GetMessagesRequest.SortType.Received, Jas.Enums.SortDirection.Descending);
-                            ogmer.DisallowSyncMessages();
+                            var nextFolderRequest = new GetMessagesRequest(folder, GetMessagesRequest.SortType.Received, Jas.Enums.SortDirection.Descending);
+                            nextFolderRequest.DisallowSyncMessages();
 
-                            var handler = ogmer.JasRequest("", new WebRequestDataReader(loadEmailListClearCache));
+                            var handler = nextFolderRequest.JasRequest("", new WebRequestDataReader(loadEmailListClearCache));
 
                             handler.ContinuationList = state.ContinuationList; // Carry on
 
@@ -535,14 +535,14 @@ namespace QuavaVex.Models
                             {
                                 headers = emailRowTable
                                     .Where(row =>
-                                        ((row.StoredFolderName == folderName || row.FolderId == folderId) && !actionTable.Select(t2 => t2.uid).Contains(row.uid))
+                                        ((row.StoredFolderName == folderName || row.FolderId == folderId) && !actionTable.Select(action => action.uid).Contains(row.uid))
                                     );
                             }
                             else
                             {
                                 headers = emailRowTable
                                     .Where(row =>
-                                        (row.FolderId == folderId && !actionTable.Select(t2 => t2.uid).Contains(row.uid))
+                                        (row.FolderId == folderId && !actionTable.Select(action => action.uid).Contains(row.uid))
                                     );
                             }
 

@@ -286,10 +286,10 @@ namespace QuavaVex.Models
                 PrefCache.Instance.DeletePref(EmailModel.FolderIsLoaded + selectedFolder, false);
                 PrefCache.Instance.SetPrefNoStore(EmailModel.AtagNextValidationTimePrefix + selectedFolder, DateTime.Now.Ticks, false); // QA1
 
-                var requestState = new WebRequestDataReader(this.loadEmailListClearCache);
+                var responseHandler = new WebRequestDataReader(this.loadEmailListClearCache);
                 GetMessagesRequest getMessagesInFolder = new GetMessagesRequest(selectedFolder, GetMessagesRequest.SortType.Received, Jas.Enums.SortDirection.Descending);
                 getMessagesInFolder.DisallowSyncMessages();
-                getMessagesInFolder.JasRequest(automatic ? EmailModel.AutomaticFlag : string.Empty, requestState);
+                getMessagesInFolder.JasRequest(automatic ? EmailModel.AutomaticFlag : string.Empty, responseHandler);
                 if (Enums.MailFolderType.Inbox.GetJasType() == selectedFolder)
                 {
                     _inboxRefreshStarted = true;
@@ -357,9 +357,9 @@ namespace QuavaVex.Models
                         this.ResetCachedMessages(_getMessagesInFolder.Folder);
                     }
 
-                    var requestState = new WebRequestDataReader(this.loadEmailList);
+                    var responseHandler = new WebRequestDataReader(this.loadEmailList);
                     GetMessagesRequest getMessagesInFolder = new GetMessagesRequest(folderName, GetMessagesRequest.SortType.Received, Jas.Enums.SortDirection.Descending);
-                    getMessagesInFolder.JasRequest(automatic ? EmailModel.AutomaticFlag : string.Empty, requestState);
+                    getMessagesInFolder.JasRequest(automatic ? EmailModel.AutomaticFlag : string.Empty, responseHandler);
                     if (Enums.MailFolderType.Inbox.GetJasType() == folderName)
                     {
                         _inboxRefreshStarted = true;
@@ -604,7 +604,7 @@ namespace QuavaVex.Models
             }
 
 
-            var t = Task.Run(() =>
+            var searchTask = Task.Run(() =>
             {
                 var database = Database.Instance;
                 var localEmails = (IEnumerable<JwsMessageData>)database.GetAllEmailDataCopy().ToList();
@@ -639,7 +639,7 @@ namespace QuavaVex.Models
                 }
 
             });
-            if (offline) t.Wait();
+            if (offline) searchTask.Wait();
 
         }
 

@@ -218,11 +218,11 @@ namespace QuavaVex.Models
                         {
                             LogError("Unknown JAS Error.  {0}", respnoseStr);
                             TryToTrackWebRequestError("WebRequestUnknownError", request, err);
-                            GetMessagesRequest gmr = request.Context as GetMessagesRequest;
-                            if (gmr != null && !gmr.LastRequestWasSync && !String.IsNullOrEmpty(gmr.Folder))
+                            GetMessagesRequest getMessagesRequest = request.Context as GetMessagesRequest;
+                            if (getMessagesRequest != null && !getMessagesRequest.LastRequestWasSync && !String.IsNullOrEmpty(getMessagesRequest.Folder))
                             {
-                                WipeFolderGetMessageContinuation(gmr.Folder);
-                                SetLastGetMessageListComplete(gmr.Folder);
+                                WipeFolderGetMessageContinuation(getMessagesRequest.Folder);
+                                SetLastGetMessageListComplete(getMessagesRequest.Folder);
                             }
                             applyErrors = true;
                             OnJasErrorCleanupMailboxAndShowErrorIfAppropriate("MailError", request, false);
@@ -359,9 +359,9 @@ namespace QuavaVex.Models
 
         public WebRequestState JasRequest(string jsonWithBrackets, string morePostParameters, WebRequestDataReader responseHandler, List<LocalAttachment> attachments = null, bool needsSyncMessages = false, bool skipErrorHandler = false)
         {
-            WebRequestState wes = new WebRequestState(responseHandler);
+            WebRequestState state = new WebRequestState(responseHandler);
 
-            return JasRequest(jsonWithBrackets, morePostParameters, wes, attachments, needsSyncMessages, skipErrorHandler);
+            return JasRequest(jsonWithBrackets, morePostParameters, state, attachments, needsSyncMessages, skipErrorHandler);
         }
 
         private static DispatcherTimer MakeIdleTimer()
@@ -400,12 +400,12 @@ namespace QuavaVex.Models
             Database.Instance.OpenUser();
             lock (ObservableCollectionManager.MailFolderUpdateLock)
             {
-                Database.Instance.WithUserContext((x) =>
+                Database.Instance.WithUserContext((userContext) =>
                 {
                     if (JwsSupport.UseJwsApi())
                         JwsToFolderColllection.AddOrReplaceAllLocalFolders();
                     else
-                        LocalStoreFolder.LoadLocalFolders(AllMailFolders, x);
+                        LocalStoreFolder.LoadLocalFolders(AllMailFolders, userContext);
                 });
             }
         }

@@ -87,14 +87,14 @@ namespace QuavaVex.Models
                                 {
                                     using (var context = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname, true))
                                     {
-                                        foreach (var temp in data)
+                                        foreach (var emailData in data)
                                         {
                                             if (cancellationSource.IsCancellationRequested)
                                             {
                                                 return;
                                             }
 
-                                            WrapUpSaveMessageAction(move, sourceFolder, destinationPath, success, context, temp, true, temp.subject, temp.uid, cancellationSource.Token);
+                                            WrapUpSaveMessageAction(move, sourceFolder, destinationPath, success, context, emailData, true, emailData.subject, emailData.uid, cancellationSource.Token);
                                         }
 
                                         if (move)
@@ -193,12 +193,12 @@ namespace QuavaVex.Models
 
         public void MoveFolder(MailFolder folder, MailFolderBase newParentFolder)
         {
-            bool move(MailFolderBase f)
+            bool canMove(MailFolderBase f)
             {
                 return f != null && f.Type == MailFolderType.LocalPersonal && f != newParentFolder && f.Parent != newParentFolder;
             }
 
-            var sourceFolder = folder.FindByComparator(move);
+            var sourceFolder = folder.FindByComparator(canMove);
 
             if (sourceFolder != null)
             {
@@ -220,8 +220,8 @@ namespace QuavaVex.Models
                     {
                         if (parentFolder?.IsLocal != true)
                         {
-                            var searchFolder = JwsSupport.Instance.GetFolderId(folderName);
-                            var newFolder = JwsSupport.Instance.GetFolder(searchFolder);
+                            var newFolderId = JwsSupport.Instance.GetFolderId(folderName);
+                            var newFolder = JwsSupport.Instance.GetFolder(newFolderId);
 
                             if (newFolder != null)
                             {
@@ -250,9 +250,9 @@ namespace QuavaVex.Models
                     }
                 },
                 MailFolderType.Personal,
-                (StreamOrString theString, WebRequestState obj) =>
+                (StreamOrString stream, WebRequestState state) =>
             {
-                bool ok = ReadFolderActionResponse(theString, out _, out FolderActionResponse actionResponse);
+                bool ok = ReadFolderActionResponse(stream, out _, out FolderActionResponse actionResponse);
 
                 asynCallback?.Invoke(ok, actionResponse?.Error);
 

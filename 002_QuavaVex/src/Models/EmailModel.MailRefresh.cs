@@ -51,7 +51,7 @@ namespace QuavaVex.Models
                 if (!JwsSupport.UseJwsApi())
                 {
                     _logger.Warn("MailList - RequestRemoteMailFolders for JAS - sending the request.");
-                    JasRequest("[{\"action\":\"ListFolders\",\"tg\":\"\",\"refreshFldrList\":true}]", automatic ? AutomaticFlag : "automatic=false", (msg, obj) =>
+                    JasRequest("[{\"action\":\"ListFolders\",\"tg\":\"\",\"refreshFldrList\":true}]", automatic ? AutomaticFlag : "automatic=false", (msg, state) =>
                     {
                         _needsFullFolderList = false;
                             LoadRemoteMailFolders(folderConvert.ParseMailFolders(msg.GetString()));
@@ -495,19 +495,19 @@ namespace QuavaVex.Models
         {
             lock (this._refreshTimerLock)
             {
-                var dt = this.GetRefreshInterval();
+                var intervalMs = this.GetRefreshInterval();
 
                 if (this._refreshTimer != null) 
                 {
                     this._refreshTimer.Stop();
-                    this._refreshTimer.Interval = dt;
-                    _logger.Info(string.Format("MailList - Mail Refresh Interval adjusted to {0} ms.", dt));
+                    this._refreshTimer.Interval = intervalMs;
+                    _logger.Info(string.Format("MailList - Mail Refresh Interval adjusted to {0} ms.", intervalMs));
                 }
                 else
                 {
-                    this._refreshTimer = new System.Timers.Timer(dt);
+                    this._refreshTimer = new System.Timers.Timer(intervalMs);
                     this._refreshTimer.Elapsed += this.OnTimedMailboxRefresh;
-                    _logger.Warn(string.Format("MailList - Mail Refresh Interval started for {0} ms.", dt));
+                    _logger.Warn(string.Format("MailList - Mail Refresh Interval started for {0} ms.", intervalMs));
                 }
 
                 this._refreshTimer.AutoReset = true;

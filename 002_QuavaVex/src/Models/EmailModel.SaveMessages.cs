@@ -67,10 +67,10 @@ namespace QuavaVex.Models
                         // Already saved locally after send.
                         if (true != EmailLocalFolders.IsSavedLocal(message.id))
                         {
-                            JwsSupport.Instance.GetMessageAndBody(message.id, null, null, (JwsMessageData JwsMessageData) =>
+                            JwsSupport.Instance.GetMessageAndBody(message.id, null, null, (JwsMessageData sentMessage) =>
                             {
                                 // Copy sent message to local sent folder.
-                                EmailLocalFolders.CopyEmailToAutoLocalFolder(null, true, JwsMessageData.id, JwsMessageData);
+                                EmailLocalFolders.CopyEmailToAutoLocalFolder(null, true, sentMessage.id, sentMessage);
                             }, null, false, true, false);
                         }
                     }
@@ -226,22 +226,22 @@ namespace QuavaVex.Models
             {
                 if (asyncCallback != null)
                 {
-                    string result_folder = null;
-                    bool result = SendDraftComplete(uids, out result_folder);
+                    string error = null;
+                    bool result = SendDraftComplete(uids, out error);
 
-                    asyncCallback(result, result_folder);
+                    asyncCallback(result, error);
                 }
                 else
                 {
                     Task<bool> task = new Task<bool>(() =>
                     {
-                        string result_folder = null;
-                        return SendDraftComplete(uids, out result_folder);
+                        string error = null;
+                        return SendDraftComplete(uids, out error);
                     });
 
-                    task.ContinueWith((Task toast_show) =>
+                    task.ContinueWith((Task failedTask) =>
                     {
-                        ShowErrorMessage(toast_show);
+                        ShowErrorMessage(failedTask);
                     }, TaskContinuationOptions.OnlyOnFaulted);
 
                     task.Start();
@@ -251,11 +251,11 @@ namespace QuavaVex.Models
 
         public void ForwardMessage(string folder, Action<bool> callback, params string[] uids)
         {
-            string uri = MessageActionRequest.CreateForwardRequest(folder, uids).ToJson();
-            JasRequest(uri, string.Empty, new WebRequestDataReader((StreamOrString stream, WebRequestState obj) =>
+            string requestJson = MessageActionRequest.CreateForwardRequest(folder, uids).ToJson();
+            JasRequest(requestJson, string.Empty, new WebRequestDataReader((StreamOrString stream, WebRequestState state) =>
             {
-                string redirectedUri; MessageActionResponse response;
-                bool success = ReadMessageActionResponse(stream, out redirectedUri, out response);
+                string responseText; MessageActionResponse response;
+                bool success = ReadMessageActionResponse(stream, out responseText, out response);
 
                 if (!success)
                 {

@@ -15,9 +15,9 @@ namespace QuavaVex.Models
         {
             if (message.ComposeOption == ComposeMailOption.Forward || message.ComposeOption == ComposeMailOption.Reply || message.ComposeOption == ComposeMailOption.ReplyAll)
             {
-                string str;
+                string responseText;
                 SendMessageResponse sendMessageResponse;
-                ReadSendMessageResponse(resp, out sendMessageResponse, out str, null);
+                ReadSendMessageResponse(resp, out sendMessageResponse, out responseText, null);
                 if (sendMessageResponse != null && (sendMessageResponse.ErrCode?.Contains("ERR604", StringComparison.InvariantCultureIgnoreCase)).GetValueOrDefault())
                 {
                     dynamic encodedParentMessageId = WebUtility.UrlEncode(sendMessage?.ParentMessageID ?? "");
@@ -47,17 +47,17 @@ namespace QuavaVex.Models
 
         private string GetSendErrorMessage(SendMessageResponse sendResponse, WebRequestState requestState, bool saveOperation = false, int? numberOfRecipients = null)
         {
-            string text = string.Empty;
+            string errorMessage = string.Empty;
             if (requestState != null && requestState.IsErrored())
             {
                 if (saveOperation)
                 {
-                    text = Resources.MailErrorSaveMail;
+                    errorMessage = Resources.MailErrorSaveMail;
                     logger.Error("Error saving mail on host - {0}", string.Format(Resources.ErrorSendMailHttpErrorStringFormat, (int)requestState.StatusCode, requestState.StatusDescription ?? requestState.StatusCode.ToString()));
                 }
                 else
                 {
-                    text = Resources.MailErrorSendMail;
+                    errorMessage = Resources.MailErrorSendMail;
                     logger.Error("Error sending mail - {0}", string.Format(Resources.ErrorSendMailHttpErrorStringFormat, (int)requestState.StatusCode, requestState.StatusDescription ?? requestState.StatusCode.ToString()));
                 }
             }
@@ -65,34 +65,34 @@ namespace QuavaVex.Models
             {
                 if (sendResponse.AttachTooLarge)
                 {
-                    text = string.Format(Resources.ErrorAttachmentTooLargeStringFormat, AttachmentLimitInMB);
+                    errorMessage = string.Format(Resources.ErrorAttachmentTooLargeStringFormat, AttachmentLimitInMB);
                 }
                 else if (sendResponse.AttachmentFailure)
                 {
-                    text = Resources.ErrorAttachmentFailure;
+                    errorMessage = Resources.ErrorAttachmentFailure;
                 }
                 else if (!string.IsNullOrWhiteSpace(sendResponse.Error))
                 {
-                    text = TextFilter.Instance.HtmlToText(sendResponse.Error);
+                    errorMessage = TextFilter.Instance.HtmlToText(sendResponse.Error);
                 }
                 else if (string.Compare(sendResponse.ErrCode, "ERR5122", ignoreCase: true) == 0)
                 {
-                    text = Resources.ErrorTooManyRecipientsForThisMail;
+                    errorMessage = Resources.ErrorTooManyRecipientsForThisMail;
                 }
                 else if (saveOperation && numberOfRecipients >= 100 && string.Compare(sendResponse.ErrCode, "ERR3", ignoreCase: true) == 0)
                 {
-                    text = Resources.ErrorTooManyRecipientsForThisMail;
+                    errorMessage = Resources.ErrorTooManyRecipientsForThisMail;
                 }
                 else
                 {
-                    text = string.Format(Resources.ErrorGenericSendMailErrorStringFormat, sendResponse.ErrCode);
+                    errorMessage = string.Format(Resources.ErrorGenericSendMailErrorStringFormat, sendResponse.ErrCode);
                 }
             }
             else
             {
-                text = Resources.ErrorMailNotAvailable;
+                errorMessage = Resources.ErrorMailNotAvailable;
             }
-            return text;
+            return errorMessage;
         }
     }
 }

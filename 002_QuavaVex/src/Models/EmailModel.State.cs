@@ -363,11 +363,11 @@ namespace QuavaVex.Models
                                 AddressBookEmailTypeaheads.Add(c.PrimaryEmail);
                             }
 
-                            foreach (EmailEntry ee in c.Emails)
+                            foreach (EmailEntry email in c.Emails)
                             {
-                                if (ee.Value != c.PrimaryEmail)
+                                if (email.Value != c.PrimaryEmail)
                                 {
-                                    AddressBookEmailTypeaheads.Add(ee.Value);
+                                    AddressBookEmailTypeaheads.Add(email.Value);
                                 }
                             }
                         }

@@ -126,7 +126,7 @@ namespace QuavaVex.Models
 							if (!rows.Any())
 								return;
 
-							GetMessageRequest gmr = new GetMessageRequest();
+							GetMessageRequest getMessageRequest = new GetMessageRequest();
 
 							bool sawHardFailure = false;
 
@@ -164,9 +164,9 @@ namespace QuavaVex.Models
 										{
 											var response = state.Request.GetResponse();
 											state.StatusCode = response is HttpWebResponse httpResponse ? httpResponse.StatusCode : HttpStatusCode.OK;
-											StreamOrString ra = new StreamOrString(response.GetResponseStream());
+											StreamOrString responseStream = new StreamOrString(response.GetResponseStream());
 											sawHardFailure = state.IsErrored();
-											eData = LoadEmailItemData(ra, requestJson);
+											eData = LoadEmailItemData(responseStream, requestJson);
 										}
 										catch (Exception ex)
 										{
@@ -414,25 +414,25 @@ namespace QuavaVex.Models
 			int failureBits = 0;
 			totalDelta = 0;
 			unreadDelta = 0;
-			MailFolder foundF = null;
+			MailFolder foundFolder = null;
 			lock (QuavaVex.Util.ObservableCollectionManager.MailFolderUpdateLock) // SelectMany iterates the original enumeratiors, so lock them while iterating.
 			{
-				foundF = AllMailFolders.SelectManyNested(f => f.SubFolders).FirstOrDefault(f => !f.IsLocal && f.Path == folder) as MailFolder;
+				foundFolder = AllMailFolders.SelectManyNested(f => f.SubFolders).FirstOrDefault(f => !f.IsLocal && f.Path == folder) as MailFolder;
 			}
-			if (foundF != null && !foundF.IsLocal)
+			if (foundFolder != null && !foundFolder.IsLocal)
 			{
 				var result = Database.Instance.QuerySingleValue(false, "SELECT COUNT(*) FROM emailList WHERE folder = @p0;", "@p", folder);
 				int counted = Convert.ToInt32(result);
 				result = Database.Instance.QuerySingleValue(false, "SELECT COUNT(*) FROM emailList WHERE (folder = @p0 AND isRead = 0);", "@p", folder);
 				int unread = Convert.ToInt32(result);
 				var failureAmount = PrefCache.Instance.GetPref("TestConfig.EMAIL.Count.Failure.Amount", 0L);
-				totalDelta = foundF.TotalMessageCount + (int)failureAmount - counted;
-				unreadDelta = foundF.UnreadMessageCount - unread;
+				totalDelta = foundFolder.TotalMessageCount + (int)failureAmount - counted;
+				unreadDelta = foundFolder.UnreadMessageCount - unread;
 				// if total or unread don't match AND it's not a draft folder
-				if ((foundF.TotalMessageCount + (int)failureAmount != counted) || (foundF.Type != MailFolderType.Drafts && foundF.UnreadMessageCount != unread))
+				if ((foundFolder.TotalMessageCount + (int)failureAmount != counted) || (foundFolder.Type != MailFolderType.Drafts && foundFolder.UnreadMessageCount != unread))
 				{
 					failureBits |= (int)EMailSyncTestFailureReasons.COUNTS_OUT_OF_SYNC;
-					if (foundF.Type != MailFolderType.Drafts && Math.Abs(unreadDelta) * 2 > foundF.UnreadMessageCount)
+					if (foundFolder.Type != MailFolderType.Drafts && Math.Abs(unreadDelta) * 2 > foundFolder.UnreadMessageCount)
 						failureBits |= (int)EMailSyncTestFailureReasons.COUNTS_WORSE_THAN_50;
 
 
