@@ -284,7 +284,7 @@ namespace QuavaVex.Models
             {
                 SetRefreshStateForFolder(selectedFolder, true);
                 PrefCache.Instance.DeletePref(EmailModel.FolderIsLoaded + selectedFolder, false);
-                PrefCache.Instance.SetPrefNoStore(EmailModel.AtagNextValidationTimePrefix + selectedFolder, DateTime.Now.Ticks, false); // QA1
+                PrefCache.Instance.SetPrefNoStore(EmailModel.AtagNextValidationTimePrefix + selectedFolder, DateTime.Now.Ticks, false);
 
                 var responseHandler = new WebRequestDataReader(this.loadEmailListClearCache);
                 GetMessagesRequest getMessagesInFolder = new GetMessagesRequest(selectedFolder, GetMessagesRequest.SortType.Received, Jas.Enums.SortDirection.Descending);
@@ -348,7 +348,7 @@ namespace QuavaVex.Models
                         this.DropPendingMailRequests();
                     }
 
-                    // QS12 do not make any JAS requests if the email account is not set up.  we need an authtoken and email address.
+                    // Do not make any JAS requests if the email account is not set up.  we need an authtoken and email address.
                     if (string.IsNullOrWhiteSpace(folderName) || string.IsNullOrWhiteSpace(UserAccount.Active.OnLineRefreshToken))
                         return;
 
@@ -396,7 +396,7 @@ namespace QuavaVex.Models
         {
             using (new Util.Profiler("EmailModel.ContinueEmailRequest"))
             {
-                // QS12 do not make any JAS requests if the email account is not set up.  we need an authtoken and email address.
+                // Do not make any JAS requests if the email account is not set up.  we need an authtoken and email address.
                 if (string.IsNullOrWhiteSpace(requestMore.Folder) || string.IsNullOrWhiteSpace(UserAccount.Active.OnLineRefreshToken))
                     return;
 
@@ -448,7 +448,6 @@ namespace QuavaVex.Models
                             this.DropPendingMailRequests();
                         }
 
-                        // QSR6
                         string jasKeyword = (Enums.EmailSearchFilter.EmailAll == filter) ? keyword : ("*" + keyword + "*");
 
                         GetMessagesRequest request = new GetMessagesRequest(null, GetMessagesRequest.SortType.Received, Jas.Enums.SortDirection.Descending)
