@@ -481,7 +481,7 @@ namespace QuavaVex.Models
 
                 if (state.IsErrored() && state.JwsErrorNum != default(int)) // Error
                 {
-                    if (4001 == state.JwsErrorNum) // mail missing data;
+                    if (JwsSupport.REQUEST_NOT_UNDERSTOOD == state.JwsErrorNum) // mail missing data;
                     {
                         err = QuavaVex.Properties.Resources.ErrorSendMailMissingData;
                     }

@@ -188,7 +188,7 @@ namespace QuavaVex.Models
 
                     if (Application.Current != null)
                     {
-                        more = true == result?.more && 999 == result?.rows?.Count && !string.IsNullOrEmpty(result?.contctx);
+                        more = true == result?.more && GetMessagesRequest.MAX_CHANGE_LIMIT == result?.rows?.Count && !string.IsNullOrEmpty(result?.contctx);
                     }
                     else
                     {
@@ -310,7 +310,7 @@ namespace QuavaVex.Models
                     request.Contctx = null;
                 }
 
-                var changes = new List<EmailRow>(999);
+                var changes = new List<EmailRow>(GetMessagesRequest.MAX_CHANGE_LIMIT);
 
                 var deleted = result.deletedMessageIds;
 

@@ -47,7 +47,7 @@ namespace QuavaVex.Models
 
                         if (!sentSuccessfully && drafts.Count() == 1)
                         {
-                            if (4001 == state.JwsErrorNum)
+                            if (JwsSupport.REQUEST_NOT_UNDERSTOOD == state.JwsErrorNum)
                             {
                                 JwsRequestor.Instance.ShowErrorMessage(state, Resources.ErrorSendMailMissingData);
                             }
