@@ -424,7 +424,7 @@ namespace QuavaVex.Models
 
                 _logger.Info("TimerEventsPerUpdate SlowRefreshRate - _timerEventsPerUpdate set to:{0}", this._timerEventsPerUpdate);
                 // Throttle for 4.5 times the current update period.
-                this._refreshThrottleCooldown = DateTime.Now.AddMilliseconds((this._refreshMs * (long)this._timerEventsPerUpdate * 9) >> 1);
+                this._refreshThrottleCooldown = DateTime.Now.AddMilliseconds((this._refreshMs * this._timerEventsPerUpdate * 9) >> 1);
 
                 if (prevTimerEventsPerUpdate < this._timerEventsPerUpdate)
                 {
@@ -710,7 +710,7 @@ namespace QuavaVex.Models
                         // We need this only if we didn't unrestrict to minimum
                         if (this._timerEventsPerUpdate > restriction)
                         {
-                            this._refreshThrottleCooldown = current.AddMilliseconds((this._refreshMs * (long)this._timerEventsPerUpdate * 9) >> 1);
+                            this._refreshThrottleCooldown = current.AddMilliseconds((this._refreshMs * this._timerEventsPerUpdate * 9) >> 1);
                         }
                         else
                         {
