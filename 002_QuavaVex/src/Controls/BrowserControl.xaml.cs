@@ -377,7 +377,7 @@ namespace QuavaVex.Controls
                 {
                     if (this.ForwardKeyDownEvent)
                     {
-                        var keyEvent = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromDependencyObject(winFormsHost), 0, KeyInterop.KeyFromVirtualKey((int)windowsKeyCode))
+                        var keyEvent = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromDependencyObject(winFormsHost), 0, KeyInterop.KeyFromVirtualKey(windowsKeyCode))
                         {
                             RoutedEvent = UIElement.KeyDownEvent,
                         };

@@ -1110,8 +1110,8 @@ namespace QuavaVex.Controls {
             }
 
             private void MakeColorTransparent(IntPtr hwnd, System.Drawing.Color key) {
-                Win32API.SetWindowLong(hwnd, (int)Win32API.GWL_EXSTYLE,
-                    Win32API.GetWindowLong(hwnd, (int)Win32API.GWL_EXSTYLE)
+                Win32API.SetWindowLong(hwnd, Win32API.GWL_EXSTYLE,
+                    Win32API.GetWindowLong(hwnd, Win32API.GWL_EXSTYLE)
                     | Win32API.WS_EX_LAYERED);
                 Marshal.GetLastWin32Error();
                 int refColor = ColorTranslator.ToWin32(key);

@@ -115,7 +115,7 @@ namespace QuavaVex.ExtensionMethods
                     return attr.Value;
                 }
             }
-            return returnNull ? (string)null : string.Empty;
+            return returnNull ? null : string.Empty;
         }
 
         /// <summary>
