@@ -689,7 +689,7 @@ namespace QuavaVex.Controls
                         }
                         else
                         {
-                            deltaWidth = -481;
+                            deltaWidth = -AIMRightAdjustment;
                         }
                     }
                     System.Windows.Window win = System.Windows.Window.GetWindow(Ctrl);

@@ -802,9 +802,9 @@ namespace QuavaVex.Controls
                                 {
                                     switch (message.Msg)
                                     {
-                                        case 0x0021: // 33 WM_MOUSEACTIVATE
+                                        case Win32API.WM_MOUSEACTIVATE: // 33 WM_MOUSEACTIVATE
                                             // posted asynchronously as WM_NCLBUTTONDOWN (161)
-                                            Win32API.PostMessage(message.WParam, 161u, IntPtr.Zero, IntPtr.Zero);
+                                            Win32API.PostMessage(message.WParam, Win32API.WM_NCLBUTTONDOWN, IntPtr.Zero, IntPtr.Zero);
                                             break;
                                         case 0x020A: // 522
                                             if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl))
@@ -838,7 +838,7 @@ namespace QuavaVex.Controls
                                 {
                                     switch (message.Msg)
                                     {
-                                        case 0x0100: // 256 keydown
+                                        case WM_KEYDOWN: // 256 keydown
                                             int keycode = message.WParam.ToInt32();
                                             _logger.Info("UserGesture -  keycode: 0X{0X2}", keycode);
                                             if (VK_RETURN == keycode || VK_SPACE == keycode)// hold in for 'return', hold in for 'space'    
@@ -846,7 +846,7 @@ namespace QuavaVex.Controls
                                                 SetUserActionTime(isMouse: false);
                                             }
                                             break;
-                                        case 0x0101: // 257 keyup
+                                        case WM_KEYUP: // 257 keyup
                                             int keycode1 = message.WParam.ToInt32();
                                             _logger.Info("UserGesture -  keycode: 0X{0X2}", keycode1);
                                             if (VK_RETURN == keycode1 || VK_SPACE == keycode1)// hold in for 'return', hold in for 'space'    

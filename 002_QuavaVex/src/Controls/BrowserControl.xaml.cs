@@ -236,7 +236,7 @@ namespace QuavaVex.Controls
             if (type == KeyType.RawKeyDown)
             {
                 previousKeyDownAlt = false;
-                if (windowsKeyCode == 0x09 && (modifiers & CefEventFlags.ControlDown) != 0)
+                if (windowsKeyCode == VK_TAB && (modifiers & CefEventFlags.ControlDown) != 0)
                 {
                     //ctrl+tab
                     var forward = !Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift);
