@@ -323,7 +323,7 @@ namespace QuavaVex
                     {
                     }
 
-                    var xyz = new WebRequestJsonReader((JObject jsonObj, WebRequestState state) =>
+                    var responseReader = new WebRequestJsonReader((JObject jsonObj, WebRequestState state) =>
                     {
                         JwsSupport.Instance.SetMessageModSeq(jsonObj, null, nameof(this.Request_Click));
 
@@ -340,7 +340,7 @@ namespace QuavaVex
 
                         return true;
                     });
-                    JwsRequestor.Instance.MailRequest(request, xyz, false, true, substParams, null, null,
+                    JwsRequestor.Instance.MailRequest(request, responseReader, false, true, substParams, null, null,
                         mailTestUrl.Text);
                 }
             }

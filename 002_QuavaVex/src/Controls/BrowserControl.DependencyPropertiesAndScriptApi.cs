@@ -632,19 +632,19 @@ namespace QuavaVex.Controls
                     System.Windows.Window win = System.Windows.Window.GetWindow(Ctrl);
                     if (win != null)
                     {
-                        double xt = (win.ActualHeight - Ctrl.ActualHeight);
-                        double yt = (win.ActualWidth - Ctrl.ActualWidth);
+                        double heightOutsideControl = (win.ActualHeight - Ctrl.ActualHeight);
+                        double widthOutsideControl = (win.ActualWidth - Ctrl.ActualWidth);
 
                         var pt = FromDeviceCoords(win, width, height);
 
-                        pt.X += yt;
+                        pt.X += widthOutsideControl;
 
                         if (pt.X > 0)
                         {
                             win.Width = pt.X;
                         }
 
-                        pt.Y += xt;
+                        pt.Y += heightOutsideControl;
 
                         if (pt.Y > 0)
                         {

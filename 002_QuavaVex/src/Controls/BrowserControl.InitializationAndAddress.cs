@@ -847,9 +847,9 @@ namespace QuavaVex.Controls
                                             }
                                             break;
                                         case WM_KEYUP: // 257 keyup
-                                            int keycode1 = message.WParam.ToInt32();
-                                            _logger.Info("UserGesture -  keycode: 0X{0X2}", keycode1);
-                                            if (VK_RETURN == keycode1 || VK_SPACE == keycode1)// hold in for 'return', hold in for 'space'    
+                                            int keyUpCode = message.WParam.ToInt32();
+                                            _logger.Info("UserGesture -  keycode: 0X{0X2}", keyUpCode);
+                                            if (VK_RETURN == keyUpCode || VK_SPACE == keyUpCode)// hold in for 'return', hold in for 'space'    
                                             {
                                                 SetUserActionTime(isMouse: false);
                                             }

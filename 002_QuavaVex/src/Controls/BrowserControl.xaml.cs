@@ -593,10 +593,10 @@ namespace QuavaVex.Controls
             {
                 if (UserAccount.Active.IsSignedIn == true)
                 {
-                    var somethingIn = new Uri(url.Split('?')[0]);
-                    var realDomain = "." + somethingIn.DnsSafeHost.ToLower();
+                    var urlUri = new Uri(url.Split('?')[0]);
+                    var realDomain = "." + urlUri.DnsSafeHost.ToLower();
 
-                    ret = IsDomainPopupAllowed(somethingIn.DnsSafeHost);
+                    ret = IsDomainPopupAllowed(urlUri.DnsSafeHost);
                 }
                 else
                 {

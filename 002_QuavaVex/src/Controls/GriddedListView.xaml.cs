@@ -815,9 +815,9 @@ namespace QuavaVex.Controls
                 {
                     item.Visibility = count == 1 ? Visibility.Visible : Visibility.Collapsed;
                 }
-                if (menu.Items[3] is MenuItem item2)
+                if (menu.Items[3] is MenuItem item3)
                 {
-                    item2.Visibility = count == 1 ? Visibility.Visible : Visibility.Collapsed;
+                    item3.Visibility = count == 1 ? Visibility.Visible : Visibility.Collapsed;
                 }
                 if (menu.Items[0] is MenuItem item0)
                 {

@@ -196,11 +196,11 @@ namespace QuavaVex.ExtensionMethods
                 string result = "";
                 try
                 {
-                    var obj = new System.Runtime.Serialization.Json.DataContractJsonSerializer(
+                    var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(
                         data.GetType(),
                         new System.Runtime.Serialization.Json.DataContractJsonSerializerSettings() { SerializeReadOnlyTypes = true, UseSimpleDictionaryFormat = true });
 
-                    obj.WriteObject(stream, data);
+                    serializer.WriteObject(stream, data);
 
                     stream.Seek(0, SeekOrigin.Begin);
 
