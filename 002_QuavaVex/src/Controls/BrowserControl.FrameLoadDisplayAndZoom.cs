@@ -684,8 +684,7 @@ findPwAndNameIntervalId = setInterval(findPwAndName, 1000);
                 _browser.GetZoomLevelAsync();
                 var zoomLevel = _browser.GetZoomLevelAsync();
                 zoomLevel.Wait();
-                var zoomPct = GetZoomPercentageFromLevel(zoomLevel.Result);
-                return zoomPct;
+                return GetZoomPercentageFromLevel(zoomLevel.Result);
             }
 
             return 100;

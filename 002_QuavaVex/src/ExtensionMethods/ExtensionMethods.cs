@@ -2028,8 +2028,7 @@ namespace QuavaVex.ExtensionMethods
         /// <returns></returns>
         public static T[] ToIEnumerable<T>(this T input)
         {
-            var retVal = new T[] { input };
-            return retVal;
+            return new T[] { input };
         }
 
         public static T[] CreateArray<T>(int length) where T : new()
