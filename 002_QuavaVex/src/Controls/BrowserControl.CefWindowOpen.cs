@@ -135,7 +135,6 @@ namespace QuavaVex.Controls
             {
                 if ((Ctrl?.AllowQuavaVexOpen).GetValueOrDefault() || !String.IsNullOrEmpty(windowClassName))
                 {
-                    //INSP-510
                     //Fix Exception caused by an '/' prefix to our URL param
                     if (Ctrl != null && !String.IsNullOrEmpty(inUrl) && '/' == inUrl[0])
                     {
@@ -355,7 +354,6 @@ namespace QuavaVex.Controls
                     return;
                 }
 
-                //INSP-472
                 var browser = GetBrowserControl(); //Must invoke here before moving to another thread
                 // When the control is null, nothing is queued.
                 browser?.Dispatcher?.BeginInvoke(new Action(() => { InternalQuavaVexOpen(inUrl, name, specs, browser, null); }));

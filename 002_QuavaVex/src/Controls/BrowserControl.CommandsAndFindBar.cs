@@ -290,7 +290,7 @@ namespace QuavaVex.Controls
         {
             if (_browser != null && BrowserIsReady())
             {
-                //ZO-10618 - Clipboard fails to update.   Sleeping the thread to help copy occur.
+                //Clipboard fails to update.   Sleeping the thread to help copy occur.
                 Thread.Sleep(1);
                 _browser.Cut();
             }

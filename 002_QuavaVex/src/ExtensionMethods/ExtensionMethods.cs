@@ -59,7 +59,7 @@ namespace QuavaVex.ExtensionMethods
         private static Regex domainApprovedForAuthToken = new Regex(@"^https://[-.a-z0-9]+\.(lanravex|oath|yahoo)\.com(:|/|\?|$)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// DATT-966 Credit: https://stackoverflow.com/questions/1047218/enum-with-string-values-in-c-sharp
+        /// Credit: https://stackoverflow.com/questions/1047218/enum-with-string-values-in-c-sharp
         /// Retrieve the value of an enum attribute, specified by type.
         /// </summary>
         /// <typeparam name="T">The attribute type.</typeparam>
@@ -71,7 +71,7 @@ namespace QuavaVex.ExtensionMethods
         }
 
         /// <summary>
-        /// DATT-966 Credit: https://stackoverflow.com/questions/1047218/enum-with-string-values-in-c-sharp
+        /// Credit: https://stackoverflow.com/questions/1047218/enum-with-string-values-in-c-sharp
         /// Retrieve a collection of attributes, specified by type.
         /// </summary>
         /// <typeparam name="T">The attribute type.</typeparam>
@@ -424,7 +424,7 @@ namespace QuavaVex.ExtensionMethods
 
         }
 
-        //DATT-1720 -- Ids shorter than 20 characters are old LANRAVEX screen names rather than JWS mailbox Ids
+        //Ids shorter than 20 characters are old LANRAVEX screen names rather than JWS mailbox Ids
         public static bool UidIsOldLanravex(this string uid)
         {
             return 20 > uid.Length;
@@ -566,7 +566,7 @@ namespace QuavaVex.ExtensionMethods
         /// <param name="attachmentsToUpload"></param>
         public static void UpdateJwsInlineImages(this JwsSaveMessage messageData, List<LocalAttachment> attachmentsToUpload)
         {
-            //DATT-2079 - We now always save html if it has images OR we have anything to remove, so we need to check two conditions.
+            //We now always save html if it has images OR we have anything to remove, so we need to check two conditions.
             if (string.IsNullOrEmpty(messageData?.simpleBody?.html)) return;
             if (!(messageData?.simpleBody?.attachments?.Any() == true || attachmentsToUpload?.Any() == true))
                 return;
@@ -594,7 +594,7 @@ namespace QuavaVex.ExtensionMethods
             // Get Inline images from message and update contentIds
             if (imagesToRemoveFromHtmlDoc.Any() || existingImagesToRemoveFromSimpleBody?.Any() == true)
             {
-                // DATT-2116 ticket mentions that this should use fileName but we should probably use embeddedImageSource or path instead
+                // the request was to use fileName but we should probably use embeddedImageSource or path instead
                 messageData.simpleBody.html = TextFilter.Instance.TraverseHtmlNodes(messageData?.simpleBody?.html, (Action<HtmlNode>)(imgNode =>
                 {
                     try
@@ -611,7 +611,7 @@ namespace QuavaVex.ExtensionMethods
                         }
                         else
                         {
-                            // DATT-2356  so many images start off looking like this it stops if it doesn't find the mid starts to look for pid.
+                            // so many images start off looking like this it stops if it doesn't find the mid starts to look for pid.
                             // try finding JWS zip mid and pid from src param
                             // ex: xxxxxx messages/@id==37162_1700219412241191371/body;parts/@id==1;mime-type==text%2Fhtml xxxxx
 
@@ -622,7 +622,7 @@ namespace QuavaVex.ExtensionMethods
                             }
                             else
                             {
-                                // DATT-2116 It's possible that the img id doesn't EXACTLY match what used in SAVE. 
+                                // It's possible that the img id doesn't EXACTLY match what used in SAVE. 
                                 // (the file can be inserted twice and the id would need to be unique)
 
                                 // Try to remove based on imgNode ID
@@ -1163,7 +1163,7 @@ namespace QuavaVex.ExtensionMethods
         }
 
         /// <summary>
-        /// DATT-735 -- determine if this is a type of folder where the mail is outgoing.
+        /// determine if this is a type of folder where the mail is outgoing.
         /// </summary>
         /// <param name="folderType"></param>
         /// <returns></returns>
@@ -1257,7 +1257,7 @@ namespace QuavaVex.ExtensionMethods
         }
 
         /// <summary>
-        /// DATT-1840 -- https://stackoverflow.com/questions/17923099/wpftoolkit-datagrid-horizontalscrollbar
+        /// https://stackoverflow.com/questions/17923099/wpftoolkit-datagrid-horizontalscrollbar
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="depObj"></param>
@@ -1282,7 +1282,7 @@ namespace QuavaVex.ExtensionMethods
             }
         }
 
-        //DATT-1653 The Email client should handle correct display of the time to the user via TO STRING
+        //The Email client should handle correct display of the time to the user via TO STRING
         public static string ToLocalTimeAndTimeZone(this DateTime date)
         {
             string timeZone = (TimeZoneInfo.Local.IsDaylightSavingTime(date.ToLocalTime())) ? TimeZoneInfo.Local.DaylightName : TimeZoneInfo.Local.StandardName;
@@ -1963,7 +1963,7 @@ namespace QuavaVex.ExtensionMethods
 
         public static bool Equivalent(this Brush brushA, Brush brushB)
         {
-            // DATT-2024 leverage the microsoft class for reflecting on XAML.
+            // leverage the microsoft class for reflecting on XAML.
             if (brushA != null && brushB != null)
             {
                 if (brushA == brushB)
@@ -2163,7 +2163,6 @@ namespace QuavaVex.ExtensionMethods
         /// <summary>
         /// The facility for this was created to examine and react to the 
         /// dynamic creation of DataGridRows in a DataGrid
-        /// Example: DATT-882
         /// </summary>
         public static int OperateOnVisualChild<T>(this Visual referenceVisual, double y, double height, Action<double, double, T> callback)
                            where T : FrameworkElement
@@ -2251,7 +2250,7 @@ namespace QuavaVex.ExtensionMethods
         }
 
 
-        // DATT-2479 -- we have (eventually) opted to simply strip off the EVERYTHING after the '?'.
+        // we have (eventually) opted to simply strip off the EVERYTHING after the '?'.
         public static string TrimJwsURl(this string url)
         {
             var result = url;
@@ -2397,7 +2396,7 @@ namespace QuavaVex.ExtensionMethods
 
         /// <summary>
         ///  Delete a registry key 
-        /// DATT-2010 Create a way in which legacy keys can be retired
+        /// Create a way in which legacy keys can be retired
         /// </summary>
         /// <param name="prefKey"></param>
         /// <returns></returns>
