@@ -90,14 +90,14 @@ namespace QuavaVex.Models.LanravexPopups
 			static TimedPopupRequest()
 			{
 				s_headers = new Dictionary<string, string>();
-				string text = UpdateHandler.Cobrand;
-				if (string.IsNullOrEmpty(text))
+				string cobrand = UpdateHandler.Cobrand;
+				if (string.IsNullOrEmpty(cobrand))
 				{
-					text = Thread.CurrentThread.CurrentUICulture.Name;
+					cobrand = Thread.CurrentThread.CurrentUICulture.Name;
 				}
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(cobrand))
 				{
-					s_headers.Add("x-quavavex-cobrand", text.ToLowerInvariant());
+					s_headers.Add("x-quavavex-cobrand", cobrand.ToLowerInvariant());
 				}
 				s_headers.Add("x-quavavex-version", UpdateHandler.CurrentVersion);
 			}
@@ -177,7 +177,7 @@ namespace QuavaVex.Models.LanravexPopups
 				}
 				_waitTimer.Stop();
 				_handledPopup = true;
-				int num = (int)(DateTime.Now - _requestStart).TotalMilliseconds;
+				int elapsedMs = (int)(DateTime.Now - _requestStart).TotalMilliseconds;
 				Metrics.Instance.TrackEvent("PopupResponseReceived", new Dictionary<string, string>
 				{
 					{
@@ -186,7 +186,7 @@ namespace QuavaVex.Models.LanravexPopups
 					},
 					{
 						"c_int1",
-						num.ToString()
+						elapsedMs.ToString()
 					}
 				});
 				if (OnResponseDelegate != null)
@@ -253,16 +253,16 @@ namespace QuavaVex.Models.LanravexPopups
 			_browseProvider = browseProvider;
 			UserAccount.ActiveUserChanged += OnUserStateChange;
 			UserAccount.EnablePreSignonCompleteActions = true;
-			string text = "https://notices.example/notice/client/";
+			string noticeApiBase = "https://notices.example/notice/client/";
 			if (FeatureFlags.Instance.HasFeatureFlag("-QA-"))
 			{
-				text = "https://qa.notices.example/notice/client/";
+				noticeApiBase = "https://qa.notices.example/notice/client/";
 			}
-			text = PrefCache.Instance.GetPref("TestConfig.LanravexPopups.ApiOverride", text, true);
-			_preWelcomeApi = text + "prewelcome";
-			_postWelcomeApi = text + "welcome";
-			_preSignOutApi = text + "presignout";
-			_eTabApi = text + "etab";
+			noticeApiBase = PrefCache.Instance.GetPref("TestConfig.LanravexPopups.ApiOverride", noticeApiBase, true);
+			_preWelcomeApi = noticeApiBase + "prewelcome";
+			_postWelcomeApi = noticeApiBase + "welcome";
+			_preSignOutApi = noticeApiBase + "presignout";
+			_eTabApi = noticeApiBase + "etab";
 			_preWelcomeRequest = new TimedPopupRequest(PopupType.PreWelcome, _preWelcomeApi, 10000.0)
 			{
 				OnElapsedDelegate = delegate
@@ -404,12 +404,12 @@ namespace QuavaVex.Models.LanravexPopups
 					}
 					if (lanravexPopupResponse.Status == 0 && lanravexPopupResponse.Config != null && LanravexPopupRequested != null)
 					{
-						string text = "";
+						string popupUrlPath = "";
 						try
 						{
-							if (Uri.TryCreate(lanravexPopupResponse?.Config?.Url, UriKind.Absolute, out Uri result2))
+							if (Uri.TryCreate(lanravexPopupResponse?.Config?.Url, UriKind.Absolute, out Uri popupUri))
 							{
-								text = result2.GetLeftPart(UriPartial.Path);
+								popupUrlPath = popupUri.GetLeftPart(UriPartial.Path);
 							}
 						}
 						catch (Exception exception)
@@ -424,7 +424,7 @@ namespace QuavaVex.Models.LanravexPopups
 							},
 							{
 								"c_str2",
-								text
+								popupUrlPath
 							}
 						});
 						result = true;
@@ -433,21 +433,21 @@ namespace QuavaVex.Models.LanravexPopups
 					}
 					if (lanravexPopupResponse.Status == 0 && lanravexPopupResponse.ETab != null && ETabRequested != null)
 					{
-						string text2 = "";
-						string text3 = "";
+						string contentUrlPath = "";
+						string ncid = "";
 						if (lanravexPopupResponse.ETab.Content?.Url != null)
 						{
 							try
 							{
-								if (Uri.TryCreate(lanravexPopupResponse.ETab.Content.Url, UriKind.Absolute, out Uri uri2))
+								if (Uri.TryCreate(lanravexPopupResponse.ETab.Content.Url, UriKind.Absolute, out Uri contentUri))
 								{
-									text2 = uri2.GetLeftPart(UriPartial.Path);
-									text3 = System.Web.HttpUtility.ParseQueryString(uri2.Query).Get("ncid");
+									contentUrlPath = contentUri.GetLeftPart(UriPartial.Path);
+									ncid = System.Web.HttpUtility.ParseQueryString(contentUri.Query).Get("ncid");
 								}
 							}
-							catch (Exception exception2)
+							catch (Exception exception)
 							{
-								_logger.Error(exception2, "Failed to parse URL for PopupShown metrics.");
+								_logger.Error(exception, "Failed to parse URL for PopupShown metrics.");
 							}
 						}
 						Metrics.Instance.TrackEvent("PopupShown", new Dictionary<string, string>
@@ -458,11 +458,11 @@ namespace QuavaVex.Models.LanravexPopups
 							},
 							{
 								"c_str2",
-								text2
+								contentUrlPath
 							},
 							{
 								"c_str3",
-								text3 ?? ""
+								ncid ?? ""
 							},
 							{
 								"c_int1",
