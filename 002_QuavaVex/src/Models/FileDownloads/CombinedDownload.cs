@@ -456,7 +456,7 @@ namespace QuavaVex.Models.FileDownloads
 			Status = (int)States.Downloading;
 			if (SaveStream != null)
 			{
-				Task task = SaveStream.WriteAsync((byte[])downloadData, (int)(SizeSaved + offset), (int)(amtReadSoFar - SizeDownloaded));
+				Task task = SaveStream.WriteAsync(downloadData, (int)(SizeSaved + offset), (int)(amtReadSoFar - SizeDownloaded));
 				await task;
 				SizeSaved = amtReadSoFar;
 				SizeDownloaded = amtReadSoFar;
@@ -479,7 +479,7 @@ namespace QuavaVex.Models.FileDownloads
 				SizeDownloaded = amtReadSoFar;
 				if (((TotalSize != 0) && (amtReadSoFar >= TotalSize)))
 				{
-					EndAttachmentImport((byte[])downloadData, offset);
+					EndAttachmentImport(downloadData, offset);
 				}
 			}
 		}
@@ -488,7 +488,7 @@ namespace QuavaVex.Models.FileDownloads
 		{
 			if (SaveStream != null)
 			{
-				await downloadData.CopyToAsync((Stream)SaveStream);
+				await downloadData.CopyToAsync(SaveStream);
 				SizeDownloaded = TotalSize;
 				await SaveStream.FlushAsync();
 				await EndFileDownload();
@@ -504,7 +504,7 @@ namespace QuavaVex.Models.FileDownloads
 		{
 			if (SaveStream != null)
 			{
-				await SaveStream.WriteAsync((byte[])downloadData, (int)(SizeSaved + offset), (int)(amtReadSoFar - SizeDownloaded));
+				await SaveStream.WriteAsync(downloadData, (int)(SizeSaved + offset), (int)(amtReadSoFar - SizeDownloaded));
 				SizeSaved = amtReadSoFar;
 				SizeDownloaded = amtReadSoFar;
 				await SaveStream.FlushAsync();
@@ -654,7 +654,7 @@ namespace QuavaVex.Models.FileDownloads
 			{
 				using (MemoryStream ms = new MemoryStream())
 				{
-					downloadData.CopyTo((Stream)ms);
+					downloadData.CopyTo(ms);
 					this.Hash = HashData.HashStream(ms, BaseType);
 					if (this.DbContext != null)
 					{
