@@ -687,9 +687,7 @@ namespace QuavaVex.Models.FileDownloads
 		{
 			if (downloadData != null)
 			{
-				string hash = HashData.HashBuffer(downloadData, BaseType, TotalSize, offset);
-
-				this.Hash = hash;
+				this.Hash = HashData.HashBuffer(downloadData, BaseType, TotalSize, offset);
 				if (this.DbContext != null)
 				{
 					var blobTable = Database.Instance.GetTable<FileBlobData>(this.DbContext);
