@@ -68,39 +68,39 @@ namespace QuavaVex.Models.Favorites
 
 		public override System.Collections.Generic.IDictionary<string, object> Serialize(object obj, JavaScriptSerializer serializer)
 		{
-			var favoriteAsset = obj as FavoriteItem;
+			var favoriteItem = obj as FavoriteItem;
 			var result = new System.Collections.Generic.Dictionary<string, object>();
 
-			if (favoriteAsset != null)
+			if (favoriteItem != null)
 			{
-				if (favoriteAsset.Children != null)
+				if (favoriteItem.Children != null)
 				{
-					result["children"] = favoriteAsset.Children;
+					result["children"] = favoriteItem.Children;
 				}
 
-				if (!string.IsNullOrWhiteSpace(favoriteAsset.Id))
+				if (!string.IsNullOrWhiteSpace(favoriteItem.Id))
 				{
-					result["id"] = favoriteAsset.Id;
+					result["id"] = favoriteItem.Id;
 				}
 
-				if (favoriteAsset.Name != null)
+				if (favoriteItem.Name != null)
 				{
-					result["name"] = favoriteAsset.Name;
+					result["name"] = favoriteItem.Name;
 				}
 
-				result["type"] = FavoriteItem.ConvertTypeEnumToString(favoriteAsset.Type);
+				result["type"] = FavoriteItem.ConvertTypeEnumToString(favoriteItem.Type);
 
-				if (favoriteAsset.Url != null)
+				if (favoriteItem.Url != null)
 				{
-					result["url"] = favoriteAsset.Url;
+					result["url"] = favoriteItem.Url;
 				}
 
-				if (favoriteAsset.Updated_at != null)
+				if (favoriteItem.Updated_at != null)
 				{
-					result["updated_at"] = favoriteAsset.Updated_at;
+					result["updated_at"] = favoriteItem.Updated_at;
 				}
 
-                result["createdByUser"] = favoriteAsset.CreatedByUser;
+                result["createdByUser"] = favoriteItem.CreatedByUser;
 			}
 
 			return result;
