@@ -1659,15 +1659,15 @@ namespace QuavaVex.Models
          bool lanravexFrame25 = false;
          LegacyRunningState retVal;
 
-         for (IntPtr h = Win32API.GetWindow(Win32API.GetDesktopWindow(), 5 /* GW_CHILD */); h != IntPtr.Zero; h = Win32API.GetWindow(h, 2 /* GW_HWNDNEXT */))
+         for (IntPtr h = Win32API.GetWindow(Win32API.GetDesktopWindow(), Win32API.GW_CHILD); h != IntPtr.Zero; h = Win32API.GetWindow(h, Win32API.GW_HWNDNEXT))
          {
             StringBuilder path = new StringBuilder(256);
             Win32API.GetClassName(h, path, path.Capacity);
 
             if (string.Compare(path.ToString(), "LANRAVEX Frame") == 0 || string.Compare(path.ToString(), "LANRAVEX Frame25") == 0)
             {
-               ulong winStyle = Win32API.GetWindowLong(h, -16);    // GWL_STYLE
-               long winVis = 0x10000000;                           // WS_VISIBLE
+               ulong winStyle = Win32API.GetWindowLong(h, Win32API.GWL_STYLE);
+               long winVis = Win32API.WS_VISIBLE;
                if ((winStyle & (ulong)winVis) != (ulong)winVis)
                {
                   lanravexFrame25 = true;
