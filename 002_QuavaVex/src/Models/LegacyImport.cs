@@ -620,12 +620,12 @@ namespace QuavaVex.Models
          var expectedName = userContext.UserName.NormalizeScreenname();
          userName = userName.NormalizeScreenname();
 
-         var idx = expectedName.IndexOf('@');
-         var idx2 = userName.IndexOf('@');
-         if (-1 < idx && -1 == idx2)
-            expectedName = expectedName.Substring(0, idx);
-         else if (-1 == idx && -1 < idx2)
-            userName = userName.Substring(0, idx2);
+         var expectedAtIndex = expectedName.IndexOf('@');
+         var userAtIndex = userName.IndexOf('@');
+         if (-1 < expectedAtIndex && -1 == userAtIndex)
+            expectedName = expectedName.Substring(0, expectedAtIndex);
+         else if (-1 == expectedAtIndex && -1 < userAtIndex)
+            userName = userName.Substring(0, userAtIndex);
          return userName == expectedName;
       }
 
@@ -677,11 +677,11 @@ namespace QuavaVex.Models
          {
             foreach (var address in splitAddresses)
             {
-               var A = address.Trim();
-               if (!String.IsNullOrWhiteSpace(A))
+               var trimmedAddress = address.Trim();
+               if (!String.IsNullOrWhiteSpace(trimmedAddress))
                {
-                  outList.Add(A);
-                  outList.Add(_stripLanravexCom.Replace(A, ""));
+                  outList.Add(trimmedAddress);
+                  outList.Add(_stripLanravexCom.Replace(trimmedAddress, ""));
                }
             }
          }
@@ -1655,8 +1655,8 @@ namespace QuavaVex.Models
       #region Legacy state checking and clearing
       public static LegacyRunningState IsLANRAVEXClientRunning()
       {
-         bool lanravexFrame = false;
-         bool lanravexFrame25 = false;
+         bool visibleLanravexFrame = false;
+         bool hiddenLanravexFrame = false;
          LegacyRunningState retVal;
 
          for (IntPtr h = Win32API.GetWindow(Win32API.GetDesktopWindow(), Win32API.GW_CHILD); h != IntPtr.Zero; h = Win32API.GetWindow(h, Win32API.GW_HWNDNEXT))
@@ -1670,20 +1670,20 @@ namespace QuavaVex.Models
                long winVis = Win32API.WS_VISIBLE;
                if ((winStyle & (ulong)winVis) != (ulong)winVis)
                {
-                  lanravexFrame25 = true;
+                  hiddenLanravexFrame = true;
                }
                else
                {
-                  lanravexFrame = true;
+                  visibleLanravexFrame = true;
                }
             }
          }
          retVal = LegacyRunningState.NoLegacyRunning;
-         if (lanravexFrame25)
+         if (hiddenLanravexFrame)
          {
             retVal = LegacyRunningState.LegacyFastStart;
          }
-         else if (lanravexFrame)
+         else if (visibleLanravexFrame)
          {
             retVal = LegacyRunningState.LegacyRunning;
          }
