@@ -38,9 +38,9 @@ namespace QuavaVex.Models
 
         public ObservableCollectionWithAppend<CombinedDownload> InternalAddDownloads(DateTime? since = null, DataContext userContext = null, bool? getAttachments = null)
         {
-            var t1 = 0L;
+            var sinceJavaTime = 0L;
             if (since != null)
-                t1 = DateUtil.ToJavaTime(since.Value);
+                sinceJavaTime = DateUtil.ToJavaTime(since.Value);
 
             Database.Instance.WithUserContext(context =>
             {
@@ -48,13 +48,13 @@ namespace QuavaVex.Models
                 if (getAttachments == null)
                 {
                     SelectedDownloads.Append(from row in combinedDownload
-                                             where row.DownloadTime >= t1
+                                             where row.DownloadTime >= sinceJavaTime
                                              select row);            
                 }
                 else
                 {
                     SelectedDownloads.Append(from row in combinedDownload
-                                             where row.DownloadTime >= t1 && row.IsAttachment == getAttachments.Value
+                                             where row.DownloadTime >= sinceJavaTime && row.IsAttachment == getAttachments.Value
                                              select row);                            
                 }
             });
