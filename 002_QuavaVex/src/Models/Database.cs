@@ -3993,12 +3993,12 @@ namespace QuavaVex.Models
         public List<string> UpgradeTable(string tableSql, DataContext context, bool tablesMustExist = true)
         {
             List<string> added = new List<string>();
-            Match m = _findTable.Match(tableSql);
-            Match m2 = _findColumns.Match(tableSql);
-            if (m.Success && m2.Success)
+            Match tableMatch = _findTable.Match(tableSql);
+            Match columnsMatch = _findColumns.Match(tableSql);
+            if (tableMatch.Success && columnsMatch.Success)
             {
-                string table = m.Groups[1].Value;
-                string[] columns = m2.Groups[1].Value.Split(new char[] { ',' });
+                string table = tableMatch.Groups[1].Value;
+                string[] columns = columnsMatch.Groups[1].Value.Split(new char[] { ',' });
                 try
                 {
                     string created = context.ExecuteQuery<string>(SelectTableFromDbSchema, table).SingleOrDefault();
@@ -4006,13 +4006,13 @@ namespace QuavaVex.Models
                     {
                         foreach (var column in columns)
                         {
-                            var tc = column.Trim();
-                            if (tc.StartsWith("PRIMARY"))
+                            var columnDefinition = column.Trim();
+                            if (columnDefinition.StartsWith("PRIMARY"))
                                 break;
-                            var name = _beforeFirstSpace.Replace(tc, "$1");
+                            var name = _beforeFirstSpace.Replace(columnDefinition, "$1");
                             if (!created.Contains(name))
                             {
-                                context.ExecuteCommand(string.Format("ALTER TABLE {0} ADD COLUMN {1};", table, tc));
+                                context.ExecuteCommand(string.Format("ALTER TABLE {0} ADD COLUMN {1};", table, columnDefinition));
                                 added.Add(name);
                             }
                         }
