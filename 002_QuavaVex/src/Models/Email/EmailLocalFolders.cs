@@ -282,10 +282,10 @@ namespace QuavaVex.Models.Email
                         Table<EmailLocalFolders> table = Database.Instance.GetTable<EmailLocalFolders>(uidContext);
                         bool submitted = false;
 
-                        var ranges = Enumerable.Range(0, (int)Math.Ceiling(uids.Count() / 950.0f)); // maximum sqlite allows is 1000 expressions, so staying under that with some cushion for a more reasonable package size to avert per query limits
+                        var ranges = Enumerable.Range(0, (int)Math.Ceiling(uids.Count() / (float)Database.MAX_VARIABLES)); // maximum sqlite allows is 1000 expressions, so staying under that with some cushion for a more reasonable package size to avert per query limits
                         foreach (var range in ranges)
                         {
-                            var batch = uids.Skip(range * 950).Take(950);
+                            var batch = uids.Skip(range * Database.MAX_VARIABLES).Take(Database.MAX_VARIABLES);
 
                             var toDelete = table.Where(row => row.Folder == inFolder && batch.Contains(row.uid));
 
@@ -302,7 +302,7 @@ namespace QuavaVex.Models.Email
                         // Doing our best to clean up the Email table. Remove any form this batch of uids that is no longer in a local folder
                         foreach (var range in ranges)
                         {
-                            var batch = uids.Skip(range * 950).Take(950);
+                            var batch = uids.Skip(range * Database.MAX_VARIABLES).Take(Database.MAX_VARIABLES);
                             // which ones still exist in other folders?
                             var usedUids = table.Where(row => batch.Contains(row.uid)).Select(row => row.uid);
                             var unusedUids = batch.Except(usedUids).ToList(); // turn it into an actual concrete list, not a query manifest for later exection
