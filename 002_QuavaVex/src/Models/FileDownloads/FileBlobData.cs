@@ -78,9 +78,9 @@ namespace QuavaVex.Models.FileDownloads
                     string mimeType = optimize ? "image/jpeg" : GetMimeType(img);
                     img.Save(stream, optimize ? ImageFormat.Jpeg : img.RawFormat);
                     byte[] data = stream.ToArray();
-                    string[] megaType = mimeType.Split(new char[] { '/' });
+                    string[] mimeTypeParts = mimeType.Split(new char[] { '/' });
 
-                    fbd = new FileBlobData(stream, hash, Path.GetFileName(fileName), megaType[0], megaType[1]);
+                    fbd = new FileBlobData(stream, hash, Path.GetFileName(fileName), mimeTypeParts[0], mimeTypeParts[1]);
                 }
                 int exists = Convert.ToInt32(Database.Instance.QuerySingleValue(wrapper, "SELECT COUNT(*) FROM filebyhash WHERE (origionalName=@p0 and hash=@p1);", "p", fbd.OrigionalName, fbd.Hash));
                 if (0 >= exists)
