@@ -292,7 +292,7 @@ namespace QuavaVex.Models
                     if (column.Length < 9)
                         continue;
 
-                    ActionSoundAssetFullData csvRow = new ActionSoundAssetFullData
+                    ActionSoundAssetFullData data = new ActionSoundAssetFullData
                     {
                         Featured = Convert.ToBoolean(String.Compare(column[0], "yes", ignoreCase: true) == 0),
                         Locale = column[1],
@@ -302,8 +302,6 @@ namespace QuavaVex.Models
                         RelPath = column[7],
                         Keywords = String.IsNullOrWhiteSpace(column[8]) ? null : column[8].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                     };
-
-                    ActionSoundAssetFullData data = csvRow;
 
                     if (String.Compare(column[2], "yes", ignoreCase: true) != 0)
                         data.UserSelectableRawFlag = false;
