@@ -307,20 +307,20 @@ namespace QuavaVex.Models
         {
             get
             {
-                string str = null;
+                string sender = null;
                 if (!MailSettings.Instance.SendersEmailAddress)
                 {
-                    str = senderName.RemoveWhitespace(" ", true);
+                    sender = senderName.RemoveWhitespace(" ", true);
                 }
-                if (string.IsNullOrWhiteSpace(str) && !string.IsNullOrWhiteSpace(senderEmail))
+                if (string.IsNullOrWhiteSpace(sender) && !string.IsNullOrWhiteSpace(senderEmail))
                 {
-                    str = senderEmail.Trim();
+                    sender = senderEmail.Trim();
                 }
-                if (string.IsNullOrWhiteSpace(str))
+                if (string.IsNullOrWhiteSpace(sender))
                 {
                     return Resources.UnknownSenderAtUnknownDomain;
                 }
-                return str;
+                return sender;
             }
         }
 
