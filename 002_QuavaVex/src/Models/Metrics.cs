@@ -262,11 +262,11 @@ namespace QuavaVex.Models
                 }
                 if (userData != null && userDataTask.Status == TaskStatus.RanToCompletion)
                 {
-                    var buzz = userData.GetItemValue("BX");
+                    var bx = userData.GetItemValue("BX");
                     var a1s = userData.GetItemValue("A1");
-                    if (!string.IsNullOrEmpty(buzz))
+                    if (!string.IsNullOrEmpty(bx))
                     {
-                        beaconUrl.AppendFormat("&bx={0}", buzz.SafeEscapeDataString());
+                        beaconUrl.AppendFormat("&bx={0}", bx.SafeEscapeDataString());
                     }
                     if (!string.IsNullOrEmpty(a1s))
                     {
