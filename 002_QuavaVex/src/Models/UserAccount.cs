@@ -753,7 +753,6 @@ namespace QuavaVex.Models
                     ActiveUserChanged(this, new ActiveUserChangedEventArgs(UserChange.signedInComplete, true));
                     // HandleStartupReady wasn't getting called in the case where startup page setting is off, but open
                     // mailbox on startup is true, webReady and signonComplete both happen, but at uncertain times.
-                    // See BUGZID: 70704 2.0 -- Trunk -- Open Mbox On Startup feature heisenbug.
                     HandleStartupReady();
                 }
             }
