@@ -168,11 +168,11 @@ namespace QuavaVex.Models
 
         void _loadAddressesFormString(string addressStr, List<EmailAddress> updatedAddr)
             {
-            string[] array = addressStr.Split(new char[]{'\n'}, StringSplitOptions.RemoveEmptyEntries) ;
-            for (int i = 0 ; i < array.Length ; i += 2 )
+            string[] addressParts = addressStr.Split(new char[]{'\n'}, StringSplitOptions.RemoveEmptyEntries) ;
+            for (int i = 0 ; i < addressParts.Length ; i += 2 )
                 {
                 int j = i >> 1 ;
-                EmailAddress next = new EmailAddress(array, i) ;
+                EmailAddress next = new EmailAddress(addressParts, i) ;
                 if ( j < updatedAddr.Count )
                     {
                     if ( updatedAddr[j] != next )
@@ -182,7 +182,7 @@ namespace QuavaVex.Models
                     updatedAddr.Add(next) ;
                 }
             {
-            int j = (array.Length+1) >> 1 ;
+            int j = (addressParts.Length+1) >> 1 ;
             if ( j < updatedAddr.Count )
                 updatedAddr.RemoveRange(j, updatedAddr.Count-j) ;
             }
