@@ -34,11 +34,11 @@ namespace QuavaVex.ViewModels
       {
         {
           ImageProvider.Pixabay,
-          (BackgroundSourceViewModelBase) new PixabayBackgroundViewModel()
+          new PixabayBackgroundViewModel()
         },
         {
           ImageProvider.FromMyPc,
-          (BackgroundSourceViewModelBase) new LocalFilesDesktopViewModel(false)
+          new LocalFilesDesktopViewModel(false)
         }
       };
       this._backgroundRotationTime = PrefCache.Instance.GetPref<long>("Setting.BackgroundRandomization", 0, false);
@@ -59,8 +59,8 @@ namespace QuavaVex.ViewModels
         DesktopBackgroundRandomization.hour,
         DesktopBackgroundRandomization.week
       };
-      this.ResetCommand = (ICommand) new DelegateCommand(new Action(this.OnResetCommand));
-      this.ShowPixabay = (ICommand) new DelegateCommand(new Action(this.OnShowPixabay));
+      this.ResetCommand = new DelegateCommand(new Action(this.OnResetCommand));
+      this.ShowPixabay = new DelegateCommand(new Action(this.OnShowPixabay));
       this._busyStateSubToken = GlobalEventHandler.Instance.GetEvent<SettingBusyToggle>().Subscribe(new Action<bool>(this.OnBusyStateChanged), Application.Current?.Dispatcher != null ? ThreadOption.UIThread : ThreadOption.PublisherThread, false);
       string pref = DesktopBackgroundHandler.Instance.SelectedImageProvider();
       ImageProvider imageProvider = ImageProvider.FromMyPc;
@@ -80,7 +80,7 @@ namespace QuavaVex.ViewModels
       if (imageProvider == ImageProvider.Flickr)
         imageProvider = ImageProvider.Pixabay;
       this.BackgroundImagesSource = imageProvider;
-      this._activeImageProviders = new ObservableCollection<ImageProvider>((IEnumerable<ImageProvider>) this.viewModels.Keys);
+      this._activeImageProviders = new ObservableCollection<ImageProvider>(this.viewModels.Keys);
     }
 
     public void UiDisplayed(bool displayed = true)
@@ -170,27 +170,27 @@ namespace QuavaVex.ViewModels
 
     public void OnResetCommand()
     {
-      Database.Instance.WithUserWrapper((Action<SqlTransactionWrapper>) (wrapper =>
+      Database.Instance.WithUserWrapper(wrapper =>
       {
         Database.Instance.ExecuteWithTransactionWrapper(wrapper, "UPDATE themeImages SET selectedOrder = 0 WHERE selectedOrder <> 0;");
         this.BackgroundRotationTime = DesktopBackgroundRandomization.none;
         (Application.Current?.MainWindow as MainWindow)?.Model?.LoadDefaultDesktopThemes(true);
-      }), null, null);
+      }, null, null);
     }
 
     public ICommand ShowPixabay { get; private set; }
 
     public void OnShowPixabay()
     {
-      this.StartOnUiThread((Action) (() =>
+      this.StartOnUiThread(() =>
       {
         CommandData commandData = new CommandData()
         {
           command = "browse",
           url = Properties.Resources.PixabayUrl
         };
-        CommandHandler.Instance.HandleCommand(commandData, (object) null);
-      }), false);
+        CommandHandler.Instance.HandleCommand(commandData, null);
+      }, false);
     }
   }
 }

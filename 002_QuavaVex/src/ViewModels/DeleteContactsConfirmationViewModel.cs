@@ -15,8 +15,8 @@ namespace QuavaVex.ViewModels
 
     public DeleteContactsConfirmationViewModel()
     {
-      this.DeleteCommand = (ICommand) new DelegateCommand<ContactDeletionMode?>(new Action<ContactDeletionMode?>(this.DeleteContact));
-      this.CancelCommand = (ICommand) new DelegateCommand(new Action(this.DiscardChanges));
+      this.DeleteCommand = new DelegateCommand<ContactDeletionMode?>(new Action<ContactDeletionMode?>(this.DeleteContact));
+      this.CancelCommand = new DelegateCommand(new Action(this.DiscardChanges));
     }
 
     public bool IsCategory

@@ -38,7 +38,7 @@ namespace QuavaVex.ViewModels
 
     public EditMailFilterViewModel()
     {
-      this.SaveCommand = (ICommand) new DelegateCommand<string>(new Action<string>(this.OnSaveCommand));
+      this.SaveCommand = new DelegateCommand<string>(new Action<string>(this.OnSaveCommand));
       this.FilterOnSources = new ObservableCollection<EditMailFilterViewModel.filterOnSource>()
       {
         new EditMailFilterViewModel.filterOnSource(EditMailFilterViewModel.filterOnSourcesEnum.from, Properties.Resources.From),
@@ -238,7 +238,7 @@ namespace QuavaVex.ViewModels
     {
       get
       {
-        if (string.IsNullOrWhiteSpace(this.FilterName) || (object) this.TargetFolder == null)
+        if (string.IsNullOrWhiteSpace(this.FilterName) || this.TargetFolder == null)
           return false;
         return !string.IsNullOrEmpty(this.Filter1Text) || !string.IsNullOrEmpty(this.Filter2Text) || !string.IsNullOrEmpty(this.Filter3Text) || !string.IsNullOrEmpty(this.Filter4Text) || !string.IsNullOrEmpty(this.Filter5Text) || !string.IsNullOrEmpty(this.Filter6Text);
       }
@@ -302,7 +302,7 @@ namespace QuavaVex.ViewModels
           this.Filter6Text = filters[5].Item2;
         }
         string targetFolderId = savedSearch.decorations[0].id.Replace("F", "");
-        this.TargetFolder = this.TargetFolders.FirstOrDefault<MailFolderBase>((Func<MailFolderBase, bool>) (f => f.Id == targetFolderId));
+        this.TargetFolder = this.TargetFolders.FirstOrDefault<MailFolderBase>(f => f.Id == targetFolderId);
       }
       catch (Exception)
       {
@@ -331,11 +331,11 @@ namespace QuavaVex.ViewModels
         long priority = MailSettings.Instance.MailFiltersList.LastOrDefault<SavedSearch>()?.priority ?? 0L;
         if (priority < 1999L)
           ++priority;
-        JwsSupport.Instance.AddMailFilter(out response, query, this.FilterName, (string) null, this.TargetFolder.Id, (string) null, priority, (IJwsRequest) null, new WebRequestJsonReader(this.AddMailFiltersCallback));
+        JwsSupport.Instance.AddMailFilter(out response, query, this.FilterName, null, this.TargetFolder.Id, null, priority, null, new WebRequestJsonReader(this.AddMailFiltersCallback));
       }
       else if (this.OldTypeFilter)
       {
-        JwsSupport.Instance.AddMailFilter(out response, query, this.FilterName, (string) null, this.TargetFolder.Id, (string) null, 1999L, (IJwsRequest) null, new WebRequestJsonReader(this.AddMailFiltersCallback));
+        JwsSupport.Instance.AddMailFilter(out response, query, this.FilterName, null, this.TargetFolder.Id, null, 1999L, null, new WebRequestJsonReader(this.AddMailFiltersCallback));
         SavedSearch savedSearch = new SavedSearch();
         savedSearch.name = this.FilterName;
         savedSearch.rawQuery = query;
@@ -345,7 +345,7 @@ namespace QuavaVex.ViewModels
       }
       else
       {
-        SavedSearch savedSearch = MailSettings.Instance.MailFiltersList.FirstOrDefault<SavedSearch>((Func<SavedSearch, bool>) (x => x.id == this.FilterId));
+        SavedSearch savedSearch = MailSettings.Instance.MailFiltersList.FirstOrDefault<SavedSearch>(x => x.id == this.FilterId);
         if (savedSearch != null)
         {
           savedSearch.rawQuery = query;
@@ -353,11 +353,11 @@ namespace QuavaVex.ViewModels
           savedSearch.decorations[0].id = "F" + this.TargetFolder.Id;
           savedSearch.priority = this.FilterPriority;
         }
-        JwsSupport.Instance.UpdateMailFilter(out response, (string) null, this.FilterId, query, this.TargetFolder.Id, this.FilterName, (string) null, (IJwsRequest) null, this.FilterPriority);
-        GlobalEventHandler.Instance.GetEvent<FiltersEventUpdated>().Publish((SavedSearch) null);
+        JwsSupport.Instance.UpdateMailFilter(out response, null, this.FilterId, query, this.TargetFolder.Id, this.FilterName, null, null, this.FilterPriority);
+        GlobalEventHandler.Instance.GetEvent<FiltersEventUpdated>().Publish(null);
       }
-      GlobalEventHandler.Instance.GetEvent<FiltersEventUpdated>().Publish((SavedSearch) null);
-      this.StartOnUiThread((Action) (() => this.CloseAction()), false);
+      GlobalEventHandler.Instance.GetEvent<FiltersEventUpdated>().Publish(null);
+      this.StartOnUiThread(() => this.CloseAction(), false);
     }
 
     public bool AddMailFiltersCallback(JObject data, WebRequestState request)
