@@ -796,7 +796,7 @@ namespace QuavaVex.ViewModels
                 {
                     string bodyTextTrimmed = value;
 
-                    // LANRAVEX-191818 - If the editor content ends with a trailing newline
+                    // If the editor content ends with a trailing newline
                     // (that it is not data), ignore it.
                     if (!string.IsNullOrEmpty(bodyTextTrimmed))
                     {
@@ -2745,7 +2745,7 @@ audio controls / source works in compose but does not send
                             if (snapshot == false &&
                                 InlineImages.ContainsValue(valueLookup))
                             {
-                                // User attributes an error: There's a bug where image paths are getting prepended with the working directory so these will not ever exist. LANRAVEX-184644
+                                // User attributes an error: There's a bug where image paths are getting prepended with the working directory so these will not ever exist.
                                 Util.DialogHandler.ShowLanravexMessage(
                                     Properties.Resources.ComposeMailTitle,
                                     string.Format(Properties.Resources.ComposeMailAttachmentNotFoundFormatString, inlineImage.Value));
@@ -3215,7 +3215,7 @@ audio controls / source works in compose but does not send
 
             Editor.GetBrowser().MainFrame.EvaluateScriptAsync(string.Format("replaceText(\"{0}\", {1}, {2}, {3});", mErrWord, mErrNum, offForRead, offTo));
 
-            // LANRAVEX-177072 - The value passed back must not exceed range of the modified word
+            // The value passed back must not exceed range of the modified word
             // NOTE - FLOW: This can be negative as the hotword replacement is shorter than the original.
             return offset + text.Length - offTo;
         }
