@@ -434,7 +434,7 @@ namespace QuavaVex.ViewModels
                 {
                     try
                     {
-                        var spamFolder = JwsSupport.Instance.GetFolder("6");
+                        var spamFolder = JwsSupport.Instance.GetFolder(JwsSupport.DEFAULT_SPAM_FOLDER);
                         if (spamFolder != null && jwsMail.folder != null)
                         {
                             jwsMail.folder.id = spamFolder.Id;
@@ -442,7 +442,7 @@ namespace QuavaVex.ViewModels
                         }
                         else
                         {
-                            jwsMail.folderId = "6";
+                            jwsMail.folderId = JwsSupport.DEFAULT_SPAM_FOLDER;
                         }
                         DisableNavigation();
                         mailListener?.NoitifyOfAChange(jwsMail);
