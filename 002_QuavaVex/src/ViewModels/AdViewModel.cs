@@ -81,8 +81,8 @@ namespace QuavaVex.ViewModels
             _adDisplayStrategy.StoreData += _adDisplayStrategy_StoreData;
 
             _adRefresher = new AdRefresher(_name, 
-                15000, 
-                (config.autoRefreshMsecs > -1) ? config.autoRefreshMsecs : 30000);
+                AdRefresher.DefaultMinMsecsForTriggeredRefresh, 
+                (config.autoRefreshMsecs > -1) ? config.autoRefreshMsecs : AdRefresher.DefaultMinMsecsForAutoRefresh);
             _adRefresher.RefreshAd += _adRefresher_RefreshAd;
 
             RefreshDisplayState();

@@ -482,7 +482,7 @@ namespace QuavaVex.ViewModels
             string bannerAdUrl = new AdUrlBuilder(Resources.Ad_AddressBook_Banner_Params).ToString();
             string towerAdUrl = new AdUrlBuilder(Resources.Ad_AddressBook_Tower_Params).ToString();
 
-            int adTime = 30000;
+            int adTime = AdRefresher.DefaultMinMsecsForAutoRefresh;
 
             if (!string.IsNullOrWhiteSpace(Resources.Ad_AddressBook_Banner_Params_Alt))
             {

@@ -53,7 +53,7 @@ namespace QuavaVex.ViewModels
             this.LocateFileCommand = new DelegateCommand(this.LocateFile);
             this.ShowAd = UserAccount.Active.IsAdSupported;
             var url = new QuavaVex.Util.AdUrlBuilder(QuavaVex.Properties.Resources.AD_DownloadConfirmation_Params).ToString();
-            var refreshRate = 30000;
+            var refreshRate = AdRefresher.DefaultMinMsecsForAutoRefresh;
 
             if (!string.IsNullOrWhiteSpace(QuavaVex.Properties.Resources.AD_DownloadConfirmation_Params_Alt))
             {

@@ -50,7 +50,7 @@ namespace QuavaVex.ViewModels
             if (this.ShowAds)
             {
                 var url = new QuavaVex.Util.AdUrlBuilder(QuavaVex.Properties.Resources.Ad_DownloadManagerTower_Params).ToString();
-                var refreshRate = 30000;
+                var refreshRate = AdRefresher.DefaultMinMsecsForAutoRefresh;
 
                 if (!string.IsNullOrWhiteSpace(QuavaVex.Properties.Resources.Ad_DownloadManagerTower_Params_Alt))
                 {

@@ -133,7 +133,7 @@ namespace QuavaVex.ViewModels
             }
 
             var mailBoxStaticAdParams = new AdUrlBuilder(Resources.Ad_MailList_Tower_Params).ToString();
-            var mailBoxAdRefreshTime = 30000; //default
+            var mailBoxAdRefreshTime = AdRefresher.DefaultMinMsecsForAutoRefresh; //default
 
             if (!String.IsNullOrWhiteSpace(Resources.Ad_MailList_Tower_Params_Alt))
             {

@@ -25,7 +25,7 @@ namespace QuavaVex.ViewModels
             this.GeneralCommand = new DelegateCommand<string>((param) => { CommandHandler.Instance.HandleCommand(param, null); });
 
             string adUrl = new AdUrlBuilder(Resources.AD_SentMail_Params).ToString();
-            var refreshInterval = 30000; //default is 30 seconds
+            var refreshInterval = AdRefresher.DefaultMinMsecsForAutoRefresh; //default is 30 seconds
             if (!string.IsNullOrWhiteSpace(Resources.AD_SentMail_Params_Alt))
             {
                 refreshInterval = int.Parse(AbTest.Get20SecondAdAbTest().GetValue());

@@ -304,7 +304,7 @@ namespace QuavaVex.ViewModels
                 }
             }
 
-            int adRefreshRate = 30000;
+            int adRefreshRate = AdRefresher.DefaultMinMsecsForAutoRefresh;
             string adUrl;
 
             if (Application.Current?.Dispatcher != null)
