@@ -3175,10 +3175,10 @@ audio controls / source works in compose but does not send
             IDictionary<string, object> returnedWordInfo = (jsTask.Result?.Result) as IDictionary<string, object>;
             if (returnedWordInfo != null)
             {
-                returnedWordInfo.TryGetValue("words", out object swCheckWord);
-                returnedWordInfo.TryGetValue("indices", out object mWordOutputObject);
+                returnedWordInfo.TryGetValue("words", out object words);
+                returnedWordInfo.TryGetValue("indices", out object indices);
 
-                SpellCheckTransfer transfer = new SpellCheckTransfer(this, (swCheckWord as List<object>), (mWordOutputObject as List<object>));
+                SpellCheckTransfer transfer = new SpellCheckTransfer(this, (words as List<object>), (indices as List<object>));
                 transfer.SendWhenDone = sendOnComplete;
                 Util.CommandHandler.Instance.HandleCommand(new Util.CommandData()
                 {

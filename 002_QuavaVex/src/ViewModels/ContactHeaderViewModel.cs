@@ -91,16 +91,16 @@ namespace QuavaVex.ViewModels
                 var names = ContactName.Split(new char[] { ' ', ',', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 if (names.Length > 1)
                 {
-                    var b = 0;
-                    var f = names.Length - 1;
+                    var firstNameIndex = 0;
+                    var lastNameIndex = names.Length - 1;
                     if (ContactName.Contains(","))
                     {
-                        b = f;
-                        f = 0;
+                        firstNameIndex = lastNameIndex;
+                        lastNameIndex = 0;
                     }
 
-                    FirstName = names[b];
-                    LastName = names[f];
+                    FirstName = names[firstNameIndex];
+                    LastName = names[lastNameIndex];
                 }
                 else
                 {

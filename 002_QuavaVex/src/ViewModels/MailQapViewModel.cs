@@ -31,13 +31,13 @@ namespace QuavaVex.ViewModels
             {
                 if (!JwsSupport.UseJwsApi())
                 {
-                    var critter = mail as EmailRow;
-                    if (critter != null)
+                    var emailRow = mail as EmailRow;
+                    if (emailRow != null)
                     {
-                        critter.MakeTemp();
+                        emailRow.MakeTemp();
                         using (Models.Database.UserDbContext db = Models.Database.Instance.OpenUserContext(null, true))
                         {
-                            EmailRow.InsertOrReplace(critter, db);
+                            EmailRow.InsertOrReplace(emailRow, db);
                         }
                     }
                 }

@@ -657,13 +657,13 @@ namespace QuavaVex.ViewModels
 
         public void OnRemoveWordsCommand(IList selectedWords)
         {
-            var cn = new List<string>();
+            var wordsToRemove = new List<string>();
             foreach (var item in selectedWords)
             {
-                cn.Add((string)item);
+                wordsToRemove.Add((string)item);
             }
 
-            foreach (var w in cn)
+            foreach (var w in wordsToRemove)
             {
                 CustomWords.Remove(w);
                 SpellingUtil.Instance.RemoveWordToCustomDictionary(w);

@@ -1844,16 +1844,16 @@ namespace QuavaVex.ViewModels
 		{
 			bool result = false;
 			string sourceId = backgroundToUse?.SourceId ?? "-LOCAL-";
-			string ImageProvider = Enum.GetName(typeof(QuavaVex.Enums.ImageProvider), QuavaVex.Enums.ImageProvider.Flickr);
-			string Pixelbay = Enum.GetName(typeof(QuavaVex.Enums.ImageProvider), QuavaVex.Enums.ImageProvider.Pixabay);
+			string flickrSourceId = Enum.GetName(typeof(QuavaVex.Enums.ImageProvider), QuavaVex.Enums.ImageProvider.Flickr);
+			string pixabaySourceId = Enum.GetName(typeof(QuavaVex.Enums.ImageProvider), QuavaVex.Enums.ImageProvider.Pixabay);
 
-			if (ImageProvider == sourceId)
+			if (flickrSourceId == sourceId)
 			{
 				// Deprecated behaviour, avoid but don't force a change...
-				sourceId = Pixelbay;
+				sourceId = pixabaySourceId;
 			}
 
-			if (Pixelbay == sourceId)
+			if (pixabaySourceId == sourceId)
 			{
 				PixabayBackgroundViewModel.RandomImage(backgroundToUse.ExternalImageQuery);
 			}

@@ -111,18 +111,18 @@ namespace QuavaVex.ViewModels
                         {
                             var imagesInfo = new List<ThemeThumbnailInfo>();
 
-                            var getData = (from x in root.SelectToken("$..hits")
+                            var hits = (from x in root.SelectToken("$..hits")
                                 select x);
                             
-                            foreach (var obj in getData)
+                            foreach (var hit in hits)
                             {
                                 var newImgInfo = new ThemeThumbnailInfo
                                 {
-                                    DisplayImage = (string)obj.SelectToken("$..largeImageURL"),
-                                    ThumbnailImage = (string)obj.SelectToken("$..previewURL"),
-                                    ExternalImageAttributionUrl = (string)obj.SelectToken("$..pageURL"),
-                                    ExternalImageCreator = (string)obj.SelectToken("$..user"),
-                                    ExternalPhotoId = (string)obj.SelectToken("$..id"),
+                                    DisplayImage = (string)hit.SelectToken("$..largeImageURL"),
+                                    ThumbnailImage = (string)hit.SelectToken("$..previewURL"),
+                                    ExternalImageAttributionUrl = (string)hit.SelectToken("$..pageURL"),
+                                    ExternalImageCreator = (string)hit.SelectToken("$..user"),
+                                    ExternalPhotoId = (string)hit.SelectToken("$..id"),
                                     MustDownload = true,
                                     SearchAgainTerm = searchTerm
                                 };
@@ -186,8 +186,8 @@ namespace QuavaVex.ViewModels
                 {
                     var seed = (int) DateTime.Now.Ticks;
                     var random = new Random(seed);
-                    var num = random.Next(0, imagesInfo.Count());
-                    DownloadToCurrentImage(imagesInfo[num], searchTerm);
+                    var index = random.Next(0, imagesInfo.Count());
+                    DownloadToCurrentImage(imagesInfo[index], searchTerm);
                 }
             });
         }

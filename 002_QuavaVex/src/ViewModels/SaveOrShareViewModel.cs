@@ -214,11 +214,11 @@ namespace QuavaVex.ViewModels
         {
             if (Application.Current?.Windows != null)
             {
-                foreach (var itemDn in Application.Current?.Windows)
+                foreach (var window in Application.Current?.Windows)
                 {
-                    if (itemDn != null && itemDn.GetHashCode() == inWindowHashCode)
+                    if (window != null && window.GetHashCode() == inWindowHashCode)
                     {
-                        operation?.Invoke(itemDn);
+                        operation?.Invoke(window);
                     }
                 }
             }
@@ -310,8 +310,8 @@ namespace QuavaVex.ViewModels
 
             QuavaVex.ExtensionMethods.ExtensionMethods.StartOnUiThread(() =>
             {
-                var openingPosition = (WindowManager.Instance.GetWindowByTypeName("QuavaVex.Views.SaveOrShare") as SaveOrShare);
-                openingPosition?.SetWindowPosition(true, false, null);
+                var saveOrShareWindow = (WindowManager.Instance.GetWindowByTypeName("QuavaVex.Views.SaveOrShare") as SaveOrShare);
+                saveOrShareWindow?.SetWindowPosition(true, false, null);
             });
 
             return true;
