@@ -8,8 +8,7 @@ namespace QuavaVex.ViewModels
     {
         public IEnumerable<IContact> GetAllContacts()
         {
-            List<IContact> contacts = new List<IContact>();
-            return contacts;
+            return new List<IContact>();
         }
     }
 }

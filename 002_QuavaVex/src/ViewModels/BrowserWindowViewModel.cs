@@ -372,8 +372,7 @@ namespace QuavaVex.ViewModels
 
         public bool RemoveCurrentTab()
         {
-            bool result = RemoveTab(ActiveBrowserIndex);
-            return result;
+            return RemoveTab(ActiveBrowserIndex);
         }
 
         public bool RemoveTab(string target)
