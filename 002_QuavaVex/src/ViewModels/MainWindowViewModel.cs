@@ -1957,7 +1957,7 @@ namespace QuavaVex.ViewModels
 					string property = "On" + Char.ToUpper(themeToUse.SourceId[0]) + themeToUse.SourceId.Substring(1).ToLower();
 
 					creatorDescription = !String.IsNullOrWhiteSpace(themeToUse.ExternalImageCreator) ?
-						themeToUse.ExternalImageCreator + " " + (string)QuavaVex.Properties.Resources.ResourceManager.GetString(property) :
+						themeToUse.ExternalImageCreator + " " + QuavaVex.Properties.Resources.ResourceManager.GetString(property) :
 					"";
 				}
 
