@@ -43,7 +43,7 @@ namespace QuavaVex.Controls
         {
             Visibility = Visibility.Collapsed;
 
-            if (message != null && ("6" != message.folderId) && message.HasAntispamStatus("SenderInUserAddressBook"))
+            if (message != null && (JwsSupport.DEFAULT_SPAM_FOLDER != message.folderId) && message.HasAntispamStatus("SenderInUserAddressBook"))
             {
                 SpamDescriptionBlock.Text = Properties.Resources.SpamContactAllowedMsg;
 
