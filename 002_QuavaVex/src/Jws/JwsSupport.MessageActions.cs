@@ -21,17 +21,17 @@ namespace QuavaVex.Jws
 	{
 		public void GetMessages(string folderId, string inMailboxId = null, int offset = 0, Dictionary<string, string> optionalParameters = null, Action<IEnumerable<JwsMessageData>> messagesCallback = null, IJwsRequest jwsRequest = null, bool? getAllMessages = null)
 		{
-			Dictionary<string, string> dictionary = optionalParameters ?? new Dictionary<string, string>();
+			Dictionary<string, string> parameters = optionalParameters ?? new Dictionary<string, string>();
 			if (!string.IsNullOrWhiteSpace(folderId))
 			{
-				dictionary["[folderId]"] = folderId;
+				parameters["[folderId]"] = folderId;
 			}
-			MessageCache.PrepareAddToFolder(dictionary["[folderId]"]);
-			if (!getAllMessages.HasValue && dictionary.ContainsKey("[~getAll]"))
+			MessageCache.PrepareAddToFolder(parameters["[folderId]"]);
+			if (!getAllMessages.HasValue && parameters.ContainsKey("[~getAll]"))
 			{
-				getAllMessages = ("true" == dictionary["[~getAll]"].ToLower());
+				getAllMessages = ("true" == parameters["[~getAll]"].ToLower());
 			}
-			InternalGetMessages(jwsRequest ?? _getMessagesInFolderBatch, inMailboxId, offset, dictionary, messagesCallback, getAllMessages);
+			InternalGetMessages(jwsRequest ?? _getMessagesInFolderBatch, inMailboxId, offset, parameters, messagesCallback, getAllMessages);
 		}
 
         /// <summary>
@@ -111,12 +111,12 @@ namespace QuavaVex.Jws
 				}
 			}
             IJwsRequest request = (jwsRequest != null) ? jwsRequest : (string.IsNullOrEmpty(singleMessageId) ? _moveMessages : _moveAMessage);
-            WebRequestState jas = JwsMailRequestWrapper(request, parameters, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updatedCancelationSource)
+            WebRequestState requestState = JwsMailRequestWrapper(request, parameters, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updatedCancelationSource)
             {
                 var result = HandleMessageUpdates(updatedCancelationSource, jsonObj, state, null);
                 return (jsonCallback?.Invoke(jsonObj, state) == false) ? JasRequestHandlerResult.Bad : result;
             } , false, true, null, GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, null, false, false, 0);
-            jas.ContinuationList = ((continue_idList?.Any() == true) ? continue_idList.ToList<string>() : null);
+            requestState.ContinuationList = ((continue_idList?.Any() == true) ? continue_idList.ToList<string>() : null);
 		}
 
 		public void ChangeSchema(JwsMessageData message, string inMailboxId = null, Dictionary<string, string> optionalParameters = null, IJwsRequest jwsRequest = null)
@@ -124,11 +124,11 @@ namespace QuavaVex.Jws
             string schemaOrg = message?.schemaOrgJson;
             if (!string.IsNullOrWhiteSpace(schemaOrg))
             {
-				Dictionary<string, string> dictionary = optionalParameters ?? new Dictionary<string, string>();
-				dictionary["[schemaOrg]"] = schemaOrg;
-				dictionary["[mId]"] = message.id;
+				Dictionary<string, string> parameters = optionalParameters ?? new Dictionary<string, string>();
+				parameters["[schemaOrg]"] = schemaOrg;
+				parameters["[mId]"] = message.id;
 				IJwsRequest request = jwsRequest ?? _changeASchema;
-				JwsMailRequestWrapper(request, dictionary, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updatedCancelationSource)
+				JwsMailRequestWrapper(request, parameters, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updatedCancelationSource)
             {
                 return HandleMessageUpdates(updatedCancelationSource, jsonObj, state, null);
             } , false, true, null, GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, null, false, false, 0);
@@ -138,10 +138,10 @@ namespace QuavaVex.Jws
 
 		public void FlagMessages(string sourceFolder, JwsFlags changedFlags, IEnumerable<string> messageIds = null, string inMailboxId = null, Dictionary<string, string> optionalParameters = null, IJwsRequest jwsRequest = null)
 		{
-			Dictionary<string, string> dictionary = optionalParameters ?? new Dictionary<string, string>();
+			Dictionary<string, string> parameters = optionalParameters ?? new Dictionary<string, string>();
 			if (changedFlags != null)
 			{
-				dictionary["[messageFlags]"] = changedFlags.JsonNetSerialize();
+				parameters["[messageFlags]"] = changedFlags.JsonNetSerialize();
 			}
 			string singleMessageId = null;
 			if (1 == messageIds?.Count())
@@ -150,10 +150,10 @@ namespace QuavaVex.Jws
 			}
 			if (!string.IsNullOrEmpty(singleMessageId))
 			{
-				dictionary["[mId]"] = singleMessageId;
+				parameters["[mId]"] = singleMessageId;
 			}
 			IJwsRequest request = jwsRequest ?? (string.IsNullOrEmpty(singleMessageId) ? _flagMessages : _flagAMessage);
-			MoveMessages(sourceFolder, null, messageIds, inMailboxId, dictionary, null, request, true);
+			MoveMessages(sourceFolder, null, messageIds, inMailboxId, parameters, null, request, true);
 		}
 
 		public void MarkRead(string sourceFolder, bool isRead, IEnumerable<string> messageIds)
@@ -230,16 +230,15 @@ namespace QuavaVex.Jws
 		public void GetMessageUpdates(string inMailboxId = null, long inMessagesModSeq = 0L, Action<List<JwsMessageData>> messagesCallback = null, Dictionary<string, string> optionalParameters = null, IJwsRequest jwsRequest = null)
 		{
             string mailboxId = GetMailboxId(inMailboxId);
-            long num = (inMessagesModSeq != 0) ? inMessagesModSeq : Instance.GetMessageModSeq(mailboxId);
-            _logger.Info("JwsSupport.GetMessageUpdates  modSeq number: {0}", num);
-			Dictionary<string, string> dictionary = optionalParameters;
+            long modSeq = (inMessagesModSeq != 0) ? inMessagesModSeq : Instance.GetMessageModSeq(mailboxId);
+            _logger.Info("JwsSupport.GetMessageUpdates  modSeq number: {0}", modSeq);
+			Dictionary<string, string> parameters = optionalParameters;
 			if (optionalParameters == null)
 			{
-				dictionary = new Dictionary<string, string>();
-				dictionary.Add("[messagesModSeq]", num.ToString());
-				dictionary.Add("[count]", 999.ToString());
+				parameters = new Dictionary<string, string>();
+				parameters.Add("[messagesModSeq]", modSeq.ToString());
+				parameters.Add("[count]", 999.ToString());
 			}
-			Dictionary<string, string> parameters = dictionary;
 			IJwsRequest request = jwsRequest ?? _getChangesSinceModSeq;
 			JwsMailRequestWrapper(request, parameters, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updatedCancelationSource)
             {
@@ -254,7 +253,7 @@ namespace QuavaVex.Jws
 			JwsMailRequestWrapper(request, parameters, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updatedCancelationSource)
             {
                 JToken jwsMessage = JwsReadData.JwsGetSavedMessage(jsonObj);
-				if ((object)jwsMessage != null)
+				if (jwsMessage != null)
 				{
 					JwsMessageData messageObj = jwsMessage.ToObject<JwsMessageData>();
 					MessageCache.UpdateDraft(messageObj?.csid, messageObj);
@@ -265,18 +264,16 @@ namespace QuavaVex.Jws
 
 		public void SendDraftMessage(JwsMessageData draftMessage, string inMailboxId = null, Dictionary<string, string> optionalParameters = null, List<LocalAttachment> attachmentsToUpload = null, WebRequestJsonReader jsonCallback = null, IJwsRequest jwsRequest = null)
 		{
-			Dictionary<string, string> dictionary = optionalParameters ?? new Dictionary<string, string>();
-			dictionary["[csid]"] = draftMessage.csid;
-			dictionary["[mid]"] = draftMessage.id;
-			bool sendIsPost = true;
-			this.SaveOrSendMessage(inMailboxId, draftMessage.captcha, dictionary, null, jsonCallback, jwsRequest, ((attachmentsToUpload != null)?attachmentsToUpload.Any():((bool?)null)) == sendIsPost, null);
+			Dictionary<string, string> parameters = optionalParameters ?? new Dictionary<string, string>();
+			parameters["[csid]"] = draftMessage.csid;
+			parameters["[mid]"] = draftMessage.id;
+			this.SaveOrSendMessage(inMailboxId, draftMessage.captcha, parameters, null, jsonCallback, jwsRequest, ((attachmentsToUpload != null)?attachmentsToUpload.Any():((bool?)null)) == true, null);
 		}
 
 		public void SendMessage(JwsSaveMessage messageData, string inMailboxId = null, Dictionary<string, string> optionalParameters = null, List<LocalAttachment> attachmentsToUpload = null, WebRequestJsonReader jsonCallback = null, IJwsRequest jwsRequest = null, Action<UploadProgress> uploadProgressCallback = null)
 		{
 			Dictionary<string, string> parameters = SetupParametersForSendOrSave(messageData, optionalParameters, attachmentsToUpload);
-			bool sendIsPost = true;
-            if (!(((attachmentsToUpload != null) ? attachmentsToUpload.Any() : ((bool?)null)) == sendIsPost))
+            if (!(((attachmentsToUpload != null) ? attachmentsToUpload.Any() : ((bool?)null)) == true))
             {
                 uploadProgressCallback = null;
             }
@@ -326,18 +323,18 @@ namespace QuavaVex.Jws
 		{
 			if (changedFlags != null || changedDecos != null || changedFolder != null)
 			{
-				Dictionary<string, string> dictionary = optionalParameters ?? new Dictionary<string, string>();
-				if (!dictionary.ContainsKey("[midList]"))
+				Dictionary<string, string> parameters = optionalParameters ?? new Dictionary<string, string>();
+				if (!parameters.ContainsKey("[midList]"))
 				{
-					dictionary["[midList]"] = messageIds.Aggregate(string.Empty, (string current, string id) => current + ((0 < current.Length) ? " " : string.Empty) + "id:" + id);
+					parameters["[midList]"] = messageIds.Aggregate(string.Empty, (string current, string id) => current + ((0 < current.Length) ? " " : string.Empty) + "id:" + id);
 				}
-				if (!dictionary.ContainsKey("[update]"))
+				if (!parameters.ContainsKey("[update]"))
 				{
 					var update = new { message = new { folder = changedFolder, flags = changedFlags, decos = changedDecos } };
-					dictionary["[update]"] = update.JsonNetSerialize();
+					parameters["[update]"] = update.JsonNetSerialize();
 				}
 				IJwsRequest request = jwsRequest ?? _updateMessages;
-				JwsMailRequestWrapper(request, dictionary, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updateCancellationSource)
+				JwsMailRequestWrapper(request, parameters, delegate (JObject jsonObj, WebRequestState state, CancellationTokenSource updateCancellationSource)
                 {
                     return HandleMessageUpdates(updateCancellationSource, jsonObj, state, messagesCallback);
 				}, false, true, null, GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null, null, false, false, 0);
@@ -349,22 +346,22 @@ namespace QuavaVex.Jws
 			IJwsRequest request = jwsRequest ?? _getVacationPreferences;
 			JwsRequestor.Instance.MailRequest(request, delegate (JObject jsonObj, WebRequestState state)
             {
-                bool flag = !state.HasJwsError();
-                if (flag)
+                bool succeeded = !state.HasJwsError();
+                if (succeeded)
                 {
                     JwsVacationPreferences vacationPreference = JwsReadData.JwsResult(jsonObj).ToObject<JwsVacationPreferences>();
                     vacationPreferencesCallback?.Invoke(vacationPreference);
                 }
-				return flag;
+				return succeeded;
 			}, false, true, optionalParameters, null, GetMailboxId(null), WebRequestor.Instance.JwsMailHost, false, null, false, false, 0);
 		}
 
 		public void UpdateVacationSettings(JwsVacationPreferences vacationPreferences, Dictionary<string, string> optionalParameters = null, IJwsRequest jwsRequest = null)
 		{
-			Dictionary<string, string> dictionary = optionalParameters ?? new Dictionary<string, string>();
-			dictionary["[vacationPreference]"] = vacationPreferences.JsonNetSerialize();
+			Dictionary<string, string> parameters = optionalParameters ?? new Dictionary<string, string>();
+			parameters["[vacationPreference]"] = vacationPreferences.JsonNetSerialize();
 			IJwsRequest request = jwsRequest ?? _putVacationPreferences;
-			JwsRequestor.Instance.MailRequest(request, (JObject data, WebRequestState state) => !state.HasJwsError(), false, true, dictionary, null, GetMailboxId(null), WebRequestor.Instance.JwsMailHost, false, null, false, false, 0);
+			JwsRequestor.Instance.MailRequest(request, (JObject data, WebRequestState state) => !state.HasJwsError(), false, true, parameters, null, GetMailboxId(null), WebRequestor.Instance.JwsMailHost, false, null, false, false, 0);
 		}
 
         /// <summary>
