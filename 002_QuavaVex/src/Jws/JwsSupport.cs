@@ -256,7 +256,7 @@ namespace QuavaVex.Jws
                 IsNewOld = false;
             }
 
-            var isRequestCalledOnMainThread = JwsMailRequestWrapper(req, inParameters, new WebRequestReaderWithCancelation(
+            var loadRequestState = JwsMailRequestWrapper(req, inParameters, new WebRequestReaderWithCancelation(
                 (jsonObj, state, myUpdateCancelationSource) =>
                 {
                     SaveMboxInfo(jsonObj, doLogin: true);
@@ -264,7 +264,7 @@ namespace QuavaVex.Jws
                     return JasRequestHandlerResult.Success;
                 }), true);
 
-                isRequestCalledOnMainThread.NeadsMainThread = false;
+                loadRequestState.NeadsMainThread = false;
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace QuavaVex.Jws
         {
             IJwsRequest req = inJwsRequest ?? _getFolders;
 
-            var isFetchFoldersRequestCalledOnMainThread = JwsMailRequestWrapper(req, inParameters, new WebRequestReaderWithCancelation(
+            var fetchFoldersRequestState = JwsMailRequestWrapper(req, inParameters, new WebRequestReaderWithCancelation(
                 (jsonObj, state, myUpdateCancelationSource) =>
                 {
                     LoadIndexedFoldersJson(jsonObj);
@@ -285,7 +285,7 @@ namespace QuavaVex.Jws
                     return JasRequestHandlerResult.Success;
                 }), true);
 
-            isFetchFoldersRequestCalledOnMainThread.NeadsMainThread = false;
+            fetchFoldersRequestState.NeadsMainThread = false;
         }
 
         #region FolderManipulationMethods
@@ -326,7 +326,7 @@ namespace QuavaVex.Jws
 
             var req = jwsRequest ?? _deleteFolder;
 
-            var isDeleteFolderRequestCalledOnMainThread = JwsMailRequestWrapper(req,
+            var deleteFolderRequestState = JwsMailRequestWrapper(req,
                                                                          optionalParams,
                                                                           new WebRequestReaderWithCancelation(
                                                                               (jsonObj, state, myUpdateCancelationSource) =>
@@ -343,7 +343,7 @@ namespace QuavaVex.Jws
                                                                                   callback?.Invoke(!state.HasJwsError(), null);
                                                                                   return JasRequestHandlerResult.Success;
                                                                               }), false, inMailboxId: GetMailboxId(inMailboxId));
-            isDeleteFolderRequestCalledOnMainThread.NeadsMainThread = false;
+            deleteFolderRequestState.NeadsMainThread = false;
         }
 
         public void RenameFolder(out string error, string folderId, string folderName, string inMailboxId = null, string inAccountId = null, Dictionary<string, string> optionalParameters = null, Action<bool, string> callback = null, IJwsRequest jwsRequest = null)
@@ -419,7 +419,7 @@ namespace QuavaVex.Jws
 
             var req = jwsRequest ?? _renameFolder;
 
-            var isRenameFolderRequestCalledOnMainThread = JwsMailRequestWrapper(req,
+            var renameFolderRequestState = JwsMailRequestWrapper(req,
                                                                          optionalParams,
                                                                           new WebRequestReaderWithCancelation(
                                                                               (jsonObj, state, myUpdateCancelationSource) =>
@@ -455,7 +455,7 @@ namespace QuavaVex.Jws
                                                                                   callback?.Invoke(!state.HasJwsError(), null);
                                                                                   return JasRequestHandlerResult.Success;
                                                                               }), false, inMailboxId: GetMailboxId(inMailboxId));
-            isRenameFolderRequestCalledOnMainThread.NeadsMainThread = false;
+            renameFolderRequestState.NeadsMainThread = false;
         }
 
         // Creates the folder through JWS, or through a JAS FolderAction request read by jasReader when JWS is off.
@@ -530,7 +530,7 @@ namespace QuavaVex.Jws
 
             var req = jwsRequest ?? _createFolder;
 
-            var isCreateFolderRequestCalledOnMainThread = JwsMailRequestWrapper(req,
+            var createFolderRequestState = JwsMailRequestWrapper(req,
                                                                          optionalParams,
                                                                           new WebRequestReaderWithCancelation(
                                                                                 (jsonObj, state, myUpdateCancelationSource) =>
@@ -553,7 +553,7 @@ namespace QuavaVex.Jws
                                                                                     callback?.Invoke(!state.HasJwsError(),null);
                                                                                     return JasRequestHandlerResult.Success;
                                                                                 }), false, inMailboxId: GetMailboxId(inMailboxId));
-            isCreateFolderRequestCalledOnMainThread.NeadsMainThread = false;
+            createFolderRequestState.NeadsMainThread = false;
         }
         #endregion
 
@@ -650,7 +650,7 @@ namespace QuavaVex.Jws
                 if (inline)
                 {
                     var result = JwsRequestor.Instance.InlineSyncMailRequest(req, false, parameters, null, GetMailboxId(inMailboxId), WebRequestor.Instance.JwsMailHost, false, null);
-                    var isGetMessageBodyRequestCalledOnMainThread = new WebRequestReaderWithCancelation(
+                    var bodyReader = new WebRequestReaderWithCancelation(
                                                   (jsonObj, state, cancellationTokenSource) =>
                                                   {
                                                       var data = jsonObj
@@ -719,7 +719,7 @@ namespace QuavaVex.Jws
                                                       return JasRequestHandlerResult.Success;
                                                   });
 
-                        isGetMessageBodyRequestCalledOnMainThread.Invoke(result, null, null);
+                        bodyReader.Invoke(result, null, null);
                 }
                 else
                 {
