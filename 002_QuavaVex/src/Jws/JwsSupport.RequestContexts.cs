@@ -26,7 +26,7 @@ namespace QuavaVex.Jws
     {
         private sealed class CreateFolderRequestContext
         {
-            public JwsSupport fia;
+            public JwsSupport owner;
             public string adjFolderName;
             public Action<bool, string> callback;
 
@@ -38,17 +38,17 @@ namespace QuavaVex.Jws
             internal JwsSupport.JasRequestHandlerResult HandleResponse(Newtonsoft.Json.Linq.JObject jsonObj, WebRequestState state, CancellationTokenSource updateCancellationSource)
             {
                 var folderResult = jsonObj.SelectToken("$..result.responses[?(@.id== 'CreateFolder')].response.result") ?? jsonObj.SelectToken("$..result");
-                fia.LogIfErrored(jsonObj, "CreateFolder");
+                owner.LogIfErrored(jsonObj, "CreateFolder");
                 JwsFolder addedFolder = folderResult?.ToObject<JwsFolder>() ?? jsonObj?.ToObject<JwsFolder>();
                 if (!string.IsNullOrEmpty(addedFolder?.DisplayName))
                 {
-                    fia.UpdateFolder(addedFolder);
+                    owner.UpdateFolder(addedFolder);
                     JwsToFolderColllection.AddFolderToAllMailFolders(addedFolder);
                 }
                 int cfHttpCode = JwsReadData.JwsHttpCode(jsonObj, "CreateFolder");
                 if (200 <= cfHttpCode && cfHttpCode <= 299)
                 {
-                    fia.SaveMboxInfo(jsonObj);
+                    owner.SaveMboxInfo(jsonObj);
                 }
                 else
                 {
@@ -243,8 +243,8 @@ namespace QuavaVex.Jws
 
                 if ((state?.ContinuationList?.Any()) ?? false)
                 {
-                    var cc = owner.NextChunckOfMessages(parameters, sourceFolder, state.ContinuationList).ToList();
-                    state.ContinuationList = cc?.Any() ?? false ? cc.ToList() : null;
+                    var nextChunk = owner.NextChunckOfMessages(parameters, sourceFolder, state.ContinuationList).ToList();
+                    state.ContinuationList = nextChunk?.Any() ?? false ? nextChunk.ToList() : null;
                     jasRequestHandlerResult = JasRequestHandlerResult.NextRequest;
                 }
 
@@ -411,8 +411,8 @@ namespace QuavaVex.Jws
 
                 if ((state?.ContinuationList?.Any()) ?? false)
                 {
-                    var cc = owner.NextChunckOfMessages(parameters, sourceFolder, state.ContinuationList).ToList();
-                    state.ContinuationList = cc?.Any() ?? false ? cc.ToList() : null;
+                    var nextChunk = owner.NextChunckOfMessages(parameters, sourceFolder, state.ContinuationList).ToList();
+                    state.ContinuationList = nextChunk?.Any() ?? false ? nextChunk.ToList() : null;
                     jasRequestHandlerResult = JasRequestHandlerResult.NextRequest;
                 }
                 return jasRequestHandlerResult;
@@ -606,7 +606,7 @@ namespace QuavaVex.Jws
             }
         }
 
-        private sealed partial class akd
+        private sealed partial class DownloadMessagesRequestContext
         {
             public JwsSupport.MessageToDownload downloadSample;
             public JwsSupport owner;
