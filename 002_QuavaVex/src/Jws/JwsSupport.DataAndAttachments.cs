@@ -666,7 +666,7 @@ namespace QuavaVex.Jws
         int _currentChunkSize = 99;
         int _currentChunkSizeIndex = 4;
         int[] _chunkSizeSteps = new int[] { 999, 699, 399, 199, 99 };
-        long isHighSpeed = -2000000;
+        long highSpeedTicksOffset = -2000000;
         long ticksToRangeFactor = 15000000;
 
         #region Abstract JWS actions to the Cache

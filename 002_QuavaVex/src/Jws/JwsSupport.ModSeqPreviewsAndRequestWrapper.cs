@@ -625,7 +625,7 @@ namespace QuavaVex.Jws
             long now = DateTime.Now.Ticks;
             if (_nextMailSpeedAdjustment <= now)
             {
-                _currentChunkSizeIndex = (int)Math.Max(0, Math.Min(4L, (delta + isHighSpeed) / ticksToRangeFactor));
+                _currentChunkSizeIndex = (int)Math.Max(0, Math.Min(4L, (delta + highSpeedTicksOffset) / ticksToRangeFactor));
                 _currentChunkSize = _chunkSizeSteps[_currentChunkSizeIndex];
                 _jwsReceivedValues["SpeedAdjustedCount"] = _currentChunkSize.ToString();
                 if (parameters.ContainsKey("[count]"))
