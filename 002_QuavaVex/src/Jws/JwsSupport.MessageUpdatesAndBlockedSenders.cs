@@ -317,16 +317,14 @@ namespace QuavaVex.Jws {
                 ? _saveMessage
                 : _sendSavedMessage);
             
-            var params1 = parameters;
-
             JwsSupport.WebRequestReaderWithCancelation resultCallback = null;
             resultCallback = new JwsSupport.WebRequestReaderWithCancelation((jsonObj, state, cancellationTokenSource) => 
             {            	
-            	return new SaveOrSendRequestContext { saveBeforeSend = saveBeforeSend, parameters = params1, owner = this, inMailboxId = inMailboxId, jsonCallback = jsonCallback, jwsRequest = jwsRequest }
+            	return new SaveOrSendRequestContext { saveBeforeSend = saveBeforeSend, parameters = parameters, owner = this, inMailboxId = inMailboxId, jsonCallback = jsonCallback, jwsRequest = jwsRequest }
             		.HandleResponse(jsonObj, state, cancellationTokenSource);
             });
             
-            var requestState = JwsMailRequestWrapper(request, params1, resultCallback,
+            var requestState = JwsMailRequestWrapper(request, parameters, resultCallback,
                 mailboxId: GetMailboxId(inMailboxId), 
                 host: WebRequestor.Instance.JwsMailHost,
                 attachmentsToUpload: attachmentsToUpload);
