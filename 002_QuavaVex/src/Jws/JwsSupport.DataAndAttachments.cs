@@ -490,11 +490,11 @@ namespace QuavaVex.Jws
         }
 
         #region folder handling
-        public string INBOX_FOLDER { get { return this.LookupConfigWithDefault(INBOX_FOLDER_DESCRIPTOR, "1"); } }
-        public string SENT_FOLDER { get { return this.LookupConfigWithDefault(SENT_FOLDER_DESCRIPTOR, "2"); } }
-        public string DRAFTS_FOLDER { get { return this.LookupConfigWithDefault(DRAFTS_FOLDER_DESCRIPTOR, "3"); } }
-        public string TRASH_FOLDER { get { return this.LookupConfigWithDefault(TRASH_FOLDER_DESCRIPTOR, "4"); } }
-        public string SPAM_FOLDER { get { return this.LookupConfigWithDefault(SPAM_FOLDER_DESCRIPTOR, "6"); } }
+        public string INBOX_FOLDER { get { return this.LookupConfigWithDefault(INBOX_FOLDER_DESCRIPTOR, DEFAULT_INBOX_FOLDER); } }
+        public string SENT_FOLDER { get { return this.LookupConfigWithDefault(SENT_FOLDER_DESCRIPTOR, DEFAULT_SENT_FOLDER); } }
+        public string DRAFTS_FOLDER { get { return this.LookupConfigWithDefault(DRAFTS_FOLDER_DESCRIPTOR, DEFAULT_DRAFTS_FOLDER); } }
+        public string TRASH_FOLDER { get { return this.LookupConfigWithDefault(TRASH_FOLDER_DESCRIPTOR, DEFAULT_TRASH_FOLDER); } }
+        public string SPAM_FOLDER { get { return this.LookupConfigWithDefault(SPAM_FOLDER_DESCRIPTOR, DEFAULT_SPAM_FOLDER); } }
         HashSet<string> _specialFolderIds = new HashSet<string>();
         #endregion /folder handling
 

@@ -125,7 +125,7 @@ namespace QuavaVex.Jws {
             }
             else
             {
-                sourceFolder = "1";
+                sourceFolder = DEFAULT_INBOX_FOLDER;
             }
 
             var rMessageId = new Regex(@"id:\s*(\S*)");
