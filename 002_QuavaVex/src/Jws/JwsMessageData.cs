@@ -990,10 +990,10 @@ namespace QuavaVex.Jws
                             if (7 <= words.Length)
                             {
                                 int minutesOffset = Convert.ToInt32(words[6]);
-                                int fifty = minutesOffset % 100;
+                                int offsetMinutesPart = minutesOffset % 100;
                                 minutesOffset /= 100;
                                 minutesOffset *= 60;
-                                minutesOffset += fifty;
+                                minutesOffset += offsetMinutesPart;
                                 if ('-' == rfc3501Date[rfc3501Date.Length - 5]) minutesOffset = -minutesOffset;
                                 check = check.Subtract(new TimeSpan(0, minutesOffset, 0));
                             }
@@ -1339,34 +1339,34 @@ namespace QuavaVex.Jws
 
         void IUniqueIdAndShallowCopyable.ShallowCopy(object other)
         {
-            var b = other as JwsMessageData;
-            id = b?.id;
-            TestingIdExtension = b?.TestingIdExtension;
-            size = b?.size;
-            sentStatus = b?.sentStatus;
-            spame = b?.spame;
-            captcha = b?.captcha;
-            csid = b?.csid;
-            folder = b?.folder;
-            flags = b?.flags;
-            snippet = b?.snippet;
-            headers = b?.headers;
-            newMessage = b?.newMessage ?? true;
-            inReplyTo = b?.inReplyTo;
-            conversationId = b?.conversationId;
-            unsetFields = b?.unsetFields;
-            decos = b?.decos;
-            rankScore = b?.rankScore;
-            attachments = b?.attachments;
-            attachmentCount = b?.attachmentCount;
-            downloadAllUrl = b?.downloadAllUrl;
-            classification = b?.classification;
-            verifiedDomains = b?.verifiedDomains;
-            matched = b?.matched;
-            modSeq = b?.modSeq;
-            changedTime = b?.changedTime;
-            RowCacheId = b?.RowCacheId;
-            isIncomplete = b?.isIncomplete;
+            var source = other as JwsMessageData;
+            id = source?.id;
+            TestingIdExtension = source?.TestingIdExtension;
+            size = source?.size;
+            sentStatus = source?.sentStatus;
+            spame = source?.spame;
+            captcha = source?.captcha;
+            csid = source?.csid;
+            folder = source?.folder;
+            flags = source?.flags;
+            snippet = source?.snippet;
+            headers = source?.headers;
+            newMessage = source?.newMessage ?? true;
+            inReplyTo = source?.inReplyTo;
+            conversationId = source?.conversationId;
+            unsetFields = source?.unsetFields;
+            decos = source?.decos;
+            rankScore = source?.rankScore;
+            attachments = source?.attachments;
+            attachmentCount = source?.attachmentCount;
+            downloadAllUrl = source?.downloadAllUrl;
+            classification = source?.classification;
+            verifiedDomains = source?.verifiedDomains;
+            matched = source?.matched;
+            modSeq = source?.modSeq;
+            changedTime = source?.changedTime;
+            RowCacheId = source?.RowCacheId;
+            isIncomplete = source?.isIncomplete;
 
             OnPropertyChanged(() => Status);
         }
