@@ -115,12 +115,12 @@ namespace QuavaVex.MailInterfaces
 
 		public static string ReceivedTimeStamp(this IReadMailInfo mailInfo)
 		{
-			string str = "{0} {1}";
+			string format = "{0} {1}";
 			DateTime dateTime = mailInfo.timeReceived;
 			dateTime = dateTime.ToLocalTime();
 			string timeReceived = dateTime.ToString();
 			string standardName = TimeZoneInfo.Local.StandardName;
-			return string.Format(str, timeReceived, standardName);
+			return string.Format(format, timeReceived, standardName);
 		}
 
 		public static string DisplayEmailList(this IEnumerable<IEmailAddress> emails)

@@ -107,8 +107,8 @@ namespace QuavaVex.Jws.JsonPathDataReaders
         public static bool JwsHttpCodeSucceeded(JObject jsonData, string requestId)
         {
             var returnVal = false;
-            int val = JwsHttpCode(jsonData, requestId);
-            if (200 <= val && val <= 299)
+            int httpCode = JwsHttpCode(jsonData, requestId);
+            if (200 <= httpCode && httpCode <= 299)
             {
                 returnVal = true;
             }
