@@ -13,7 +13,7 @@ namespace QuavaVex.MailInterfaces
     {
         protected LocalStoreFolder localFolderInfo; // local folder (when Id is empty)
         private static string _newMailFolderName;
-        private static string _oldailFolderName;
+        private static string _oldMailFolderName;
         public QuavaVex.Models.MailSettings MailSettings
         {
             get { return QuavaVex.Models.MailSettings.Instance; }
@@ -60,14 +60,14 @@ namespace QuavaVex.MailInterfaces
                     {
                         _newMailFolderName = QuavaVex.Properties.Resources.NewMailFolder;
                     }
-                    if (_oldailFolderName == null)
+                    if (_oldMailFolderName == null)
                     {
-                        _oldailFolderName = QuavaVex.Properties.Resources.OldMailFolder;
+                        _oldMailFolderName = QuavaVex.Properties.Resources.OldMailFolder;
                     }
 
                     if (this.DisplayName == _newMailFolderName)
                         return QuavaVex.Enums.MailFolderType.New;
-                    if (this.DisplayName == _oldailFolderName)
+                    if (this.DisplayName == _oldMailFolderName)
                         return QuavaVex.Enums.MailFolderType.Old;
                     else
                         return QuavaVex.Enums.MailFolderType.Inbox;
