@@ -119,7 +119,7 @@ namespace QuavaVex.Views
             return isMatch;
         }
 
-        private void EventSetter_OnHandler(object sender, MouseButtonEventArgs e)
+        private void IconListItem_MouseUp(object sender, MouseButtonEventArgs e)
         {
             // Opens only on a left-button release and only if the menu is enabled and not already
             // open, so repeated clicks do not reopen it.
