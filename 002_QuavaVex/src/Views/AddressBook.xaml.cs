@@ -220,9 +220,9 @@ namespace QuavaVex.Views
                 {
                     // FindLogicalNode returns null when no node has that name, which the next
                     // check allows; a node of another type would make the cast throw.
-                    var helpLink = (Button)LogicalTreeHelper.FindLogicalNode(baseObject, "GroupOptionsDropDown");
-                    if (helpLink != null)
-                        helpLink.Focus();
+                    var groupOptionsDropDown = (Button)LogicalTreeHelper.FindLogicalNode(baseObject, "GroupOptionsDropDown");
+                    if (groupOptionsDropDown != null)
+                        groupOptionsDropDown.Focus();
                 }
                 else
                 {
@@ -455,10 +455,10 @@ namespace QuavaVex.Views
                 MailSettings.Instance.RefreshForAddressBookFontSize();
 
                 // Reset the height of the column headers with any new values
-                Action addAction = () => {abContacts.ColumnHeaderHeight = GroupHeader.ActualHeight; };
+                Action syncHeaderHeight = () => {abContacts.ColumnHeaderHeight = GroupHeader.ActualHeight; };
                 // Queued at Background priority so it runs after layout applies the new font; read
                 // immediately, GroupHeader.ActualHeight would still be the old height.
-                Dispatcher.BeginInvoke(DispatcherPriority.Background, addAction);
+                Dispatcher.BeginInvoke(DispatcherPriority.Background, syncHeaderHeight);
             }
         }
 
