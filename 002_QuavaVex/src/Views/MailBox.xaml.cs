@@ -147,10 +147,10 @@ namespace QuavaVex.Views
             {
                 // object.Equals compares the boxed tag with SelectedTab by value; if no tab
                 // matches, the selection stays as it is.
-                TabItem items = mailboxTabs.ItemContainerGenerator.Items.Cast<TabItem>().FirstOrDefault(t => object.Equals(t.Tag, Model.SelectedTab));
-                if (items != null)
+                TabItem matchingTab = mailboxTabs.ItemContainerGenerator.Items.Cast<TabItem>().FirstOrDefault(t => object.Equals(t.Tag, Model.SelectedTab));
+                if (matchingTab != null)
                 {
-                    items.IsSelected = true;
+                    matchingTab.IsSelected = true;
                 }
             }
             else if (e.PropertyName == "ETabFillColor" && !String.IsNullOrEmpty(Model.ETabFillColor))
