@@ -192,34 +192,34 @@ namespace QuavaVex.Views
             collapsedRowGroup = new TableRowGroup();
             collapsedTable.RowGroups.Add(collapsedRowGroup);
 
-            var p = new Paragraph { FontWeight = FontWeights.Bold };
+            var subjectParagraph = new Paragraph { FontWeight = FontWeights.Bold };
             collapsedSubject = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 TextWrapping = TextWrapping.NoWrap
             };
-            p.Inlines.Add(collapsedSubject);
-            var p2 = new Paragraph();
+            subjectParagraph.Inlines.Add(collapsedSubject);
+            var dateParagraph = new Paragraph();
             collapsedDate = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 TextWrapping = TextWrapping.NoWrap
             };
-            p2.Inlines.Add(collapsedDate);
-            var p3 = new Paragraph();
+            dateParagraph.Inlines.Add(collapsedDate);
+            var fromParagraph = new Paragraph();
             collapsedFrom = new TextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 TextWrapping = TextWrapping.NoWrap
             };
-            p3.Inlines.Add(collapsedFrom);
+            fromParagraph.Inlines.Add(collapsedFrom);
             collapsedRow = new TableRow();
-            collapsedRow.Cells.Add(new TableCell(p));
-            collapsedRow.Cells.Add(new TableCell(p2));
-            collapsedRow.Cells.Add(new TableCell(p3));
+            collapsedRow.Cells.Add(new TableCell(subjectParagraph));
+            collapsedRow.Cells.Add(new TableCell(dateParagraph));
+            collapsedRow.Cells.Add(new TableCell(fromParagraph));
             collapsedRowGroup.Rows.Add(collapsedRow);
 
             mailHeaderDocument.Blocks.Add(expandedTable);
@@ -394,7 +394,7 @@ namespace QuavaVex.Views
         }
 
         /// <summary>
-        /// A null row counts as neither contained nor missing, so AddIfNeeded and RemoveIdNeeded
+        /// A null row counts as neither contained nor missing, so AddIfNeeded and RemoveIfNeeded
         /// both leave the rows alone for it.
         /// </summary>
         private bool RowsContains(TableRowCollection rows, TableRow item)
@@ -415,7 +415,7 @@ namespace QuavaVex.Views
             }
         }
 
-        private void RemoveIdNeeded(TableRowCollection rows, TableRow item)
+        private void RemoveIfNeeded(TableRowCollection rows, TableRow item)
         {
             if (RowsContains(rows, item))
             {
@@ -450,7 +450,7 @@ namespace QuavaVex.Views
                 fromCell.Blocks.Add(ValidateAdd(() => AddressesToParagraph(Model.from)));
                 // Removed and then re-added, so the to row moves to the end of the group; with a
                 // null or empty list it stays removed.
-                RemoveIdNeeded(expandedRowGroup.Rows, toRow);
+                RemoveIfNeeded(expandedRowGroup.Rows, toRow);
                 if (Model.to?.Any() ?? false)
                 {
                     AddIfNeeded(expandedRowGroup.Rows, toRow);
@@ -473,10 +473,10 @@ namespace QuavaVex.Views
                 }
                 else
                 {
-                    RemoveIdNeeded(expandedRowGroup.Rows, replyToRow);
+                    RemoveIfNeeded(expandedRowGroup.Rows, replyToRow);
                 }
 
-                RemoveIdNeeded(expandedRowGroup.Rows, ccRow);
+                RemoveIfNeeded(expandedRowGroup.Rows, ccRow);
                 if (Model.cc?.Any() ?? false)
                 {
                     AddIfNeeded(expandedRowGroup.Rows, ccRow);
@@ -484,7 +484,7 @@ namespace QuavaVex.Views
                     ccCell.Blocks.Add(ValidateAdd(() => AddressesToParagraph(Model.cc)));
                 }
 
-                RemoveIdNeeded(expandedRowGroup.Rows, bccRow);
+                RemoveIfNeeded(expandedRowGroup.Rows, bccRow);
                 if (Model.bcc?.Any() ?? false)
                 {
                     AddIfNeeded(expandedRowGroup.Rows, bccRow);
@@ -494,7 +494,7 @@ namespace QuavaVex.Views
 
                 // Removing and then re-adding keeps this row last, after any optional rows
                 // appended above.
-                RemoveIdNeeded(expandedRowGroup.Rows, fullHeaderRow);
+                RemoveIfNeeded(expandedRowGroup.Rows, fullHeaderRow);
                 AddIfNeeded(expandedRowGroup.Rows, fullHeaderRow);
                 // The lambda reads Model only when clicked, so it requests the full header of
                 // whichever message is the DataContext at that moment.
