@@ -220,25 +220,25 @@ namespace QuavaVex.Views
                 System.Text.StringBuilder formattedWords = new System.Text.StringBuilder();
                 foreach (String wordInput in words)
                 {
-                    String word1 = wordInput.Trim();
+                    String word = wordInput.Trim();
 
                     // Quotes are stripped after trimming, so an entry of only quotes becomes empty
                     // and is skipped.
-                    word1 = word1.Replace("\"", "");  // remove quotes
+                    word = word.Replace("\"", "");  // remove quotes
 
-                    if (word1.Length == 0)
+                    if (word.Length == 0)
                     {
                         // Don't add it to the blocked list...
                         continue;
                     }
 
-                    if (word1.Length < MIN_BLOCKED_WORD_LENGTH)
+                    if (word.Length < MIN_BLOCKED_WORD_LENGTH)
                     {
                         if (invalidWords == null)
                         {
                             invalidWords = new List<String>();
                         }
-                        invalidWords.Add(word1);
+                        invalidWords.Add(word);
                         continue;
                     }
 
@@ -248,7 +248,7 @@ namespace QuavaVex.Views
                     }
                     // The escaped quote pairs put a backslash before each quote in the output
                     // text.
-                    formattedWords.Append(filterPrefix + ":\\\"" + word1 + "\\\"");
+                    formattedWords.Append(filterPrefix + ":\\\"" + word + "\\\"");
                 }
 
                 output = formattedWords.ToString();
