@@ -1220,10 +1220,10 @@ namespace QuavaVex.Views
                 else
                 {
                     string type = "UNKNOWN TYPE";
-                    var v = e.Data.GetFavoriteDropData();
-                    if (null != v)
+                    var dropData = e.Data.GetFavoriteDropData();
+                    if (null != dropData)
                     {
-                        type = v.GetType().ToString();
+                        type = dropData.GetType().ToString();
                     }
                     _logger.Error($"Failure to get the dragged fav items. Dragged data is of type {type}");
                 }
@@ -1342,10 +1342,10 @@ namespace QuavaVex.Views
             else
             {
                 string type = "UNKNOWN TYPE";
-                var v = dragEventArgs.Data.GetFavoriteDropData();
-                if (null != v)
+                var dropData = dragEventArgs.Data.GetFavoriteDropData();
+                if (null != dropData)
                 {
-                    type = v.GetType().ToString();
+                    type = dropData.GetType().ToString();
                 }
                 _logger.Error($"Failure to get the dragged fav items. Dragged data is of type {type}");
             }
@@ -1363,8 +1363,8 @@ namespace QuavaVex.Views
             e.Handled = true;
 
             int insertBeforeId = -1;
-            var v = e.GetPosition(theToolbarCarosel);
-            var hit = VisualTreeHelper.HitTest(theToolbarCarosel, v);
+            var dropPoint = e.GetPosition(theToolbarCarosel);
+            var hit = VisualTreeHelper.HitTest(theToolbarCarosel, dropPoint);
 
             DependencyObject src = hit.VisualHit;
 
@@ -1706,9 +1706,9 @@ namespace QuavaVex.Views
         {
             // The checkable menu item flips IsChecked before Click runs, so false here means the
             // user has just unchecked it and the held mutex should be released.
-            MenuItem li = (MenuItem)sender;
+            MenuItem menuItem = (MenuItem)sender;
 
-            if (false == (bool)li.IsChecked)
+            if (false == (bool)menuItem.IsChecked)
             {
                 // We want to release the mutex.
                 try
@@ -1718,7 +1718,7 @@ namespace QuavaVex.Views
                     // release leaves the item unchecked.
                     _lanravex_app_Mutex.ReleaseMutex();
                     _lanravex_app_Mutex = null;
-                    li.IsChecked = false;
+                    menuItem.IsChecked = false;
                 }
                 catch (Exception) { }
             }
@@ -1733,12 +1733,12 @@ namespace QuavaVex.Views
                     // succeeds only when this call creates the mutex, which result reports.
                     _lanravex_app_Mutex = new System.Threading.Mutex(true, @"Global\_LANRAVEX_AppMutex", out result);
                     if (true == result)
-                        li.IsChecked = true;
+                        menuItem.IsChecked = true;
                     else
                     {
                         _lanravex_app_Mutex.Dispose();
                         _lanravex_app_Mutex = null;
-                        li.IsChecked = false;
+                        menuItem.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
                     }
                 }
@@ -1756,16 +1756,16 @@ namespace QuavaVex.Views
         {
             // Same toggle pattern as Mutex_LANRAVEX_App_Click, applied to the static installer
             // mutex field.
-            MenuItem li = (MenuItem)sender;
+            MenuItem menuItem = (MenuItem)sender;
 
-            if( false == (bool)li.IsChecked )
+            if( false == (bool)menuItem.IsChecked )
             {
                 // We want to release the mutex.
                 try
                 {
                     _lanravex_inst_Mutex.ReleaseMutex();
                     _lanravex_inst_Mutex = null;
-                    li.IsChecked = false;
+                    menuItem.IsChecked = false;
                 }
                 catch (Exception) { }
             }
@@ -1777,12 +1777,12 @@ namespace QuavaVex.Views
                     bool result = false;
                     _lanravex_inst_Mutex = new System.Threading.Mutex(true, "Global\\LANRAVEXInst", out result);
                     if (true == result)
-                        li.IsChecked = true;
+                        menuItem.IsChecked = true;
                     else
                     {
                         _lanravex_inst_Mutex.Dispose();
                         _lanravex_inst_Mutex = null;
-                        li.IsChecked = false;
+                        menuItem.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
                     }
                 }
@@ -1800,16 +1800,16 @@ namespace QuavaVex.Views
         private void Mutex_LANRAVEX_Uninst_Click(object sender, RoutedEventArgs e)
         {
             // Same toggle pattern, for the static uninstaller mutex field.
-            MenuItem li = (MenuItem)sender;
+            MenuItem menuItem = (MenuItem)sender;
 
-            if (false == (bool)li.IsChecked)
+            if (false == (bool)menuItem.IsChecked)
             {
                 // We want to release the mutex.
                 try
                 {
                     _lanravex_uninst_Mutex.ReleaseMutex();
                     _lanravex_uninst_Mutex = null;
-                    li.IsChecked = false;
+                    menuItem.IsChecked = false;
                 }
                 catch (Exception) { }
             }
@@ -1821,12 +1821,12 @@ namespace QuavaVex.Views
                     bool result = false;
                     _lanravex_uninst_Mutex = new System.Threading.Mutex(true, "Global\\LANRAVEXUninst", out result);
                     if (true == result)
-                        li.IsChecked = true;
+                        menuItem.IsChecked = true;
                     else
                     {
                         _lanravex_uninst_Mutex.Dispose();
                         _lanravex_uninst_Mutex = null;
-                        li.IsChecked = false;
+                        menuItem.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
                     }
                 }
@@ -1843,16 +1843,16 @@ namespace QuavaVex.Views
         private void Mutex_WAOL_ShuttingDown_Click(object sender, RoutedEventArgs e)
         {
             // Same toggle pattern, for the static shutting-down mutex field.
-            MenuItem li = (MenuItem)sender;
+            MenuItem menuItem = (MenuItem)sender;
 
-            if (false == (bool)li.IsChecked)
+            if (false == (bool)menuItem.IsChecked)
             {
                 // We want to release the mutex.
                 try
                 {
                     _lanravex_shutting_down_Mutex.ReleaseMutex();
                     _lanravex_shutting_down_Mutex = null;
-                    li.IsChecked = false;
+                    menuItem.IsChecked = false;
                 }
                 catch (Exception) { }
             }
@@ -1864,12 +1864,12 @@ namespace QuavaVex.Views
                     bool result = false;
                     _lanravex_shutting_down_Mutex = new System.Threading.Mutex(true, "Global\\WaolShuttingdownMutex", out result);
                     if (true == result)
-                        li.IsChecked = true;
+                        menuItem.IsChecked = true;
                     else
                     {
                         _lanravex_shutting_down_Mutex.Dispose();
                         _lanravex_shutting_down_Mutex = null;
-                        li.IsChecked = false;
+                        menuItem.IsChecked = false;
                         MessageBox.Show("Mutex is already locked.");
                     }
                 }
@@ -2027,9 +2027,9 @@ namespace QuavaVex.Views
             // Removes desktop shortcuts for the entry assembly's file name through Squirrel's
             // UpdateManager, which is disposed once the call returns.
             string updateUrl = null;   //  Not really used here.
-            using (Squirrel.UpdateManager manger = new Squirrel.UpdateManager("", "QuavaVex", updateUrl))
+            using (Squirrel.UpdateManager updateManager = new Squirrel.UpdateManager("", "QuavaVex", updateUrl))
             {
-                manger.RemoveShortcutsForExecutable(filename, Squirrel.ShortcutLocation.Desktop);
+                updateManager.RemoveShortcutsForExecutable(filename, Squirrel.ShortcutLocation.Desktop);
             }
         }
 
