@@ -450,7 +450,7 @@ namespace QuavaVex.Views
                         }
                         else
                         {
-                            GetParentAndPreviousIds(targetId, targetType, targetElement, out newParentId);
+                            GetNewParentId(targetId, targetType, targetElement, out newParentId);
                         }
 
                         string dropDomain = null;
@@ -515,7 +515,7 @@ namespace QuavaVex.Views
         /// A bookmark target yields the id of the folder containing the element, or an empty string
         /// when none is found. A folder target yields its own id, and any other type leaves null.
         /// </summary>
-        private void GetParentAndPreviousIds(string targetId, FavoriteAssetType targetType, UIElement targetElement,
+        private void GetNewParentId(string targetId, FavoriteAssetType targetType, UIElement targetElement,
             out string newParentId)
         {
             newParentId = null;
@@ -566,7 +566,7 @@ namespace QuavaVex.Views
                 return;
 
             string newParentId;
-            GetParentAndPreviousIds(targetId, targetType, targetElement, out newParentId);
+            GetNewParentId(targetId, targetType, targetElement, out newParentId);
 
             try
             {
