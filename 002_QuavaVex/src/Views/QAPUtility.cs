@@ -111,10 +111,10 @@ namespace QuavaVex.Views
 
         private static void OnPreviewMouseLeftButtonDownParentControl(object sender, MouseButtonEventArgs e)
         {
-            Control button = sender as Control;
-            if (button != null)
+            Control parentControl = sender as Control;
+            if (parentControl != null)
             {
-                Popup qap = GetQAP(button);
+                Popup qap = GetQAP(parentControl);
                 if (qap != null)
                 {
                     // This makes an open that is still waiting in OnMouseEnterParenControl's delay
