@@ -26,9 +26,9 @@ namespace QuavaVex.Views
         {
             // Underscores mark access keys in WPF menu text, so they are removed before the text
             // is used as a button label.
-            string submitButton = Properties.Resources.MenuSubmitLogs.Replace("_", "");
+            string inputBoxTitle = Properties.Resources.MenuSubmitLogs.Replace("_", "");
             InputBox inputBox = new InputBox(Properties.Resources.FeedbackPrompt, CommandHandler.Instance.ReportBug,
-                submitButton, QuavaVex.Properties.Resources.Send, QuavaVex.Properties.Resources.ReportABugDisclaimer);
+                inputBoxTitle, QuavaVex.Properties.Resources.Send, QuavaVex.Properties.Resources.ReportABugDisclaimer);
 
             // The window's form key is the InputBox's full type name, and its size is taken from
             // the InputBox as constructed.
