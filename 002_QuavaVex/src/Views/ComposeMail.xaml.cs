@@ -488,9 +488,9 @@ namespace QuavaVex.Views
                 LoadTypeaheads(0);
                 contactsTypeaheadChangedToken = GlobalEventHandler.Instance.GetEvent<ContactsTypeaheadChangedEvent>().Subscribe(LoadTypeaheads);
 
-                sendTosUpdated._createObjectDelegate += sendTosUpdated_m_createObjectDelegate;
-                ccTosUpdated._createObjectDelegate += sendTosUpdated_m_createObjectDelegate;
-                bccTosUpdated._createObjectDelegate += sendTosUpdated_m_createObjectDelegate;
+                sendTosUpdated._createObjectDelegate += CreateAddressData;
+                ccTosUpdated._createObjectDelegate += CreateAddressData;
+                bccTosUpdated._createObjectDelegate += CreateAddressData;
                 // Both To controls share one grid cell, as do both Cc controls, so one of each
                 // pair is collapsed according to the preference.
                 if (UsingNewAddressControl)
@@ -514,7 +514,7 @@ namespace QuavaVex.Views
         /// Shared by all three address controls; the typed text is normalized by
         /// NormalizeLanravexScreenName before the AddressData is built.
         /// </summary>
-        object sendTosUpdated_m_createObjectDelegate(string address)
+        object CreateAddressData(string address)
         {
             return new AddressData(address.NormalizeLanravexScreenName());
         }
