@@ -587,13 +587,13 @@ namespace QuavaVex.Views
                 else
                 {
                     // Example: the flattened order is A, B, C, D, E, the anchor is B and the click
-                    // is on D. A is cleared, B switches the flag on and is marked, C is marked, D
+                    // is on D. A is cleared, B switches insideRange on and is marked, C is marked, D
                     // switches it off and is marked, and E is cleared. A click above the anchor
-                    // works the same way, because the flag toggles at whichever endpoint comes
+                    // works the same way, because insideRange toggles at whichever endpoint comes
                     // first.
                     var allItems = new List<TreeViewItem>();
                     GetAllItems(treeView, null, allItems);
-                    bool flag = false;
+                    bool insideRange = false;
                     foreach (TreeViewItem item in allItems)
                     {
                         //the second condition in the "if" check is to continue selection
@@ -601,10 +601,10 @@ namespace QuavaVex.Views
                         //found and finished with selection
                         if (item == treeViewItem || item == startItem)
                         {
-                            flag = !flag;
+                            insideRange = !insideRange;
                             SetIsItemSelected(item, true);
                         }
-                        else if (flag)
+                        else if (insideRange)
                         {
                             SetIsItemSelected(item, true);
                         }
