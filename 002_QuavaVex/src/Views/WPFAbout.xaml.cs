@@ -65,7 +65,7 @@ namespace QuavaVex.Views
         {
             try
             {
-                string attributionAbsolutePath = string.Empty;
+                string attributionHtml = string.Empty;
                 string relativeAttributionPath = string.Empty;
 
                 relativeAttributionPath = @"Resources\";
@@ -87,7 +87,7 @@ namespace QuavaVex.Views
                 {
                     // From here the variable holds the page's HTML text, not a path; it stays
                     // empty when no file is found.
-                    attributionAbsolutePath = File.ReadAllText(relativeAttributionPath);
+                    attributionHtml = File.ReadAllText(relativeAttributionPath);
                 }
                 else
                 {
@@ -95,7 +95,7 @@ namespace QuavaVex.Views
                 }
 
                 string buildYear = ExtensionMethods.ExtensionMethods.GetLinkerTime(Assembly.GetExecutingAssembly()).Year.ToString();
-                attributionAbsolutePath = attributionAbsolutePath.Replace("{a81563ed-6634-4c45-901e-3967b6ae2607-CopyrightDate}", buildYear);
+                attributionHtml = attributionHtml.Replace("{a81563ed-6634-4c45-901e-3967b6ae2607-CopyrightDate}", buildYear);
 
                 string appVersion = "unknown";
                 if (!string.IsNullOrEmpty(UpdateHandler.CurrentVersion))
@@ -105,9 +105,9 @@ namespace QuavaVex.Views
 
                 // If no file was found or the file is blank, nothing is loaded and an error is
                 // logged.
-                if (!string.IsNullOrWhiteSpace(attributionAbsolutePath))
+                if (!string.IsNullOrWhiteSpace(attributionHtml))
                 {
-                    attributionAbsolutePath = attributionAbsolutePath.Replace("{AppVersion}", appVersion);
+                    attributionHtml = attributionHtml.Replace("{AppVersion}", appVersion);
 
                     // Without valid DoNotSellData the placeholder is replaced by an empty string,
                     // which removes the link; otherwise it becomes an anchor to data.Url labelled
@@ -118,9 +118,9 @@ namespace QuavaVex.Views
                     {
                         doNotSellHref = "<a href='" + data.Url + "'>" + data.Label + (data.ShowDAAPrivacyRightsIcon ? " <img src='https://static.example/cv/apiv2/default/20200109/Privacy_Rights_icon.png' style='width: 15px; vertical-align: middle;' />" : "") + "</a>";
                     }
-                    attributionAbsolutePath = attributionAbsolutePath.Replace("{DoNotSellLink}", doNotSellHref);
+                    attributionHtml = attributionHtml.Replace("{DoNotSellLink}", doNotSellHref);
 
-                    attribtionTextBrowser.ChromiumBrowser.LoadHtml(attributionAbsolutePath, false);
+                    attribtionTextBrowser.ChromiumBrowser.LoadHtml(attributionHtml, false);
                 }
                 else
                 {
