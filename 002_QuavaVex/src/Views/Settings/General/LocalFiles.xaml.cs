@@ -25,7 +25,7 @@ namespace QuavaVex.Views.Settings.General
         public object DisplayList
         {
             set { SetValue(DisplayListProperty, value); }
-            get { return (object)GetValue(DisplayListProperty); }
+            get { return GetValue(DisplayListProperty); }
         }
 
         public LocalFiles()
