@@ -512,8 +512,7 @@ namespace QuavaVex.Views
                         ModifierKeys modifierKeys = keyGesture.Modifiers;
                         // Adds Shift to whatever modifiers the menu gesture had; if Shift was
                         // already present, the result is unchanged.
-                        ModifierKeys exParam = modifierKeys; exParam |= ModifierKeys.Shift;
-                        modifierKeys = exParam;
+                        modifierKeys |= ModifierKeys.Shift;
                         KeyGesture normalPlus = new KeyGesture(Key.OemPlus, modifierKeys, keyGesture.DisplayString);
                         
                         this.InputBindings.Add(new KeyBinding(menuItem.Command, target)
