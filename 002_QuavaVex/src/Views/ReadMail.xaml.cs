@@ -277,7 +277,7 @@ namespace QuavaVex.Views
 
                       if (isXrsSource)
                       {
-                          // Trace for a src of MailHost/img?scope=x: the scope pattern leaves
+                          // For a src of MailHost/img?scope=x: the scope pattern leaves
                           // MailHost/img?, the trailing-question pattern leaves MailHost/img, no
                           // question mark remains, so the result is MailHost/img?scope=DWEB. With
                           // MailHost/img?scope=x&a=1 the steps give MailHost/img?a=1, then
