@@ -876,9 +876,9 @@ namespace QuavaVex.Views
 						// Get the list of browser indexes for the currently opened browser tabs by enumerating
 						// all of the windows and pulling off the _browserIndex 
 						//
-						foreach (var v in Application.Current.Windows)
+						foreach (var openWindow in Application.Current.Windows)
 						{
-							var window = v as QuavaVex.Views.BrowserWindow;
+							var window = openWindow as QuavaVex.Views.BrowserWindow;
 							if (null != window)
 							{
 								currentWindowIds.Add(window._browserIndex);
