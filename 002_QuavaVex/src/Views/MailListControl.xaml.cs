@@ -389,9 +389,9 @@ namespace QuavaVex.Views
             // of the method.
             List<IMailInfo> rows = new List<IMailInfo>();
 
-            foreach (IMailInfo o in inboxData.SelectedItems)
+            foreach (IMailInfo selectedMail in inboxData.SelectedItems)
             {
-                rows.Add(o);
+                rows.Add(selectedMail);
             }
 
             try
