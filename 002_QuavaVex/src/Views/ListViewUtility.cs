@@ -173,12 +173,12 @@ namespace QuavaVex.Views
                     // and the direction Ascending, which counts as a different column below.
                     GetSortInfo(lv.Items, out sortMember, out direction);
 
-                    Binding b = header.Column.DisplayMemberBinding as Binding;
-                    if (b != null)
+                    Binding columnBinding = header.Column.DisplayMemberBinding as Binding;
+                    if (columnBinding != null)
                     {
                         // The binding path wins; the header text is used only when the binding's
                         // path is null.
-                        sortBy = b.Path.Path ?? header.Column.Header as string;
+                        sortBy = columnBinding.Path.Path ?? header.Column.Header as string;
                     }
                     else
                     {
