@@ -43,23 +43,23 @@ namespace QuavaVex.Util
 
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\DesktopGold"))
                 {
-                    long num = (key.GetValue("LastRun.StartupTS") as long?) ?? 0L;
-                    long num2 = (key.GetValue("LastRun.ShutdownTS") as long?) ?? 0L;
-                    if (num2 > num)
+                    long lastStartupTicks = (key.GetValue("LastRun.StartupTS") as long?) ?? 0L;
+                    long lastShutdownTicks = (key.GetValue("LastRun.ShutdownTS") as long?) ?? 0L;
+                    if (lastShutdownTicks > lastStartupTicks)
                     {
                         Models.Metrics.Instance.TrackEvent("LastSessionShutdownSuccess");
-                        _logger.Warn("Last session shutdown success. startupTS={0}, shutdownTS={1}", num, num2);
+                        _logger.Warn("Last session shutdown success. startupTS={0}, shutdownTS={1}", lastStartupTicks, lastShutdownTicks);
                     }
-                    else if (num != 0L)
+                    else if (lastStartupTicks != 0L)
                     {
                         FailedShutdownReason reason = FailedShutdownReason.Unknown;
-                        if (((key.GetValue("LastException.TS") as long?) ?? 0L) > num)
+                        if (((key.GetValue("LastException.TS") as long?) ?? 0L) > lastStartupTicks)
                         {
                             reason = FailedShutdownReason.Crash;
                         }
                         string reasonAsString = Enum.GetName(typeof(FailedShutdownReason), reason);
                         Models.Metrics.Instance.TrackEvent("LastSessionShutdownFailure", new Dictionary<string, string> { { "c_str1", reasonAsString } });
-                        _logger.Warn("Last session shutdown failure. startupTS={0}, shutdownTS={1}, reason={2}", num, num2, reasonAsString);
+                        _logger.Warn("Last session shutdown failure. startupTS={0}, shutdownTS={1}, reason={2}", lastStartupTicks, lastShutdownTicks, reasonAsString);
                     }
 
                     key.SetValue("LastRun.StartupTS", DateTime.UtcNow.Ticks, RegistryValueKind.QWord);
