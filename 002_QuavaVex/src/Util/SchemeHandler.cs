@@ -125,19 +125,19 @@ namespace QuavaVex.Util
         public static bool HandleMailtoSchemeCall(string input)
 		{
 			bool result = false;
-			string url = ExtractProtocolFromUrl(input);
-			if (url == MailtoSchemeName)
+			string protocol = ExtractProtocolFromUrl(input);
+			if (protocol == MailtoSchemeName)
 			{
 				// Invoke waits for the UI thread, so the command has been issued before true is
 				// returned. The whole link, including "mailto:", is passed as args.
 				System.Windows.Application.Current.Dispatcher.Invoke(() =>
 				{
-					CommandData args2 = new CommandData("composeMail")
+					CommandData composeCommand = new CommandData("composeMail")
 					{
 						forceNewWindow = true,
 						args = input
 					};
-					CommandHandler.Instance.HandleCommand(args2, null);
+					CommandHandler.Instance.HandleCommand(composeCommand, null);
 				});
 
 				result = true;
@@ -148,8 +148,8 @@ namespace QuavaVex.Util
         public static bool HandleAimSchemeCall(string input)
         {
 			bool result = false;
-			string url = ExtractProtocolFromUrl(input);
-			if (url == AimSchemeName)
+			string protocol = ExtractProtocolFromUrl(input);
+			if (protocol == AimSchemeName)
 			{
 				System.Windows.Application.Current.Dispatcher.Invoke(() => {
 					CommandHandler.Instance.HandleCommand(new CommandData(typeof(Views.ChatPopup).FullName) { command = "browsePopup", url = "http://messenger.example" }, null);
