@@ -63,9 +63,9 @@ namespace QuavaVex.Util
                         }
                     }
                 }
-                catch (System.Exception e2)
+                catch (System.Exception ex)
                 {
-                    _logger.Error(e2, "Error while appending items.");
+                    _logger.Error(ex, "Error while appending items.");
                 }
             }
         }
@@ -129,9 +129,9 @@ namespace QuavaVex.Util
                         Items.Remove(item);
                     }
                 }
-                catch (System.Exception e2)
+                catch (System.Exception ex)
                 {
-                    _logger.Error(e2, "Error while updating items.");
+                    _logger.Error(ex, "Error while updating items.");
                 }
             }
         }
@@ -196,9 +196,9 @@ namespace QuavaVex.Util
                         InternalRemoveMatchedIds(toRemove);
                     }
                 }
-                catch (System.Exception e2)
+                catch (System.Exception ex)
                 {
-                    _logger.Error(e2, "Error while appending items.");
+                    _logger.Error(ex, "Error while appending items.");
                     NotifyCollectionChanged();
                 }
             }
@@ -232,9 +232,9 @@ namespace QuavaVex.Util
                         InternalRemoveMatchedIds(toRemove);
                     }
                 }
-                catch (System.Exception e2)
+                catch (System.Exception ex)
                 {
-                    _logger.Error(e2, "Error while appending items.");
+                    _logger.Error(ex, "Error while appending items.");
                     NotifyCollectionChanged();
                 }
             }
@@ -269,9 +269,9 @@ namespace QuavaVex.Util
                             }
                         }
                     }
-                    catch (System.Exception e2)
+                    catch (System.Exception ex)
                     {
-                        _logger.Error(e2, "Error while RemoveNonMatches items.");
+                        _logger.Error(ex, "Error while RemoveNonMatches items.");
                     }
                 }
             }
@@ -324,8 +324,8 @@ namespace QuavaVex.Util
         {
             try
             {
-                string origItem = this[index].GetUniqueId();
-                if (_knownIds.Contains(item.GetUniqueId()) && item.GetUniqueId() != origItem)
+                string origId = this[index].GetUniqueId();
+                if (_knownIds.Contains(item.GetUniqueId()) && item.GetUniqueId() != origId)
                 {
                     Append(item);
                 }
@@ -333,7 +333,7 @@ namespace QuavaVex.Util
                 {
                     lock (locker)
                     {
-                        _knownIds.Remove(origItem);
+                        _knownIds.Remove(origId);
                         _knownIds.Add(item.GetUniqueId());
                         base.SetItem(index, item);
                     }
