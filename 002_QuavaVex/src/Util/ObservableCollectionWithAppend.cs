@@ -154,9 +154,9 @@ namespace QuavaVex.Util
                     {
                         base.OnCollectionChanged(e);
                     }
-                    catch (NotSupportedException exports)
+                    catch (NotSupportedException ex)
                     {
-                        _logger.Error(exports, "If locker is non-null this should be allowed - locker type: {0}", locker?.GetType()?.Name);
+                        _logger.Error(ex, "If locker is non-null this should be allowed - locker type: {0}", locker?.GetType()?.Name);
                     }
                 }
             }
@@ -214,9 +214,9 @@ namespace QuavaVex.Util
                     {
                         base.OnCollectionChanged(pending);
                     }
-                    catch (Exception exports)
+                    catch (Exception ex)
                     {
-                        _logger.Warn(exports, "base.OnCollectionChanged threw - this can happen in a race with the collection being disposed.");
+                        _logger.Warn(ex, "base.OnCollectionChanged threw - this can happen in a race with the collection being disposed.");
                     }
                 }
             }
@@ -243,9 +243,9 @@ namespace QuavaVex.Util
                 {
                     base.OnCollectionChanged(e);
                 }
-                catch (NotSupportedException exports)
+                catch (NotSupportedException ex)
                 {
-                    _logger.Error(exports, "If locker is non-null this should be allowed - locker type: {0}", locker?.GetType()?.Name);
+                    _logger.Error(ex, "If locker is non-null this should be allowed - locker type: {0}", locker?.GetType()?.Name);
                 }
             }
         }
@@ -270,9 +270,9 @@ namespace QuavaVex.Util
                         }
                     }
                 }
-                catch (System.Exception e2)
+                catch (System.Exception ex)
                 {
-                    _logger.Error(e2, "Error while appending items.");
+                    _logger.Error(ex, "Error while appending items.");
                 }
             }
         }
