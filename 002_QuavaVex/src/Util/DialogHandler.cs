@@ -295,21 +295,21 @@ namespace QuavaVex.Util
                 StartPosition = FormStartPosition.CenterScreen
             };
             int lineCount = Regex.Matches(body, "\n").Count;
-            System.Windows.Forms.Label label1 = new System.Windows.Forms.Label() { Left = 10, Top = 10, Width = 350, Text = header };
-            label1.Font = new System.Drawing.Font(label1.Font.OriginalFontName, 16, System.Drawing.FontStyle.Bold);
-            System.Windows.Forms.Label label2 = new System.Windows.Forms.Label() { Left = 10, Top = label1.Bottom + 10, Width = 350, Text = body };
-            System.Windows.Forms.TextBox textBox = new System.Windows.Forms.TextBox() { Left = 10, Top = label2.Bottom + 10, Width = 350 };
+            System.Windows.Forms.Label headerLabel = new System.Windows.Forms.Label() { Left = 10, Top = 10, Width = 350, Text = header };
+            headerLabel.Font = new System.Drawing.Font(headerLabel.Font.OriginalFontName, 16, System.Drawing.FontStyle.Bold);
+            System.Windows.Forms.Label bodyLabel = new System.Windows.Forms.Label() { Left = 10, Top = headerLabel.Bottom + 10, Width = 350, Text = body };
+            System.Windows.Forms.TextBox textBox = new System.Windows.Forms.TextBox() { Left = 10, Top = bodyLabel.Bottom + 10, Width = 350 };
             System.Windows.Forms.Button confirmation = new System.Windows.Forms.Button() { Text = "Ok", Left = textBox.Right - 100, Width = 100, Top = textBox.Bottom + 5, DialogResult = DialogResult.OK };
             prompt.Height = confirmation.Bottom + 50;
             prompt.Width = confirmation.Right + 30;
             confirmation.Click += (sender, e) => { prompt.Close(); };
-            prompt.Controls.Add(label1);
+            prompt.Controls.Add(headerLabel);
             prompt.Controls.Add(textBox);
             prompt.Controls.Add(confirmation);
-            prompt.Controls.Add(label2);
+            prompt.Controls.Add(bodyLabel);
             prompt.AcceptButton = confirmation;
 
-            using (label1.Font)
+            using (headerLabel.Font)
             using (prompt)
             {
                 return prompt.ShowDialog() == DialogResult.OK ? textBox.Text : "";
