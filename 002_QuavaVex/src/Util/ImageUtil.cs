@@ -277,16 +277,16 @@ namespace QuavaVex.Util
         }
 
         // analysis disable StringLiteralsWithoutNewFormat
-        public static string OptimizeImage(string imageFile, ref MailSettings.MailImageOptions imageOptionsimageOptions, int maxImageWidth, List<string> tempImageFiles, Func<MailSettings.MailImageOptions> promptForImageOptions = null)
+        public static string OptimizeImage(string imageFile, ref MailSettings.MailImageOptions imageOptions, int maxImageWidth, List<string> tempImageFiles, Func<MailSettings.MailImageOptions> promptForImageOptions = null)
         {
             string newOrginalImageFile = imageFile;
 
             try
             {
                 // Added this here as a convenience so that we don't have to add this line in a bunch of spots
-                if ((Application.Current == null) && (imageOptionsimageOptions == MailSettings.MailImageOptions.promptMe))
+                if ((Application.Current == null) && (imageOptions == MailSettings.MailImageOptions.promptMe))
                 {
-                    imageOptionsimageOptions = MailSettings.MailImageOptions.full;
+                    imageOptions = MailSettings.MailImageOptions.full;
                 }
 
                 using (FileStream fs = File.OpenRead(newOrginalImageFile))
@@ -297,19 +297,19 @@ namespace QuavaVex.Util
                         {
                             bool canBeOptomized = CanBeOptomized(image);
 
-                            if (imageOptionsimageOptions == MailSettings.MailImageOptions.promptMe && canBeOptomized)
+                            if (imageOptions == MailSettings.MailImageOptions.promptMe && canBeOptomized)
                             {
                                 if (promptForImageOptions != null)
                                 {
-                                    imageOptionsimageOptions = promptForImageOptions();
+                                    imageOptions = promptForImageOptions();
                                 }
                                 else
                                 {
-                                    imageOptionsimageOptions = MailSettings.MailImageOptions.forMail;
+                                    imageOptions = MailSettings.MailImageOptions.forMail;
                                 }
                             }
 
-                            if (MailSettings.MailImageOptions.forMail == imageOptionsimageOptions && canBeOptomized)
+                            if (MailSettings.MailImageOptions.forMail == imageOptions && canBeOptomized)
                             {
                                 // PROCESS:
                                 // 1) If image is > maxImageWindowWidth, resize image to match the width of maxImageWindowWidth
