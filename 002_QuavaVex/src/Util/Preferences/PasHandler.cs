@@ -119,7 +119,7 @@ namespace QuavaVex.Util.Preferences
             var retVal = new TaskCompletionSource<T>();
 
             try {
-                var t = new WebRequestState(new WebRequestDataReader(
+                var state = new WebRequestState(new WebRequestDataReader(
                     (message, requestState) => {
 
                     if(!requestState.IsIntendedForCurrentUser) {
@@ -140,22 +140,22 @@ namespace QuavaVex.Util.Preferences
                     return true;
                 }));
 
-                t.NeadsMainThread = false; //dont jump to UI thread
+                state.NeadsMainThread = false; //dont jump to UI thread
 
                 //optional extra fields
-                t.Method = "POST";
+                state.Method = "POST";
 
                 if (!string.IsNullOrWhiteSpace(contentTypeOverride)) {
-                    t.ContentType = contentTypeOverride;
+                    state.ContentType = contentTypeOverride;
                 }
 
                 if (additionalHeaders != null) {
                     foreach (var kvp in additionalHeaders) {
-                        t.RequestHeaders.Add(kvp.Key, kvp.Value);
+                        state.RequestHeaders.Add(kvp.Key, kvp.Value);
                     }
                 }
 
-                WebRequestor.Instance.RequestAsynchronous(endpoint, payload, t);
+                WebRequestor.Instance.RequestAsynchronous(endpoint, payload, state);
 
             }
             catch (Exception e) {
