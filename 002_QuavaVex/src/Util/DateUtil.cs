@@ -32,7 +32,7 @@ namespace QuavaVex.Util
             try
             {
                 dateTime = UnixEpochStart;
-                dateTime = dateTime.AddMilliseconds((double)javaTime);
+                dateTime = dateTime.AddMilliseconds(javaTime);
             }
             catch (Exception)
             {

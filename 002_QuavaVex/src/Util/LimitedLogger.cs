@@ -151,7 +151,7 @@ namespace QuavaVex.Util
                     {
                         if (arg1 == null && arg2 == null && arg3 == null && arg4 == null && arg5 == null)
                         {
-                            BaseLogger.Log(level, (string)messageOrTemplate);
+                            BaseLogger.Log(level, messageOrTemplate);
                         }
                         else
                         {

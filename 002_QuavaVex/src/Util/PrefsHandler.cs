@@ -218,7 +218,7 @@ namespace QuavaVex.Util
 				// ResetToDefault, goes to PrefCache.
 				if (showMailFolderList == null)
 				{
-					showMailFolderList = (bool)PrefCache.Instance.GetPref(MailSettingsShowFolderListKey, true, false);
+					showMailFolderList = PrefCache.Instance.GetPref(MailSettingsShowFolderListKey, true, false);
 				}
 				return (bool)showMailFolderList;
 			}
@@ -242,7 +242,7 @@ namespace QuavaVex.Util
 				{
 					// Loaded once and never cleared by ResetToDefault, so it keeps its first value
 					// until the process ends.
-					ignoreCertErrors = (bool)PrefCache.Instance.GetPref(IgnoreCertErrorsKey, false, true);
+					ignoreCertErrors = PrefCache.Instance.GetPref(IgnoreCertErrorsKey, false, true);
 				}
 
 				return ignoreCertErrors ?? false;
@@ -267,7 +267,7 @@ namespace QuavaVex.Util
 			{
 				if (toolbarAafItemsTagged == null)
 				{
-					toolbarAafItemsTagged = (bool)PrefCache.Instance.GetPref(ToolbarAafItemsTaggedKey, false, false);
+					toolbarAafItemsTagged = PrefCache.Instance.GetPref(ToolbarAafItemsTaggedKey, false, false);
 				}
 
 				return (bool)toolbarAafItemsTagged == true;
@@ -354,7 +354,7 @@ namespace QuavaVex.Util
 				{
 					if (autoSaveSyncEnabled == null)
 					{
-						autoSaveSyncEnabled = (bool)PrefCache.Instance.GetPref(AutoSaveSyncEnabledKey, false, false);
+						autoSaveSyncEnabled = PrefCache.Instance.GetPref(AutoSaveSyncEnabledKey, false, false);
 					}
 					return autoSaveSyncEnabled ?? false;
 				}
