@@ -76,8 +76,7 @@ namespace QuavaVex.Util
                 {
                     using (var stream = File.OpenRead(filePath))
                     {
-                        Guid md5Sum = new System.Guid(md5.ComputeHash(stream));
-                        return md5Sum;
+                        return new System.Guid(md5.ComputeHash(stream));
                     }
                 }
                 catch (Exception ex)

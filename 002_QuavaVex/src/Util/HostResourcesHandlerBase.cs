@@ -82,8 +82,7 @@ namespace QuavaVex.Util
                     }
 
                     string responseAsString = message.GetString();
-                    var t = this.Serializer.SafeDeserializeOrNew<T>(responseAsString);
-                    retVal.TrySetResult(t);
+                    retVal.TrySetResult(this.Serializer.SafeDeserializeOrNew<T>(responseAsString));
 
                     if(String.IsNullOrWhiteSpace(responseAsString))
                     {

@@ -358,8 +358,7 @@ namespace QuavaVex.Util
         {
             lock (locker)
             {
-                var list = this.ToList();
-                return list;
+                return this.ToList();
             }
         }
 

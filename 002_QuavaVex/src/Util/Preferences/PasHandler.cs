@@ -69,8 +69,7 @@ namespace QuavaVex.Util.Preferences
         }
 
         public async Task<T> GetAsync<T>(string key) where T : new() {
-            var task = ProcessAsync<T>(getSettingsUrl, key, "text/plain");
-            return await task;
+            return await ProcessAsync<T>(getSettingsUrl, key, "text/plain");
         }
 
         /// <summary>
