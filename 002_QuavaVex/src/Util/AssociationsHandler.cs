@@ -213,12 +213,12 @@ namespace QuavaVex.Util
         /// <param name="fileTypes">The file types to register as default for this app</param>
         public static void RegisterProtocol(string protocolName, string rootProtocal, string appType, string[] fileTypes = null)
         {
-            string keyName1 = CLASSES_BASE_KEY_NAME + protocolName;
-            string keyName2 = "DesktopGold." + rootProtocal;
-            string keyName3 = CLASSES_BASE_KEY_NAME + keyName2;
+            string protocolKeyName = CLASSES_BASE_KEY_NAME + protocolName;
+            string progId = "DesktopGold." + rootProtocal;
+            string progIdKeyName = CLASSES_BASE_KEY_NAME + progId;
             try
             {
-                using (var protoKey = Registry.CurrentUser.CreateSubKey(keyName1, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                using (var protoKey = Registry.CurrentUser.CreateSubKey(protocolKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
                     if(protoKey != null)
                     {
@@ -228,13 +228,13 @@ namespace QuavaVex.Util
                         protoKey.SetValue("", friendly);
 
                         // register the registration to our .link type reference .url and _protocolNew which launch us
-                        RegisterProtocolBaseClassesKey(keyName2);
+                        RegisterProtocolBaseClassesKey(progId);
 
                         // also register some new stuff for Win7+ (this will be ignored by Win XP)
                         //Note: The classes key is required, otherwise Windows 7 will error out 
 
                         //Creat the Software\Classes\
-                        using (var windows7Class = Registry.CurrentUser.CreateSubKey(keyName3, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                        using (var windows7Class = Registry.CurrentUser.CreateSubKey(progIdKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree))
                         {
                             if(windows7Class != null)
                             {
@@ -270,7 +270,7 @@ namespace QuavaVex.Util
                         {
                             foreach (var fileType in fileTypes)
                             {
-                                RegisterFileAssociation(fileType, appType, keyName2);
+                                RegisterFileAssociation(fileType, appType, progId);
                             }
                         }
 
@@ -389,7 +389,7 @@ namespace QuavaVex.Util
         /// <param name="rootProtocal">root protocol</param>
         private static void RegisterCapabilities(string rootKeyName, string protocol, string rootProtocal)
         {
-            string keyName2 = "DesktopGold." + rootProtocal;
+            string progId = "DesktopGold." + rootProtocal;
             using (var capabilities = Registry.CurrentUser.CreateSubKey(String.Format(@"Software\{0}\Capabilities", rootKeyName), RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 if(capabilities != null)
@@ -405,7 +405,7 @@ namespace QuavaVex.Util
             {
                 if(startMenu != null)
                 {
-                    startMenu.SetValue(protocol, keyName2);
+                    startMenu.SetValue(protocol, progId);
                    }
             }//Capabilities\StartMenu
 
@@ -414,7 +414,7 @@ namespace QuavaVex.Util
             {
                 if(urlAssociations != null)
                 {
-                    urlAssociations.SetValue(protocol, keyName2);
+                    urlAssociations.SetValue(protocol, progId);
                 }
             }//Capabilities\StartMenu\UrlAssociations}
 
