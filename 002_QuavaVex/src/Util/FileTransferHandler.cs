@@ -199,7 +199,7 @@ namespace QuavaVex.Util
             var timestamps = new Dictionary<IAttachmentInfo, Int64>();
 
 
-            var load1 = true;
+            var isFirstConfirmation = true;
             var FilesToRename = 0;
             List<string> filePaths = new List<string>();
             foreach (var attachment in attachmentInfos)
@@ -278,7 +278,7 @@ namespace QuavaVex.Util
                                         forceNewWindow = true,
                                         ContextObject = new QuavaVex.Util.Commands.DownloadConfirmationCommandParameter() { FilePaths = filePaths, SessionId = downloadSessionId }
                                     });
-                                    load1 = false;
+                                    isFirstConfirmation = false;
                                 }
                                 var intendedUserName = UserAccount.ActiveScreenname;
                                 Action<string> DownloadUrl = (downloadUrl) =>
@@ -449,8 +449,8 @@ namespace QuavaVex.Util
                                                 }
                                                 if (GeneralSettings.Instance.ConfirmDownload == true)
                                                 {
-                                                    CommandHandler.Instance.HandleCommand(new CommandData("showDownloadConfirmation", destination) { forceNewWindow = load1, mustExist = !load1 });
-                                                    load1 = false;
+                                                    CommandHandler.Instance.HandleCommand(new CommandData("showDownloadConfirmation", destination) { forceNewWindow = isFirstConfirmation, mustExist = !isFirstConfirmation });
+                                                    isFirstConfirmation = false;
                                                 }
                                                 if (downloadCompleteCallback != null)
                                                 {
