@@ -3,5 +3,5 @@ using System.Collections.Generic;
 
 namespace QuavaVex.Util
 {
-  public delegate WebRequestState WebRequestSetup(WebRequestDataReader reader, List<LocalAttachment> fileNames, string p0, string p1 = "");
+  public delegate WebRequestState WebRequestSetup(WebRequestDataReader reader, List<LocalAttachment> fileNames, string url, string queryString = "");
 }

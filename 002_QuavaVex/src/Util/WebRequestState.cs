@@ -26,7 +26,7 @@ namespace QuavaVex.Util
 		// used to enable using stock platform messages for testing;
 		//  a quote to be found in the captured log would be spread across lines or otherwise differently formatted than the source.
 		public delegate bool LogIntercept(string toLog);
-		public static TestingPostCallback testingostCallbackHook { get; set; }
+		public static TestingPostCallback testingPostCallbackHook { get; set; }
 		public delegate void TestingPostCallback(WebRequestState state);
 		public static LogIntercept LogHook { get; set; }
 
@@ -338,8 +338,8 @@ $"--{WebRequestor.PostBoundary}\r\nContent-Disposition: form-data; name=\"{name}
 					long totalBytes = Math.Max(1, totalBytesByFile.Values.Sum());
 					IAttachmentInfo lastAttachment = null;
 					var overallProgress = new UploadProgress();
-					AttachmentItems.ForEach(fileName => {
-						MakePostData(ref fileId, fileName, toServer, (attachment, progress) => {
+					AttachmentItems.ForEach(localAttachment => {
+						MakePostData(ref fileId, localAttachment, toServer, (attachment, progress) => {
 							if (AttachmentsUploadProgressChanged != null) {
 								bytesSentByFile[attachment] = progress.BytesSent;
 								if (lastAttachment != attachment && 0 < progress.TotalBytes) {
@@ -536,7 +536,7 @@ $"--{WebRequestor.PostBoundary}\r\nContent-Disposition: form-data; name=\"{name}
 				this.StatusDescription = response.StatusDescription;
 				this.ResponseHeader = response.Headers;
 
-				System.IO.Stream strm = (Stream)response.GetResponseStream();
+				System.IO.Stream strm = response.GetResponseStream();
 
 				currentResponse = response;
 				responseStreamReader = new StreamOrString(strm);

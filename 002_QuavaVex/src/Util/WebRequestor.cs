@@ -24,18 +24,18 @@ namespace QuavaVex.Util
         private WebRequestSetup     _setup;
         private WebRequestDataReader _reader;
         private WebRequestState     _retry;
-        private string              _p0;
-        private string              _p1;
+        private string              _url;
+        private string              _queryString;
         private List<Models.LocalAttachment> _fileNames;
         private WebRequestChain     _next;
 
-        public WebRequestChain(WebRequestSetup inSetup, WebRequestDataReader inReader, string p0, string p1 = "", List<Models.LocalAttachment> attachments = null, WebRequestChain inNext = null)
+        public WebRequestChain(WebRequestSetup inSetup, WebRequestDataReader inReader, string url, string queryString = "", List<Models.LocalAttachment> attachments = null, WebRequestChain inNext = null)
         {
             _setup = inSetup;
             _reader = inReader;
             _retry = null;
-            _p0 = p0;
-            _p1 = p1;
+            _url = url;
+            _queryString = queryString;
             if (attachments != null)
             {
                 _fileNames = new List<Models.LocalAttachment>(attachments);
@@ -76,7 +76,7 @@ namespace QuavaVex.Util
             }
             else if (_setup != null)
             {
-                _setup(reader, _fileNames, _p0, _p1);
+                _setup(reader, _fileNames, _url, _queryString);
             }
         }
     }
@@ -313,9 +313,9 @@ namespace QuavaVex.Util
                     state.ExceptionStatus = WebExceptionStatus.UnknownError;
                 state.CallHandlerAndCleanup(null);
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                _logger.Info(e2);
+                _logger.Info(ex);
                 state.ExceptionStatus = WebExceptionStatus.UnknownError;
                 state.CallHandlerAndCleanup(null);
             }
@@ -476,15 +476,15 @@ namespace QuavaVex.Util
             return RequestAsynchronous(url, state, startRequest);
         }
 
-        public WebRequestState GetAsynchronous(WebRequestDataReader responseHandler, List<Models.LocalAttachment> fileNames, string p0,
-            string p1)
+        public WebRequestState GetAsynchronous(WebRequestDataReader responseHandler, List<Models.LocalAttachment> fileNames, string url,
+            string queryString)
         {
             WebRequestState state = new WebRequestState(responseHandler)
             {
                 Method = "GET"
             };
-            state = AdjustRequestStateForData(ref p0, p1, state, fileNames);
-            return RequestAsynchronous(p0, state);
+            state = AdjustRequestStateForData(ref url, queryString, state, fileNames);
+            return RequestAsynchronous(url, state);
         }
 
         public WebRequestState PostAuthAsynchronous(string url, string queryString, WebRequestDataReader responseHandler, List<Models.LocalAttachment> fileNames = null)
@@ -526,9 +526,9 @@ namespace QuavaVex.Util
 
                         state.CallHandlerAndCleanup(null);
                     }
-                    catch (Exception e2)
+                    catch (Exception ex)
                     {
-                        _logger.Fatal(e2);
+                        _logger.Fatal(ex);
                     }
 
                 }
@@ -542,14 +542,14 @@ namespace QuavaVex.Util
                 WebRequestState state = (WebRequestState)asynchronousResult.AsyncState;
                 state.respCallback(asynchronousResult);
 
-                if (WebRequestState.testingostCallbackHook != null)
+                if (WebRequestState.testingPostCallbackHook != null)
                 {
-                    WebRequestState.testingostCallbackHook(state);
+                    WebRequestState.testingPostCallbackHook(state);
                 }
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                _logger.Fatal(e2);
+                _logger.Fatal(ex);
             }
         }
 
