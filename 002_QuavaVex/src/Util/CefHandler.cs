@@ -774,11 +774,11 @@ namespace QuavaVex.Util
                                 if (URI.Scheme == DbScheme)
                                 {
                                     var rx = new Regex(@"[\?&]name=([^&]*)[\?&]hash=([^&]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                    var match2 = rx.Match(fullUrl);
-                                    if (2 < match2.Groups.Count)
+                                    var nameHashMatch = rx.Match(fullUrl);
+                                    if (2 < nameHashMatch.Groups.Count)
                                     {
-                                        var name = HttpUtility.UrlDecode(match2.Groups[1].ToString());
-                                        var hash = match2.Groups[2].ToString();
+                                        var name = HttpUtility.UrlDecode(nameHashMatch.Groups[1].ToString());
+                                        var hash = nameHashMatch.Groups[2].ToString();
                                         var row = Database.Instance.GetTable<FileBlobData>(context).Where(x => x.OrigionalName == name && (String.IsNullOrWhiteSpace(hash) ? true : x.Hash == hash)).SingleOrDefault();
                                         if (row != null)
                                         {
