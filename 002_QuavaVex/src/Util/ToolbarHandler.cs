@@ -410,7 +410,7 @@ namespace QuavaVex.Util
             ToolbarItemData result = null;
             try
             {
-                var index = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => (int)item.Uid == inputID).FirstOrDefault());
+                var index = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => item.Uid == inputID).FirstOrDefault());
 
                 // Ignore request outside actual list size
                 if (index >= 0 && index < ToolbarItemList.Count())
@@ -430,7 +430,7 @@ namespace QuavaVex.Util
             lock (_lock)
             {
                 // Find item with this ID and remove
-                var itemToRemove = ToolbarItemList.SingleOrDefault(item => (int)item.Uid == inputID);
+                var itemToRemove = ToolbarItemList.SingleOrDefault(item => item.Uid == inputID);
                 if (null != itemToRemove)
                 {
                     ToolbarItemList.Remove(itemToRemove);
@@ -468,7 +468,7 @@ namespace QuavaVex.Util
             lock (_lock)
             {
                 // Find the item with this ID
-                int oldIndex = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => (int)item.Uid == inputID).FirstOrDefault());
+                int oldIndex = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => item.Uid == inputID).FirstOrDefault());
                 if (-1 == oldIndex)
                 {
                     return;
@@ -503,7 +503,7 @@ namespace QuavaVex.Util
             lock (_lock)
             {
                 // Find the item with this ID
-                int moveIndex = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => (int)item.Uid == inputID).FirstOrDefault());
+                int moveIndex = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => item.Uid == inputID).FirstOrDefault());
                 if (-1 == moveIndex)
                 {
                     return;
@@ -512,7 +512,7 @@ namespace QuavaVex.Util
                 ToolbarItemData movedItem = ToolbarItemList[moveIndex];
 
                 // Find the index to insert
-                int insertIndex = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => (int)item.Uid == insertBeforeId).FirstOrDefault());
+                int insertIndex = ToolbarItemList.IndexOf(ToolbarItemList.Where(item => item.Uid == insertBeforeId).FirstOrDefault());
                 if (-1 == insertIndex)
                 {
                     return;
@@ -572,11 +572,11 @@ namespace QuavaVex.Util
                 if (string.IsNullOrEmpty(iconURL))
                 {
                     iconURL = FavIconHandler.DefaultIconPath;
-                    BitmapImage bi3 = new BitmapImage(new Uri(FavIconHandler.DefaultIconPath));
+                    BitmapImage defaultIconImage = new BitmapImage(new Uri(FavIconHandler.DefaultIconPath));
                 }
 
                 bool doInsert = true;
-                if (-1 != ToolbarItemList.IndexOf(ToolbarItemList.Where(item => (int)item.Uid == desiredID).FirstOrDefault()))
+                if (-1 != ToolbarItemList.IndexOf(ToolbarItemList.Where(item => item.Uid == desiredID).FirstOrDefault()))
                 {
                     doInsert = false;   // We don't insert duplicate unique IDs
                 }
