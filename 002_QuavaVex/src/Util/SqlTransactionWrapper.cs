@@ -615,8 +615,8 @@ namespace QuavaVex.Util
                 if (null != dbSupport)
                 {
                     Database.Instance.ExecuteWithTransactionWrapper(wrapper,
-                        dbSupport.ExecStrings[0],
-                        ObjectToQueryParameters(toInsert, dbSupport.SqlParameters[0]));
+                        dbSupport.ExecStrings[(int)SqlStatements.SqlStrings.Insert],
+                        ObjectToQueryParameters(toInsert, dbSupport.SqlParameters[(int)SqlStatements.SqlStrings.Insert]));
                 }
             }
         }
@@ -671,11 +671,11 @@ namespace QuavaVex.Util
                 var dbSupport = GetDbExecRequestStatement(toInsert.GetType(), SqlStatements.SqlStrings.Insert);
                 if (null != dbSupport)
                 {
-                    string exec = dbSupport.ExecStrings[0].Replace("{","@p").Replace("}","");
+                    string exec = dbSupport.ExecStrings[(int)SqlStatements.SqlStrings.Insert].Replace("{","@p").Replace("}","");
                     cmd.CommandText = exec;
                     cmd.Parameters.Clear();
 
-                    List<PropertyInfo> sqlParameters = dbSupport.SqlParameters[0];
+                    List<PropertyInfo> sqlParameters = dbSupport.SqlParameters[(int)SqlStatements.SqlStrings.Insert];
 
                     var typeList = sqlParameters.Select(prop => prop.PropertyType).ToList();
 
@@ -719,8 +719,8 @@ namespace QuavaVex.Util
                 if (null != dbSupport)
                 {
                     Database.Instance.ExecuteWithTransactionWrapper(wrapper,
-                        dbSupport.ExecStrings[1],
-                        ObjectToQueryParameters(toDelete, dbSupport.SqlParameters[1]));
+                        dbSupport.ExecStrings[(int)SqlStatements.SqlStrings.DeleteString],
+                        ObjectToQueryParameters(toDelete, dbSupport.SqlParameters[(int)SqlStatements.SqlStrings.DeleteString]));
                 }
             }
         }
