@@ -117,16 +117,16 @@ namespace QuavaVex.Util
                             {
                                 _currentVersion = mgr.CurrentlyInstalledVersion(applicationName).ToString();
                             }
-                            catch (Exception e1)
+                            catch (Exception ex)
                             {
                                 _currentVersion = "11.0." + UpdateHandler.UNKNOW_VERSION;
                             }
                         }
                     }
-                    catch (Exception e2)
+                    catch (Exception ex)
                     {
                         _currentVersion = "11.0." + UpdateHandler.UNKNOW_VERSION;
-                        _logger.Error(e2, "Exception while pulling version.");
+                        _logger.Error(ex, "Exception while pulling version.");
                     }
                 }
                 return _currentVersion;
@@ -152,16 +152,16 @@ namespace QuavaVex.Util
                             {
                                 _currentSemVer = mgr.CurrentlyInstalledVersion(applicationName);
                             }
-                            catch (Exception e1)
+                            catch (Exception ex)
                             {
                                 _currentSemVer = new SemanticVersion("11.0." + UpdateHandler.UNKNOW_VERSION);
                             }
                         }
                     }
-                    catch (Exception e2)
+                    catch (Exception ex)
                     {
                         _currentSemVer = new SemanticVersion("11.0." + UpdateHandler.UNKNOW_VERSION);
-                        _logger.Error(e2, "Exception while pulling version.");
+                        _logger.Error(ex, "Exception while pulling version.");
                     }
                 }
                 return _currentSemVer;
@@ -198,9 +198,9 @@ namespace QuavaVex.Util
             {
                 if (string.IsNullOrWhiteSpace(_releaseChannel))
                 {
-                    using (RegistryKey key2 = Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
+                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
                     {
-                        var regValue = key2?.GetValue("Config.ReleaseChannel");
+                        var regValue = key?.GetValue("Config.ReleaseChannel");
                         if (regValue != null)
                         {
                             _releaseChannel = regValue.ToString();
@@ -213,7 +213,7 @@ namespace QuavaVex.Util
                             {
                                 _releaseChannel = UpdateHandler.GM_RELEASE_CHANNEL;
                             }
-                            key2?.SetValue("Config.ReleaseChannel", _releaseChannel);
+                            key?.SetValue("Config.ReleaseChannel", _releaseChannel);
                             UpdateHandler.RestartTrayApp();
                         }
                     }
@@ -225,9 +225,9 @@ namespace QuavaVex.Util
             {
                 string oldValue = _releaseChannel;
                 _releaseChannel = value;
-                using (RegistryKey key2 = Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
                 {
-                    key2?.SetValue("Config.ReleaseChannel", _releaseChannel);
+                    key?.SetValue("Config.ReleaseChannel", _releaseChannel);
                     if (!string.IsNullOrEmpty(oldValue) && !string.Equals(oldValue, value))
                     {
                         UpdateHandler.RestartTrayApp();
@@ -240,9 +240,9 @@ namespace QuavaVex.Util
         {
             if (string.IsNullOrWhiteSpace(_releaseChannel))
             {
-                using (RegistryKey key2 = Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\DesktopGold"))
                 {
-                    var regValue = key2?.GetValue("Config.ReleaseChannel");
+                    var regValue = key?.GetValue("Config.ReleaseChannel");
                     if (regValue != null)
                     {
                         _releaseChannel = regValue.ToString();
@@ -301,25 +301,25 @@ namespace QuavaVex.Util
             string baseUpdateURL = "";
             string overrideUpdateURL = PrefCache.Instance.GetPref("pref.UpdateURLOverride", "", true);
             string localFileUpdateURL = PrefCache.Instance.GetPref("pref.UpdateURLOverrideLocal", "", true);
-            string baseUpdateURL1 = PrefCache.Instance.GetPref("Pref.UpdateURL", "", true);
+            string configuredUpdateURL = PrefCache.Instance.GetPref("Pref.UpdateURL", "", true);
             string releaseChannel = ReleaseChannel;
-            if (string.IsNullOrEmpty(baseUpdateURL1))
+            if (string.IsNullOrEmpty(configuredUpdateURL))
             {
                 if (releaseChannel == UpdateHandler.GM_RELEASE_CHANNEL)
                 {
-                    baseUpdateURL1 = "https://cdn.updates.example/updates/gm/";
+                    configuredUpdateURL = "https://cdn.updates.example/updates/gm/";
                 }
                 else if (releaseChannel == UpdateHandler.BETA_RELEASE_CHANNEL)
                 {
-                    baseUpdateURL1 = "https://cdn.updates.example/updates/beta/";
+                    configuredUpdateURL = "https://cdn.updates.example/updates/beta/";
                 }
                 else if (releaseChannel == UpdateHandler.ALPHA_RELEASE_CHANNEL)
                 {
-                    baseUpdateURL1 = "https://cdn.updates.example/updates/alpha/";
+                    configuredUpdateURL = "https://cdn.updates.example/updates/alpha/";
                 }
                 else
                 {
-                    baseUpdateURL1 = "https://cdn.updates.example/updates/gm/";
+                    configuredUpdateURL = "https://cdn.updates.example/updates/gm/";
                 }
             }
 
@@ -336,15 +336,15 @@ namespace QuavaVex.Util
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(baseUpdateURL1))
+            if (!string.IsNullOrWhiteSpace(configuredUpdateURL))
             {
-                if (!(Uri.TryCreate(baseUpdateURL1, UriKind.Absolute, out tempURI)
+                if (!(Uri.TryCreate(configuredUpdateURL, UriKind.Absolute, out tempURI)
                     && (tempURI.Scheme == Uri.UriSchemeHttp || tempURI.Scheme == Uri.UriSchemeHttps)))
                 {
                     string errMgs = "Base Update URL is bad: ";
-                    errMgs += baseUpdateURL1;
+                    errMgs += configuredUpdateURL;
                     _logger.Error(errMgs);
-                    baseUpdateURL1 = "";
+                    configuredUpdateURL = "";
                 }
             }
 
@@ -356,9 +356,9 @@ namespace QuavaVex.Util
             {
                 baseUpdateURL = overrideUpdateURL;
             }
-            else if (!string.IsNullOrEmpty(baseUpdateURL1))
+            else if (!string.IsNullOrEmpty(configuredUpdateURL))
             {
-                baseUpdateURL = baseUpdateURL1;
+                baseUpdateURL = configuredUpdateURL;
             }
 
             if (string.IsNullOrWhiteSpace(baseUpdateURL))
@@ -771,7 +771,7 @@ namespace QuavaVex.Util
                     PrefCache.Instance.SetPref("pref.UpdateURLOverride", ret.remoteFileLocation, true);
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
 
             }
