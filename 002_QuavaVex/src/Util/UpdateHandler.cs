@@ -882,7 +882,7 @@ namespace QuavaVex.Util
                     {
                         File.Delete(oldShortcutStartMenu);
                     }
-                    Win32API.SHChangeNotify(0x08000000, 0x1000, IntPtr.Zero, IntPtr.Zero); // SHCNE_ASSOCCHANGED, SHCNF_FLUSH
+                    Win32API.SHChangeNotify(Win32API.SHCNE_ASSOCCHANGED, 0x1000, IntPtr.Zero, IntPtr.Zero); // SHCNE_ASSOCCHANGED, SHCNF_FLUSH
                 }
             }
             catch (Exception e)
@@ -979,7 +979,7 @@ namespace QuavaVex.Util
 
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Win32API.SHChangeNotify(0x08000000, 0x1000, IntPtr.Zero, IntPtr.Zero); // SHCNE_ASSOCCHANGED, SHCNF_FLUSH
+                    Win32API.SHChangeNotify(Win32API.SHCNE_ASSOCCHANGED, 0x1000, IntPtr.Zero, IntPtr.Zero); // SHCNE_ASSOCCHANGED, SHCNF_FLUSH
                 }));
             }
             catch (Exception e)
