@@ -1283,7 +1283,7 @@ namespace QuavaVex.Util
                     long fileSize = 0;
                     if (Int64.TryParse(webResponse.Headers.Get("Content-Length"), out fileSize))
                     {
-                        fileLength = Convert.ToInt64(fileSize) / 1024 / 1024;
+                        fileLength = fileSize / 1024 / 1024;
                     }
                 }
             }
