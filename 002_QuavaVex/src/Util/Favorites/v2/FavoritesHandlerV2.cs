@@ -187,9 +187,9 @@ namespace QuavaVex.Util.Favorites.v2
             else
             {
                 IFavoriteItem parent = null;
-                IFavoriteItem _foundFolder = this.Favorites.FindFavorite(parentId,out parent);
-                if (_foundFolder != null)
-                    folderChildren = _foundFolder.Children;
+                IFavoriteItem foundFolder = this.Favorites.FindFavorite(parentId,out parent);
+                if (foundFolder != null)
+                    folderChildren = foundFolder.Children;
             }
 
             bool retVal = folderChildren == null || !folderChildren.Any(d => d.Type == newOrModifiedFavorite.Type && (originalFavoriteId == null || originalFavoriteId != d.Id)
@@ -598,7 +598,7 @@ namespace QuavaVex.Util.Favorites.v2
             if (favs != null)
             {
                 favs = favs.Where(f => f.CreatedByUser && f.Updated_at.HasValue);
-                var unnamedS_Counter = 1;
+                var unnamedCounter = 1;
 
                 #region Debug Timing
                 Stopwatch watch = null;
@@ -617,10 +617,10 @@ namespace QuavaVex.Util.Favorites.v2
                 }
                 foreach (var f in sanitizedFavs.SelectManyNested(f => f.Children).Where(f => f.IsPopulatedFolderWithBlankName).ToList())
                 {
-                    string suggestedName = string.Format("{0} {1}", Resources.Unnamed, unnamedS_Counter++);
+                    string suggestedName = string.Format("{0} {1}", Resources.Unnamed, unnamedCounter++);
                     while (sanitizedFavs.SelectManyNested(f => f.Children).Any(f => suggestedName.NormalizedEquals(f.Name)))
                     {
-                        suggestedName = string.Format("{0} {1}", Resources.Unnamed, unnamedS_Counter++);
+                        suggestedName = string.Format("{0} {1}", Resources.Unnamed, unnamedCounter++);
                     }
                     f.Name = suggestedName;
                 }
@@ -1334,8 +1334,8 @@ namespace QuavaVex.Util.Favorites.v2
                         }
                         else if (hasNestedFolders)//folder paths with nested subfolders. 
                         {
-                            IFavoriteItem IParent;
-                            IFavoriteItem subFolder = suffixParent.FindFolder(subFolderPath, out IParent, out string name2, '\n');
+                            IFavoriteItem subFolderParent;
+                            IFavoriteItem subFolder = suffixParent.FindFolder(subFolderPath, out subFolderParent, out string unmatchedSubFolderSegment, '\n');
                             if (subFolder == null)
                                 subFolder = usedTopLevelNames.AddSubfolder(subFolderPath, '\n', true);
 
