@@ -377,21 +377,21 @@ namespace QuavaVex.Util
             rabData.TotalMem = string.Format("{0} MB", TotalSystemMemory / 1024);
 
             // Available memory
-            Win32API.MEMORYSTATUSEX MeMoRyStAtUs = new Win32API.MEMORYSTATUSEX();
-            if (Win32API.GlobalMemoryStatusEx(MeMoRyStAtUs))
+            Win32API.MEMORYSTATUSEX memoryStatus = new Win32API.MEMORYSTATUSEX();
+            if (Win32API.GlobalMemoryStatusEx(memoryStatus))
             {
                 sb.Append("\r\n");
                 sb.Append(@"Available Mem: ");
-                sb.Append(MeMoRyStAtUs.ullAvailPhys / 1048576);
+                sb.Append(memoryStatus.ullAvailPhys / 1048576);
                 sb.Append(" MB");
-                rabData.AvailableMem = string.Format("{0} MB", MeMoRyStAtUs.ullAvailPhys / 1048576);
+                rabData.AvailableMem = string.Format("{0} MB", memoryStatus.ullAvailPhys / 1048576);
 
                 // Available Pagefile memory
                 sb.Append("\r\n");
                 sb.Append(@"Available PageFile: ");
-                sb.Append(MeMoRyStAtUs.ullAvailPageFile / 1048576);
+                sb.Append(memoryStatus.ullAvailPageFile / 1048576);
                 sb.Append(" MB");
-                rabData.AvailablePageFile = string.Format("{0} MB", MeMoRyStAtUs.ullAvailPageFile / 1048576);
+                rabData.AvailablePageFile = string.Format("{0} MB", memoryStatus.ullAvailPageFile / 1048576);
 
                 // Available .Net Memory
                 long memory = GC.GetTotalMemory(false) / 1048576;
@@ -1000,10 +1000,10 @@ namespace QuavaVex.Util
                         Window newWindowObject = WindowManager.Instance.FormByName(commandData);
                         createdOrDisplayed = newWindowObject;
 
-                        ILongInitialization swaloObj = newWindowObject as ILongInitialization;
-                        if (swaloObj != null)
+                        ILongInitialization newWindowLongInit = newWindowObject as ILongInitialization;
+                        if (newWindowLongInit != null)
                         {
-                            swaloObj.AddInitializationCompleteCallback(() =>
+                            newWindowLongInit.AddInitializationCompleteCallback(() =>
                             {
                                 commandData.command = "closeReopenTest";
                                 HandleCommand(commandData, null);
@@ -1023,10 +1023,10 @@ namespace QuavaVex.Util
                         int.TryParse(commandData.args, out numberOfTests);
 
                         Window windowToClose = WindowManager.Instance.GetWindowByTypeName(commandData.form);
-                        ILongInitialization lsObj = windowToClose as ILongInitialization;
+                        ILongInitialization windowToCloseLongInit = windowToClose as ILongInitialization;
                         if (windowToClose != null)
                         {
-                            if (lsObj == null || lsObj.IsInitializationComplete())
+                            if (windowToCloseLongInit == null || windowToCloseLongInit.IsInitializationComplete())
                             {
                                 windowToClose.Close();
 
@@ -1419,15 +1419,15 @@ namespace QuavaVex.Util
                         break;
 
                     case "printPreview":
-                        var window2 = WindowManager.Instance.MdiManager.GetActiveMdiChild();
-                        var iCanPrint = window2 as ICanPrint;
+                        var previewWindow = WindowManager.Instance.MdiManager.GetActiveMdiChild();
+                        var iCanPrint = previewWindow as ICanPrint;
                         if (iCanPrint != null && iCanPrint.CanPreviewPrint)
                         {
                             iCanPrint.PrintPreview();
                         }
-                        else if (iCanPrint == null && window2 != null)
+                        else if (iCanPrint == null && previewWindow != null)
                         {
-                            iCanPrint = window2.DataContext as ICanPrint;
+                            iCanPrint = previewWindow.DataContext as ICanPrint;
                             if (iCanPrint != null && iCanPrint.CanPreviewPrint)
                             {
                                 iCanPrint.PrintPreview();
@@ -1444,17 +1444,17 @@ namespace QuavaVex.Util
 
                     case "saveFile":
                     case "saveFileAs":
-                        var win1 = WindowManager.Instance.MdiManager.GetActiveMdiChild();
-                        if (win1 != null)
+                        var saveWindow = WindowManager.Instance.MdiManager.GetActiveMdiChild();
+                        if (saveWindow != null)
                         {
                             ICanSave iSave = null;
-                            if (win1 is ICanSave)
+                            if (saveWindow is ICanSave)
                             {
-                                iSave = win1 as ICanSave;
+                                iSave = saveWindow as ICanSave;
                             }
-                            else if (win1.DataContext is ICanSave)
+                            else if (saveWindow.DataContext is ICanSave)
                             {
-                                iSave = win1.DataContext as ICanSave;
+                                iSave = saveWindow.DataContext as ICanSave;
                             }
                             if (iSave != null)
                             {
@@ -1985,29 +1985,29 @@ namespace QuavaVex.Util
                         break;
 
                     case "resetZoom":
-                        var zwo1 = WindowManager.Instance.MdiManager.GetActiveMdiChild() as IZoomHandler;
-                        if (zwo1 == null)
+                        var resetZoomHandler = WindowManager.Instance.MdiManager.GetActiveMdiChild() as IZoomHandler;
+                        if (resetZoomHandler == null)
                         {
                             break;
                         }
-                        zwo1.ResetZoom();
+                        resetZoomHandler.ResetZoom();
                         break;
 
                     case "setZoom":
                     case "setCustomZoom":
-                        var zw2 = WindowManager.Instance.MdiManager.GetActiveMdiChild() as IZoomHandler;
-                        if (zw2 == null)
+                        var setZoomHandler = WindowManager.Instance.MdiManager.GetActiveMdiChild() as IZoomHandler;
+                        if (setZoomHandler == null)
                         {
                             break;
                         }
 
-                        int percent1 = 100;
-                        if (!int.TryParse(commandData.args, out percent1))
+                        int zoomPercent = 100;
+                        if (!int.TryParse(commandData.args, out zoomPercent))
                         {
                             break;
                         }
 
-                        zw2.SetZoom(percent1);
+                        setZoomHandler.SetZoom(zoomPercent);
 
                         break;
 
@@ -2046,13 +2046,13 @@ namespace QuavaVex.Util
                         break;
 
                     case "findInTopWindow":
-                        var twin1 = WindowManager.Instance.MdiManager.GetActiveMdiChild() as IFindInterface;
+                        var findWindow = WindowManager.Instance.MdiManager.GetActiveMdiChild() as IFindInterface;
 
-                        if (twin1 == null)
+                        if (findWindow == null)
                         {
                             break;
                         }
-                        twin1.StartFind();
+                        findWindow.StartFind();
                         break;
 
                     case "openFile":
@@ -2417,9 +2417,9 @@ namespace QuavaVex.Util
                             byteSize = Int32.Parse(byteSizeVal);
                         }
 
-                        RNGCryptoServiceProvider rNGCryptoServiceProvider = new RNGCryptoServiceProvider();
+                        RNGCryptoServiceProvider randomGenerator = new RNGCryptoServiceProvider();
                         byte[] salt = new byte[byteSize];
-                        rNGCryptoServiceProvider.GetNonZeroBytes(salt);
+                        randomGenerator.GetNonZeroBytes(salt);
 
                         var sb = new StringBuilder(1024);
                         foreach (byte b in salt)
@@ -3059,23 +3059,23 @@ namespace QuavaVex.Util
 
             foreach (var prop in properties)
             {
-                string snr = null;
-                string dnr = null;
+                string propertyValue = null;
+                string defaultValue = null;
                 try
                 {
-                    snr = prop.GetValue(commandData, null).ToString();
+                    propertyValue = prop.GetValue(commandData, null).ToString();
                 }
                 catch (Exception ) { /* do nothing */ }
                 try
                 {
-                    dnr = prop.GetValue(noData, null).ToString();
+                    defaultValue = prop.GetValue(noData, null).ToString();
                 }
                 catch (Exception ) { /* do nothing */ }
 
-                if (!String.IsNullOrEmpty(snr) && snr != dnr)
+                if (!String.IsNullOrEmpty(propertyValue) && propertyValue != defaultValue)
                 {
                     dataUrl.AppendFormat("{0}{1}={2}", (first ? "" : "&"),
-                                         prop.Name, StringUtil.SafeEscapeDataString(snr));
+                                         prop.Name, StringUtil.SafeEscapeDataString(propertyValue));
                     first = false;
                 }
             }
@@ -3102,15 +3102,15 @@ namespace QuavaVex.Util
                         if (prop != null)
                         {
                             var ptype = prop.PropertyType;
-                            var sd = StringUtil.SafeUnescapeDataString(keyValue[1]);
+                            var unescapedValue = StringUtil.SafeUnescapeDataString(keyValue[1]);
                             if (ptype == typeof(Nullable<bool>) || ptype == typeof(bool))
                             {
-                                prop.SetValue(result, Convert.ToBoolean(sd));
+                                prop.SetValue(result, Convert.ToBoolean(unescapedValue));
                             }
                             else
                             {
                                 try
-                                { prop.SetValue(result, Convert.ChangeType(sd, ptype)); }
+                                { prop.SetValue(result, Convert.ChangeType(unescapedValue, ptype)); }
                                 catch (Exception ) { /* do nothing */ }
                             }
                         }
