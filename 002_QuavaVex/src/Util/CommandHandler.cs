@@ -2104,8 +2104,7 @@ namespace QuavaVex.Util
                         break;
 
                     case "CheckForFlash":
-                        var checkFlashTask = CefHandler.CheckIfFlashInstalled(true, false);
-                        checkFlashTask.Wait(1000);
+                        CefHandler.CheckIfFlashInstalled(true, false).Wait(1000);
                         CefHandler.FlashChecked = true;
                         break;
 
@@ -2285,16 +2284,14 @@ namespace QuavaVex.Util
                     case "importChromePasswords":
                         Task.Run(() =>
                         {
-                            int passwordCount = BrowserImportHandler.Instance.ImportPasswordsFromChrome(true);
-                            return passwordCount;
+                            return BrowserImportHandler.Instance.ImportPasswordsFromChrome(true);
                         });
                         break;
 
                     case "importChromeBookmarks":
                         Task.Run(() =>
                         {
-                            bool importStatus = BrowserImportHandler.Instance.ImportBookmarksFromChrome(true);
-                            return importStatus;
+                            return BrowserImportHandler.Instance.ImportBookmarksFromChrome(true);
                         });
                         break;
 
@@ -2308,8 +2305,7 @@ namespace QuavaVex.Util
                     case "importFirefoxBookmarks":
                         Task.Run(() =>
                         {
-                            bool importStatus = BrowserImportHandler.Instance.ImportBookmarksFromFirefox();
-                            return importStatus;
+                            return BrowserImportHandler.Instance.ImportBookmarksFromFirefox();
                         });
                         break;
 
