@@ -2017,10 +2017,10 @@ audio controls / source works in compose but does not send
             _mailSizeUpdateLimiter?.ApplyChange(++_counter, AdjustMailSize, true);
         }
 
-        public string OptimizeImage(string imageFile, ref MailSettings.MailImageOptions imageOptionsimageOptions)
+        public string OptimizeImage(string imageFile, ref MailSettings.MailImageOptions imageOptions)
         {
             int maxImageWidth = (int)Models.PrefCache.Instance.GetPref("Edit.MaxImageWidth", 1000L, true);
-            return Util.ImageUtil.OptimizeImage(imageFile, ref imageOptionsimageOptions, maxImageWidth,
+            return Util.ImageUtil.OptimizeImage(imageFile, ref imageOptions, maxImageWidth,
                 tempImageFiles, PromptForImageOptions);
         }
 
