@@ -85,8 +85,7 @@ namespace QuavaVex.Views
 
                 if (File.Exists(relativeAttributionPath))
                 {
-                    // From here the variable holds the page's HTML text, not a path; it stays
-                    // empty when no file is found.
+                    // attributionHtml stays empty when no file is found.
                     attributionHtml = File.ReadAllText(relativeAttributionPath);
                 }
                 else
