@@ -193,7 +193,7 @@ namespace QuavaVex.Util.Favorites.v2
             }
 
             bool retVal = folderChildren == null || !folderChildren.Any(d => d.Type == newOrModifiedFavorite.Type && (originalFavoriteId == null || originalFavoriteId != d.Id)
-                                                                          && string.Compare(newOrModifiedFavorite.Name.Trim(), d.Name.Trim(), true) == 0);
+                                                                          && string.Compare(newOrModifiedFavorite.Name?.Trim(), d.Name.Trim(), true) == 0);
 
             var newName = string.Empty;
             if (!retVal && dupNameHandler?.Invoke(newOrModifiedFavorite, folderChildren.Where(f => f.Type == newOrModifiedFavorite.Type).Select(f => f.Name), out newName) == true)
