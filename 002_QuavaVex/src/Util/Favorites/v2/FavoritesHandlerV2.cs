@@ -1298,6 +1298,7 @@ namespace QuavaVex.Util.Favorites.v2
                         else
                         {
                             usedLeafNames = match.Children;
+                            usedTopLevelNames = match.Children;
                             match.Updated_at = toSave.Timestamp;
                         }
                     }
