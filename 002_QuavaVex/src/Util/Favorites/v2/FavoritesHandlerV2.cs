@@ -1305,7 +1305,7 @@ namespace QuavaVex.Util.Favorites.v2
 
                     //We're going over the recordset again and again, but since records on unbound we can now selectively import favorites so we need a way to check
                     //if the item is eligible to be imported, and a way to mark them as unbound.
-                    foreach (var localRecord in unsavedFavs.Where(fav => fav.Folder.StartsWith(toSave.Folder)).OrderBy(f => f.FavoriteIndex))
+                    foreach (var localRecord in unsavedFavs.Where(fav => fav.Folder == toSave.Folder || fav.Folder.StartsWith(toSave.Folder + '\n')).OrderBy(f => f.FavoriteIndex))
                     {
                         var subFolderPath = localRecord.Folder.Substring(toSave.Folder.Length);
                         if (string.IsNullOrWhiteSpace(subFolderPath)) //Bookmarks
