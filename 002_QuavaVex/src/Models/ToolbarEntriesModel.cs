@@ -189,7 +189,7 @@ namespace QuavaVex.Models
         {
             Database.Instance.WithContext(tartgetDBContext =>
             {
-                var tbl = Database.Instance.GetTable<ToolbarEntriesData>(tartgetDBContext);
+                var tbl = Database.Instance.GetTable<ToolbarItemData>(tartgetDBContext);
                 try
                 {
                     if (null != tbl)
@@ -201,7 +201,7 @@ namespace QuavaVex.Models
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error(ex, string.Format("Error removing all entries."));
+                    _logger.Error(ex, string.Format("Error removing all toolbar items."));
                 }
             }, dbContext, defaultToolbar);
         }
