@@ -519,7 +519,8 @@ namespace QuavaVex.Util
                 }
 
                 ToolbarItemList.RemoveAt(moveIndex);
-                ToolbarItemList.Insert(insertIndex, movedItem);
+                // A target after the moved item has shifted down one place with the removal
+                ToolbarItemList.Insert(moveIndex < insertIndex ? insertIndex - 1 : insertIndex, movedItem);
 
                 StoreCarousel();
             }
