@@ -798,7 +798,7 @@ namespace QuavaVex.Util
                     }
                     if (null != data && 0 < data.Length)
                     {
-                        DownloadToolbarRoot result = JsonConvert.DeserializeObject<DownloadToolbarRoot>(Encoding.Default.GetString(data));
+                        DownloadToolbarRoot result = JsonConvert.DeserializeObject<DownloadToolbarRoot>(Encoding.UTF8.GetString(data));
                         result.SortToolbarItems();
 
                         DownloadedToolbarData newToolbarCarouselData = new DownloadedToolbarData();
