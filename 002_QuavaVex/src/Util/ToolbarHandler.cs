@@ -136,7 +136,7 @@ namespace QuavaVex.Util
 
                     if (itemData != null && itemData.Source != (int)ToolbarItemData.ItemSources.Unknown)
                     {
-                        AddItemToCarousel(entry.item_id, itemData.TargetURL, itemData.IconSource, itemData.Label, false, ToolbarItemData.ItemSources.Unknown, null, itemData.FavIconUrl, itemData.AlternateIconUrl, false, itemData.TrackUrl, "", 10, itemData.PublishedId);
+                        AddItemToCarousel(entry.item_id, itemData.TargetURL, itemData.IconSource, itemData.Label, false, (ToolbarItemData.ItemSources)itemData.Source, null, itemData.FavIconUrl, itemData.AlternateIconUrl, false, itemData.TrackUrl, "", 10, itemData.PublishedId);
                     }
                     else if (entry.item_id < INITIAL_USER_ID)
                     {
@@ -584,7 +584,8 @@ namespace QuavaVex.Util
 
                 if (doInsert)
                 {
-                    if ((ToolbarItemList.Count < MAX_CAROUSEL_ITEMS) ||
+                    // The cap limits additions: items put back without storing (storeItem false) are not capped again
+                    if (!storeItem || (ToolbarItemList.Count < MAX_CAROUSEL_ITEMS) ||
                         source == ToolbarItemData.ItemSources.LegacyImport ||
                         source == ToolbarItemData.ItemSources.Published ||
                         source == ToolbarItemData.ItemSources.FromPublished)
@@ -595,7 +596,7 @@ namespace QuavaVex.Util
                             Priority = priority
                         };
 
-                        if (source == ToolbarItemData.ItemSources.LegacyImport)
+                        if (storeItem && source == ToolbarItemData.ItemSources.LegacyImport)
                         {
                             if (IsDuplicate(newItem, dbContext))
                             {
