@@ -36,7 +36,7 @@ namespace QuavaVex.Models
             get { return ObservableCollectionManager.SelectedDownloads; }
         } 
 
-        public ObservableCollectionWithAppend<CombinedDownload> InternalAddDownloads(DateTime? since = null, DataContext userContext = null, bool? getAttachments = null)
+        public ObservableCollectionWithAppend<CombinedDownload> InternalAddDownloads(DateTime? since = null, DataContext userContext = null, bool? getAttachments = null, string[] mailUids = null)
         {
             var sinceJavaTime = 0L;
             if (since != null)
@@ -54,7 +54,7 @@ namespace QuavaVex.Models
                 else
                 {
                     SelectedDownloads.Append(from row in combinedDownload
-                                             where row.DownloadTime >= sinceJavaTime && row.IsAttachment == getAttachments.Value
+                                             where row.DownloadTime >= sinceJavaTime && row.IsAttachment == getAttachments.Value && (mailUids == null || mailUids.Contains(row.Id))
                                              select row);                            
                 }
             });
@@ -76,7 +76,7 @@ namespace QuavaVex.Models
 
         public ObservableCollectionWithAppend<CombinedDownload> AddEmailAttachments(DataContext userContext = null, params string[] mailUids)
         {
-            return InternalAddDownloads(null, userContext, true);
+            return InternalAddDownloads(null, userContext, true, mailUids);
         }
 
         public ObservableCollectionWithAppend<CombinedDownload> GetEmailAttachments(DataContext userContext = null)
