@@ -548,7 +548,7 @@ namespace QuavaVex.Models
                         if (mailRowsInfo.rows != null && mailRowsInfo.rows.Count > 0 || mailRowsInfo.HasDeletedMessages)
                         {
                             var rows = new List<EmailRow>();
-                            foreach (object[] row in mailRowsInfo.rows)
+                            foreach (object[] row in mailRowsInfo.rows ?? new List<object>())
                             {
                                 rows.Add(new EmailRow(row, requestMore.ReceivedAtag));
                             }
