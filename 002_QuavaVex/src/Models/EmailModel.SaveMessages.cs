@@ -419,23 +419,37 @@ namespace QuavaVex.Models
                         {
                             while (!cancellationSource.IsCancellationRequested && uncachedEmails.Count > 0)
                             {
-                                uncachedEmails = uncachedEmails.Skip(10).ToList();
                                 var found = uncachedEmails.Take(10);
+                                uncachedEmails = uncachedEmails.Skip(10).ToList();
+                                BulkGetMessagesAsync(sourceFolder, found.Select(d => d.uid), cancellationSource.Token, true, (success, data) =>
                                 {
-                                    // Fire the message complete event.
-                                    int nextMessageCount = MessagesProcessed + 1;
-                                    GlobalEventHandler.Instance.GetEvent<MessageSavedEvent>().Publish(new MessageSavedEventArgs(UserAccount.ActiveScreenname)
+                                    if (success && data != null && data.Any())
                                     {
-                                        MessagesInfo = null,
-                                        Saved = TotalMessagesToProcess,
-                                        Total = TotalMessagesToProcess
-                                    });
-                                    logger.Info("Done {0} of {1}", nextMessageCount, TotalMessagesToProcess);
+                                        using (var context = Database.Instance.OpenUserContext(UserAccount.ActiveScreenname, true))
+                                        {
+                                            foreach (var emailData in data)
+                                            {
+                                                WrapUpSaveMessageAction(move, sourceFolder, destinationPath, emailData.IsSuccess, context, emailData, true, emailData.subject, emailData.uid, cancellationSource.Token);
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        // The fetch failed: fire the message complete event with the count actually saved.
+                                        int nextMessageCount = MessagesProcessed + 1;
+                                        GlobalEventHandler.Instance.GetEvent<MessageSavedEvent>().Publish(new MessageSavedEventArgs(UserAccount.ActiveScreenname)
+                                        {
+                                            MessagesInfo = null,
+                                            Saved = MessagesProcessed,
+                                            Total = TotalMessagesToProcess
+                                        });
+                                        logger.Info("Done {0} of {1}", nextMessageCount, TotalMessagesToProcess);
 
-                                    // Stop the dance.
-                                    TotalMessagesToProcess = 0;
-                                    MessagesProcessed = 0;
-                                }
+                                        // Stop the dance.
+                                        TotalMessagesToProcess = 0;
+                                        MessagesProcessed = 0;
+                                    }
+                                }, false);
                             }
                         }
                     };
