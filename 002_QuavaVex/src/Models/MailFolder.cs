@@ -130,7 +130,7 @@ namespace QuavaVex.Models
             }
             else
             {
-                overriddenCount = localFolderInfo.UnreadMailCount;
+                overriddenCount = localFolderInfo.MailCount;
             }
             return overriddenCount;
         }
