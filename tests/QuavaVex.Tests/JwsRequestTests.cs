@@ -105,5 +105,15 @@ namespace QuavaVex.Tests
             Assert.Equal((JwsRequestMethods.GET, JwsRequestMethods.GET), (contact.HttpMethod(), group.HttpMethod()));
             Assert.Null(contact.GetSerializedJsonPayload());
         }
+
+        // The status factory builds what EmailModel.GetMessageStatus sends: the GetMessageStatus action with the folder and its uids.
+        // (Read through the request's data member names; Mono's DataContractJsonSerializer, behind ToJson, refuses get-only members.)
+        [Fact]
+        public void MessageStatusFactory_BuildsAStatusRequestForTheFolderAndUids()
+        {
+            var sent = JObject.FromObject(Jas.Parameters.GetMessageStatusRequest.CreateStatusRequest("INBOX", "5", "7"));
+            Assert.Equal(("GetMessageStatus", "INBOX"), ((string)sent["action"], (string)sent["folder"]));
+            Assert.Equal(new[] { "5", "7" }, sent["uids"].Select(u => (string)u));
+        }
     }
 }

@@ -25,10 +25,10 @@ namespace QuavaVex.Jas.Parameters
         [DataMember(Name = "uids", EmitDefaultValue = false)]
         public List<string> UIDs { get; private set; }
 
-        public static MessageActionRequest CreateStatusRequest(string folder, params string[] uids)
+        public static GetMessageStatusRequest CreateStatusRequest(string folder, params string[] uids)
         {
-            var request = new MessageActionRequest { Folder = folder };
-            request.AddUids(folder, uids);
+            var request = new GetMessageStatusRequest();
+            request.SetUids(folder, uids);
             return request;
         }
 
