@@ -221,7 +221,7 @@ namespace QuavaVex
 
         private IJwsRequest GetApiRequest()
         {
-            return new JwsBatchRequestElement() {uri = ApiPath.Text, requestMethodValue = HttpMethod()};
+            return new JwsBatchRequestElement() {uri = ApiPath.Text, requestMethodValue = HttpMethod(), payload = mailPostDataRequest.Text};
         }
 
         public string GetSerializedJsonPayload()
