@@ -41,9 +41,9 @@ namespace QuavaVex.Jws
             }
         }
 
-        private Dictionary<string, ConcurrentDictionary<string, IMailInfo>> _mailByFolderId = new Dictionary<string, ConcurrentDictionary<string, IMailInfo>>();
-        private Dictionary<string, string> _cacheIdByFolderId = new Dictionary<string, string>();
-        private Dictionary<string, DateTime> _reloadedFolders = new Dictionary<string, DateTime>();
+        private ConcurrentDictionary<string, ConcurrentDictionary<string, IMailInfo>> _mailByFolderId = new ConcurrentDictionary<string, ConcurrentDictionary<string, IMailInfo>>();
+        private ConcurrentDictionary<string, string> _cacheIdByFolderId = new ConcurrentDictionary<string, string>();
+        private ConcurrentDictionary<string, DateTime> _reloadedFolders = new ConcurrentDictionary<string, DateTime>();
 
         private int GetMessageMultiplyer()
         {
@@ -280,7 +280,7 @@ namespace QuavaVex.Jws
             {
                 if (!String.IsNullOrWhiteSpace(folderId))
                 {
-                    _mailByFolderId.Remove(folderId); // The result here is that the "GetMessages" will reload everything from the Host.
+                    _mailByFolderId.TryRemove(folderId, out _); // The result here is that the "GetMessages" will reload everything from the Host.
                     _logger.Info("JwsMessageCache: {0}, folder removed", folderId);
                     Models.PrefCache.Instance.DeletePref("Jws.Folder.Cached." + folderId);
 
@@ -313,12 +313,12 @@ namespace QuavaVex.Jws
             _mailByFolderId.Clear();
             if (!String.IsNullOrEmpty(ActiveFolderId) && (null != receivedFolder))
             {
-                _mailByFolderId.Add(ActiveFolderId, receivedFolder);
+                _mailByFolderId[ActiveFolderId] = receivedFolder;
                 storedFolderCount--;
             }
             if (!String.IsNullOrEmpty(givenFolderId) && (null != givenFolder))
             {
-                _mailByFolderId.Add(givenFolderId, givenFolder);
+                _mailByFolderId[givenFolderId] = givenFolder;
                 storedFolderCount--;
             }
 
@@ -1237,8 +1237,8 @@ namespace QuavaVex.Jws
                         Models.Metrics.Instance.TrackEvent("Jws_JwsMessageCachedItemCountIncorrect_MoreThanOnce",
                             new Dictionary<string, string>() { { "c_str1", folderId } });
                     }
-                    _reloadedFolders.Remove(folderId); // Keep things from regrowing infinitely...
-                    _reloadedFolders.Add(folderId, nearestTime + _deltaToNextCheck); // keep track of when we checked the folder last
+                    _reloadedFolders.TryRemove(folderId, out _); // Keep things from regrowing infinitely...
+                    _reloadedFolders[folderId] = nearestTime + _deltaToNextCheck; // keep track of when we checked the folder last
 
                     // 0.) Get the cache containing the original messages
                     var cachedFolder = GetFolder(folderId);
@@ -1298,7 +1298,7 @@ namespace QuavaVex.Jws
                     return;
                 }
             }
-            _cacheIdByFolderId.Remove(folderId);
+            _cacheIdByFolderId.TryRemove(folderId, out _);
 
             if (SearchFolderId != folderId)
             {
