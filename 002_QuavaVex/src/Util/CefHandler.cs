@@ -650,8 +650,12 @@ namespace QuavaVex.Util
                     response.StatusText = "OK";
                     response.MimeType = _fileStreamData.GetMimeType();
                     var headers = new System.Collections.Specialized.NameValueCollection();
-                    headers.Add("Access-Control-Allow-Origin", "*");
-                    headers.Add("Access-Control-Allow-Methods", "GET, POST");
+                    // Local image files that the embed scheme serves are for its own pages; other origins may not read them.
+                    if (!(this is WaolZipResourceSchemeHandler && _fileStreamData is FileToStream))
+                    {
+                        headers.Add("Access-Control-Allow-Origin", "*");
+                        headers.Add("Access-Control-Allow-Methods", "GET, POST");
+                    }
                     response.Headers = headers;
                 }
                 else
