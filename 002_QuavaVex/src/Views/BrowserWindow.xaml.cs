@@ -932,48 +932,48 @@ namespace QuavaVex.Views
 		public int GetZoom()
 		{
 			// Zoom and find act on whatever CurrentBrowserControl resolves at call time, so they
-			// follow the selected tab.
-			return CurrentBrowserControl().GetCurrentZoomPercentage();
+			// follow the selected tab; when none resolves they do nothing and the zoom reads 100.
+			return CurrentBrowserControl()?.GetCurrentZoomPercentage() ?? 100;
 		}
 
 		public void ZoomIn()
 		{
-			CurrentBrowserControl().ZoomIn();
+			CurrentBrowserControl()?.ZoomIn();
 		}
 
 		public void ZoomOut()
 		{
-			CurrentBrowserControl().ZoomOut();
+			CurrentBrowserControl()?.ZoomOut();
 		}
 
 		public void SetZoom(int zoomPercent)
 		{
-			CurrentBrowserControl().SetZoomPercentage(zoomPercent);
+			CurrentBrowserControl()?.SetZoomPercentage(zoomPercent);
 		}
 
 		public void ResetZoom()
 		{
-			CurrentBrowserControl().ResetZoom();
+			CurrentBrowserControl()?.ResetZoom();
 		}
 
 		public void StartFind()
 		{
-			CurrentBrowserControl().StartFindAction();
+			CurrentBrowserControl()?.StartFindAction();
 		}
 
 		public void FindNext()
 		{
-			CurrentBrowserControl().FindNextAction();
+			CurrentBrowserControl()?.FindNextAction();
 		}
 
 		public void FindPrevious()
 		{
-			CurrentBrowserControl().FindPreviousAction();
+			CurrentBrowserControl()?.FindPreviousAction();
 		}
 
 		public void CancelFind()
 		{
-			CurrentBrowserControl().StopFindAction();
+			CurrentBrowserControl()?.StopFindAction();
 		}
 
 		private void TabbedBrowser_ContentRendered(object sender, EventArgs e)
