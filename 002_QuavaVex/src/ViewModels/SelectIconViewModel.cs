@@ -107,7 +107,7 @@ namespace QuavaVex.ViewModels
 
         bool IsRemoteAsset(Uri uri)
         {
-            return uri == null ? false : uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps;
+            return uri == null || !uri.IsAbsoluteUri ? false : uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps;
         }
 
         async void SaveSelection(IClosable window)
