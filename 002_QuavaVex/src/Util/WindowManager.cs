@@ -522,7 +522,7 @@ namespace QuavaVex.Util
             }
 
             bool isNewWindow = toShow != null;
-            var win = toShow ?? (((openType <= CommandData.openBrowserType.HighestForceNew) || commandData.modal) ? null : GetWindowByTypeOrName(commandData.form, nameAndData));
+            var win = toShow ?? (((openType <= CommandData.openBrowserType.HighestForceNew) || commandData.modal) ? null : GetWindowByTypeOrName(nameAndData == commandData.form ? commandData.form : null, nameAndData));
 
             if (openType != CommandData.openBrowserType.OnlyIfActive && win == null)
             {
