@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QuavaVex.Tests
 {
-    public class IdentityAndWindowTests
+    public class CefHandlerTests
     {
         private class Request : IRequest
         {
